@@ -226,6 +226,8 @@ public enum Edition { Lite, Full }
 /// </summary>
 public enum Feature
 {
+    /// <summary>No feature: what a place that names none holds; every edition has it.</summary>
+    None,
     SeveralReceivers,
     CsvExport,
     SpeechToText,

@@ -18,6 +18,22 @@ public sealed class AmDemodulator : IDemodulator
         // Per-sample smoothing factor, for example 1 − exp(−1/2400) ≈ 0.000417 at 48000 Hz.
         _alpha = (float)(1 - Math.Exp(-1 / (sampleRate * CarrierTimeConstant)));
     }
+
+    public void Process(ReadOnlySpan<ComplexF> input, Span<float> audio)
+    {
+        if (audio.Length < input.Length) throw new ArgumentException("The audio buffer is shorter than the input.", nameof(audio));
+
+        float carrier = _carrier;
+        for (int n = 0; n < input.Length; n++)
+        {
+            // The envelope less the slowly tracked carrier level leaves the modulation, centred
+            // on zero.
+            float envelope = input[n].Magnitude;
+            carrier += _alpha * (envelope - carrier);
+            audio[n] = envelope - carrier;
+        }
+        _carrier = carrier;
+    }
 }
 
 /// <summary>
@@ -39,6 +55,24 @@ public sealed class SsbDemodulator : IDemodulator
         _step = 2 * Math.PI * centre / sampleRate;
     }
 
+    public void Process(ReadOnlySpan<ComplexF> input, Span<float> audio)
+    {
+        if (audio.Length < input.Length) throw new ArgumentException("The audio buffer is shorter than the input.", nameof(audio));
+
+        double phase = _phase;
+        for (int n = 0; n < input.Length; n++)
+        {
+            // Shifting the passband's centre up (or down) by half the bandwidth puts the
+            // suppressed carrier at zero; the real part is then the audio.
+            var (sin, cos) = Math.SinCos(phase);
+            ComplexF sample = input[n];
+            audio[n] = (float)(sample.Re * cos - sample.Im * sin);
+            phase += _step;
+            if (phase > Math.PI) phase -= 2 * Math.PI;
+            else if (phase < -Math.PI) phase += 2 * Math.PI;
+        }
+        _phase = phase;
+    }
 }
 
 /// <summary>
@@ -68,5 +102,24 @@ public sealed class CwDemodulator : IDemodulator
         _im2 = Biquad.LowPass(sampleRate, cornerHz);
         // Radians per sample, for example 2π·700/48000 ≈ 0.0916 at 48000 Hz.
         _step = 2 * Math.PI * BeatHz / sampleRate;
+    }
+
+    public void Process(ReadOnlySpan<ComplexF> input, Span<float> audio)
+    {
+        if (audio.Length < input.Length) throw new ArgumentException("The audio buffer is shorter than the input.", nameof(audio));
+
+        double phase = _phase;
+        for (int n = 0; n < input.Length; n++)
+        {
+            // Both low-pass sections narrow each component to half the filter width; the beat
+            // oscillator then lifts the carrier to BeatHz, and the real part is the tone.
+            double re = _re2.Next(_re1.Next(input[n].Re));
+            double im = _im2.Next(_im1.Next(input[n].Im));
+            var (sin, cos) = Math.SinCos(phase);
+            audio[n] = (float)(re * cos - im * sin);
+            phase += _step;
+            if (phase > Math.PI) phase -= 2 * Math.PI;
+        }
+        _phase = phase;
     }
 }

@@ -8,6 +8,26 @@ public static class NoiseLevel
     private const int MostSamples = 2000;
 
     /// <summary>
+    /// The level, in dB over the mean, that the average of <paramref name="bins"/> independent
+    /// noise powers exceeds once in <paramref name="odds"/> tries. Averages beyond
+    /// <see cref="MostSamples"/> are taken as that many, which puts the level a little high.
+    /// </summary>
+    public static double ReachedOnceInDb(int bins, double odds)
+    {
+        int averages = Math.Clamp(bins, 1, MostSamples);
+        double target = -Math.Log(odds);
+        // The tail falls as the level rises; the single-power tail e^-x bounds the top.
+        double low = 0, high = Math.Max(2, 2 * Math.Log(odds));
+        for (int i = 0; i < 100; i++)
+        {
+            double level = (low + high) / 2;
+            if (LogTail(averages, level) > target) low = level;
+            else high = level;
+        }
+        return 10 * Math.Log10((low + high) / 2);
+    }
+
+    /// <summary>
     /// The logarithm of <c>e^-λ · Σ_{k &lt; averages} λ^k / k!</c> with
     /// <c>λ = averages · effectiveAverages</c>, summed in log space so that small tails do
     /// not underflow.

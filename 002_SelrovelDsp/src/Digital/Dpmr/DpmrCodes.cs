@@ -119,6 +119,36 @@ public static class DpmrCodes
     }
 
     /// <summary>
+    /// The inverse of <see cref="DecodeBlock"/>: appends the CRC (CRC-7 with six columns, CRC-8
+    /// with ten) to the payload, codes each eight bits as a Hamming(8,12) codeword, interleaves
+    /// the codewords and scrambles the block.
+    /// </summary>
+    public static void EncodeBlock(ReadOnlySpan<byte> data, Span<byte> coded, int columns)
+    {
+        int crcDegree = columns == 6 ? 7 : 8;
+        int payloadBits = (columns * 8) - crcDegree;
+        ArgumentOutOfRangeException.ThrowIfNotEqual(data.Length, payloadBits);
+        ArgumentOutOfRangeException.ThrowIfNotEqual(coded.Length, 12 * columns);
+
+        var infoBits = new byte[columns * 8];
+        for (int bit = 0; bit < payloadBits; bit++) infoBits[bit] = (byte)(data[bit] & 1);
+        int crc = Crc(data, columns == 6 ? Crc7Polynomial : Crc8Polynomial, crcDegree);
+        for (int bit = 0; bit < crcDegree; bit++) infoBits[payloadBits + bit] = (byte)((crc >> (crcDegree - 1 - bit)) & 1);
+
+        var words = new byte[coded.Length];
+        for (int i = 0; i < columns; i++)
+        {
+            int info = 0;
+            for (int bit = 0; bit < 8; bit++) info = (info << 1) | infoBits[(i * 8) + bit];
+            int word = Hamming128Encode(info);
+            for (int bit = 0; bit < 12; bit++) words[(i * 12) + bit] = (byte)((word >> (11 - bit)) & 1);
+        }
+
+        Interleave(words, coded, columns);
+        Scramble(coded);
+    }
+
+    /// <summary>
     /// Undoes the scrambler, reverses the interleaver, corrects up to one error in each of the
     /// 12-bit codewords with Hamming(8,12), and checks the CRC. Returns false if a codeword cannot
     /// be corrected or the CRC does not match.

@@ -32,9 +32,13 @@ public sealed class NoiseBlanker
             if (mean == 0)
                 mean = magnitude;
             else if (magnitude > _threshold * mean)
+            {
                 samples[n] = default;
-            // Every sample feeds the mean, so a signal that comes on at once is let through as
-            // soon as the mean has risen towards it; a short impulse barely moves it.
+                magnitude = _threshold * mean;
+            }
+            // A blanked sample feeds the mean at the threshold, so a short impulse barely moves
+            // it, while a signal that comes on at once lifts it within milliseconds and is then
+            // let through.
             mean += _alpha * (magnitude - mean);
         }
         _mean = mean;

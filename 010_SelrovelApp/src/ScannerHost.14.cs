@@ -241,13 +241,13 @@ public sealed partial class ScannerHost : Ui.State.IScannerControl, Microsoft.Ex
     }
 
     /// <summary>
-    /// Boolean, Number and Choice map one-to-one. Every other kind, including any added later, is
+    /// Switch, Steps and Choice map one-to-one. Every other kind, including any added later, is
     /// shown as a range.
     /// </summary>
     private static ReceiverSettingViewKind ViewKind(ReceiverSettingKind kind) => kind switch
     {
-        ReceiverSettingKind.Boolean => ReceiverSettingViewKind.Boolean,
-        ReceiverSettingKind.Number => ReceiverSettingViewKind.Number,
+        ReceiverSettingKind.Switch => ReceiverSettingViewKind.Switch,
+        ReceiverSettingKind.Steps => ReceiverSettingViewKind.Steps,
         ReceiverSettingKind.Choice => ReceiverSettingViewKind.Choice,
         _ => ReceiverSettingViewKind.Range,
     };

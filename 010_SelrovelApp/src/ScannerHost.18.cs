@@ -112,7 +112,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                     // screen can say the update server could not be reached.
                     var unreachable = ex is HttpRequestException or TimeoutException;
                     var problem = unreachable ? "Updates_Error_Unreachable" : "Updates_Error_Other";
-                    Conduct(() => { _updateStatus = UpdateStatus.Errored; _updateProblem = problem; });
+                    Conduct(() => { _updateStatus = UpdateStatus.Failed; _updateProblem = problem; });
                     Conduct(PublishState);
                 }
             });

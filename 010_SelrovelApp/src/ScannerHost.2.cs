@@ -135,7 +135,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         var index = _conversation.FindLastIndex(said => said.EndedAt == endedAt && said.FrequencyHz == frequencyHz);
         // A blank transcript is kept as no text, but Words still tells whether it was pending,
         // left out or truly empty.
-        if (index >= 0) { _conversation[index] = _conversation[index] with { Text = string.IsNullOrWhiteSpace(text) ? null : text, Words = pending ? SaidText.Pending : leftOut ? SaidText.LeftOut : string.IsNullOrWhiteSpace(text) ? SaidText.Nothing : SaidText.Yes }; _conversationVersion++; }
+        if (index >= 0) { _conversation[index] = _conversation[index] with { Text = string.IsNullOrWhiteSpace(text) ? null : text, Words = pending ? SaidText.Pending : leftOut ? SaidText.NotWritten : string.IsNullOrWhiteSpace(text) ? SaidText.Inaudible : SaidText.Written }; _conversationVersion++; }
     }
     private void NoteConversationParts(DateTimeOffset endedAt, long frequencyHz, IReadOnlyList<SaidPart>? parts)
     {
@@ -154,7 +154,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         return _conversationView.View;
     }
     /// <summary>One remembered run as a conversation entry, with the state of its transcript.</summary>
-    private static ConversationEntry Entry(ActivityEntry entry) => new(entry.EndedAt, entry.FrequencyHz, entry.Name, entry.Band, entry.Duration, entry.HadVoice, entry.Receiver) { StartedAt = entry.EndedAt - entry.Duration, Text = string.IsNullOrWhiteSpace(entry.Text) ? null : entry.Text, Words = entry.Text == null ? SaidText.Waiting : entry.Text.Trim().Length == 0 ? SaidText.Nothing : SaidText.Yes, Parts = Said(entry.Parts, null) };
+    private static ConversationEntry Entry(ActivityEntry entry) => new(entry.EndedAt, entry.FrequencyHz, entry.Name, entry.Band, entry.Duration, entry.HadVoice, entry.Receiver) { StartedAt = entry.EndedAt - entry.Duration, Text = string.IsNullOrWhiteSpace(entry.Text) ? null : entry.Text, Words = entry.Text == null ? SaidText.NotWritten : entry.Text.Trim().Length == 0 ? SaidText.Inaudible : SaidText.Written, Parts = Said(entry.Parts, null) };
 
     public ScannerHost(ScannerHostOptions options, ScannerState state, ScanFrameHub hub, ChannelStore? store = null, TimeProvider? time = null, ILogger<ScannerHost>? logger = null)
         : this((IReadOnlyList<IReceiver>?)null, options, state, hub, store, time, logger) { }

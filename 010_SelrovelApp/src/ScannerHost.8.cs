@@ -137,8 +137,8 @@ public sealed partial class ScannerHost {
             // Refused only when the library was found and a load error was recorded; anything else
             // is reported as not installed.
             return foundAt is not null && lookup.LoadError is { } loadError
-                ? new LibraryProblem(LibraryTrouble.Refused, lookedAt, foundAt, loadError)
-                : new LibraryProblem(LibraryTrouble.NotInstalled, lookedAt, null, null);
+                ? new LibraryProblem(LibraryTrouble.NotLoadable, lookedAt, foundAt, loadError)
+                : new LibraryProblem(LibraryTrouble.NotFound, lookedAt, null, null);
         }
         // A loaded library still counts as a problem while the SDRplay service is not running.
         return !native.IsServiceRunning

@@ -62,7 +62,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 });
                 // The overload check is a made-up setting placed right after the gain row, in the
                 // same group.
-                if (c == _gain) settings.Add(new("overloadProtection", ReceiverSettingViewKind.Check,
+                if (c == _gain) settings.Add(new("overloadProtection", ReceiverSettingViewKind.Switch,
                     _protectionOn ? 1 : 0) { Values = [0, 1], Max = 1, IsEnabled = _gainInCharge, Group = "gain" });
             }
             _settings = settings;

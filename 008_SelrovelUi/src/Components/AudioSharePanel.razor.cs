@@ -55,7 +55,7 @@ public class AudioSharePanel : ComponentBase, IDisposable
     /// </summary>
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        var locked = !Scanner.Current.Licence.Allows(Feature.AudioShare);
+        var locked = !Scanner.Current.Licence.Allows(Feature.AudioForOtherPrograms);
         builder.OpenComponent<SettingGroup>(0);
         builder.AddComponentParameter(1, "Id", "audio-share");
         builder.AddComponentParameter(2, "Title", Text["Share_Title"].Value);
@@ -113,7 +113,7 @@ public class AudioSharePanel : ComponentBase, IDisposable
             {
                 group.OpenComponent<NeedsFull>(32);
                 group.AddComponentParameter(33, "Id", "audio-share");
-                group.AddComponentParameter(34, "Feature", Feature.AudioShare);
+                group.AddComponentParameter(34, "Feature", Feature.AudioForOtherPrograms);
                 group.CloseComponent();
                 // Leaving the fragment here skips the error alert, so a locked card shows only the
                 // licence notice and never a port problem left from before.
@@ -136,7 +136,7 @@ public class AudioSharePanel : ComponentBase, IDisposable
         }));
         builder.CloseComponent();
 
-        var rawLocked = !Scanner.Current.Licence.Allows(Feature.RawShare);
+        var rawLocked = !Scanner.Current.Licence.Allows(Feature.AudioForOtherPrograms);
         builder.OpenComponent<SettingGroup>(42);
         builder.AddComponentParameter(43, "Id", "raw-share");
         builder.AddComponentParameter(44, "Title", Text["RawShare_Title"].Value);
@@ -189,7 +189,7 @@ public class AudioSharePanel : ComponentBase, IDisposable
             {
                 group.OpenComponent<NeedsFull>(74);
                 group.AddComponentParameter(75, "Id", "raw-share");
-                group.AddComponentParameter(76, "Feature", Feature.RawShare);
+                group.AddComponentParameter(76, "Feature", Feature.AudioForOtherPrograms);
                 group.CloseComponent();
             }
             else

@@ -698,7 +698,7 @@ public class BandPanel : KeyboardComponent, IDisposable
             // The IQ button needs all four conditions: the band is on, a cascading opener is
             // present, the licence allows IQ, and the band fits the current IQ limits. A null
             // first argument passes no frequency, only the band name.
-            if (band.IsEnabled && IqOpener != null && Scanner.Current.Licence.Allows(Feature.Iq) && IqBands.Fits(Scanner.Current, band.Name))
+            if (band.IsEnabled && IqOpener != null && Scanner.Current.Licence.Allows(Feature.IqFiles) && IqBands.Fits(Scanner.Current, band.Name))
             {
                 builder.OpenComponent<MudTooltip>(285);
                 builder.AddComponentParameter(286, "Text", Text["Iq_BandRow_Tip"].Value);

@@ -180,7 +180,7 @@ public class ConversationPanel : ComponentBase, IDisposable
 
         // Both conditions are checked on every row. The button only appears when an opener is
         // cascaded in and the licence includes IQ recording.
-        if (IqOpener != null && Scanner.Current.Licence.Allows(Feature.IqRecording))
+        if (IqOpener != null && Scanner.Current.Licence.Allows(Feature.IqFiles))
         {
             builder.OpenComponent<MudTooltip>(59);
             builder.AddComponentParameter(60, "Text", (string)Text["Iq_Row"]);

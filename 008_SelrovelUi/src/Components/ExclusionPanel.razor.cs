@@ -1,4 +1,3 @@
-using Selrovel.Ui.Focus;
 using Selrovel.Ui.Resources;
 using Selrovel.Ui.State;
 using Microsoft.AspNetCore.Components;

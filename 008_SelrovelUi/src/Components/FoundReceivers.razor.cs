@@ -327,7 +327,7 @@ public class FoundReceivers : ComponentBase, IDisposable
             {
                 builder.OpenComponent<NeedsFull>(13);
                 builder.AddComponentParameter(14, "Id", IdPrefix);
-                builder.AddComponentParameter(15, "Feature", Feature.MoreReceivers);
+                builder.AddComponentParameter(15, "Feature", Feature.SeveralReceivers);
                 builder.CloseComponent();
             }
 

@@ -193,7 +193,7 @@ public class ReceiverAddForm : KeyboardComponent, IDisposable
                 // The licence is read on every render, so a licence change shows up the next time
                 // the panel renders. Both branches use the id "receiver-add-digital-demo", so the
                 // id stays the same whether or not the feature is allowed.
-                if (Scanner.Current.Licence.Allows(Feature.DigitalDecoding))
+                if (Scanner.Current.Licence.Allows(Feature.DigitalSignals))
                 {
                     panel.OpenComponent<MudButton>(90);
                     panel.AddComponentParameter(91, "id", "receiver-add-digital-demo");
@@ -207,7 +207,7 @@ public class ReceiverAddForm : KeyboardComponent, IDisposable
                 {
                     panel.OpenComponent<NeedsFull>(97);
                     panel.AddComponentParameter(98, "Id", "receiver-add-digital-demo");
-                    panel.AddComponentParameter(99, "Feature", Feature.DigitalDecoding);
+                    panel.AddComponentParameter(99, "Feature", Feature.DigitalSignals);
                     panel.AddComponentParameter(100, "Compact", true);
                     panel.CloseComponent();
                 }

@@ -46,6 +46,13 @@ public partial class ReceiverList : ComponentBase, IDisposable
         ? Text["Receiver_Sweeping", receiver.SweepsPerSecond]
         : Text["Receiver_Holding"];
 
+    /// <summary>
+    /// Whether a receiver that is on wants looking at: it failed, it is losing samples, or its
+    /// signal is too strong — the same troubles the trust line marks.
+    /// </summary>
+    private static bool NeedsAttention(ReceiverView receiver) =>
+        receiver.IsEnabled && (receiver.HasFailed || receiver.IsLosingSamples || receiver.IsOverloaded);
+
     protected override void OnInitialized()
     {
         Take();

@@ -217,7 +217,7 @@ public class RecordingSettingsForm : KeyboardComponent, IDisposable
         {
             __builder.OpenComponent<NeedsFull>(97);
             __builder.AddComponentParameter(98, "Id", "recording-digital");
-            __builder.AddComponentParameter(99, "Feature", Feature.Digital);
+            __builder.AddComponentParameter(99, "Feature", Feature.DigitalSignals);
             __builder.AddComponentParameter(100, "Compact", true);
             __builder.CloseComponent();
         }
@@ -278,7 +278,7 @@ public class RecordingSettingsForm : KeyboardComponent, IDisposable
     {
         // From the current settings, or the defaults where nothing is set up yet.
         RecordingSettingsView settings = Scanner.Current.RecordingSettings
-            ?? new RecordingSettingsView(Scanner.Current.RecordingsFolder, 2000, deleteOldest: true);
+            ?? new RecordingSettingsView(Scanner.Current.RecordingsFolder, 2000, DeleteOldest: true);
 
         _folder = settings.Folder;
         _limit = settings.LimitMb.ToString(CultureInfo.CurrentCulture);
@@ -292,7 +292,7 @@ public class RecordingSettingsForm : KeyboardComponent, IDisposable
     /// <summary>
     /// Whether the licence allows the digital formats.
     /// </summary>
-    bool Digital => Scanner.Current.Licence.Allows(Feature.Digital);
+    bool Digital => Scanner.Current.Licence.Allows(Feature.DigitalSignals);
 
     /// <summary>
     /// The typed limit, read in the current culture or else the invariant one; null if it

@@ -31,19 +31,19 @@ public static class ScanChartTexts
         // The span is used only when both ends are known. With one end missing, the tooltip falls
         // back to the channel's centre frequency. Values are in Hz and divided by 1e6 to show MHz.
         string tooltip = channel is { SpanStartHz: { } spanStart, SpanEndHz: { } spanEnd }
-            ? text[nameof(UiText.Chart_Hover_Span), spanStart / 1e6, spanEnd / 1e6]
-            : text[nameof(UiText.Chart_Hover_Channel), channel.FrequencyHz / 1e6];
+            ? text["Chart_Hover_Span", spanStart / 1e6, spanEnd / 1e6]
+            : text["Chart_Hover_Channel", channel.FrequencyHz / 1e6];
 
         // An empty name counts as no name, so the tooltip never ends in an empty name slot.
         string labelled = channel.Name is { Length: > 0 } name
-            ? text[nameof(UiText.Chart_Hover_Named), tooltip, name]
+            ? text["Chart_Hover_Named", tooltip, name]
             : tooltip;
 
         // The not-scanned wrapper goes on last, so it encloses the name as well as the frequency
         // or span.
         return channel.IsScanned
             ? labelled
-            : text[nameof(UiText.Chart_Hover_NotScanned), labelled];
+            : text["Chart_Hover_NotScanned", labelled];
     }
 
     /// <summary>
@@ -57,9 +57,9 @@ public static class ScanChartTexts
 
         // This reuses the hover's naming format, so the two tooltips show a channel's name in the
         // same way.
-        var tooltip = text[nameof(UiText.Chart_Open_Frequency), channel.FrequencyHz / 1e6];
+        var tooltip = text["Chart_Open_Frequency", channel.FrequencyHz / 1e6];
         return channel.Name is { Length: > 0 } name
-            ? text[nameof(UiText.Chart_Hover_Named), tooltip, name]
+            ? text["Chart_Hover_Named", tooltip, name]
             : tooltip;
     }
 
@@ -77,11 +77,11 @@ public static class ScanChartTexts
         // A channel without a span is captioned at its frequency on both the start and end side,
         // so its start and end captions are equal.
         string StartLabel(int channel) =>
-            text[nameof(UiText.Chart_Axis_Frequency),
+            text["Chart_Axis_Frequency",
                 (layout.Channels[channel].SpanStartHz ?? layout.Channels[channel].FrequencyHz) / 1e6];
 
         string EndLabel(int channel) =>
-            text[nameof(UiText.Chart_Axis_Frequency),
+            text["Chart_Axis_Frequency",
                 (layout.Channels[channel].SpanEndHz ?? layout.Channels[channel].FrequencyHz) / 1e6];
 
         var labels = new List<LayoutLabel>();
@@ -91,15 +91,15 @@ public static class ScanChartTexts
             if (last < first)
             {
                 labels.Add(new(
-                    text[nameof(UiText.Chart_Axis_BandPart), band.Name, last, first],
-                    row: 0, band.FirstChannel, band.Count, LabelAlign.Middle));
+                    text["Chart_Axis_BandPart", band.Name, last, first],
+                    Row: 0, band.FirstChannel, band.Count, LabelAlign.Middle));
             }
 
-            labels.Add(new(band.Name, row: 0, band.FirstChannel, band.Count, LabelAlign.Middle));
+            labels.Add(new(band.Name, Row: 0, band.FirstChannel, band.Count, LabelAlign.Middle));
         }
 
         labels.AddRange(layout.Bands.Select(band => new LayoutLabel(
-            StartLabel(band.FirstChannel), row: 0, band.FirstChannel, band.Count, LabelAlign.Start)));
+            StartLabel(band.FirstChannel), Row: 0, band.FirstChannel, band.Count, LabelAlign.Start)));
         // An end caption is added only when its formatted text differs from the start caption.
         // Comparing the localized strings also drops ends that differ only below the displayed
         // precision.
@@ -107,7 +107,7 @@ public static class ScanChartTexts
             .Where(band => EndLabel(band.FirstChannel + band.Count - 1) != StartLabel(band.FirstChannel))
             .Select(band => new LayoutLabel(
                 EndLabel(band.FirstChannel + band.Count - 1),
-                row: 0, band.FirstChannel, band.Count, LabelAlign.End)));
+                Row: 0, band.FirstChannel, band.Count, LabelAlign.End)));
 
         // These are channel indices, not frequencies. A screen edge is skipped only when it lands
         // on the same channel as a band edge.

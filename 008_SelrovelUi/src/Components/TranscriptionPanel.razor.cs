@@ -60,13 +60,13 @@ public class TranscriptionPanel : ComponentBase, IDisposable
     {
         // Without the licence feature the whole panel is replaced by the upgrade prompt, which
         // keeps the same "transcription" id so links to it still land.
-        if (_view is not null && !Scanner.Current.Licence.Allows(Feature.Transcription))
+        if (_view is not null && !Scanner.Current.Licence.Allows(Feature.SpeechToText))
         {
             builder.OpenElement(0, "div");
             builder.AddAttribute(1, "id", "transcription");
             builder.OpenComponent<NeedsFull>(2);
             builder.AddComponentParameter(3, "Id", "transcription");
-            builder.AddComponentParameter(4, "Feature", Feature.Transcription);
+            builder.AddComponentParameter(4, "Feature", Feature.SpeechToText);
             builder.CloseComponent();
             builder.CloseElement();
             return;

@@ -199,7 +199,7 @@ public partial class Home : ComponentBase, IDisposable
 
 	private void OpenIq(long? frequencyHz, string band)
 	{
-		if (_view.Licence.Allows(Feature.IqCapture))
+		if (_view.Licence.Allows(Feature.IqFiles))
 		{
 			_iqDialog?.Open(frequencyHz, band);
 		}
@@ -464,7 +464,7 @@ public partial class Home : ComponentBase, IDisposable
 	private string CallText(DigitalCallView call)
 	{
 		// A zero source is a call with no known caller, shown as the destination group only.
-		var text = call.Source == 0
+		string text = call.Source == 0
 			? Text["Call_GroupOnly", call.Destination]
 			: call.Group
 				? Text["Call_Group", call.Destination, call.Source]

@@ -1,5 +1,3 @@
-using Selrovel.Core.ChannelMemory;
-
 namespace Selrovel.Ui.State;
 
 /// <summary>Pre-rendered band row for the spectrum panel: band name, channel

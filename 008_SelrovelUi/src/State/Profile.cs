@@ -86,13 +86,13 @@ public static class Profiles
         // A name that is only whitespace trims to length 0 and is refused, as is one longer than
         // 40 characters after trimming.
         if (trimmed.Length is 0 or > MaxNameLength) {
-            return nameof(UiStrings.Profile_Error_Name);
+            return "Profile_Error_Name";
         }
         // A full store still accepts a name that is already taken, ignoring case, because saving
         // under it replaces that profile. For example, with 20 saved and "home" among them, "Home"
         // gives null but "Work" gives the full error.
         if (existingNames.Count >= MaxCount && !existingNames.Any(existing => SameName(existing, trimmed))) {
-            return nameof(UiStrings.Profile_Error_Full);
+            return "Profile_Error_Full";
         }
 
         return null;

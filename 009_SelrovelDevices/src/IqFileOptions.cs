@@ -10,8 +10,11 @@ namespace Selrovel.Devices;
 /// pipeline can observe it continuously.</param>
 /// <param name="RealTime">Whether samples are produced at the recorded rate instead of as
 /// fast as the pipeline consumes them. Drivers and behavioral tests use the fast mode.</param>
+/// <param name="Trusted">Whether the recording was named by the person at this computer (on the command
+/// line, or chosen), rather than come from elsewhere.</param>
 public sealed record IqFileOptions(
     long? CenterFrequencyHz = null,
     int? SampleRateHz = null,
     bool Loop = false,
-    bool RealTime = false);
+    bool RealTime = false,
+    bool Trusted = false);

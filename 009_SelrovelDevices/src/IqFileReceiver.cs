@@ -185,7 +185,7 @@ public sealed partial class IqFileReceiver : IReceiver
             Info = new ReceiverInfo("iqfile", name);
             Capabilities = new ReceiverCapabilities(
                 new FrequencyRange(CenterFrequencyHz, CenterFrequencyHz),
-                sampleRateHz: [SampleRateHz]);
+                SampleRatesHz: [SampleRateHz]);
         }
         catch
         {

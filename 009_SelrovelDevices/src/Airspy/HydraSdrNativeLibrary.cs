@@ -54,6 +54,15 @@ public sealed partial class HydraSdrNativeLibrary : IAirspyNative
             return hydrasdr_list_devices(p, serials.Length);
     }
 
+    public unsafe int Open(ulong serial, out nint device)
+    {
+        nint opened = 0;
+        // Serial 0 asks for whichever device is found first.
+        int rc = serial == 0 ? hydrasdr_open(&opened) : hydrasdr_open_sn(&opened, serial);
+        device = opened;
+        return rc;
+    }
+
     public int Close(nint device) => hydrasdr_close(device);
 
     public unsafe int ReadSerial(nint device, out ulong serial)
@@ -98,13 +107,19 @@ public sealed partial class HydraSdrNativeLibrary : IAirspyNative
 
     public int SetPacking(nint device, byte value) => hydrasdr_set_packing(device, value);
 
-    public unsafe int StartRx(nint device, nint context)
+    public unsafe int StartRx(nint device, IAirspySampleSink sink)
     {
         // The callback is a static unmanaged function pointer, not a delegate, so nothing has to
         // be kept alive for the garbage collector while streaming. The context travels back to
-        // OnTransfer in each transfer record.
+        // OnTransfer in each transfer record: a handle to the sink, freed by StopRx.
         delegate* unmanaged[Cdecl]<Transfer*, int> callback = &OnTransfer;
-        return hydrasdr_start_rx(device, callback, context);
+        GCHandle handle = GCHandle.Alloc(sink);
+        if (Sinks.TryRemove(device, out GCHandle earlier)) earlier.Free();
+        Sinks[device] = handle;
+        int rc = hydrasdr_start_rx(device, callback, GCHandle.ToIntPtr(handle));
+        // A start that failed delivers nothing, so its handle is not kept.
+        if (rc != 0 && Sinks.TryRemove(device, out handle)) handle.Free();
+        return rc;
     }
 
     public int StopRx(nint device)

@@ -47,6 +47,15 @@ public sealed partial class AirspyHfNativeLibrary : IAirspyHfNative
             return airspyhf_list_devices(p, serials.Length);
     }
 
+    public unsafe int Open(ulong serial, out nint device)
+    {
+        nint opened = 0;
+        // Serial 0 asks for whichever device is found first.
+        int rc = serial == 0 ? airspyhf_open(&opened) : airspyhf_open_sn(&opened, serial);
+        device = opened;
+        return rc;
+    }
+
     public int Close(nint device) => airspyhf_close(device);
 
     public unsafe int ReadSerial(nint device, out ulong serial)
@@ -93,11 +102,18 @@ public sealed partial class AirspyHfNativeLibrary : IAirspyHfNative
     /// </summary>
     public int SetCalibration(nint device, int partsPerBillion) => airspyhf_set_calibration(device, partsPerBillion);
 
-    public unsafe int Start(nint device, nint context)
+    public unsafe int Start(nint device, IAirspyHfSampleSink sink)
     {
         // A static unmanaged function pointer needs no delegate pinned for the life of the stream.
+        // The context is a handle to the sink, which Stop frees.
         delegate* unmanaged[Cdecl]<Transfer*, int> callback = &OnTransfer;
-        return airspyhf_start(device, callback, context);
+        GCHandle handle = GCHandle.Alloc(sink);
+        if (Sinks.TryRemove(device, out GCHandle earlier)) earlier.Free();
+        Sinks[device] = handle;
+        int rc = airspyhf_start(device, callback, GCHandle.ToIntPtr(handle));
+        // A start that failed delivers nothing, so its handle is not kept.
+        if (rc != 0 && Sinks.TryRemove(device, out handle)) handle.Free();
+        return rc;
     }
 
     public int Stop(nint device)

@@ -64,6 +64,31 @@ public sealed partial class BladeRfNativeLibrary : IBladeRfNative
 
 	public bool IsAvailable => Loaded() != 0;
 
+	public unsafe IReadOnlyList<string> ListDevices()
+	{
+		DevInfo* devices = null;
+		// A negative count is an error (BLADERF_ERR_NODEV where none is plugged in); the list is
+		// freed only where the library gave one.
+		int count = bladerf_get_device_list(&devices);
+		if (count <= 0)
+			return [];
+		try
+		{
+			List<string> serials = [];
+			for (int index = 0; index < count; index++)
+				serials.Add(Marshal.PtrToStringUTF8((nint) devices[index].Serial) ?? string.Empty);
+			return serials;
+		}
+		finally
+		{
+			bladerf_free_device_list(devices);
+		}
+	}
+
+	/// <summary>Opens the board with this serial, by libbladeRF's device identifier; null opens the first one.</summary>
+	public int Open(string? serial, out nint device) =>
+		bladerf_open(out device, serial is null ? null : "*:serial=" + serial);
+
 	public void Close(nint device) => bladerf_close(device);
 
 	public unsafe string? Serial(nint device)

@@ -52,6 +52,17 @@ public sealed partial class FobosNativeLibrary : IFobosNative
         }
     }
 
+    public int Open(uint index, out nint device)
+    {
+        unsafe
+        {
+            nint opened = 0;
+            int status = fobos_rx_open(&opened, index);
+            device = opened;
+            return status;
+        }
+    }
+
     public int Close(nint device) => fobos_rx_close(device);
 
     public string? Serial(nint device)

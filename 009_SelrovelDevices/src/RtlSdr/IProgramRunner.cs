@@ -6,8 +6,8 @@ namespace Selrovel.Devices.RtlSdr;
 /// </remarks>
 public interface IProgramRunner
 {
-    /// <summary>Starts this computer's executable of the named program, keeping at most the given number of its most recent output lines.</summary>
-    IRunningProgram Start(string program, IReadOnlyList<string> arguments, int keptLines = 100);
+    /// <summary>Starts this computer's executable of the named program, keeping at most the given number of its most recent output lines; nothing where there is no such program.</summary>
+    IRunningProgram? Start(string program, IReadOnlyList<string> arguments, int keptLines = 100);
 
     /// <summary>The executable of the named program on this computer, or nothing when there is none.</summary>
     string? Where(string program) => null;

@@ -185,8 +185,8 @@ public sealed class SdrplayReceiver : IReceiver, ISdrplaySink
     /// <summary>The share of the tuner filter's bandwidth trusted as usable.</summary>
     public const double FilterShareTrusted = 0.85;
 
-    /// <summary>The serials and model names of the free RSPs plugged in; empty when the API or its service is missing.</summary>
-    public static IReadOnlyList<(string Serial, string Model)> List(ISdrplayNative native, SdrplayOptions? options = null)
+    /// <summary>The serials (their identities) and model names (their descriptions) of the free RSPs plugged in; empty when the API or its service is missing.</summary>
+    public static IReadOnlyList<(string Identity, string Description)> List(ISdrplayNative native, SdrplayOptions? options = null)
     {
         ArgumentNullException.ThrowIfNull(native);
         options ??= new();

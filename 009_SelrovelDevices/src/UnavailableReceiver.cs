@@ -11,37 +11,42 @@ namespace Selrovel.Devices;
 public sealed class UnavailableReceiver(ReceiverInfo info, Exception reason) : IReceiver
 {
     /// <summary>Why the receiver could not be opened.</summary>
-    public Exception Reason { get; } = reason ?? throw new ArgumentNullException(nameof(reason));
-
-    /// <summary>What kind of problem it was: the exception's own where it says, otherwise <see cref="ReceiverProblem.Other"/>.</summary>
-    public ReceiverProblem Problem => Reason is ReceiverException known ? known.Problem : ReceiverProblem.Other;
+    private readonly Exception _reason = reason ?? throw new ArgumentNullException(nameof(reason));
 
     public ReceiverInfo Info { get; } = info ?? throw new ArgumentNullException(nameof(info));
 
-    /// <summary>Nothing to tune and no rate to set.</summary>
-    public ReceiverCapabilities Capabilities { get; } = new(new FrequencyRange(0, 0), []);
+    /// <summary>
+    /// Takes any tuning a receiver can have, at a usual rate, so that it is given its share of the plan like any
+    /// other; its first start then fails with the reason, which hands that share to the others.
+    /// </summary>
+    public ReceiverCapabilities Capabilities { get; } = new(new FrequencyRange(0, 6_000_000_000), [2_400_000]);
 
     public bool IsStreaming => false;
 
-    public long CenterFrequencyHz => 0;
+    public long CenterFrequencyHz { get; private set; } = 100_000_000;
 
-    public int SampleRateHz => 0;
+    public int SampleRateHz => 2_400_000;
 
     public long SamplesRead => 0;
 
     /// <summary>Throws the reason again, as a <see cref="ReceiverException"/>, so a caller's retry sees the same problem.</summary>
-    public void Start() => throw Reason as ReceiverException ?? new ReceiverException(ReceiverProblem.Other, Reason.Message, Reason);
+    public void Start() => throw _reason as ReceiverException ?? new ReceiverException(ReceiverProblem.Other, _reason.Message, _reason);
 
     public void Stop()
     {
     }
 
-    /// <summary>Only the frequency it is at, none, is accepted.</summary>
-    public void Tune(long centerFrequencyHz) =>
-        throw new ArgumentOutOfRangeException(nameof(centerFrequencyHz), centerFrequencyHz, $"The receiver {Info.Name} is not available: {Reason.Message}");
+    public void Tune(long centerFrequencyHz) => CenterFrequencyHz = Capabilities.TuningRange.Contains(centerFrequencyHz)
+        ? centerFrequencyHz
+        : throw new ArgumentOutOfRangeException(nameof(centerFrequencyHz), centerFrequencyHz, $"The receiver {Info.Name} is not available: {_reason.Message}");
 
-    public void SetSampleRate(int sampleRateHz) =>
-        throw new ArgumentOutOfRangeException(nameof(sampleRateHz), sampleRateHz, $"The receiver {Info.Name} is not available: {Reason.Message}");
+    public void SetSampleRate(int sampleRateHz)
+    {
+        if (sampleRateHz != SampleRateHz)
+        {
+            throw new ArgumentOutOfRangeException(nameof(sampleRateHz), sampleRateHz, $"The receiver {Info.Name} is not available: {_reason.Message}");
+        }
+    }
 
     /// <summary>Never streams, so there is never anything to read.</summary>
     public int Read(Span<ComplexF> destination) => throw new InvalidOperationException("The receiver is not streaming.");

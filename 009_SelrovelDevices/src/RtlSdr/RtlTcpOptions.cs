@@ -13,8 +13,9 @@ public sealed record RtlTcpOptions
     public int? ReceiveBufferBytes { get; init; }
 
     /// <summary>
-    /// The options for this platform: Windows keeps a small receive buffer unless asked for more, so there the
-    /// connection asks for about a second of samples at the highest rate.
+    /// The options for this platform: Windows gives a connection a fixed receive buffer of 64 KB (a few
+    /// milliseconds of samples) unless asked for more, so there about a second's worth at the highest rate is
+    /// asked for; elsewhere the buffer grows by itself.
     /// </summary>
     public static RtlTcpOptions For(bool onWindows) => onWindows ? new() { ReceiveBufferBytes = 8 << 20 } : new();
 }

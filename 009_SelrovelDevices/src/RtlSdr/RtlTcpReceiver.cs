@@ -36,11 +36,8 @@ public sealed class RtlTcpReceiver(string host, int port, RtlTcpOptions? options
     /// <summary>The most samples converted in one go.</summary>
     private const int ChunkSamples = 1 << 16;
 
-    private readonly string _host = host ?? throw new ArgumentNullException(nameof(host));
-    private readonly int _port = port;
-    private readonly RtlTcpOptions _options = options ?? new RtlTcpOptions();
     /// <summary>The settings, with the ids every receiver shares for them.</summary>
-    private static readonly ReceiverSetting[] Settings =
+    private static readonly ReceiverSetting[] SettingList =
     [
         ReceiverSetting.Steps("gain", GainSteps, 29.7, "dB") with { StepsDb = GainSteps, DisabledBy = "tunerAgc" },
         ReceiverSetting.Switch("tunerAgc", false),
@@ -50,7 +47,10 @@ public sealed class RtlTcpReceiver(string host, int port, RtlTcpOptions? options
         ReceiverSetting.Switch("biasTee", false) with { NeedsConfirmation = true, IsAdvanced = true },
     ];
 
-    private readonly Dictionary<string, double> _settings = Settings.ToDictionary(setting => setting.Id, setting => setting.Default, StringComparer.Ordinal);
+    private readonly string _host = host ?? throw new ArgumentNullException(nameof(host));
+    private readonly int _port = port;
+    private readonly RtlTcpOptions _options = options ?? new RtlTcpOptions();
+    private readonly Dictionary<string, double> _settings = SettingList.ToDictionary(setting => setting.Id, setting => setting.Default, StringComparer.Ordinal);
     private readonly byte[] _bytes = new byte[2 * ChunkSamples];
 
     private TcpClient? _client;
@@ -67,7 +67,7 @@ public sealed class RtlTcpReceiver(string host, int port, RtlTcpOptions? options
     public ReceiverCapabilities Capabilities => new(_settings.GetValueOrDefault("directSampling") != 0 ? DirectRange : TunerRange, SampleRates)
     {
         RetuneSettleTime = SettleTime,
-        Settings = Settings,
+        Settings = SettingList,
     };
 
     public bool IsStreaming => _stream is not null;
@@ -80,9 +80,6 @@ public sealed class RtlTcpReceiver(string host, int port, RtlTcpOptions? options
 
     /// <summary>The tuner the server said it drives (1 E4000, 2 FC0012, 3 FC0013, 4 FC2580, 5 R820T, 6 R828D); 0 before the first connection.</summary>
     public int TunerType { get; private set; }
-
-    /// <summary>How many gain steps the server said its tuner has.</summary>
-    public int GainCount { get; private set; }
 
     /// <summary>Connects, reads the greeting and sends every setting.</summary>
     /// <exception cref="IOException">Nothing answers at the address, or what answers is not rtl_tcp (a <see cref="ReceiverException"/>).</exception>
@@ -122,7 +119,6 @@ public sealed class RtlTcpReceiver(string host, int port, RtlTcpOptions? options
         }
 
         TunerType = (int)BinaryPrimitives.ReadUInt32BigEndian(greeting.AsSpan(4));
-        GainCount = (int)BinaryPrimitives.ReadUInt32BigEndian(greeting.AsSpan(8));
         client.ReceiveTimeout = (int)_options.ReadTimeout.TotalMilliseconds;
         _client = client;
         _stream = client.GetStream();
@@ -131,7 +127,7 @@ public sealed class RtlTcpReceiver(string host, int port, RtlTcpOptions? options
         Send(0x02, (uint)SampleRateHz);
         Send(0x01, (uint)CenterFrequencyHz);
         // The gain goes with the tuner's automatic gain, so it is sent once for both.
-        foreach (string id in Settings.Select(setting => setting.Id).Where(id => id != "tunerAgc"))
+        foreach (string id in SettingList.Select(setting => setting.Id).Where(id => id != "tunerAgc"))
         {
             Apply(id);
         }
@@ -181,7 +177,7 @@ public sealed class RtlTcpReceiver(string host, int port, RtlTcpOptions? options
     public void SetSetting(string id, double value)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
-        ReceiverSetting setting = Settings.FirstOrDefault(candidate => candidate.Id == id)
+        ReceiverSetting setting = SettingList.FirstOrDefault(candidate => candidate.Id == id)
             ?? throw new ArgumentException($"This receiver has no setting '{id}'.", nameof(id));
         if (!setting.IsValid(value))
         {

@@ -64,7 +64,7 @@ static inline float standin_uniform(standin_stream *s)
     return (float)((s->noise >> 11) * (2.0 / 9007199254740992.0) - 1.0);
 }
 
-/* Writes n samples of the signal as the device now hears it. */
+/* Writes n samples of the signal as the device now hears it: the carrier by a rotating phasor. */
 static inline void standin_fill(standin_stream *s, float *iq, int n)
 {
     double step = 2 * M_PI * (CARRIER_HZ - s->frequency_hz) / s->rate_hz;
@@ -73,11 +73,15 @@ static inline void standin_fill(standin_stream *s, float *iq, int n)
     /* A carrier the filters would not pass is not heard. */
     if (fabs(CARRIER_HZ - s->frequency_hz) > s->rate_hz / 2)
         carrier = 0;
+    double re = carrier * cos(s->phase), im = carrier * sin(s->phase), turn_re = cos(step), turn_im = sin(step);
     for (int i = 0; i < n; i++) {
-        iq[2 * i] = (float)(carrier * cos(s->phase)) + floor * (standin_uniform(s) + standin_uniform(s));
-        iq[2 * i + 1] = (float)(carrier * sin(s->phase)) + floor * (standin_uniform(s) + standin_uniform(s));
-        s->phase = fmod(s->phase + step, 2 * M_PI);
+        iq[2 * i] = (float)(re + floor * (standin_uniform(s) + standin_uniform(s)));
+        iq[2 * i + 1] = (float)(im + floor * (standin_uniform(s) + standin_uniform(s)));
+        double next = re * turn_re - im * turn_im;
+        im = re * turn_im + im * turn_re;
+        re = next;
     }
+    s->phase = fmod(s->phase + step * n, 2 * M_PI);
 }
 
 /* Marks the start of a stream: its clock, and the unplug asked for. */

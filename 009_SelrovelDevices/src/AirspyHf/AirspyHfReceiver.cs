@@ -304,8 +304,6 @@ public sealed class AirspyHfReceiver : IReceiver, IAirspyHfSampleSink
         {
             case "tunerAgc":
                 Check(_native.SetHfAgc(_device, (byte)value), "switch its automatic gain");
-                if (value != 0)
-                    Check(_native.SetHfAgcThreshold(_device, 0), "switch its automatic gain");
                 break;
             case "gain":
                 Check(_native.SetHfAtt(_device, (byte)((48 - value) / 6)), "set its attenuator");

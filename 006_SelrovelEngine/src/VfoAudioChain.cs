@@ -409,8 +409,15 @@ sealed class VfoAudioChain
     /// <see cref="OutputSampleRate"/>.</summary>
     /// <param name="blocks">The channel, at the chain's channel rate.</param>
     /// <param name="audio">Where the audio goes.</param>
-    public void Demodulate(ReadOnlySpan<ComplexF> blocks, Span<float> audio)
+    /// <returns>How many samples of audio were written.</returns>
+    public int Demodulate(ReadOnlySpan<ComplexF> blocks, Span<float> audio)
     {
+        _demodulator.Process(blocks, _work);
+
+        // With Morse decoding on, the demodulated channel goes through the Morse decoder first,
+        // before anything is filtered.
+        _morse?.Process(_work);
+
         // What the radio heard, before anything is filtered, for RawAudio.
         if (_rawResampler is not null)
         {
@@ -420,11 +427,7 @@ sealed class VfoAudioChain
             // at 48 kHz.
             if ((ulong)_rawLength + length <= (ulong)_raw.Length)
             {
-                // With Morse decoding on, the channel goes through the Morse decoder first and its
-                // result is what's resampled.
-                int samples = _morse is null
-                    ? _rawResampler.Process(blocks, _raw.AsSpan(_rawLength))
-                    : _morse.Process(blocks).Resample(_rawResampler, _raw.AsSpan(_rawLength));
+                int samples = _rawResampler.Process(_work, _raw.AsSpan(_rawLength));
                 _rawLength += samples;
             }
         }
@@ -432,7 +435,9 @@ sealed class VfoAudioChain
         // The channel, filtered and split into its parts, resampled for RawIq.
         if (_iqResamplerI is { } iqI)
         {
-            _demodulator.FilterChannel(blocks, _iqRe, _iqIm);
+            // The tap has already bounded the channel; it is split into its parts.
+            for (int i = 0; i < blocks.Length; i++)
+                (_iqRe[i], _iqIm[i]) = (blocks[i].Re, blocks[i].Im);
             // The room check uses the block length the buffers were sized for, not this call's
             // length.
             ulong length = (ulong)_iqRe.Length;
@@ -449,8 +454,6 @@ sealed class VfoAudioChain
                 _iqLength += samples;
             }
         }
-
-        _demodulator.Process(blocks, _work);
 
         // Tones and codes are read before the 300 Hz high pass, which would otherwise take them
         // out.
@@ -478,13 +481,25 @@ sealed class VfoAudioChain
         // BroadcastGain is a constant, so this always runs for every mode.
         if (BroadcastGain != 1)
         {
-            audio[..written].Multiply(BroadcastGain);
+            for (int i = 0; i < written; i++)
+                audio[i] *= BroadcastGain;
         }
 
         if (_voice is not null)
         {
             Hand(audio[..written], _voice);
         }
+
+        return written;
+    }
+
+    /// <summary>Demodulates one block of the channel and returns its audio at
+    /// <see cref="OutputSampleRate"/>, in the chain's own buffer - valid until the next call,
+    /// as are <see cref="RawAudio"/> and <see cref="RawIq"/>, which hold this block's only.</summary>
+    public ReadOnlySpan<float> Process(ReadOnlySpan<ComplexF> blocks)
+    {
+        _rawLength = _iqLength = 0;
+        return _output.AsSpan(0, Demodulate(blocks, _output));
     }
 
     private void Hand(ReadOnlySpan<float> audio, IVoiceActivityDetector voice)

@@ -1,0 +1,87 @@
+using Selrovel.Devices;
+
+namespace Selrovel.Simulation;
+
+/// <summary>
+/// How a simulated receiver's capture differs from an ideal one: what it reports, the settings it offers and the
+/// flaws of its front end and ADC. A null override leaves the <see cref="SimulatedReceiverOptions"/> value in force;
+/// the defaults are an ideal receiver.
+/// </summary>
+public sealed record ReceiverPersonality
+{
+    /// <summary>No flaws at all: no gain stages, no noise of its own, no DC, no imbalance, no quantization.</summary>
+    public static ReceiverPersonality Ideal { get; } = new();
+
+    /// <summary>
+    /// An RTL2832U dongle with an R820T tuner: 24–1766 MHz, the rates rtl_tcp offers up to 3.2 MS/s, the tuner's
+    /// 29 gain steps, an 8-bit ADC, a DC spike at the centre, a little IQ imbalance and a spur at half the rate.
+    /// </summary>
+    public static ReceiverPersonality RtlSdr { get; } = new()
+    {
+        TuningRange = new(24_000_000, 1_766_000_000),
+        SampleRatesHz = [250_000, 1_024_000, 1_536_000, 1_792_000, 1_920_000, 2_048_000, 2_160_000, 2_400_000, 2_560_000, 2_880_000, 3_200_000],
+        // The anti-alias filter rolls off towards the band edges; the middle 80% is flat.
+        UsableFraction = 0.8,
+        GainStepsDb = [0.0, 0.9, 1.4, 2.7, 3.7, 7.7, 8.7, 12.5, 14.4, 15.7, 16.6, 19.7, 20.7, 22.9, 25.4, 28.0, 29.7, 32.8, 33.8, 36.4, 37.2, 38.6, 40.2, 42.1, 43.4, 43.9, 44.5, 48.0, 49.6],
+        ReferenceGainDb = 40.2,
+        // A few steps of the 8-bit ADC: the dongle's own floor, whatever the gain.
+        InternalNoiseDbfs = -45,
+        DcOffsetDbfs = -40,
+        IqGainImbalanceDb = 0.3,
+        IqPhaseErrorDegrees = 2,
+        AdcBits = 8,
+        HalfRateImageDb = -40,
+    };
+
+    /// <summary>What the receiver reports as itself; null for the options' own.</summary>
+    public ReceiverInfo? Info { get; init; }
+
+    /// <summary>The frequencies it tunes; null for the options' own.</summary>
+    public FrequencyRange? TuningRange { get; init; }
+
+    /// <summary>The rates it runs at; null for the options' own.</summary>
+    public IReadOnlyList<int>? SampleRatesHz { get; init; }
+
+    /// <summary>The fraction of the sample rate that is flat enough to scan.</summary>
+    public double UsableFraction { get; init; } = 1.0;
+
+    /// <summary>The gain stages in dB, ascending; empty for a receiver with no gain setting.</summary>
+    public IReadOnlyList<double> GainStepsDb { get; init; } = [];
+
+    /// <summary>The gain at which the scene's levels are heard as given; a gain above it raises them.</summary>
+    public double ReferenceGainDb { get; init; }
+
+    /// <summary>The receiver's own noise over the sampled band, in dBFS, which does not rise with gain; −∞ for none.</summary>
+    public double InternalNoiseDbfs { get; init; } = double.NegativeInfinity;
+
+    /// <summary>The level of the DC offset, in dBFS; −∞ for none.</summary>
+    public double DcOffsetDbfs { get; init; } = double.NegativeInfinity;
+
+    /// <summary>How much stronger Q is than I, in dB.</summary>
+    public double IqGainImbalanceDb { get; init; }
+
+    /// <summary>How far Q is from a right angle to I, in degrees.</summary>
+    public double IqPhaseErrorDegrees { get; init; }
+
+    /// <summary>The ADC's resolution; 0 for no quantization.</summary>
+    public int AdcBits { get; init; }
+
+    /// <summary>The level of the copy at half the sample rate, relative to the signal, in dB; −∞ for none.</summary>
+    public double HalfRateImageDb { get; init; } = double.NegativeInfinity;
+
+    /// <summary>
+    /// The settings the receiver offers: the gain in dB and the tuner's AGC when it has gain stages, starting at the
+    /// reference gain with the AGC off, and always the ppm correction.
+    /// </summary>
+    public IReadOnlyList<ReceiverSetting> CreateSettings() => GainStepsDb.Count == 0
+        ? [Ppm()]
+        :
+        [
+            ReceiverSetting.Steps("gain", GainStepsDb, GainStepsDb.MinBy(step => Math.Abs(step - ReferenceGainDb)), "dB")
+                with { StepsDb = GainStepsDb, DisabledBy = "tunerAgc" },
+            ReceiverSetting.Switch("tunerAgc"),
+            Ppm(),
+        ];
+
+    private static ReceiverSetting Ppm() => ReceiverSetting.Range("ppm", -100, 100, 1, 0, "ppm");
+}

@@ -23,7 +23,7 @@ public sealed record ReceiverPersonality
         // The anti-alias filter rolls off towards the band edges; the middle 80% is flat.
         UsableFraction = 0.8,
         GainStepsDb = [0.0, 0.9, 1.4, 2.7, 3.7, 7.7, 8.7, 12.5, 14.4, 15.7, 16.6, 19.7, 20.7, 22.9, 25.4, 28.0, 29.7, 32.8, 33.8, 36.4, 37.2, 38.6, 40.2, 42.1, 43.4, 43.9, 44.5, 48.0, 49.6],
-        ReferenceGainDb = 40.2,
+        ReferenceGainDb = 29.7,
         // A few steps of the 8-bit ADC: the dongle's own floor, whatever the gain.
         InternalNoiseDbfs = -45,
         DcOffsetDbfs = -40,
@@ -83,5 +83,5 @@ public sealed record ReceiverPersonality
             Ppm(),
         ];
 
-    private static ReceiverSetting Ppm() => ReceiverSetting.Range("ppm", -100, 100, 1, 0, "ppm");
+    private static ReceiverSetting Ppm() => ReceiverSetting.Range("ppm", -200, 200, 1, 0, "ppm") with { IsAdvanced = true };
 }

@@ -47,13 +47,20 @@ public sealed class DevicesTests : IDisposable
 
         ComplexF[] buffer = new ComplexF[16384];
         Stopwatch clock = Stopwatch.StartNew();
-        while (clock.Elapsed < TimeSpan.FromSeconds(1))
+        while (clock.Elapsed < TimeSpan.FromSeconds(0.5))
+        {
+            receiver.Read(buffer); // what was sent before the rate command, and what the socket holds
+        }
+
+        long first = receiver.SamplesRead;
+        clock.Restart();
+        while (clock.Elapsed < TimeSpan.FromSeconds(1.5))
         {
             receiver.Read(buffer);
         }
 
         // The stand-in starts at 2.048 MS/s, so only the rate sent gives about a million a second.
-        double rate = receiver.SamplesRead / clock.Elapsed.TotalSeconds;
+        double rate = (receiver.SamplesRead - first) / clock.Elapsed.TotalSeconds;
         Assert.InRange(rate, 0.8 * 1_024_000, 1.2 * 1_024_000);
     }
 

@@ -251,9 +251,9 @@ private sealed partial class Lane : IScannerSink, IDisposable
             // each only when it was asked for
             var digital = info is not null && vfo.Modulation == Modulation.Fm && _scanner is { Digital: true };
             _rawRecordings[_open] = digital && _scanner!.RawAudio
-                ? _host._recorder!.StartRaw(info!, RecordingKind.RawAudio) : null;
+                ? _host._recorder!.StartRaw(info!, RecordingKind.Discriminator) : null;
             _iqRecordings[_open] = digital && _scanner!.RawIq
-                ? _host._recorder!.StartRaw(info!, RecordingKind.IqAudio) : null;
+                ? _host._recorder!.StartRaw(info!, RecordingKind.ChannelIq) : null;
             _recorded[_open] = _recordings[_open] is { } handle ? Path.Combine(handle.Owner.Folder, handle.RelativePath) : null;
             _speechLength[_open] = 0;
             _speechSum[_open] = 0;

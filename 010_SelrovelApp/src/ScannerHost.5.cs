@@ -45,19 +45,19 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     /// <summary>The recorders and their folders, the same whether this is the first start or a later one.</summary>
     private void OpenRecorders(string folder)
     {
-        _recorder = new TransmissionRecorder(folder, synchronous: true)
+        _recorder = new TransmissionRecorder(folder, runThread: _options.RealTime)
         {
             Limit = _recordingSetUp && _recordingSettings is { } settings ? LimitOf(settings) : null,
         };
         _recorder.Checked += OnRecordingsChecked;
         _recorder.Failed += OnRecordingFailed;
-        _iqRecorder = new IqRecorder(Path.Combine(folder, "IQ"), synchronous: true);
+        _iqRecorder = new IqRecorder(Path.Combine(folder, "IQ"), runThread: _options.RealTime);
         _iqRecorder.Failed += OnRecordingFailed;
     }
 
     private static FolderLimit? LimitOf(RecordingSettingsView settings) =>
         new((long)(settings.LimitMb * 1_000_000.0),
-            settings.DeleteOldest ? WhenFull.DeleteOldest : WhenFull.Stop);
+            settings.DeleteOldest ? WhenFull.DeleteOldest : WhenFull.StopRecording);
 
     /// <summary>What the housekeeping found, when the recordings have come close to their limit.</summary>
     private void OnRecordingsChecked(FolderCheck check)

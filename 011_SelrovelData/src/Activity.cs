@@ -12,6 +12,16 @@ namespace Selrovel.Data;
 /// <param name="Text">The words that were transcribed; null when recognition gave none.</param>
 public sealed record ActivityPart(ActivityPartKind Kind, TimeSpan Start, TimeSpan End, string? Text);
 
+/// <summary>What a stretch of a transmission holds; stored as "morse", anything else read as speech.</summary>
+public enum ActivityPartKind
+{
+    /// <summary>Words the recogniser worked on.</summary>
+    Speech,
+
+    /// <summary>A decoded Morse tone.</summary>
+    Morse,
+}
+
 partial class ChannelStore
 {
     /// <summary>

@@ -55,16 +55,8 @@ public sealed record ActivityEntry(
     public IReadOnlyList<ActivityPart>? Parts { get; init; }
 }
 
-/// <summary>One stretch of a transmission, in the order it was heard.</summary>
-/// <param name="Kind">Speech the recogniser worked on, or a decoded tone.</param>
-/// <param name="Start">Offset from the start of the burst.</param>
-/// <param name="End">End offset.</param>
-/// <param name="Text">What was said, or which tone it was.</param>
-public sealed record ActivityPart(
-    ActivityPartKind Kind,
-    TimeSpan Start,
-    TimeSpan End,
-    string Text);
+// ActivityPart is built from Activity.cs, whose nullable Text its callers pass; the copy that
+// stood here repeated it.
 
 /// <summary>A labelled frequency a user keeps on the device.</summary>
 /// <param name="FrequencyHz">Listening frequency.</param>
@@ -81,4 +73,14 @@ public sealed record StoredChannel(
 {
     /// <summary>Where a channel was learned from.</summary>
     public ChannelSource Source { get; init; }
+}
+
+/// <summary>How a channel came to be stored; kept by name in <c>channel.source</c>.</summary>
+public enum ChannelSource
+{
+    /// <summary>Saved by the user, by hand or from a channel list of their own.</summary>
+    User,
+
+    /// <summary>Taken from another program's frequency list; <see cref="ChannelStore.DeleteImported"/> removes them together.</summary>
+    Imported,
 }

@@ -4,20 +4,8 @@ using Selrovel.Engine;
 
 namespace Selrovel.Data;
 
-/// <summary>A channel together with everything known about it.</summary>
-/// <param name="FrequencyHz">The centre frequency, in Hz.</param>
-/// <param name="Name">Whatever the channel is called.</param>
-/// <param name="BandwidthHz">The receive bandwidth, in Hz.</param>
-/// <param name="Modulation">How the channel is received.</param>
-/// <param name="Tags">The tags the channel carries.</param>
-/// <param name="Source">How the channel came to be known.</param>
-public sealed record StoredChannel(
-    long FrequencyHz,
-    string Name,
-    int BandwidthHz,
-    Modulation Modulation,
-    IReadOnlyList<string> Tags,
-    ChannelSource Source);
+// StoredChannel is built from ActivityLog.cs, whose five-argument form its callers use; the
+// six-argument copy that stood here repeated it.
 
 /// <summary>
 /// SQLite-backed persistence for channels and the scanner's other state. Holds one open connection
@@ -213,6 +201,39 @@ public sealed partial class ChannelStore : IDisposable
     /// <summary>Deletes every imported channel and returns how many were removed.</summary>
     public int DeleteImported() =>
         Execute("DELETE FROM channel WHERE source = $s", ("$s", ChannelSource.Imported.ToString()));
+
+    /// <summary>
+    /// Every stored channel with its tags in the order they were saved, by frequency; given
+    /// <paramref name="tags"/>, only the channels carrying one of them. Rows naming an unknown
+    /// modulation or source are skipped.
+    /// </summary>
+    public IReadOnlyList<StoredChannel> GetChannels(IReadOnlyCollection<string>? tags = null)
+    {
+        var tagsOf = new Dictionary<long, List<string>>();
+        foreach (var (frequency, tag) in ReadColumn("SELECT frequency_hz, tag FROM channel_tag ORDER BY frequency_hz, rowid",
+            r => (r.GetInt64(0), r.GetString(1))))
+        {
+            if (!tagsOf.TryGetValue(frequency, out var list)) tagsOf[frequency] = list = [];
+            list.Add(tag);
+        }
+
+        return [.. ReadColumn("SELECT frequency_hz, name, bandwidth_hz, modulation, source FROM channel ORDER BY frequency_hz", reader =>
+        {
+            // As in GetRanges: IsDefined rejects numeric strings that name no member.
+            if (!Enum.TryParse<Modulation>(reader.GetString(3), out var modulation) || !Enum.IsDefined(modulation) ||
+                !Enum.TryParse<ChannelSource>(reader.GetString(4), out var source) || !Enum.IsDefined(source))
+            {
+                return null;
+            }
+
+            var frequency = reader.GetInt64(0);
+            return new StoredChannel(frequency, reader.GetString(1), reader.GetInt32(2), modulation,
+                tagsOf.TryGetValue(frequency, out var list) ? list : [])
+            {
+                Source = source,
+            };
+        }).OfType<StoredChannel>().Where(channel => tags is null || channel.Tags.Any(tags.Contains))];
+    }
 
     /// <summary>
     /// The stored channels as the scanner takes them: frequency, bandwidth and mode, the first tag

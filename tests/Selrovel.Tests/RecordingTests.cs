@@ -1,0 +1,77 @@
+using Selrovel.Recording;
+
+namespace Selrovel.Tests;
+
+public sealed class RecordingTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("selrovel-recording-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    private static RecordingInfo Info(int minute) =>
+        new(new DateTimeOffset(2026, 5, 1, 14, minute, 0, TimeSpan.FromHours(2)), 145_500_000, "Rpt", "2m")
+        {
+            Modulation = "NFM",
+            BandwidthHz = 12_500,
+        };
+
+    /// <summary>A 1 kHz tone at half scale.</summary>
+    private static float[] Tone(int samples) =>
+        [.. Enumerable.Range(0, samples).Select(i => 0.5f * MathF.Sin(2 * MathF.PI * 1000 * i / 48_000f))];
+
+    private static double Rms(ReadOnlySpan<float> samples)
+    {
+        double sum = 0;
+        foreach (var s in samples) sum += s * s;
+        return Math.Sqrt(sum / samples.Length);
+    }
+
+    private string Record(TransmissionRecorder recorder, int minute, float[] audio)
+    {
+        var handle = recorder.Start(Info(minute));
+        for (var i = 0; i < audio.Length; i += 960)
+            recorder.Write(handle, audio.AsSpan(i, Math.Min(960, audio.Length - i)));
+        recorder.Stop(handle);
+        recorder.Flush();
+        return Path.Combine(_folder, handle.RelativePath);
+    }
+
+    [Fact]
+    public void TransmissionIsRecordedToOpusAndReadBack()
+    {
+        using var recorder = new TransmissionRecorder(_folder, runThread: false);
+        var tone = Tone(72_000);
+
+        var path = Record(recorder, 5, tone);
+
+        var back = OpusFileReader.ReadAll(path);
+        // Pre-skip and end trimming give back exactly the samples written.
+        Assert.Equal(tone.Length, back.Length);
+        Assert.InRange(Rms(back.AsSpan(4800)), Rms(tone) * 0.9, Rms(tone) * 1.1);
+        var facts = Assert.Single(RecordingLibrary.ListDay(_folder, "2026-05-01")).Facts;
+        Assert.True(facts.FromTags);
+        Assert.Equal(145_500_000, facts.Info.FrequencyHz);
+        Assert.Equal("Rpt", facts.Info.Name);
+        Assert.Equal(1.5, facts.Duration.TotalSeconds, 3);
+    }
+
+    [Fact]
+    public void FolderLimitDeletesTheOldestRecording()
+    {
+        using var recorder = new TransmissionRecorder(_folder, runThread: false);
+        var checks = new List<FolderCheck>();
+        recorder.Checked += checks.Add;
+        var paths = new List<string>();
+        for (var minute = 0; minute < 3; minute++)
+        {
+            paths.Add(Record(recorder, minute, Tone(48_000)));
+            File.SetLastWriteTimeUtc(paths[^1], DateTime.UtcNow.AddHours(minute - 3));
+            // Room for two and a half recordings, checked when the third closes.
+            if (minute == 1) recorder.Limit = new FolderLimit(new FileInfo(paths[0]).Length * 5 / 2, WhenFull.DeleteOldest);
+        }
+
+        Assert.Equal([paths[0]], Assert.Single(checks).Deleted);
+        Assert.False(File.Exists(paths[0]));
+        Assert.True(File.Exists(paths[1]) && File.Exists(paths[2]));
+    }
+}

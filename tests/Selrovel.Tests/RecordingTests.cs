@@ -1,3 +1,5 @@
+using Selrovel.Devices;
+using Selrovel.Dsp;
 using Selrovel.Recording;
 
 namespace Selrovel.Tests;
@@ -73,5 +75,44 @@ public sealed class RecordingTests : IDisposable
         Assert.Equal([paths[0]], Assert.Single(checks).Deleted);
         Assert.False(File.Exists(paths[0]));
         Assert.True(File.Exists(paths[1]) && File.Exists(paths[2]));
+    }
+
+    [Fact]
+    public void IqRecordingIsWrittenAsWavAndAsSigMfAndPlayedBack()
+    {
+        ComplexF[] samples = [.. Enumerable.Range(0, 4800).Select(i => new ComplexF(0.5f * MathF.Cos(0.1f * i), 0.5f * MathF.Sin(0.1f * i)))];
+        string wav, sigMf;
+        using (var iq = new IqRecorder(Path.Combine(_folder, "IQ"), runThread: false))
+        {
+            var handle = iq.Start(new IqRecordingInfo(Info(7).StartedAt, 145_500_000, 48_000));
+            iq.Write(handle, samples);
+            iq.Stop(handle);
+            iq.Flush();
+            wav = Path.Combine(iq.Folder, handle.RelativePath);
+        }
+        using (var recorder = new TransmissionRecorder(_folder, runThread: false))
+        {
+            var handle = recorder.StartRaw(Info(7), RecordingKind.ChannelIq);
+            recorder.Write(handle, samples);
+            recorder.Confirm(handle, Info(7) with { Protocol = "DMR" });
+            recorder.Stop(handle);
+            recorder.Flush();
+            sigMf = Path.Combine(_folder, handle.RelativePath);
+        }
+
+        foreach (var path in new[] { wav, Path.ChangeExtension(sigMf, ".sigmf-meta") })
+        {
+            using var receiver = new IqFileReceiver(path);
+            Assert.Equal(145_500_000, receiver.CenterFrequencyHz);
+            Assert.Equal(48_000, receiver.SampleRateHz);
+            receiver.Start();
+            var back = new ComplexF[samples.Length + 100];
+            Assert.Equal(samples.Length, receiver.Read(back));
+            for (var i = 0; i < samples.Length; i++)
+            {
+                Assert.Equal(samples[i].Re, back[i].Re, 0.001f);
+                Assert.Equal(samples[i].Im, back[i].Im, 0.001f);
+            }
+        }
     }
 }

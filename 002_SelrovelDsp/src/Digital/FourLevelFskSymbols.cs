@@ -9,8 +9,8 @@ namespace Selrovel.Dsp.Digital;
 /// <remarks>
 /// The outer level is tracked as the 75th percentile of the symbols' distance from the centre, which is the
 /// middle of the outer levels for four-level data and the level itself for two-level data, and which finds
-/// the signal again whatever level the noise before it left. The centre is the readings' slow mean, which
-/// the modes' scrambled, balanced data keeps on the carrier, so a carrier off tune still slices right.
+/// the signal again whatever level the noise before it left. The centre follows the decisions slowly, so a
+/// carrier off tune by less than half the spacing of two levels still slices right.
 /// </remarks>
 public sealed class FourLevelFskSymbols
 {
@@ -119,8 +119,9 @@ public sealed class FourLevelFskSymbols
             > -2f => -1,
             _ => -3,
         };
-        // The reading is already relative to the centre, so this moves the centre towards the mean.
-        _offset += OffsetGain * centre;
+        // The centre follows what is left once the decided level is taken away, so it is not pulled by data
+        // that dwells on one side, such as M17's end-of-transmission marker.
+        _offset += OffsetGain * (centre - decided * _outer / 3);
         return decided;
     }
 }

@@ -22,6 +22,7 @@ namespace Selrovel.Dsp.Digital;
 public sealed class DigitalIdentifier
 {
     private readonly Lane[] _lanes;
+    private readonly Lane? _slow;
     private readonly int _blockLength;
     private readonly NxdnDecoder _nxdnFast = new("NXDN 9600 FSW"), _nxdnSlow = new("NXDN 4800 FSW");
 
@@ -31,15 +32,20 @@ public sealed class DigitalIdentifier
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(blockLength);
         _blockLength = blockLength;
-        var lanes = new List<Lane>
+        // Each rate needs two samples a symbol; a channel too narrow for it carries none of its modes.
+        var lanes = new List<Lane>();
+        if (channelRate >= 2.0 * 4800)
         {
-            new(new FourLevelFskSymbols(channelRate, 4800), channelRate, blockLength,
-                Dmr.Add, P25.Add, _nxdnFast.Add, M17.Add, DStar.Add),
-            new(new FourLevelFskSymbols(channelRate, 2400), channelRate, blockLength,
-                _nxdnSlow.Add, Dpmr.Add),
-        };
+            lanes.Add(new(new FourLevelFskSymbols(channelRate, 4800), channelRate, blockLength,
+                Dmr.Add, P25.Add, _nxdnFast.Add, M17.Add, DStar.Add));
+        }
 
-        // TETRA needs two samples a symbol; a channel too narrow for it carries no TETRA.
+        if (channelRate >= 2.0 * 2400)
+        {
+            _slow = new(new FourLevelFskSymbols(channelRate, 2400), channelRate, blockLength, _nxdnSlow.Add, Dpmr.Add);
+            lanes.Add(_slow);
+        }
+
         if (channelRate >= 2.0 * TetraDecoder.SymbolRate)
         {
             lanes.Add(new(new TetraSymbols(channelRate), channelRate, blockLength, Tetra.Add));
@@ -48,6 +54,7 @@ public sealed class DigitalIdentifier
         _lanes = [.. lanes];
     }
 
+    /// <summary>The decoders, one a mode, each fed every symbol of its mode's rate.</summary>
     public DmrDecoder Dmr { get; } = new();
     public P25Decoder P25 { get; } = new();
     public DpmrDecoder Dpmr { get; } = new();
@@ -57,7 +64,7 @@ public sealed class DigitalIdentifier
 
     /// <summary>The NXDN decoder of the rate NXDN is declared at: 4800 bit/s while it is declared there,
     /// else 9600.</summary>
-    public NxdnDecoder Nxdn => _lanes[1].Sync.Declared == DigitalProtocol.Nxdn ? _nxdnSlow : _nxdnFast;
+    public NxdnDecoder Nxdn => _slow?.Sync.Declared == DigitalProtocol.Nxdn ? _nxdnSlow : _nxdnFast;
 
     /// <summary>Whose NXDN transmission is on, as <see cref="Nxdn"/> read it.</summary>
     public NxdnCall? NxdnCall => Nxdn.Call;

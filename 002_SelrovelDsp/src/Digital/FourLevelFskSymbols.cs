@@ -10,7 +10,7 @@ namespace Selrovel.Dsp.Digital;
 /// The outer level is tracked as the 75th percentile of the symbols' distance from the centre, which is the
 /// middle of the outer levels for four-level data and the level itself for two-level data, and which finds
 /// the signal again whatever level the noise before it left. The centre follows the decisions slowly, so a
-/// carrier a little off tune still slices right.
+/// carrier off tune by less than half the spacing of two levels still slices right.
 /// </remarks>
 public sealed class FourLevelFskSymbols
 {
@@ -119,6 +119,8 @@ public sealed class FourLevelFskSymbols
             > -2f => -1,
             _ => -3,
         };
+        // The centre follows what is left once the decided level is taken away, so it is not pulled by data
+        // that dwells on one side, such as M17's end-of-transmission marker.
         _offset += OffsetGain * (centre - decided * _outer / 3);
         return decided;
     }

@@ -36,7 +36,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 // A detector from the options wins; otherwise the built-in one reads for each
                 // block only when the host is not running in real time.
                 return _options.VoiceDetector?.Invoke()
-                       ?? new SileroVoiceDetector(forEachRead: !_options.RealTime, smooth: true);
+                       ?? new SileroVoiceDetector(inline: !_options.RealTime);
             }
             catch (Exception exception) when (exception is DllNotFoundException
                 or BadImageFormatException or TypeInitializationException

@@ -51,12 +51,12 @@ public class UpdatesPanel : ComponentBase, IDisposable
         builder.AddAttribute(2, "class", "selrovel-updates");
         builder.AddAttribute(3, "role", "status");
 
-        // One key per state, e.g. Updates_Downloading, given the new version and the problem.
+        // One key per state, e.g. Updates_Downloading, given the new version and the problem (itself a key).
         builder.OpenComponent<MudText>(4);
         builder.AddComponentParameter(5, "id", "updates-status");
         builder.AddComponentParameter(6, "Typo", Typo.body2);
         builder.AddAttribute(7, "ChildContent", (RenderFragment)(text => text.AddContent(8,
-            Text["Updates_" + updates.Status, updates.NewVersion ?? string.Empty, updates.Problem ?? string.Empty].Value)));
+            Text["Updates_" + updates.Status, updates.NewVersion ?? string.Empty, updates.Problem is { } problem ? Text[problem].Value : string.Empty].Value)));
         builder.CloseComponent();
 
         if (updates.Status == UpdateStatus.Downloading)

@@ -164,7 +164,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         }
 
         lane.RunCommands();
-        lane.StopScanning(flipWithheld: false);
+        lane.StopScanning(keepIq: false);
     }
 
     /// <summary>
@@ -189,7 +189,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // Whether each was scanning, or had nothing to scan while scanning was wanted.
             bool[] wasScanning = lanes.Select(lane => lane.IsScanning || _wantScanning && lane.HasNothingToScan).ToArray();
             foreach (Lane lane in lanes)
-                lane.StopScanning(flipWithheld: true);
+                lane.StopScanning(keepIq: true);
 
             change();
             // The plan is rebuilt while the lock is still held, so no lane starts scanning against

@@ -31,208 +31,208 @@ public sealed partial class ScannerHost : Ui.State.IScannerControl, Microsoft.Ex
             // HasLookedForReceivers always describe the same search state.
             var (found, survey, isFinding, hasLooked) = SearchNow(lanes);
 
-            var snapshot = new ScannerSnapshot
-            {
-                IsScanning = views.Any(view => view.IsScanning),
-                SquelchDb = _squelchDb,
-                Volume = _volume,
-            };
             // Several receivers can report a VFO on the same frequency; only the first one seen
             // for each frequency is kept, then the list is sorted by frequency. For example,
             // 145.500 MHz from receivers 0 and 1 gives one entry.
             var vfos = new List<VfoView>();
             vfos.AddRange(views.SelectMany(view => view.Vfos).DistinctBy(vfo => vfo.FrequencyHz)
                 .OrderBy(vfo => vfo.FrequencyHz));
-            // The snapshot gets its own list, so later changes to the working list cannot reach a
-            // picture already handed out.
-            snapshot.Vfos = new List<VfoView>(vfos);
-            snapshot.SetAside = _setAsideView;
-            // Noise openings are worked out from the set-aside list at the current local time, so
-            // the advice can change between snapshots even when nothing else has changed.
-            snapshot.NoiseOpenings = SquelchAdvice.NoiseOpenings(_setAsideView, _time.GetLocalNow());
-            snapshot.Transcription = TranscriptionState();
-            snapshot.LockedFrequencies = _lockedView;
-            snapshot.MutedFrequencies = _mutedView;
-            // Blocked names depend on the names and on both the locked and muted views, so all
-            // three must come from the same locked read.
-            snapshot.BlockedNames = BlockedNames(names, _lockedView, _mutedView);
-            snapshot.Conversation = ConversationState(names, _time.LocalTimeZone);
-            snapshot.HasOlderConversation = _olderInLog;
-            // The fresh start time is kept in another zone and converted to the local zone only
-            // for display; when it is null, the snapshot shows no fresh start.
-            snapshot.FreshStartAt = _freshStartAt is { } freshStartAt
-                ? TimeZoneInfo.ConvertTime(freshStartAt, _time.LocalTimeZone)
-                : null;
-            snapshot.TemporaryLocks = _lockedForNowView;
-            // Each heard transmission is turned into a view with its frequency's saved name, or
-            // null when the frequency has none. Only whether a recording path exists is passed on,
-            // never the path itself.
-            snapshot.Recent = [.. _recent.Select(heard => new RecentView(heard.FrequencyHz,
-                names.GetValueOrDefault(heard.FrequencyHz), heard.RangeName, heard.Modulation,
-                heard.PeakSnrDb, heard.CtcssHz, heard.At, heard.Duration, heard.Count, heard.ReceiverIndex)
+            var snapshot = new ScannerSnapshot
             {
-                DcsCode = heard.DcsCode, Protocol = heard.Protocol, Call = heard.Call, System = heard.System,
-                Talkgroup = heard.Talkgroup, Radio = heard.Radio, Encrypted = heard.Encrypted,
-                HadVoice = heard.HadVoice, HasRecording = heard.RecordingPath != null, Text = heard.Text,
-                Parts = heard.Parts,
-            })];
-            // Digital traffic is mapped the same way as Recent. A field added to one mapping has
-            // to be added to the other, or the two lists will show different details.
-            snapshot.Digital = [.. _digitalHeard.Select(heard => new RecentView(heard.FrequencyHz,
-                names.GetValueOrDefault(heard.FrequencyHz), heard.RangeName, heard.Modulation,
-                heard.PeakSnrDb, heard.CtcssHz, heard.At, heard.Duration, heard.Count, heard.ReceiverIndex)
-            {
-                DcsCode = heard.DcsCode, Protocol = heard.Protocol, Call = heard.Call, System = heard.System,
-                Talkgroup = heard.Talkgroup, Radio = heard.Radio, Encrypted = heard.Encrypted,
-                HadVoice = heard.HadVoice, HasRecording = heard.RecordingPath != null, Text = heard.Text,
-                Parts = heard.Parts,
-            })];
-            // The screen count is the length of the plan screens. The channel count and the
-            // not-scanned count are taken from separate fields.
-            snapshot.Metrics = new ScannerMetrics(_channelCount, _planScreens.Length)
-            {
-                NotScannedCount = _notScanned.Length,
+                IsScanning = views.Any(view => view.IsScanning),
+                SquelchDb = _squelchDb,
+                Volume = _volume,
+                // The snapshot gets its own list, so later changes to the working list cannot reach a
+                // picture already handed out.
+                Vfos = new List<VfoView>(vfos),
+                SetAside = _setAsideView,
+                // Noise openings are worked out from the set-aside list at the current local time, so
+                // the advice can change between snapshots even when nothing else has changed.
+                NoiseOpenings = SquelchAdvice.NoiseOpenings(_setAsideView, _time.GetLocalNow()),
+                Transcription = TranscriptionState(),
+                LockedFrequencies = _lockedView,
+                MutedFrequencies = _mutedView,
+                // Blocked names depend on the names and on both the locked and muted views, so all
+                // three must come from the same locked read.
+                BlockedNames = BlockedNames(names, _lockedView, _mutedView),
+                Conversation = ConversationState(names, _time.LocalTimeZone),
+                HasOlderConversation = _olderInLog,
+                // The fresh start time is kept in another zone and converted to the local zone only
+                // for display; when it is null, the snapshot shows no fresh start.
+                FreshStartAt = _freshStartAt is { } freshStartAt
+                    ? TimeZoneInfo.ConvertTime(freshStartAt, _time.LocalTimeZone)
+                    : null,
+                TemporaryLocks = _lockedForNowView,
+                // Each heard transmission is turned into a view with its frequency's saved name, or
+                // null when the frequency has none. Only whether a recording path exists is passed on,
+                // never the path itself.
+                Recent = [.. _recent.Select(heard => new RecentView(heard.FrequencyHz,
+                    names.GetValueOrDefault(heard.FrequencyHz), heard.RangeName, heard.Modulation,
+                    heard.PeakSnrDb, heard.CtcssHz, heard.At, heard.Duration, heard.Count, heard.ReceiverIndex)
+                {
+                    DcsCode = heard.DcsCode, Protocol = heard.Protocol, Call = heard.Call, System = heard.System,
+                    Talkgroup = heard.Talkgroup, Radio = heard.Radio, Encrypted = heard.Encrypted,
+                    HadVoice = heard.HadVoice, HasRecording = heard.RecordingPath != null, Text = heard.Text,
+                    Parts = heard.Parts,
+                })],
+                // Digital traffic is mapped the same way as Recent. A field added to one mapping has
+                // to be added to the other, or the two lists will show different details.
+                Digital = [.. _digitalHeard.Select(heard => new RecentView(heard.FrequencyHz,
+                    names.GetValueOrDefault(heard.FrequencyHz), heard.RangeName, heard.Modulation,
+                    heard.PeakSnrDb, heard.CtcssHz, heard.At, heard.Duration, heard.Count, heard.ReceiverIndex)
+                {
+                    DcsCode = heard.DcsCode, Protocol = heard.Protocol, Call = heard.Call, System = heard.System,
+                    Talkgroup = heard.Talkgroup, Radio = heard.Radio, Encrypted = heard.Encrypted,
+                    HadVoice = heard.HadVoice, HasRecording = heard.RecordingPath != null, Text = heard.Text,
+                    Parts = heard.Parts,
+                })],
+                // The screen count is the length of the plan screens. The channel count and the
+                // not-scanned count are taken from separate fields.
+                Metrics = new ScannerMetrics(_channelCount, _planScreens.Length)
+                {
+                    NotScannedCount = _notScanned.Length,
+                },
+                Bands = _bands,
+                Presets = _presets,
+                SavedChannels = _savedView,
+                Tags = _tagView,
+                UntaggedCount = _untaggedCount,
+                IsUntaggedScanned = _untaggedOn,
+                UntaggedReceiver = UntaggedReceiverHere,
+                Exclusions = _exclusionView,
+                ShowWaterfall = _showWaterfall,
+                SettingsPage = _settingsPage,
+                IsSpeechOnly = _speechOnly,
+                IsOneAtATime = _oneAtATime,
+                IsDigital = _digital,
+                IsOneChannelPerTransmission = _oneChannelPerTransmission,
+                AllHeldSkipOn = _allHeldSkipOn,
+                AllHeldSkipSeconds = _allHeldSkipSeconds,
+                SquelchHoldSeconds = _squelchHoldSeconds,
+                NoiseBlanker = _noiseBlanker,
+                AudioSettings = SoundView(),
+                SquelchCloseBelowDb = _squelchCloseBelowDb,
+                DecodeMorse = _decodeMorse,
+                ChartFramesPerSecond = _chartFramesPerSecond,
+                WaterfallHeight = _waterfallHeight,
+                SpectrumDetail = _spectrumDetail.Id,
+                ScanCheck = _scanCheck.Id,
+                Region = _region.Id,
+                ShowGuide = _showGuide,
+                Found = found,
+                Survey = survey,
+                UsbFailedToStart = _usbFailedToStart,
+                IsFinding = isFinding,
+                HasLookedForReceivers = hasLooked,
+                Regions = RegionViews,
+                IsRecording = _recordingOn,
+                // Recording is offered only when a recorder exists. Without one, the folder is shown
+                // as empty instead of null.
+                CanRecord = _recorder != null,
+                RecordingsFolder = _recorder?.Folder ?? string.Empty,
+                DataFolder = _options.DataFolder ?? string.Empty,
+                LogsFolder = _options.LogsFolder ?? string.Empty,
+                LibrariesFolder = _options.LibrariesFolder,
+                IsRecordingSetUp = _recordingSetUp,
+                IqStoppedFull = _iqStoppedFull,
+                IqDurationSeconds = _iqDuration,
+                RecordingSettings = _recordingSettings,
+                RecordingFull = _recordingFull,
+                RecordingFailed = _recordingFailed,
+                Report = _report,
+                ChannelImport = _channelImport,
+                ReceiverSwaps = _receiverSwaps,
+                // Problem reports, opening folders and choosing programs depend on optional services
+                // in _options; a missing service turns the matching feature off in the user interface.
+                CanReport = _options.Reports != null,
+                ErrorsToday = ErrorsToday(),
+                Updates = UpdateViewNow(),
+                Licence = LicenceViewNow(),
+                AudioShare = _shareView,
+                RawShare = _rawShareView,
+                RawSound = _rawSoundView,
+                RawPerReceiver = _rawPerReceiver,
+                RawNames = _rawNamesView,
+                ReplayingHz = _replay.FrequencyHz,
+                Replay = ReplayView(),
+                RawReplayPath = _rawReplay.Path,
+                CanOpenFolders = _options.OpenFolder != null,
+                RecordingDays = _recordingDays,
+                RecordingsDay = _recordingsDay,
+                Recordings = _recordings,
+                IsListingRecordings = _listingRecordings,
+                CanReplay = CanReplay,
+                Tunable = _tunable,
+                ReceiversSharePlan = _pooled,
+                PlanTunings = _planTunings,
+                // The index i is both the receiver number and the position in lanes. Some values, such
+                // as CanRetune, TuningsSwept, Label, LocalPort and IQ recording, come from the lane
+                // itself and not from its view.
+                Receivers = [.. views.Select((view, i) => new ReceiverView(i, view.ScreenCount,
+                    view.ChannelCount, view.IsScanning, view.HasFailed, view.SweepsPerSecond)
+                {
+                    CanRetune = lanes[i].CanRetune,
+                    TuningsNow = view.TuningsNow,
+                    TuningsSwept = lanes[i].TuningsSwept,
+                    IsEnabled = view.IsEnabled,
+                    Kind = view.Kind,
+                    Label = lanes[i].Label,
+                    Name = view.Name,
+                    Address = view.Address,
+                    LocalPort = lanes[i].Spec.LocalPort,
+                    IsIqRecording = lanes[i].IsIqRecording,
+                    IsSimulated = view.IsSimulated,
+                    IsDigitalDemo = view.IsDigitalDemo,
+                    SampleRateHz = view.SampleRateHz,
+                    UsableHz = view.UsableHz,
+                    Tunings = view.Tunings,
+                    TuningNow = view.TuningNow,
+                    IqTuning = view.IqTuning,
+                    IqSecondsLeft = view.IqSecondsLeft,
+                    IqMegabytes = view.IqMegabytes,
+                    SampleRatesHz = view.SampleRatesHz,
+                    Settings = view.Settings,
+                    Bands = view.Bands,
+                    PeakDbfs = view.PeakDbfs,
+                    DataRatePercent = view.DataRatePercent,
+                    BusyPercent = view.BusyPercent,
+                    SamplesLostByDevice = view.SamplesLostByDevice,
+                    SamplesLostInBuffer = view.SamplesLostInBuffer,
+                    LastSecondLostByDevice = view.LastSecondLostByDevice,
+                    LastSecondLostInBuffer = view.LastSecondLostInBuffer,
+                    ScanSpeedMhzPerSecond = view.ScanSpeedMhzPerSecond,
+                    GainReducedToDb = view.GainReducedToDb,
+                    IsOverloaded = view.IsOverloaded,
+                    CanFixOverload = view.CanFixOverload,
+                    Problem = view.Problem,
+                    ProblemSaid = view.ProblemSaid,
+                })],
+                AudioUnavailable = _audioUnavailable,
+                VoiceUnavailable = _voiceUnavailable,
+                NeedsVisualCppRuntime = _needsVisualCpp,
+                // An explicit OnWindows option takes precedence over the actual operating system; the
+                // real check is used only when the option is null.
+                OnWindows = _options.OnWindows ?? OperatingSystem.IsWindows(),
+                RtlTcpPath = _rtlTcpPath,
+                // Choosing rtl_tcp needs both the chooser dialog and the program settings. Choosing a
+                // library needs only the chooser.
+                CanChooseRtlTcp = _options.ChooseProgram != null && _options.Programs != null,
+                RtlTcpNotChosen = _rtlTcpNotChosen,
+                CanChooseLibrary = _options.ChooseProgram != null,
+                LibraryNotChosen = _libraryNotChosen,
+                RtlTcpChosenGone = _rtlTcpChosenGone,
+                RtlTcpCannotStart = _rtlTcpCannotStart,
+                CanDownloadRtlTcp = CanDownloadRtlTcp,
+                RtlTcpDownloadBytes = _options.RtlTcpRelease.Bytes,
+                // A download counts as running for as long as _rtlTcpDownload is set. Progress is
+                // rounded to two decimals, so 0.4567 is shown as 0.46.
+                RtlTcpDownloading = _rtlTcpDownload != null,
+                RtlTcpDownloadProgress = double.Round(_rtlTcpDownloadProgress, 2),
+                RtlTcpDownloadProblem = _rtlTcpDownloadProblem,
+                // No more than eight receivers can be added. With eight views, adding is turned off.
+                CanAddReceiver = views.Length < 8,
+                StorageUnavailable = StorageUnavailable,
             };
-            snapshot.Bands = _bands;
-            snapshot.Presets = _presets;
-            snapshot.SavedChannels = _savedView;
-            snapshot.Tags = _tagView;
-            snapshot.UntaggedCount = _untaggedCount;
-            snapshot.IsUntaggedScanned = _untaggedOn;
-            snapshot.UntaggedReceiver = UntaggedReceiverHere;
-            snapshot.Exclusions = _exclusionView;
-            snapshot.ShowWaterfall = _showWaterfall;
-            snapshot.SettingsPage = _settingsPage;
-            snapshot.IsSpeechOnly = _speechOnly;
-            snapshot.IsOneAtATime = _oneAtATime;
-            snapshot.IsDigital = _digital;
-            snapshot.IsOneChannelPerTransmission = _oneChannelPerTransmission;
-            snapshot.AllHeldSkipOn = _allHeldSkipOn;
-            snapshot.AllHeldSkipSeconds = _allHeldSkipSeconds;
-            snapshot.SquelchHoldSeconds = _squelchHoldSeconds;
-            snapshot.NoiseBlanker = _noiseBlanker;
-            snapshot.AudioSettings = SoundView();
-            snapshot.SquelchCloseBelowDb = _squelchCloseBelowDb;
-            snapshot.DecodeMorse = _decodeMorse;
-            snapshot.ChartFramesPerSecond = _chartFramesPerSecond;
-            snapshot.WaterfallHeight = _waterfallHeight;
-            snapshot.SpectrumDetail = _spectrumDetail.Id;
-            snapshot.ScanCheck = _scanCheck.Id;
-            snapshot.Region = _region.Id;
-            snapshot.ShowGuide = _showGuide;
-            snapshot.Found = found;
-            snapshot.Survey = survey;
-            snapshot.UsbFailedToStart = _usbFailedToStart;
-            snapshot.IsFinding = isFinding;
-            snapshot.HasLookedForReceivers = hasLooked;
-            snapshot.Regions = RegionViews;
-            snapshot.IsRecording = _recordingOn;
-            // Recording is offered only when a recorder exists. Without one, the folder is shown
-            // as empty instead of null.
-            snapshot.CanRecord = _recorder != null;
-            snapshot.RecordingsFolder = _recorder?.Folder ?? string.Empty;
-            snapshot.DataFolder = _options.DataFolder ?? string.Empty;
-            snapshot.LogsFolder = _options.LogsFolder ?? string.Empty;
-            snapshot.LibrariesFolder = _options.LibrariesFolder;
-            snapshot.IsRecordingSetUp = _recordingSetUp;
-            snapshot.IqStoppedFull = _iqStoppedFull;
-            snapshot.IqDurationSeconds = _iqDuration;
-            snapshot.RecordingSettings = _recordingSettings;
-            snapshot.RecordingFull = _recordingFull;
-            snapshot.RecordingFailed = _recordingFailed;
-            snapshot.Report = _report;
-            snapshot.ChannelImport = _channelImport;
-            snapshot.ReceiverSwaps = _receiverSwaps;
-            // Problem reports, opening folders and choosing programs depend on optional services
-            // in _options; a missing service turns the matching feature off in the user interface.
-            snapshot.CanReport = _options.Reports != null;
-            snapshot.ErrorsToday = ErrorsToday();
-            snapshot.Updates = UpdateViewNow();
-            snapshot.Licence = LicenceViewNow();
-            snapshot.AudioShare = _shareView;
-            snapshot.RawShare = _rawShareView;
-            snapshot.RawSound = _rawSoundView;
-            snapshot.RawPerReceiver = _rawPerReceiver;
-            snapshot.RawNames = _rawNamesView;
-            snapshot.ReplayingHz = _replay.FrequencyHz;
-            snapshot.Replay = ReplayView();
-            snapshot.RawReplayPath = _rawReplay.Path;
-            snapshot.CanOpenFolders = _options.OpenFolder != null;
-            snapshot.RecordingDays = _recordingDays;
-            snapshot.RecordingsDay = _recordingsDay;
-            snapshot.Recordings = _recordings;
-            snapshot.IsListingRecordings = _listingRecordings;
-            snapshot.CanReplay = CanReplay;
-            snapshot.Tunable = _tunable;
-            snapshot.ReceiversSharePlan = _pooled;
-            snapshot.PlanTunings = _planTunings;
-            // The index i is both the receiver number and the position in lanes. Some values, such
-            // as CanRetune, TuningsSwept, Label, LocalPort and IQ recording, come from the lane
-            // itself and not from its view.
-            snapshot.Receivers = [.. views.Select((view, i) => new ReceiverView(i, view.ScreenCount,
-                view.ChannelCount, view.IsScanning, view.HasFailed, view.SweepsPerSecond)
-            {
-                CanRetune = lanes[i].CanRetune,
-                TuningsNow = view.TuningsNow,
-                TuningsSwept = lanes[i].TuningsSwept,
-                IsEnabled = view.IsEnabled,
-                Kind = view.Kind,
-                Label = lanes[i].Label,
-                Name = view.Name,
-                Address = view.Address,
-                LocalPort = lanes[i].Spec.LocalPort,
-                IsIqRecording = lanes[i].IsIqRecording,
-                IsSimulated = view.IsSimulated,
-                IsDigitalDemo = view.IsDigitalDemo,
-                SampleRateHz = view.SampleRateHz,
-                UsableHz = view.UsableHz,
-                Tunings = view.Tunings,
-                TuningNow = view.TuningNow,
-                IqTuning = view.IqTuning,
-                IqSecondsLeft = view.IqSecondsLeft,
-                IqMegabytes = view.IqMegabytes,
-                SampleRatesHz = view.SampleRatesHz,
-                Settings = view.Settings,
-                Bands = view.Bands,
-                PeakDbfs = view.PeakDbfs,
-                DataRatePercent = view.DataRatePercent,
-                BusyPercent = view.BusyPercent,
-                SamplesLostByDevice = view.SamplesLostByDevice,
-                SamplesLostInBuffer = view.SamplesLostInBuffer,
-                LastSecondLostByDevice = view.LastSecondLostByDevice,
-                LastSecondLostInBuffer = view.LastSecondLostInBuffer,
-                ScanSpeedMhzPerSecond = view.ScanSpeedMhzPerSecond,
-                GainReducedToDb = view.GainReducedToDb,
-                IsOverloaded = view.IsOverloaded,
-                CanFixOverload = view.CanFixOverload,
-                Problem = view.Problem,
-                ProblemSaid = view.ProblemSaid,
-            })];
-            snapshot.AudioUnavailable = _audioUnavailable;
-            snapshot.VoiceUnavailable = _voiceUnavailable;
-            snapshot.NeedsVisualCppRuntime = _needsVisualCpp;
-            // An explicit OnWindows option takes precedence over the actual operating system; the
-            // real check is used only when the option is null.
-            snapshot.OnWindows = _options.OnWindows ?? OperatingSystem.IsWindows();
-            snapshot.RtlTcpPath = _rtlTcpPath;
-            // Choosing rtl_tcp needs both the chooser dialog and the program settings. Choosing a
-            // library needs only the chooser.
-            snapshot.CanChooseRtlTcp = _options.ChooseProgram != null && _options.Programs != null;
-            snapshot.RtlTcpNotChosen = _rtlTcpNotChosen;
-            snapshot.CanChooseLibrary = _options.ChooseProgram != null;
-            snapshot.LibraryNotChosen = _libraryNotChosen;
-            snapshot.RtlTcpChosenGone = _rtlTcpChosenGone;
-            snapshot.RtlTcpCannotStart = _rtlTcpCannotStart;
-            snapshot.CanDownloadRtlTcp = CanDownloadRtlTcp;
-            snapshot.RtlTcpDownloadBytes = _options.RtlTcpRelease.Bytes;
-            // A download counts as running for as long as _rtlTcpDownload is set. Progress is
-            // rounded to two decimals, so 0.4567 is shown as 0.46.
-            snapshot.RtlTcpDownloading = _rtlTcpDownload != null;
-            snapshot.RtlTcpDownloadProgress = double.Round(_rtlTcpDownloadProgress, 2);
-            snapshot.RtlTcpDownloadProblem = _rtlTcpDownloadProblem;
-            // No more than eight receivers can be added. With eight views, adding is turned off.
-            snapshot.CanAddReceiver = views.Length < 8;
-            snapshot.StorageUnavailable = StorageUnavailable;
 
             // Profiles are worked out from the finished snapshot, so this has to come last. The
             // with-expression returns a copy that includes the profiles.

@@ -125,11 +125,11 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     private bool DigitalNow => _digital;
     private bool RawAudioNow =>
         DigitalNow
-        && Allows(Feature.RawDigitalAudio)
+        && Allows(Feature.DigitalSignals)
         && (_rawShareView.IsOn || _rawSound != null || (_recordingOn && (_recordingSettings is { DigitalWav: true })));
     private bool RawIqNow =>
         DigitalNow
-        && Allows(Feature.RawDigitalAudio)
+        && Allows(Feature.DigitalSignals)
         && _recordingOn && (_recordingSettings is { DigitalIq: true });
 
     private void RefreshRaw() => ToEveryLane(lane => lane.SetRaw(RawAudioNow, RawIqNow));
@@ -168,13 +168,14 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // fills them.
             DigitalCallView call = new(Math.Max(0, vfo.DmrColourCode), 0, false, 0, 0, false, false, null) { TrunkNet = dmrSystem.Net, TrunkSite = dmrSystem.Site };
             if (vfo.DmrGrant is { } grant)
-            {
-                call.GrantGroup = grant.Group;
-                call.GrantTarget = grant.Target;
-                call.GrantSource = grant.Source;
-                call.GrantChannel = grant.Channel;
-                call.GrantSlot = grant.Slot;
-            }
+                call = call with
+                {
+                    GrantGroup = grant.Group,
+                    GrantTarget = grant.Target,
+                    GrantSource = grant.Source,
+                    GrantChannel = grant.Channel,
+                    GrantSlot = grant.Slot,
+                };
 
             return call;
         }
@@ -278,7 +279,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         LicenceState judged = LicenceState.Judge(text, _options.LicenceKeys, AppVersion, _revoked);
         // An unusable licence only records the problem; the stored text and the current licence
         // stay as they were.
-        if (judged.Standing == Standing.Unusable)
+        if (judged.Standing == Standing.Invalid)
         {
             _licenceEntryProblem = $"Licence_Problem_{judged.Problem}";
             PublishState();
@@ -380,7 +381,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         }
 
         // Digital and raw settings are pushed to every lane after any licence change, because the
-        // raw taps depend on Feature.RawDigitalAudio.
+        // raw taps depend on Feature.DigitalSignals.
         ToEveryLane(lane => lane.SetDigital(DigitalNow));
         RefreshRaw();
         PublishState();
@@ -393,7 +394,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     private static bool IsReal(ReceiverSpec spec) => spec.Kind is not ("demo" or "digitaldemo");
 
     private bool EditionAllows(ReceiverSpec spec) =>
-        spec.Kind != "digitaldemo" || Allows(Feature.RawDigitalAudio);
+        spec.Kind != "digitaldemo" || Allows(Feature.DigitalSignals);
 
     /// <summary>
     /// This counts lanes already running, whereas AsTheEditionAllows counts within the list it is
@@ -403,7 +404,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         EditionAllows(spec)
         && (!IsReal(spec)
             || (_lanes.Count(IsReal) < Entitlements.MaxReceivers(_licence.Edition)
-                && (spec.Kind != "iqfile" || Allows(Feature.IqRecording))));
+                && (spec.Kind != "iqfile" || Allows(Feature.IqFiles))));
 
     private List<ReceiverSpec> AsTheEditionAllows(IReadOnlyList<ReceiverSpec> specs)
     {
@@ -415,7 +416,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // Demonstration receivers never count against the cap.
             if (EditionAllows(spec) && (!IsReal(spec)
                 || (kept.Count(IsReal) < Entitlements.MaxReceivers(_licence.Edition)
-                    && (spec.Kind != "iqfile" || Allows(Feature.IqRecording)))))
+                    && (spec.Kind != "iqfile" || Allows(Feature.IqFiles)))))
             {
                 kept.Add(spec);
             }
@@ -440,6 +441,6 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         _licence.Licence?.Issued,
         _licence.Licence?.UpdatesUntil,
         _licenceEntryProblem,
-        _licence.Edition == Edition.Free && _lanes.Count(IsReal) >= Entitlements.MaxReceivers(Edition.Free),
+        _licence.Edition == Edition.Lite && _lanes.Count(IsReal) >= Entitlements.MaxReceivers(Edition.Lite),
         _receiversLeftOut);
 }

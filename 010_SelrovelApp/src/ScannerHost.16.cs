@@ -222,7 +222,7 @@ public sealed partial class ScannerHost : IScannerControl
     {
         // Without the LocalAudioShare feature the share is always turned off, whatever was asked,
         // and the stored setting follows what actually happened, not the request.
-        ShareRaw(on && Allows(Feature.LocalAudioShare), port);
+        ShareRaw(on && Allows(Feature.AudioForOtherPrograms), port);
         // The stored values come from the view after ShareRaw, so a port that could not be opened
         // is remembered as off.
         _memory.Remember(RawShareKey, _rawShareView.IsOn ? 1 : 0);
@@ -234,7 +234,7 @@ public sealed partial class ScannerHost : IScannerControl
 
     private void SetRawStreamsNow(bool perReceiver)
     {
-        _rawPerReceiver = perReceiver && Allows(Feature.LocalAudioShare);
+        _rawPerReceiver = perReceiver && Allows(Feature.AudioForOtherPrograms);
         _memory.Remember(RawPerReceiverKey, _rawPerReceiver ? 1 : 0);
         if (_rawShareView.IsOn)
         {
@@ -247,7 +247,7 @@ public sealed partial class ScannerHost : IScannerControl
 
     private void SetRawNamesNow(bool on, int port)
     {
-        ShareNames(on && Allows(Feature.LocalAudioShare), port);
+        ShareNames(on && Allows(Feature.AudioForOtherPrograms), port);
         _memory.Remember(RawNamesKey, _rawNamesView.IsOn ? 1 : 0);
         _memory.Remember(RawNamesPortKey, _rawNamesView.Port);
         TellNames();
@@ -259,8 +259,8 @@ public sealed partial class ScannerHost : IScannerControl
     {
         // 7356 is the default when no port is stored.
         var port = (int)(_memory.GetNumber(RawSharePortKey) ?? 7356);
-        _rawPerReceiver = _memory.GetNumber(RawPerReceiverKey) == 1 && Allows(Feature.LocalAudioShare);
-        if (_memory.GetNumber(RawShareKey) == 1 && Allows(Feature.LocalAudioShare))
+        _rawPerReceiver = _memory.GetNumber(RawPerReceiverKey) == 1 && Allows(Feature.AudioForOtherPrograms);
+        if (_memory.GetNumber(RawShareKey) == 1 && Allows(Feature.AudioForOtherPrograms))
         {
             ShareRaw(true, port);
         }
@@ -271,7 +271,7 @@ public sealed partial class ScannerHost : IScannerControl
 
         // 7360 is the default names port.
         var namesPort = (int)(_memory.GetNumber(RawNamesPortKey) ?? 7360);
-        if (_memory.GetNumber(RawNamesKey) == 1 && Allows(Feature.LocalAudioShare))
+        if (_memory.GetNumber(RawNamesKey) == 1 && Allows(Feature.AudioForOtherPrograms))
         {
             ShareNames(true, namesPort);
         }
@@ -518,7 +518,7 @@ public sealed partial class ScannerHost : IScannerControl
         // A blank device name means no device was named, so TryPlayRaw picks the first device
         // whose name holds a cable name.
         var chosen = string.IsNullOrWhiteSpace(device) ? null : device.Trim();
-        PlayRaw(on && Allows(Feature.LocalAudioShare), chosen);
+        PlayRaw(on && Allows(Feature.AudioForOtherPrograms), chosen);
         _memory.Remember(RawSoundKey, _rawSoundView.IsOn ? 1 : 0);
         _memory.Do(store => store.SetSetting(RawSoundDeviceKey, _rawSoundView.Device ?? string.Empty));
         RefreshRaw();
@@ -544,10 +544,10 @@ public sealed partial class ScannerHost : IScannerControl
             var resolved = _audioDevices.FirstOrDefault(name => name == asked)
                 ?? _audioDevices.FirstOrDefault(name => name.Contains(asked, StringComparison.OrdinalIgnoreCase))
                 ?? asked;
-            PlayRaw(Allows(Feature.LocalAudioShare), resolved);
+            PlayRaw(Allows(Feature.AudioForOtherPrograms), resolved);
             return;
         }
-        if (_memory.GetNumber(RawSoundKey) == 1 && Allows(Feature.LocalAudioShare))
+        if (_memory.GetNumber(RawSoundKey) == 1 && Allows(Feature.AudioForOtherPrograms))
         {
             PlayRaw(true, device);
         }

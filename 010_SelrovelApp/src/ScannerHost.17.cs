@@ -134,7 +134,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // folder: a timestamp alone can name two of them.
             string id = ProblemReport.IdOf(attachment) ?? current.Id;
             string subject =
-                $"SelrovelSDR {(current.Kind == ProblemReportKind.ReceiverStopped ? "receiver problem" : "error")} {id} — buyer's version {AppVersion.Text.TrimStart('v')}";
+                $"SelrovelSDR {(current.Kind == ProblemReportKind.ReceiverStopped ? "receiver problem" : "error")} {id} — buyer's version {AppVersion.TrimStart('v')}";
 
             // The mail goes out on the thread pool so the main thread is not held for the network,
             // and its outcome is brought back through Conduct before any state is touched.
@@ -282,7 +282,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         ProblemReportInput report = new(kind, _time.GetLocalNow(), AppVersion)
         {
             Edition = _licence.Edition.ToString(),
-            Licence = _licence.Standing switch { Standing.None => "none", Standing.Valid => "valid", var other => other.ToString().ToLowerInvariant() },
+            Licence = _licence.Standing switch { Standing.Lite => "none", Standing.Full => "valid", var other => other.ToString().ToLowerInvariant() },
             InWindow = _options.InWindow?.Invoke() ?? false,
             ProcessorName = ProcessorName.Read(),
             Error = error,
@@ -704,7 +704,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     {
         // Turning transcription off is always accepted once models exist; turning it on also needs
         // the feature allowed.
-        if (_models is not null && _transcriptionOn != on && (!on || Allows(Feature.Transcription)))
+        if (_models is not null && _transcriptionOn != on && (!on || Allows(Feature.SpeechToText)))
         {
             _transcriptionOn = on;
             _memory.Remember(TranscriptionOnKey, on ? 1 : 0);
@@ -866,7 +866,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         _transcriptionLeftOut = 0;
         // All four conditions have to hold for a worker to run. Any one that fails leaves
         // transcription idle, and the problem and the left-out count are cleared.
-        if (_transcriptionOn && Allows(Feature.Transcription) && _models is not null && _downloadedModels.Contains(_modelId))
+        if (_transcriptionOn && Allows(Feature.SpeechToText) && _models is not null && _downloadedModels.Contains(_modelId))
         {
             WhisperModel? model = _options.TranscriptionModels.FirstOrDefault(model => model.Id == _modelId);
             if (model is not null)
@@ -935,7 +935,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // ends, rather than when its words come back.
             lock (_stateGate)
             {
-                NoteConversationText(entry.EndedAt, entry.FrequencyHz, null, conversational: true, transcript: false);
+                NoteConversationText(entry.EndedAt, entry.FrequencyHz, null, pending: true, leftOut: false);
             }
 
             // An empty language is passed as null, which asks the model to detect the language.
@@ -967,7 +967,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         {
             lock (_stateGate)
             {
-                NoteConversationText(heard.At, heard.FrequencyHz, null, conversational: false, transcript: true);
+                NoteConversationText(heard.At, heard.FrequencyHz, null, pending: false, leftOut: true);
             }
         }
 
@@ -1010,7 +1010,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 _recent[index] = _recent[index] with { Text = said };
             }
 
-            NoteConversationText(heard.At, heard.FrequencyHz, said, conversational: false, transcript: false);
+            NoteConversationText(heard.At, heard.FrequencyHz, said, pending: false, leftOut: false);
         }
 
         PublishState();

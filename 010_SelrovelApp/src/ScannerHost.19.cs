@@ -19,33 +19,8 @@ public sealed partial class ScannerHost : Selrovel.Ui.State.IScannerControl, IHo
 {
     private sealed partial record ConversationEntry
     {
-        public DateTimeOffset EndedAt { get => acb; init => acb = value; }
-        public long FrequencyHz { get => acc; init => acc = value; }
-        public string Name { get => acd; init => acd = value; }
-        public string Band { get => ace; init => ace = value; }
-        public TimeSpan Duration { get => acf; init => acf = value; }
-        public bool HadVoice { get => acg; init => acg = value; }
-        public int Receiver { get => ach; init => ach = value; }
-        public DateTimeOffset StartedAt { get => aci; init => aci = value; }
-        public string Text { get => acj; init => acj = value; }
-        public SaidText Words { get => ack; init => ack = value; }
-        public IReadOnlyList<SaidPart> Parts { get => acl; init => acl = value; }
-
-        /// <summary>
-        /// Deconstructs only the first seven properties; StartedAt, Text, Words and Parts have to
-        /// be read by name.
-        /// </summary>
-        public void Deconstruct(out DateTimeOffset EndedAt, out long FrequencyHz, out string Name, out string Band,
-            out TimeSpan Duration, out bool HadVoice, out int Receiver)
-        {
-            EndedAt = this.EndedAt;
-            FrequencyHz = this.FrequencyHz;
-            Name = this.Name;
-            Band = this.Band;
-            Duration = this.Duration;
-            HadVoice = this.HadVoice;
-            Receiver = this.Receiver;
-        }
+        public string Text { get; init; }
+        public SaidText Words { get; init; }
     }
 
     /// <summary>

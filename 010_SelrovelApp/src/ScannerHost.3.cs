@@ -28,7 +28,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     // on the version.
     private readonly List<ConversationEntry> _conversation = [];
     private int _conversationLimit = 200;
-    private (int Version, object Limit, IReadOnlyList<ConversationView> Views) _conversationView
+    private (int Version, object Names, IReadOnlyList<ConversationView> View) _conversationView
         = (-1, new object(), []);
 
     private readonly Lock _stateGate = new();
@@ -141,7 +141,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     private int _iqDuration = 300;
     private readonly Lock _foundGate = new();
     private IReadOnlyList<FoundReceiver> _found = [];
-    private IReadOnlyList<(string Path, int? Seconds, bool Extinct, int Receivers, LibraryProblem Problem)> _surveyed = [];
+    private IReadOnlyList<(string Kind, int? Present, bool Installed, int Plugged, LibraryProblem? Problem)> _surveyed = [];
     private readonly CancellationTokenSource _findingCancel = new();
     private IReadOnlyList<ReceiverSwapView> _receiverSwaps = [];
     private readonly List<(ReceiverSpec Offered, ReceiverSpec Realised)> _realised = [];
@@ -172,7 +172,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
 
     // The utterances still waiting for their text: when each began, on which channel,
     // and when it was opened.
-    private readonly ConcurrentDictionary<long, (DateTimeOffset Began, long Frequency, DateTimeOffset Opened)> _awaitingText = new();
+    private readonly ConcurrentDictionary<long, (DateTimeOffset EndedAt, long FrequencyHz, DateTimeOffset At)> _awaitingText = new();
     private IReadOnlyList<string> _audioDevices = [];
 
     // Which models are on this machine, which model has been chosen, and the language
@@ -294,8 +294,8 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
 
         // A page name no longer known falls back to "scan", so a stale setting never opens a page
         // that does not exist.
-        _settingsPage = _memory.GetText(SettingsPageKey) is { } page
-            && SettingsPages.IsKnown(page)
+        _settingsPage = (_memory.GetText(SettingsPageKey) is { } page
+            && SettingsPages.IsKnown(page))
                 ? page
                 : "scan";
         _speechOnly = _memory.GetNumber(SpeechOnlyKey) is 1;

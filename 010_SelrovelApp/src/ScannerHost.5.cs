@@ -451,17 +451,17 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // An index from the page that is out of range is ignored.
             if (receiverIndex < 0 || receiverIndex >= _lanes.Length) return;
             var lane = _lanes[receiverIndex];
-            var allowed = recording && Allows(Feature.IqRecording);
+            var allowed = recording && Allows(Feature.IqFiles);
             lane.Enqueue(() => lane.SetReceiverIqRecording(allowed, tuning, 0, long.MaxValue));
         });
 
     public void SetIqRecording(long frequencyHz, bool recording) =>
-        Conduct(() => ToEveryLane(lane => lane.SetIqRecording(frequencyHz, recording && Allows(Feature.IqRecording))));
+        Conduct(() => ToEveryLane(lane => lane.SetIqRecording(frequencyHz, recording && Allows(Feature.IqFiles))));
 
     /// <summary>Record a channel's own IQ stream, for the time asked, keeping it where it lives already.</summary>
     public void RecordIq(long frequencyHz, int seconds, int receiverIndex = -1) => Conduct(() =>
     {
-        if (!Allows(Feature.IqRecording) || _iqRecorder is null || _recordingSettings is null) return;
+        if (!Allows(Feature.IqFiles) || _iqRecorder is null || _recordingSettings is null) return;
         // The recording needs the scanner running.
         if (!_wantScanning) StartNow(); // the recording needs the scanner running
         if (receiverIndex < 0)
@@ -545,9 +545,9 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     /// Two spans overlap only if each starts before the other ends, so spans that only touch at an
     /// edge do not count as shared. For example, 100–200 and 200–300 are both free to record.
     /// </summary>
-    private bool RecordedByAnother(Lane lane, (long First, long Last) span) =>
+    private bool RecordedByAnother(Lane lane, (long Low, long High) span) =>
         _lanes.Any(other => other != lane && other.IqSpan is var theirs && theirs.HasValue
-                            && theirs.Value.First < span.Last && span.First < theirs.Value.Last);
+                            && theirs.Value.Low < span.High && span.Low < theirs.Value.High);
 
     private void IqEnded(Lane lane) => Conduct(() =>
     {

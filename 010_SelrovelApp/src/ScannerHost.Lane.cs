@@ -72,7 +72,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         /// Takes a view of what this lane looks like now and stores it, publishing the
         /// host's state unless told not to.
         /// </summary>
-        void Report(bool publish = true)
+        void Report(bool force = true)
         {
             if (_scanner is { } live)
             {
@@ -106,16 +106,16 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                     // isn't shown against the channel.
                     var ctcss = LostSince(vfo) ? null : vfo.CtcssHz;
                     var row = new VfoView(hz, name, range, modulation, snr, ctcss, vfo.IsMuted)
-                        { ReceiverIndex = Index, IsHeld = vfo.IsHeld, IsHeard = _host.Turns.Heard == vfo.FrequencyHz };
-                    row.DcsCode = LostSince(vfo) ? null : vfo.DcsCode;
-                    row.Protocol = TellProtocol(vfo);
-                    row.Call = CallForPages(vfo);
-                    row.IsVoice = vfo.IsVoice;
-                    row.HeardVoice = vfo.HeardVoice;
-                    row.IsIqRecording = _iq is not null && _iqFrequency == vfo.FrequencyHz;
-                    row.IsMorse = vfo.IsMorse;
-                    row.MorseText = vfo.MorseText;
-                    row.LineShare = Math.Round(vfo.LineShare, 2);
+                        { ReceiverIndex = Index, IsHeld = vfo.IsHeld, IsHeard = _host.Turns.Heard == vfo.FrequencyHz,
+                          DcsCode = LostSince(vfo) ? null : vfo.DcsCode,
+                          Protocol = TellProtocol(vfo),
+                          Call = CallForPages(vfo),
+                          IsVoice = vfo.IsVoice,
+                          HeardVoice = vfo.HeardVoice,
+                          IsIqRecording = _iq is not null && _iqFrequency == vfo.FrequencyHz,
+                          IsMorse = vfo.IsMorse,
+                          MorseText = vfo.MorseText,
+                          LineShare = Math.Round(vfo.LineShare, 2) };
                     return row;
                 }));
             LaneView view = new(_scanning && _tuningsNow > 0, _failed, Math.Round(seconds, 1), vfos)
@@ -152,7 +152,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
               IsOverloaded = overloaded,
               CanFixOverload = overloaded && _protection is not null && (!_protectionOn || !_gainInCharge) };
             _view = view;
-            if (publish) _host.PublishState();
+            if (force) _host.PublishState();
         }
 
         // One second's readings, for the readout.

@@ -39,10 +39,6 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     private int _conversationVersion;
     private const double MinSquelchDb = 0.0;
     private const double MaxSquelchDb = 40.0;
-    /// <summary>
-    /// The state is published four times a second.
-    /// </summary>
-    private static readonly TimeSpan StateInterval = TimeSpan.FromSeconds(0.25);
 
     private readonly ScannerHostOptions _options;
     private readonly ScannerState _state;
@@ -82,7 +78,6 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     private int _channelCount;
     private IAudioOutput _output;
     private ITimer _audioRetry;
-    internal static readonly TimeSpan AudioRetryEvery = TimeSpan.FromSeconds(5);
 
     // ── Scanning loop ──────────────────────────────────────────────────
     private Task _conductorLoop;
@@ -99,15 +94,9 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     private double _volume;
     private bool _disposed;
 
-    private static readonly TimeSpan OverloadNoticeTime = TimeSpan.FromSeconds(4);
     private const int MaxNameLength = 60;
     private const int MaxRecent = 30;
     private const int MaxDigitalHeard = 100;
-    private static readonly IReadOnlyList<RegionView> RegionViews =
-    [
-        new("Selrovel_Region_Band"), new("Selrovel_Region_Latvia"), new("Selrovel_Region_Lithuania"),
-        new("Selrovel_Region_Estonia"), new("Selrovel_Region_Europe"),
-    ];
     /// <summary>
     /// Up to eight receivers.
     /// </summary>
@@ -147,8 +136,6 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     private const string SpectrumDetailKey = "chart/detail";
     private const string ScanCheckKey = "listening/check";
     private const string WaterfallHeightKey = "chart/waterfall-height";
-    internal static readonly TimeSpan NotWatchedAfter = TimeSpan.FromHours(2);
-    private static readonly TimeSpan TooShortToTellSpeech = TimeSpan.FromSeconds(5);
     private const string RegionKey = "region";
     private const string BroadcastKey = "bands/broadcast";
     private const string GuideDoneKey = "guide/done";
@@ -182,17 +169,6 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     private CancellationTokenSource _rtlTcpDownload;
     private volatile float _rtlTcpDownloadProgress;
     private volatile string _rtlTcpDownloadProblem;
-    /// <summary>
-    /// ExecutionAndPublication ensures that only one client is ever built, even if several threads
-    /// ask for it at once.
-    /// </summary>
-    private static readonly Lazy<HttpClient> SharedProgramConnection = new(
-        static () => new HttpClient
-        {
-            // Some download hosts turn aside a connection without an agent.
-            DefaultRequestHeaders = { { "User-Agent", ProgramConnection.AgentName } },
-        },
-        LazyThreadSafetyMode.ExecutionAndPublication);
     private bool _rtlTcpCannotStart;
 
     private Task _finding;
@@ -200,7 +176,6 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     private bool _hasLooked;
     private long? _appStoppingAt;
     private long _conductorStopMs;
-    private static readonly TimeSpan StopPatience = TimeSpan.FromSeconds(8);
     private volatile string _conducting;
 
     // ── Receiver management ────────────────────────────────────────────
@@ -230,8 +205,6 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     private string _licenceEntryProblem;
     private int _receiversLeftOut;
 
-    internal static readonly TimeSpan MorseMargin = TimeSpan.FromSeconds(1.0);
-    internal static readonly TimeSpan SpeechDetectorLag = TimeSpan.FromSeconds(0.1);
 
     private const string RawShareKey = "rawShare";
     private const string RawSharePortKey = "rawSharePort";
@@ -243,12 +216,6 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     private LineShare _rawNames;
     private const string RawSoundKey = "rawSound";
     private const string RawSoundDeviceKey = "rawSound/device";
-    private static readonly string[] CableNames =
-    [
-        "VoiceMeeter VAIO3 Output", "CABLE-B Output", "CABLE Output", "CABLE-A Output",
-        "Hi-Fi Cable Output", "BlackHole 64ch", "Elgato Wave",
-        "VB-Audio Virtual Cable",
-    ];
     private volatile RawSoundSource _rawSound;
     private Selrovel.Audio.IAudioOutput _rawSoundOutput;
     private ReportView _report;
@@ -257,23 +224,6 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     // ── Licence register ───────────────────────────────────────────────
     private const string RevokedListKey = "revokedLicences";
     private const string RevokedCheckedKey = "revokedCheckedOn";
-    internal static readonly TimeSpan RevocationInterval =
-        TimeSpan.FromHours(Selrovel.Licensing.Revocations.RefreshHours);
-    /// <summary>
-    /// 20,000,000 ticks is 2 seconds, because one tick is 100 ns.
-    /// </summary>
-    private static readonly TimeSpan RevocationTick = TimeSpan.FromTicks(20_000_000L);
-    /// <summary>
-    /// Created on first use and shared by every revocation check. The 30-second timeout bounds each
-    /// check.
-    /// </summary>
-    private static readonly Lazy<HttpClient> SharedRevocationConnection = new(
-        static () => new HttpClient
-        {
-            Timeout = TimeSpan.FromSeconds(30),
-            DefaultRequestHeaders = { { "User-Agent", Selrovel.Licensing.Revocations.UserAgent } },
-        },
-        LazyThreadSafetyMode.ExecutionAndPublication);
     private ITimer _revocationTimer;
 
     // ── Audio out ──────────────────────────────────────────────────────
@@ -313,17 +263,6 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     private volatile TranscriptionWorker _transcription;
     private LoadedWhenFirstUsed _transcriber;
     private long _textKeys;
-    /// <summary>
-    /// The client is created once on first use and shared. The 30-minute timeout allows for large
-    /// model files.
-    /// </summary>
-    private static readonly Lazy<HttpClient> SharedModelConnection = new(
-        static () => new HttpClient
-        {
-            Timeout = TimeSpan.FromMinutes(30),
-            DefaultRequestHeaders = { { "User-Agent", ProgramConnection.AgentName } },
-        },
-        LazyThreadSafetyMode.ExecutionAndPublication);
 
     // ── Software updates ───────────────────────────────────────────────
     private string _newVersion;
@@ -332,98 +271,6 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
 
     private string _beyondLicence;
 
-    // ── Logging ────────────────────────────────────────────────────────
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Update failed")]
-    static partial void LogUpdateFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "Software went to {Mhz} MHz ({Source})")]
-    static partial void LogWentTo(ILogger logger, int mhz, string source, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "Heard something at {Mhz} MHz ({Source}) — held while it's heard there")]
-    static partial void LogHeld(ILogger logger, int mhz, string source, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "Nothing heard there anymore ({Mhz} MHz, {Source}) — let {Held} go")]
-    static partial void LogLetGo(ILogger logger, int mhz, string source, string held, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "{Mhz} MHz was heard {Times} times with nothing in it — not watched anymore")]
-    static partial void LogMovedOn(ILogger logger, int mhz, int times, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "Playing what was recorded ({Source})")]
-    static partial void LogPlaying(ILogger logger, int mhz, string source, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not reach {Address} to check the revocation list — licences activated before will work for now, but one::licence::revocation")]
-    static partial void LogRevocationsUnreachable(ILogger logger, string address, string problem, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "Checked the revocation list — {Count} licences no longer accepted")]
-    static partial void LogRevocationsFetched(ILogger logger, int count, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Licence {Licence} was revoked::one::licence::revocation")]
-    static partial void LogLicenceRevoked(ILogger logger, string licence, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "Licence {Licence} is valid again::one::licence::revocation")]
-    static partial void LogLicenceReinstated(ILogger logger, string licence, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Library folder not made::One::rtl-sdr bundle::one::rtl-sdr bundle")]
-    static partial void LogLibraryFolderNotMade(ILogger logger, string folder, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Radio {Ordinal} did not start")]
-    static partial void LogReceiverFailed(ILogger logger, int ordinal, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "A radio request failed")]
-    static partial void LogRequestFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "Stop begins as the minute ends — {Milliseconds} ms after the minute rolls over")]
-    static partial void LogStopBegins(ILogger logger, long milliseconds, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "Stop began {Milliseconds} ms late — that minute's data stays and the next has its own")]
-    static partial void LogStopBeganTooLate(ILogger logger, long milliseconds, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Conductor still running with no roll site pending itself at {At:HH-mm-ss-fff} UTC (1-ms alignment per minute) for {Milliseconds} ms — one::one::one::one::overlap::conductor")]
-    static partial void LogConductorStillRunning(ILogger logger, double milliseconds, string at, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Receiver loop {Ordinal} still running with no pending roll site (1-ms alignment per minute) for {Milliseconds} ms (conductor {Conducting}) — one::one::one::one::one::overlap::receiver")]
-    static partial void LogReceiverLoopStillRunning(ILogger logger, int ordinal, double milliseconds, string at, bool conducting, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "Stopped — {Conducting} ms for the supervising task, {Wind} ms to wind the receiver loops down, {Shut} ms to shut the radios, {Speech} ms to wait for speech, {Save} ms more to save the rest")]
-    static partial void LogStopped(ILogger logger, long conducting, long wind, long shut, long speech, long save, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "WSPR Listener service restart failed::one::one::sdrplay api::program files user guide")]
-    static partial void LogSdrplayServiceRestart(ILogger logger, string librarySource, string problem, Exception exception);
-    [LoggerMessage(Level = LogLevel.Error, Message = "Could not use the reports folder::Selrovel reports")]
-    static partial void LogReportsUnavailable(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not save a report::Selrovel reports")]
-    static partial void LogReportFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not list saved recordings::Troubleshooting")]
-    static partial void LogRecordingsNotListed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "A recording could not be finished (digital signals, not listened to sample to sample) — one::one::one::troubleshooting")]
-    static partial void LogRecordingFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "One too many could not be deleted — recording-limits")]
-    static partial void LogRecordingNotDeleted(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not stop {Ordinal} properly — a receiver already stopping is not stopped twice::WSPR Listener service")]
-    static partial void LogStopFailed(ILogger logger, int ordinal, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not find SDR# Pro Airspy HF+ receivers::Status and troubleshooting::one")]
-    static partial void LogAirspyListFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not find HackRF::Status and troubleshooting::one")]
-    static partial void LogHackRfListFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not list USB receivers")]
-    static partial void LogUsbListFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not list rtl_tcp receivers")]
-    static partial void LogRtlTcpListFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not choose a receiver")]
-    static partial void LogChooseFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "Copied {Libraries} from {From} to {To}")]
-    static partial void LogLibrariesCopied(ILogger logger, string libraries, string from, string to, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not copy the receiver libraries to {Folder}")]
-    static partial void LogLibraryCopyFailed(ILogger logger, string folder, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not find BladeRF devices::Troubleshooting")]
-    static partial void LogBladeRfListFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not find Fobos devices::Troubleshooting")]
-    static partial void LogFobosListFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not find SDRplay receivers")]
-    static partial void LogSdrplayListFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "SDRplay: {Detail}")]
-    static partial void LogSdrplay(ILogger logger, string detail, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "SDRplay dump {Path} ({Bytes} bytes)")]
-    static partial void LogSdrplayDump(ILogger logger, string path, long bytes, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not find Airspy HF receivers::Status and troubleshooting::one")]
-    static partial void LogAirspyHfListFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Could not find Airspy R2 or Mini receivers::Status and troubleshooting::one")]
-    static partial void LogHydraSdrListFailed(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "No audio output available::one::one::one::one::one")]
-    static partial void LogNoAudio(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Audio output ended unexpectedly::one::one::one::one::one")]
-    static partial void LogAudioLost(ILogger logger, Exception exception);
-    [LoggerMessage(Level = LogLevel.Information, Message = "Raw sound playing on {Device}")]
-    static partial void LogRawSoundPlaying(ILogger logger, string device, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Raw sound not playing on {Device} ({Wanted}): {Problem}")]
-    static partial void LogRawSoundNotPlaying(ILogger logger, string device, string wanted, string problem, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "{Message}::one::raw streaming")]
-    static partial void LogRawSoundFailed(ILogger logger, string message, Exception exception);
-    [LoggerMessage(Level = LogLevel.Warning, Message = "Raw output ended unexpectedly: {Problem}::macOS user guide::one::one")]
-    static partial void LogRawSoundLost(ILogger logger, string problem, Exception exception);
-
     public void SetAudioSharing(bool on, int port)
         => Conduct(() => SetAudioSharingNow(on, port));
 
@@ -431,7 +278,7 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     {
         // Sharing only turns on while the licence allows it. Otherwise it is switched off even
         // when "on" was requested.
-        ShareAudio(on && Allows(Feature.AudioSharing), port);
+        ShareAudio(on && Allows(Feature.AudioForOtherPrograms), port);
         // Remembers what the share view reports, not what was asked for. If the port could not be
         // opened, "off" is saved, and the next run does not retry a share that failed.
         _memory.Remember(AudioShareKey, _shareView.IsOn ? 1 : 0);
@@ -446,7 +293,7 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
         var shareOut = (int)(_memory.GetNumber(AudioSharePortKey) ?? 7355);
         // A remembered "on" is honoured only if the licence still allows sharing. Otherwise the
         // share starts off, but the remembered value is not overwritten here.
-        if (_memory.GetNumber(AudioShareKey) == 1 && Allows(Feature.AudioSharing))
+        if (_memory.GetNumber(AudioShareKey) == 1 && Allows(Feature.AudioForOtherPrograms))
         {
             ShareAudio(true, shareOut);
             return;

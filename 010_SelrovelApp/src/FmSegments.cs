@@ -15,5 +15,5 @@ internal static class FmSegments
     /// </summary>
     public static IEnumerable<ScanChannel> Of(string band, int stepHz, int widthHz, params (long FromHz, long ToHz)[] segments)
         => segments.SelectMany(segment => Enumerable.Range(0, (int)((segment.ToHz - segment.FromHz) / stepHz) + 1)
-            .Select(i => new ScanChannel(segment.FromHz + (long)i * stepHz, widthHz, Modulation.Fm, band)));
+            .Select(i => new ScanChannel(segment.FromHz + (long)i * stepHz, widthHz, Modulation.Nfm, band)));
 }

@@ -15,12 +15,12 @@ public static class Regions
     /// <summary>The airband on its 25 kHz raster, 118.000-136.975 MHz.</summary>
     private static IEnumerable<ScanChannel> Airband25() =>
         Enumerable.Range(0, 760).Select(i =>
-            new ScanChannel(118_000_000 + i * 25_000L, 8_330, Modulation.Airband, "Airband"));
+            new ScanChannel(118_000_000 + i * 25_000L, 8_330, Modulation.Am, "Airband"));
 
     /// <summary>The five 60 m channels (47 CFR 97.303), as USB.</summary>
     private static IEnumerable<ScanChannel> SixtyMetreChannels() =>
         new long[] { 5_330_500, 5_346_500, 5_357_000, 5_371_500, 5_403_500 }.Select((hz, i) =>
-            new ScanChannel(hz, 2_700, Modulation.USB, "60 m SSB") { Name = $"60 m channel {i + 1}" });
+            new ScanChannel(hz, 2_700, Modulation.Usb, "60 m SSB") { Name = $"60 m channel {i + 1}" });
 
     /// <summary>
     /// The marine channels come from StarterBands, so any change there also changes every region
@@ -31,13 +31,13 @@ public static class Regions
     /// <summary>FM broadcast: <paramref name="count"/> channels from <paramref name="firstHz"/>, <paramref name="stepHz"/> apart.</summary>
     private static IEnumerable<ScanChannel> BroadcastFm(long firstHz, int count, int stepHz) =>
         Enumerable.Range(0, count).Select(i =>
-            new ScanChannel(firstHz + (long)i * stepHz, 180_000, Modulation.WideFM, "FM broadcast"));
+            new ScanChannel(firstHz + (long)i * stepHz, 180_000, Modulation.Wfm, "FM broadcast"));
 
     /// <summary>FM channels named by a prefix and their number, counting from 1.</summary>
     private static IEnumerable<ScanChannel> Numbered(string band, string prefix, int widthHz,
         IReadOnlyList<long> frequencies) =>
         frequencies.Select((frequency, i) =>
-            new ScanChannel(frequency, widthHz, Modulation.FM, band) { Name = $"{prefix} {i + 1}" });
+            new ScanChannel(frequency, widthHz, Modulation.Nfm, band) { Name = $"{prefix} {i + 1}" });
 
     /// <summary>
     /// A single shared instance that several regions list. Airband25 also yields 121.5 MHz
@@ -46,14 +46,14 @@ public static class Regions
     /// uses it.
     /// </summary>
     private static ScanChannel Emergency121 { get; } =
-        new(121_500_000, 8_330, Modulation.Airband, "Airband") { Name = "Emergency 121.5" };
+        new(121_500_000, 8_330, Modulation.Am, "Airband") { Name = "Emergency 121.5" };
 
     /// <summary>
     /// Also a single shared instance, declared above the regions for the same initialization-order
     /// reason as Emergency121.
     /// </summary>
     private static ScanChannel MarineCalling { get; } =
-        new(156_800_000, 16_000, Modulation.FM, "Marine VHF") { Name = "Marine 16 (distress and calling)" };
+        new(156_800_000, 16_000, Modulation.Nfm, "Marine VHF") { Name = "Marine 16 (distress and calling)" };
 
     /// <summary>
     /// The channel argument counts from 1. Only 5 and 11 get a role in their name.
@@ -92,7 +92,7 @@ public static class Regions
                (51_810_000, 51_990_000)),
 
             // 4 m FM calling channel (70.260 MHz) and FM channels.
-            new(70_260_000, 12_500, Modulation.FM, "4 m FM") { Name = "4 m calling" },
+            new(70_260_000, 12_500, Modulation.Nfm, "4 m FM") { Name = "4 m calling" },
             .. FmSegments.Of("4 m FM", 12_500, 12_500, (70_300_000, 70_487_500)),
 
             // 70 cm FM repeater outputs (IARU Region 1 UHF band plan).
@@ -135,7 +135,7 @@ public static class Regions
         [
             Emergency121,
             MarineCalling,
-            new ScanChannel(146_520_000, 12_500, Modulation.FM, "2 m") { Name = "2 m national simplex" },
+            new ScanChannel(146_520_000, 12_500, Modulation.Nfm, "2 m") { Name = "2 m national simplex" },
             .. Numbered("FRS/GMRS", "FRS", 12_500,
             [
                 .. Enumerable.Range(0, 7).Select(i => 462_562_500 + i * 25_000L),
@@ -143,13 +143,13 @@ public static class Regions
                 .. Enumerable.Range(0, 8).Select(i => 462_550_000 + i * 25_000L)
             ]),
             .. Numbered("MURS", "MURS", 11_250, [151_820_000, 151_880_000, 151_940_000]),
-            new ScanChannel(154_570_000, 20_000, Modulation.FM, "MURS") { Name = "MURS 4" },
-            new ScanChannel(154_600_000, 20_000, Modulation.FM, "MURS") { Name = "MURS 5" },
+            new ScanChannel(154_570_000, 20_000, Modulation.Nfm, "MURS") { Name = "MURS 4" },
+            new ScanChannel(154_600_000, 20_000, Modulation.Nfm, "MURS") { Name = "MURS 5" },
             .. Numbered("NOAA weather", "WX", 16_000, [.. Enumerable.Range(0, 7).Select(i => 162_400_000 + i * 25_000L)]),
             .. Airband25(),
             // 2 m FM channels 15 kHz apart, outside the CW and SSB segments (ARRL band plan).
             .. VoiceSegments.Outside(CwSegments.Outside(Enumerable.Range(0, 267).Select(i =>
-                new ScanChannel(144_000_000 + i * 15_000L, 12_500, Modulation.FM, "2 m")), 144_000_000, 144_100_000),
+                new ScanChannel(144_000_000 + i * 15_000L, 12_500, Modulation.Nfm, "2 m")), 144_000_000, 144_100_000),
                 144_100_000, 144_275_000),
             .. CwSegments.Of("2 m CW", 144_000_000, 144_100_000),
             .. CwSegments.Of("70 cm CW", 432_000_000, 432_100_000),
@@ -193,14 +193,14 @@ public static class Regions
         [
             Emergency121,
             MarineCalling,
-            .. Enumerable.Range(0, 80).Select(i => new ScanChannel(476_425_000 + i * 12_500L, 12_500, Modulation.FM, "UHF CB")
+            .. Enumerable.Range(0, 80).Select(i => new ScanChannel(476_425_000 + i * 12_500L, 12_500, Modulation.Nfm, "UHF CB")
             {
                 Name = CbName(i + 1)
             }),
             .. Airband25(),
             // 2 m FM channels 12.5 kHz apart, outside the CW and SSB segments (WIA and NZART band plans).
             .. VoiceSegments.Outside(CwSegments.Outside(Enumerable.Range(0, 321).Select(i =>
-                new ScanChannel(144_000_000 + i * 12_500L, 12_500, Modulation.FM, "2 m")), 144_000_000, 144_100_000),
+                new ScanChannel(144_000_000 + i * 12_500L, 12_500, Modulation.Nfm, "2 m")), 144_000_000, 144_100_000),
                 144_100_000, 144_400_000),
             .. CwSegments.Of("2 m CW", 144_000_000, 144_100_000),
             .. CwSegments.Of("70 cm CW", 432_000_000, 432_100_000),
@@ -235,7 +235,7 @@ public static class Regions
             // 2 m is amateur radio in all three ITU regions (ITU Radio Regulations, Article 5): FM
             // channels 12.5 kHz apart up to 145.9875 MHz, outside the CW and SSB segments.
             .. VoiceSegments.Outside(CwSegments.Outside(Enumerable.Range(0, 160).Select(i =>
-                new ScanChannel(144_000_000 + i * 12_500L, 12_500, Modulation.FM, "2 m")), 144_000_000, 144_100_000),
+                new ScanChannel(144_000_000 + i * 12_500L, 12_500, Modulation.Nfm, "2 m")), 144_000_000, 144_100_000),
                 144_150_000, 144_275_000),
             .. CwSegments.Of("2 m CW", 144_000_000, 144_100_000),
             // 70 cm has CW from 432.000-432.100 MHz and SSB from 432.100-432.400 MHz on all three plans.
@@ -352,7 +352,7 @@ internal static class CwSegments
     /// </summary>
     public static IEnumerable<ScanChannel> Of(string band, long fromHz, long toHz) =>
         Enumerable.Range(0, (int)((toHz - fromHz) / StepHz) + 1)
-            .Select(i => new ScanChannel(fromHz + i * StepHz, WidthHz, Modulation.CW, band));
+            .Select(i => new ScanChannel(fromHz + i * StepHz, WidthHz, Modulation.Cw, band));
 
     /// <summary>
     /// Passes Segments.Outside the range widened by one StepHz on each side, as doubles. For

@@ -244,20 +244,19 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // swapped meanwhile.
         var planned = _plannedFrequencies;
         _savedView = _saved.Values.OrderBy(c => c.FrequencyHz)
-            .Select(c => new SavedChannelView(c.FrequencyHz, c.Name, planned.Contains(c.FrequencyHz), c.Mode,
-                c.Volume, c.Muted, c.BeepBeforeSpeaking, c.BeepOnRaise, c.SpeakMode,
-                Tags: VocabularyLines.Of(c.Tags), Note: c.Note)).ToArray();
+            .Select(c => new SavedChannelView(c.FrequencyHz, c.Name, c.BandwidthHz, ModulationName(c.Modulation),
+                VocabularyLines.Of(c.Tags)) { IsScanned = planned.Contains(c.FrequencyHz) }).ToArray();
 
         _tagView = _saved.Values.OrderBy(c => c.FrequencyHz)
             .SelectMany(c => VocabularyLines.Of(c.Tags).Select(tag => (tag, c.FrequencyHz)))
             .GroupBy(pair => pair.tag, StringComparer.OrdinalIgnoreCase)
             .OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase)
-            .Select(group => new TagView(group.Key,
-                group.OrderBy(pair => pair.FrequencyHz).Select(pair => pair.FrequencyHz).ToArray()))
+            .Select(group => new TagView(group.Key, group.Count(), !_tagsOff.Contains(group.Key))
+                { ReceiverIndex = _tagReceiver.TryGetValue(group.Key, out var receiver) ? receiver : null })
             .ToArray();
 
         // Counts channels with no tags at all, whatever the tag view shows.
-        _untaggedCount = _saved.Values.Count(channel => channel.Tags.Length == 0);
+        _untaggedCount = _saved.Values.Count(channel => channel.Tags.Count == 0);
     }
 
     /// <summary>

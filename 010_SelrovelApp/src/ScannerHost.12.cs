@@ -48,8 +48,14 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // shortwave reach.
         var shortwave = _tunable is { } tunable && tunable.MinHz < ShortwaveReachHz;
 
+        // The highest frequency a receiver reaches: the top of a freely tuning one's range, or the
+        // top of a fixed one's window.
+        var maximumHz = active.Length == 0 ? long.MaxValue : Math.Max(
+            tuning.Select(lane => lane.TuningRange.MaxHz).DefaultIfEmpty(0).Max(),
+            fixedWindows.Select(window => window.centre + (long)window.reach).DefaultIfEmpty(0).Max());
+
         var schedulable = new List<ScanChannel>();
-        schedulable.AddRange(channels.Where(channel => channel.FrequencyHz < _maximumHz));
+        schedulable.AddRange(channels.Where(channel => channel.FrequencyHz < maximumHz));
         // Each range is expanded into at most 20,000 steps; a range from 100,000,000 to
         // 100,100,000 Hz at 25,000 Hz steps gives 5 channels, at the start and every step to the
         // end inclusive.
@@ -86,7 +92,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             }
 
             savedOn = new HashSet<long>();
-            foreach (var frequency in _saved.Values.Where(channel => channel.Enabled)
+            foreach (var frequency in _saved.Values.Where(Enabled)
                          .Select(channel => channel.FrequencyHz))
                 savedOn.Add(frequency);
 
@@ -107,6 +113,8 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 .Select(channel => ToScanChannel(channel)).ToArray();
         }
 
+        var storedAt = stored.Select(channel => channel.FrequencyHz).ToHashSet();
+
         // The pinned stations go first, then the ranges, then the rest of the saved list.
         IReadOnlyList<ScanChannel> grid =
         [
@@ -124,10 +132,19 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         var bandViews = new List<BandView>();
         // Only enabled tagged stations join the band overview; untagged stations are counted
         // nowhere unless a range supplies them.
-        bandViews.AddRange(unscheduled.Concat(stored.Where(channel => channel.Tags.Count > 0 && channel.Enabled))
+        bandViews.AddRange(unscheduled.Concat(stored.Where(channel => _saved[channel.FrequencyHz].Tags.Count > 0 && savedOn.Contains(channel.FrequencyHz)))
             .GroupBy(channel => channel.RangeName, StringComparer.Ordinal).Select(band => new BandView(band.Key ?? "",
                 band.DistinctBy(channel => channel.FrequencyHz).Count(),
-                leftOut.GetValueOrDefault(band.Key ?? ""))));
+                !_bandsOff.Contains(band.Key ?? ""))
+            {
+                LeftOutCount = leftOut.GetValueOrDefault(band.Key ?? ""),
+                ReceiverIndex = _bandReceiver.TryGetValue(band.Key ?? "", out var receiver) ? receiver : null,
+                Range = _ownRanges.FirstOrDefault(range => range.Name == band.Key) is { } own
+                    ? new RangeView(own.StartHz, own.EndHz, own.StepHz, own.BandwidthHz, ModulationName(own.Modulation))
+                    : null,
+                FromHz = band.Min(channel => channel.FrequencyHz),
+                WidthHz = band.Max(channel => channel.FrequencyHz) - band.Min(channel => channel.FrequencyHz),
+            }));
         _bands = [.. bandViews];
         _presets = Presets.For(_bands);
 
@@ -138,9 +155,10 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             .. unscheduled.Where(channel => !savedOn.Contains(channel.FrequencyHz)),
             .. stored.Where(channel => !receiverOfChannel.ContainsKey(channel.FrequencyHz)),
         ];
-        // Tagged channels are left out of the scan itself; they reach a receiver only through the
-        // pinning map.
-        IReadOnlyList<ScanChannel> scanned = [.. ordered.Where(channel => channel.Tags.Count == 0)];
+        // A saved station is scanned while it is switched on, by its tags or as untagged; a band or
+        // range channel while its band is.
+        IReadOnlyList<ScanChannel> scanned = [.. ordered.Where(channel => storedAt.Contains(channel.FrequencyHz)
+            ? savedOn.Contains(channel.FrequencyHz) : !_bandsOff.Contains(channel.RangeName))];
 
         // The names are rebuilt only when the channel list is a new instance, so a changed list
         // must come back as a new object to be noticed.
@@ -158,7 +176,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
 
         var exclusions = _exclusions.ToArray();
         var distinct = scanned.DistinctBy(channel => channel.FrequencyHz).ToArray();
-        _exclusionView = [.. exclusions.Select(span => new ExclusionView(span.Low, span.High))];
+        _exclusionView = [.. exclusions.Select(span => new ExclusionView(span.StartHz, span.EndHz))];
         var pinsNow = new Dictionary<string, int>(_bandReceiver, StringComparer.Ordinal);
         foreach (var (band, receiver) in _iqPins)
             pinsNow[band] = receiver;
@@ -192,7 +210,9 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // lane by lane.
             _homeOfScreen = receiverOfScreen.ToArray();
             _ownerOfScreen = receiverOfScreen.ToArray();
-            _pinnedScreen = screens.Select(screen => screen.Tag is not null).ToArray();
+            // A screen is pinned when it serves a station or band filed to one receiver.
+            _pinnedScreen = screens.Select(screen => screen.Channels.Any(channel =>
+                receiverOfChannel.ContainsKey(channel.FrequencyHz) || pinnedNames.ContainsKey(channel.RangeName))).ToArray();
             // -1 until a turn has run the screen.
             _recordedScreen = screens.Select(_ => -1).ToArray();
 
@@ -232,10 +252,28 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // Channels in the scan order that sit inside an exclusion are listed as not scanned, each
         // frequency once.
         _notScanned = ordered.DistinctBy(channel => channel.FrequencyHz)
-            .Where(channel => !Covered(channel.FrequencyHz)).ToArray();
+            .Where(channel => Covered(channel.FrequencyHz)).ToArray();
 
         using (_namesGate.EnterScope()) RenewSavedView();
         PublishLayout();
         PublishState();
+
+        // Whether a saved station is switched on: by one of its tags, or as untagged.
+        bool Enabled(Data.StoredChannel channel) => channel.Tags.Count > 0
+            ? channel.Tags.Any(tag => !_tagsOff.Contains(tag))
+            : _untaggedOn;
+
+        // The receivers filed for the tags of a station that are switched on, in its tags' order.
+        IEnumerable<int?> receiversForTags(IEnumerable<string> tags) => tags
+            .Where(tag => !_tagsOff.Contains(tag) && _tagReceiver.ContainsKey(tag))
+            .Select(tag => (int?)_tagReceiver[tag]);
+
+        // Whether a frequency sits inside an exclusion.
+        bool Covered(long frequencyHz) => _exclusions.Any(span => span.StartHz <= frequencyHz && frequencyHz <= span.EndHz);
     }
+
+    /// <summary>A saved station as the scan takes it: its first tag as its band, and its name.</summary>
+    private ScanChannel ToScanChannel(Data.StoredChannel channel) =>
+        new(channel.FrequencyHz, channel.BandwidthHz, channel.Modulation,
+            channel.Tags.Count > 0 ? channel.Tags[0] : _options.SavedChannelsBandName) { Name = channel.Name };
 }

@@ -257,9 +257,9 @@ public sealed partial class ScannerHost : Ui.State.IScannerControl, Microsoft.Ex
     /// </summary>
     private static string ModulationName(Modulation modulation) => modulation switch
     {
-        Modulation.NarrowFm => "NFM",
+        Modulation.Nfm => "NFM",
         Modulation.Am => "AM",
-        Modulation.WideFm => "WFM",
+        Modulation.Wfm => "WFM",
         Modulation.Usb => "USB",
         Modulation.Lsb => "LSB",
         Modulation.Cw => "CW",

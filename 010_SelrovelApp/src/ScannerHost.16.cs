@@ -47,15 +47,15 @@ public sealed partial class ScannerHost : IScannerControl
         var cursor = TimeSpan.Zero;
         foreach (var part in morse.OrderBy(static part => part.Start))
         {
-            // The first stretch runs from zero to the first span's start less the margin; ClipTo
+            // The first stretch runs from zero to the first span's start less the margin; AddSpeechStretch
             // is also given everything it needs to drop a stretch under half a second.
-            ClipTo(cursor, part.Start - MorseMargin, speech, minimum, stretches);
+            AddSpeechStretch(cursor, part.Start - MorseMargin, speech, minimum, stretches);
             // Spans may overlap or nest once sorted, so the cursor only moves forward; a short
             // span inside a longer one must not pull it back and let its margin count as speech.
             cursor = part.End + MorseMargin > cursor ? part.End + MorseMargin : cursor;
         }
         // The tail after the last span, or the whole capture when there is no Morse.
-        ClipTo(cursor, duration, speech, minimum, stretches);
+        AddSpeechStretch(cursor, duration, speech, minimum, stretches);
 
         return stretches;
     }

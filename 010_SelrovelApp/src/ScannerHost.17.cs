@@ -424,74 +424,42 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     {
         try
         {
-            using HttpClient client = new() { Timeout = TimeSpan.FromSeconds(30) };
+            HttpClient client = _options.RevocationConnection ?? SharedRevocationConnection.Value;
             using HttpResponseMessage response = await client.GetAsync(source);
             response.EnsureSuccessStatusCode();
-            string signed = await response.Content.ReadAsStringAsync();
-            // A list is taken only when it verifies against the application's key, so an answer
-            // that is not signed cannot revoke anything.
-            IReadOnlyList<string>? identifiers = RevokedLicences.Read(JWebToken.Verify(signed.Trim(), AppVersion.Key));
-            if (identifiers is null)
+            string text = await response.Content.ReadAsStringAsync();
+            if (!RevokedLicences.TryParse(text, out IReadOnlySet<string> hashes))
             {
-                // Whatever the response was, it was not a signed list this
-                // version recognises: the licence stands, and the day is still
-                // marked.
-                LogRevocationsUnreachable(source, "the answer was not a signed list this version recognises");
+                // Whatever the response was, it was not a list this version recognises: the
+                // licence stands, and the day is still marked.
+                LogRevocationsUnreachable(source, "the answer was not a list this version recognises");
             }
             else
             {
-                LogRevocationsFetched(identifiers.Count);
-                using (_loopsGate.EnterScope())
+                LogRevocationsFetched(hashes.Count);
+                // The list is kept, so the next start judges the licence against it too, and the
+                // licence is judged again on the conductor with what it says.
+                _memory.Do(store => store.SetSetting(RevokedListKey, text));
+                Conduct(() =>
                 {
-                    // The licence text went away while the fetch was running: the day is marked,
-                    // but nothing on the list is applied to a licence that is no longer there.
-                    if (_licenceText is null)
-                    {
-                        _revokedRead = true;
-                        _memory.SetText(RevokedCheckedKey, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                        return;
-                    }
-
-                    // The kept-open list is read before and after the revocations are applied, so
-                    // a list that grew can set the nag flag without knowing which entries were
-                    // added.
-                    IReadOnlyList<string> closed = Policy.KeptOpen(_licence.Edition, _abandonedKeepOpen, true);
-                    LicenceResult result = _licence.Revocations(identifiers, Cycle.ReadOwn(_cycleSnapshot));
-                    // The cycle is saved straight after Revocations, inside the lock, so what is
-                    // remembered matches the licence state just computed.
-                    SaveCycle();
-
-                    IReadOnlyList<string> revoked = Policy.KeptOpen(_licence.Edition, _abandonedKeepOpen, true);
-                    if (closed.Count < revoked.Count)
-                    {
-                        _durationNagged = true;
-                    }
-
-                    if (result.Removed)
-                    {
-                        LogLicenceRevoked(_memory.GetLicenceLine("Name") ?? "The buyer's");
-                        // A revoked licence has no duration left to watch, so its timer is stopped
-                        // here instead of firing later against the free version.
-                        _durationTimer?.Dispose();
-                        _durationTimer = null;
-                        UnprotectFiles();
-                    }
-                    else
-                    {
-                        if (result.Reinstated)
-                        {
-                            LogLicenceReinstated(_memory.GetLicenceLine("Name") ?? "The buyer's");
-                        }
-
-                        ArmLimit();
-                    }
-                }
+                    _revoked = hashes;
+                    // The licence text went away while the fetch was running: nothing on the list
+                    // is applied to a licence that is no longer there.
+                    if (_licenceText is null) return;
+                    LicenceState judged = LicenceState.Judge(_licenceText, _options.LicenceKeys, AppVersion, _revoked);
+                    string name = judged.Licence?.Name ?? _licence.Licence?.Name ?? "The buyer's";
+                    if (judged.Standing == Standing.Revoked && _licence.Standing != Standing.Revoked)
+                        LogLicenceRevoked(name);
+                    else if (judged.Standing != Standing.Revoked && _licence.Standing == Standing.Revoked)
+                        LogLicenceReinstated(name);
+                    ApplyLicence(judged);
+                });
             }
 
-            // The day is marked after an answer that did not verify as well, so a bad answer is
+            // The day is marked after an answer that was not a list as well, so a bad answer is
             // not asked for again until the interval has passed. Only the exceptions below leave
             // the day unmarked.
-            _memory.SetText(RevokedCheckedKey, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+            _memory.Do(store => store.SetSetting(RevokedCheckedKey, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or InvalidOperationException)
         {

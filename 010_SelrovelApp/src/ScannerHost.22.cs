@@ -249,7 +249,7 @@ private sealed partial class Lane : IScannerSink, IDisposable
             _recordings[_open] = info is null ? null : _host._recorder!.Start(info);
             // a digital call keeps its raw audio and its IQ beside the recording,
             // each only when it was asked for
-            var digital = info is not null && vfo.Modulation == Modulation.Fm && _scanner is { Digital: true };
+            var digital = info is not null && vfo.Modulation == Modulation.Nfm && _scanner is { Digital: true };
             _rawRecordings[_open] = digital && _scanner!.RawAudio
                 ? _host._recorder!.StartRaw(info!, RecordingKind.RawAudio) : null;
             _iqRecordings[_open] = digital && _scanner!.RawIq

@@ -31,11 +31,11 @@ internal static class VoiceSegments
         // A lower-sideband channel needs a full width above the segment's bottom, so the start is
         // rounded up to whole kilohertz. For example, 1 840 000 + 2 700 = 1 842 700 becomes 1 843
         // 000. The top is kept as is.
-        long first = mode == Modulation.LowerSideband ? WholeKilohertzUp(fromHz + WidthHz) : fromHz;
+        long first = mode == Modulation.Lsb ? WholeKilohertzUp(fromHz + WidthHz) : fromHz;
         // An upper-sideband segment keeps its bottom unrounded, so 432 101 000 yields 432 101 000,
         // 432 102 000 and so on. Its end is the top minus a width, rounded down: 5 366 000 − 2 700
         // gives 5 363 000.
-        long last = mode == Modulation.LowerSideband ? toHz : WholeKilohertzDown(toHz - WidthHz);
+        long last = mode == Modulation.Lsb ? toHz : WholeKilohertzDown(toHz - WidthHz);
         // Integer division drops any partial step at the end, and the +1 includes both ends. So 1
         // 843 000–2 000 000 gives 158 channels, and 5 354 000–5 363 000 gives 10.
         return Enumerable.Range(0, (int)((last - first) / StepHz) + 1)
@@ -65,19 +65,19 @@ internal static class VoiceSegments
     /// </summary>
     public static IReadOnlyList<(string Band, long FromHz, long ToHz, Modulation Mode)> Region1 { get; } =
     [
-        ("160 m SSB", 1_840_000, 2_000_000, Modulation.LowerSideband),
-        ("80 m SSB", 3_600_000, 3_800_000, Modulation.LowerSideband),
-        ("60 m SSB", 5_354_000, 5_366_000, Modulation.UpperSideband),
-        ("40 m SSB", 7_050_000, 7_200_000, Modulation.LowerSideband),
-        ("20 m SSB", 14_112_000, 14_350_000, Modulation.UpperSideband),
-        ("17 m SSB", 18_120_000, 18_168_000, Modulation.UpperSideband),
-        ("15 m SSB", 21_151_000, 21_450_000, Modulation.UpperSideband),
-        ("12 m SSB", 24_940_000, 24_990_000, Modulation.UpperSideband),
-        ("10 m SSB", 28_320_000, 29_100_000, Modulation.UpperSideband),
-        ("6 m SSB", 50_100_000, 50_300_000, Modulation.UpperSideband),
-        ("4 m SSB", 70_100_000, 70_250_000, Modulation.UpperSideband),
-        ("2 m SSB", 144_150_000, 144_400_000, Modulation.UpperSideband),
-        ("70 cm SSB", 432_101_000, 432_400_000, Modulation.UpperSideband),
+        ("160 m SSB", 1_840_000, 2_000_000, Modulation.Lsb),
+        ("80 m SSB", 3_600_000, 3_800_000, Modulation.Lsb),
+        ("60 m SSB", 5_354_000, 5_366_000, Modulation.Usb),
+        ("40 m SSB", 7_050_000, 7_200_000, Modulation.Lsb),
+        ("20 m SSB", 14_112_000, 14_350_000, Modulation.Usb),
+        ("17 m SSB", 18_120_000, 18_168_000, Modulation.Usb),
+        ("15 m SSB", 21_151_000, 21_450_000, Modulation.Usb),
+        ("12 m SSB", 24_940_000, 24_990_000, Modulation.Usb),
+        ("10 m SSB", 28_320_000, 29_100_000, Modulation.Usb),
+        ("6 m SSB", 50_100_000, 50_300_000, Modulation.Usb),
+        ("4 m SSB", 70_100_000, 70_250_000, Modulation.Usb),
+        ("2 m SSB", 144_150_000, 144_400_000, Modulation.Usb),
+        ("70 cm SSB", 432_101_000, 432_400_000, Modulation.Usb),
     ];
 
     /// <summary>
@@ -87,17 +87,17 @@ internal static class VoiceSegments
     /// </summary>
     public static IReadOnlyList<(string Band, long FromHz, long ToHz, Modulation Mode)> Region2 { get; } =
     [
-        ("160 m SSB", 1_843_000, 2_000_000, Modulation.LowerSideband),
-        ("80 m SSB", 3_600_000, 4_000_000, Modulation.LowerSideband),
-        ("40 m SSB", 7_125_000, 7_300_000, Modulation.LowerSideband),
-        ("20 m SSB", 14_150_000, 14_350_000, Modulation.UpperSideband),
-        ("17 m SSB", 18_110_000, 18_168_000, Modulation.UpperSideband),
-        ("15 m SSB", 21_200_000, 21_450_000, Modulation.UpperSideband),
-        ("12 m SSB", 24_930_000, 24_990_000, Modulation.UpperSideband),
-        ("10 m SSB", 28_300_000, 29_300_000, Modulation.UpperSideband),
-        ("6 m SSB", 50_100_000, 50_300_000, Modulation.UpperSideband),
-        ("2 m SSB", 144_101_000, 144_275_000, Modulation.UpperSideband),
-        ("70 cm SSB", 432_101_000, 432_300_000, Modulation.UpperSideband),
+        ("160 m SSB", 1_843_000, 2_000_000, Modulation.Lsb),
+        ("80 m SSB", 3_600_000, 4_000_000, Modulation.Lsb),
+        ("40 m SSB", 7_125_000, 7_300_000, Modulation.Lsb),
+        ("20 m SSB", 14_150_000, 14_350_000, Modulation.Usb),
+        ("17 m SSB", 18_110_000, 18_168_000, Modulation.Usb),
+        ("15 m SSB", 21_200_000, 21_450_000, Modulation.Usb),
+        ("12 m SSB", 24_930_000, 24_990_000, Modulation.Usb),
+        ("10 m SSB", 28_300_000, 29_300_000, Modulation.Usb),
+        ("6 m SSB", 50_100_000, 50_300_000, Modulation.Usb),
+        ("2 m SSB", 144_101_000, 144_275_000, Modulation.Usb),
+        ("70 cm SSB", 432_101_000, 432_300_000, Modulation.Usb),
     ];
 
     /// <summary>
@@ -106,17 +106,17 @@ internal static class VoiceSegments
     /// </summary>
     public static IReadOnlyList<(string Band, long FromHz, long ToHz, Modulation Mode)> Region3 { get; } =
     [
-        ("160 m SSB", 1_840_000, 2_000_000, Modulation.LowerSideband),
-        ("80 m SSB", 3_600_000, 3_900_000, Modulation.LowerSideband),
-        ("40 m SSB", 7_040_000, 7_300_000, Modulation.LowerSideband),
-        ("20 m SSB", 14_112_000, 14_350_000, Modulation.UpperSideband),
-        ("17 m SSB", 18_111_000, 18_168_000, Modulation.UpperSideband),
-        ("15 m SSB", 21_151_000, 21_450_000, Modulation.UpperSideband),
-        ("12 m SSB", 24_931_000, 24_990_000, Modulation.UpperSideband),
-        ("10 m SSB", 28_300_000, 29_100_000, Modulation.UpperSideband),
-        ("6 m SSB", 50_100_000, 50_300_000, Modulation.UpperSideband),
-        ("2 m SSB", 144_101_000, 144_400_000, Modulation.UpperSideband),
-        ("70 cm SSB", 432_101_000, 432_400_000, Modulation.UpperSideband),
+        ("160 m SSB", 1_840_000, 2_000_000, Modulation.Lsb),
+        ("80 m SSB", 3_600_000, 3_900_000, Modulation.Lsb),
+        ("40 m SSB", 7_040_000, 7_300_000, Modulation.Lsb),
+        ("20 m SSB", 14_112_000, 14_350_000, Modulation.Usb),
+        ("17 m SSB", 18_111_000, 18_168_000, Modulation.Usb),
+        ("15 m SSB", 21_151_000, 21_450_000, Modulation.Usb),
+        ("12 m SSB", 24_931_000, 24_990_000, Modulation.Usb),
+        ("10 m SSB", 28_300_000, 29_100_000, Modulation.Usb),
+        ("6 m SSB", 50_100_000, 50_300_000, Modulation.Usb),
+        ("2 m SSB", 144_101_000, 144_400_000, Modulation.Usb),
+        ("70 cm SSB", 432_101_000, 432_400_000, Modulation.Usb),
     ];
 
     /// <summary>
@@ -126,16 +126,16 @@ internal static class VoiceSegments
     /// </summary>
     public static IReadOnlyList<(string Band, long FromHz, long ToHz, Modulation Mode)> Everywhere { get; } =
     [
-        ("160 m SSB", 1_843_000, 2_000_000, Modulation.LowerSideband),
-        ("80 m SSB", 3_600_000, 3_800_000, Modulation.LowerSideband),
-        ("40 m SSB", 7_125_000, 7_200_000, Modulation.LowerSideband),
-        ("20 m SSB", 14_150_000, 14_350_000, Modulation.UpperSideband),
-        ("17 m SSB", 18_120_000, 18_168_000, Modulation.UpperSideband),
-        ("15 m SSB", 21_200_000, 21_450_000, Modulation.UpperSideband),
-        ("12 m SSB", 24_940_000, 24_990_000, Modulation.UpperSideband),
-        ("10 m SSB", 28_320_000, 29_100_000, Modulation.UpperSideband),
-        ("6 m SSB", 50_100_000, 50_300_000, Modulation.UpperSideband),
-        ("2 m SSB", 144_150_000, 144_275_000, Modulation.UpperSideband),
-        ("70 cm SSB", 432_101_000, 432_300_000, Modulation.UpperSideband),
+        ("160 m SSB", 1_843_000, 2_000_000, Modulation.Lsb),
+        ("80 m SSB", 3_600_000, 3_800_000, Modulation.Lsb),
+        ("40 m SSB", 7_125_000, 7_200_000, Modulation.Lsb),
+        ("20 m SSB", 14_150_000, 14_350_000, Modulation.Usb),
+        ("17 m SSB", 18_120_000, 18_168_000, Modulation.Usb),
+        ("15 m SSB", 21_200_000, 21_450_000, Modulation.Usb),
+        ("12 m SSB", 24_940_000, 24_990_000, Modulation.Usb),
+        ("10 m SSB", 28_320_000, 29_100_000, Modulation.Usb),
+        ("6 m SSB", 50_100_000, 50_300_000, Modulation.Usb),
+        ("2 m SSB", 144_150_000, 144_275_000, Modulation.Usb),
+        ("70 cm SSB", 432_101_000, 432_300_000, Modulation.Usb),
     ];
 }

@@ -86,7 +86,11 @@ public sealed partial class ScannerHost : IScannerControl
         }
 
         return parts
-            .Select((part, index) => new SaidPart(part.Start, part.End, part.Text, pending?.Invoke(index) ?? false))
+            .Select((part, index) => new SaidPart(
+                part.Kind == ActivityPartKind.Morse ? SaidPartKind.Morse : SaidPartKind.Speech, part.Start, part.Text ?? string.Empty,
+                pending?.Invoke(index) == true ? SaidText.Pending
+                    : part.Text is null ? SaidText.NotWritten
+                    : string.IsNullOrWhiteSpace(part.Text) ? SaidText.Inaudible : SaidText.Written))
             .ToArray();
     }
 

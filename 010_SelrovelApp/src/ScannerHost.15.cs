@@ -13,7 +13,6 @@ using Selrovel.Devices;
 using Selrovel.Audio;
 using Selrovel.Data;
 using Selrovel.Dsp;
-using Selrovel.Dsp.Bookmarks;
 using Selrovel.Dsp.Digital;
 using Selrovel.Dsp.Digital.Dmr;
 using Selrovel.Dsp.Digital.Dpmr;

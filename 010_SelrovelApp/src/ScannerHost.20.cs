@@ -11,7 +11,6 @@ using Selrovel.Ui.Frames;
 using Selrovel.Ui.State;
 using Selrovel.Voice;
 using Microsoft.Extensions.Hosting;
-using Channel = Selrovel.Engine.Channel;
 
 namespace Selrovel.App;
 

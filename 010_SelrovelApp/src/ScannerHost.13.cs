@@ -285,9 +285,9 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
    {
       "nothingSaid" => SetAsideReason.NothingSaid,
       "nothingSent" => SetAsideReason.NothingSent,
-      "keepsOpening" => SetAsideReason.CameUnasked,
-      "comb" => SetAsideReason.PartOfAComb,
-      _ => SetAsideReason.Unstated
+      "keepsOpening" => SetAsideReason.KeepsOpening,
+      "comb" => SetAsideReason.Comb,
+      _ => SetAsideReason.SteadyCarrier
    };
 
    /// <summary>Records a refused signal and tells every other lane of
@@ -329,7 +329,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
          {
             foreach (var (frequencyHz, strength) in swept)
             {
-               lane.SetAsideToo(frequencyHz, SetAsideReason.PartOfAComb, strength);
+               lane.SetAsideToo(frequencyHz, SetAsideReason.Comb, strength);
             }
          }
       }

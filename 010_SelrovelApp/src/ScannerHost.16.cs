@@ -309,7 +309,7 @@ public sealed partial class ScannerHost : IScannerControl
             for (var index = 0; index < count; index++)
             {
                 shares[index] = new AudioShare(port + index,
-                    sampleRate: 48_000, volume: 1.0, channels: 1, maxLatencyMs: 8192);
+                    sampleRate: 48_000, queueSeconds: 8.192, channels: 1);
             }
         }
         catch (IOException)

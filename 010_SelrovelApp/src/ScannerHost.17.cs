@@ -140,7 +140,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // and its outcome is brought back through Conduct before any state is touched.
             Task.Run(async () =>
             {
-                await _options.ReportSender!.SendAsync(subject, attachment, current.FileName, address, CancellationToken.None);
+                await _options.ReportSender!.SendAsync(subject, attachment, Path.GetFileName(current.Path), address, CancellationToken.None);
                 Conduct(() =>
                 {
                     // The buyer may have dismissed the page before the mail went
@@ -188,7 +188,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 return;
             }
 
-            _report = _report with { Status = ReportStatus.Failed, SendFailure = problem, ServerResponse = serverSaid };
+            _report = _report with { Status = ReportStatus.Failed, Problem = problem, ServerSaid = serverSaid };
             PublishState();
         });
     }
@@ -231,7 +231,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     private void OfferSavedReport() =>
         _report = (_savedReport = _options.Reports?.Unseen()) is { } earlier
                       ? new ReportView(earlier.Kind, earlier.Id, earlier.Path, earlier.Text,
-                          ReportStatus.NotSent, HasReportSender: _options.ReportSender is not null)
+                          ReportStatus.NotSent, CanSend: _options.ReportSender is not null)
                       : null;
 
     /// <summary>
@@ -321,7 +321,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             _savedReport?.Path ?? string.Empty,
             text,
             ReportStatus.NotSent,
-            HasReportSender: _options.ReportSender is not null) { ReceiverIndex = receiver };
+            CanSend: _options.ReportSender is not null) { ReceiverIndex = receiver };
 
         PublishState();
     }

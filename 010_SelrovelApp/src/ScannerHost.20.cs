@@ -212,7 +212,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // Only a numeric setting with the id "gain" gets overload protection. Without one,
             // `_gain` and `_protection` stay null and the gain paths are not used.
             _gain = receiver.Capabilities.Settings.FirstOrDefault(setting =>
-                setting is not null && setting.Id == "gain" && setting.Kind == ReceiverSettingKind.Numeric);
+                setting is not null && setting.Id == "gain" && setting.Kind != ReceiverSettingKind.Switch);
             if (_gain is not null)
             {
                 // The protection works in dB. On a stage-table receiver it is given the dB steps,

@@ -292,11 +292,11 @@ private sealed partial class Lane : IScannerSink, IDisposable
         var dropped = slot >= 0 && LostSince(slot);
         // A call ended by timeout carries no Morse; with those and idle-only calls, all three
         // takes are discarded and nothing is noted as heard.
-        var morseParts = reason == ReleaseReason.Timeout ? Array.Empty<MorseSpan>() : vfo.MorseParts;
+        var morseParts = reason == ReleaseReason.AutoSkipped ? Array.Empty<MorseSpan>() : vfo.MorseParts;
         var morseStretches = (List<SpeechStretch>?)null;
         if (slot >= 0)
         {
-            var keep = reason != ReleaseReason.Timeout && !vfo.HeardOnlyIdle;
+            var keep = reason != ReleaseReason.AutoSkipped && !vfo.HeardOnlyIdle;
             _recordings[slot]?.Owner.Stop(_recordings[slot]!, !keep);
             _rawRecordings[slot]?.Owner.Stop(_rawRecordings[slot]!, !keep);
             _iqRecordings[slot]?.Owner.Stop(_iqRecordings[slot]!, !keep);
@@ -337,7 +337,7 @@ private sealed partial class Lane : IScannerSink, IDisposable
             _speechCount[_open] = 0;
         }
         _mixerSink.OnReleased(vfo, reason, signalTime);
-        if (reason != ReleaseReason.Timeout && !vfo.HeardOnlyIdle)
+        if (reason != ReleaseReason.AutoSkipped && !vfo.HeardOnlyIdle)
             _host.NoteHeard(vfo, Index, signalTime - vfo.ActivatedAt, stored, heardSpeech, storedAt,
                 morseParts, morseStretches, dropped);
         Report(true);

@@ -181,7 +181,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // At most 20,000 entries are read. On a busier window, some names and tones may be
             // missing from the listing.
             foreach (var entry in _memory.GetActivity(limit: 20_000,
-                         from, from.AddDays(3), heardOnly: false))
+                         from, from.AddDays(3), talkOnly: false))
             {
                 var path = entry.RecordingPath;
                 if (path is not null)

@@ -65,6 +65,19 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         });
     }
 
+    /// <summary>
+    /// Names a channel, keeping what else is known of it: its saved details, else those of the
+    /// band or range channel at that frequency.
+    /// </summary>
+    public void SaveChannel(long frequencyHz, string name) => Conduct(() =>
+    {
+        _saved.TryGetValue(frequencyHz, out StoredChannel? known);
+        if (known is null && !_bandChannels.TryGetValue(frequencyHz, out _)) return;
+        ScanChannel? band = known is null ? _bandChannels[frequencyHz] : null;
+        SaveChannelDetails(new SavedChannelView(frequencyHz, name, known?.BandwidthHz ?? band!.BandwidthHz,
+            ModulationName(known?.Modulation ?? band!.Modulation), known?.Tags ?? []));
+    });
+
     public void SaveChannelDetails(SavedChannelView channel)
     {
         Conduct(() =>

@@ -31,7 +31,7 @@ internal static class ChannelListExport
     public static Task HandleTemplateAsync(HttpContext context) =>
         SendAsync(context, Selrovel.Data.ChannelListCsv.Template(), "selrovel-channels-template.csv");
 
-    private static async Task SendAsync(HttpContext context, string csv, string fileName)
+    internal static async Task SendAsync(HttpContext context, string csv, string fileName)
     {
         context.Response.ContentType = "text/csv; charset=utf-8";
         context.Response.Headers.ContentDisposition =

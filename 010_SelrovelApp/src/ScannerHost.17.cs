@@ -95,7 +95,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 return;
             }
 
-            _options.Reports?.Save(current.Kind, current.Id);
+            _options.Reports?.MarkSent(current.Id);
 
             // Words that trim to nothing send the saved text alone. Otherwise the trimmed words
             // come first, then a 72-dash rule, then the report, so the reader meets the buyer's

@@ -1,0 +1,45 @@
+using System.Text;
+using Whisper.net;
+
+namespace Selrovel.Transcription;
+
+/// <summary>The speech recogniser: a Whisper model in ggml form, run by Whisper.net on this computer.</summary>
+public sealed class WhisperTranscriber : ITranscriber, IDisposable
+{
+    private readonly WhisperFactory _factory;
+    // One processor per language, built the first time the language is asked for.
+    private readonly Dictionary<string, WhisperProcessor> _processors = new(StringComparer.Ordinal);
+
+    /// <param name="modelPath">The model file.</param>
+    /// <exception cref="TranscriptionUnavailableException">The model or the native runtime does not load.</exception>
+    public WhisperTranscriber(string modelPath)
+    {
+        try
+        {
+            _factory = WhisperFactory.FromPath(modelPath);
+        }
+        catch (Exception e)
+        {
+            throw new TranscriptionUnavailableException($"The speech model {modelPath} cannot be loaded: {e.Message}", e);
+        }
+    }
+
+    public string Transcribe(ReadOnlySpan<float> audio16kHz, string language)
+    {
+        var code = string.IsNullOrEmpty(language) ? "auto" : language;
+        if (!_processors.TryGetValue(code, out var processor))
+            _processors[code] = processor = _factory.CreateBuilder().WithLanguage(code).Build();
+        var words = new StringBuilder();
+        foreach (var segment in processor.Process(audio16kHz))
+            words.Append(segment.Text);
+        return words.ToString().Trim();
+    }
+
+    public void Dispose()
+    {
+        foreach (var processor in _processors.Values)
+            processor.Dispose();
+        _processors.Clear();
+        _factory.Dispose();
+    }
+}

@@ -95,7 +95,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 return;
             }
 
-            _options.Reports?.Save(current.Kind, current.Id);
+            _options.Reports?.MarkSent(current.Id);
 
             // Words that trim to nothing send the saved text alone. Otherwise the trimmed words
             // come first, then a 72-dash rule, then the report, so the reader meets the buyer's
@@ -134,13 +134,13 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // folder: a timestamp alone can name two of them.
             string id = ProblemReport.IdOf(attachment) ?? current.Id;
             string subject =
-                $"SelrovelSDR {(current.Kind == ProblemReportKind.ReceiverStopped ? "receiver problem" : "error")} {id} — buyer's version {AppVersion.Text.TrimStart('v')}";
+                $"SelrovelSDR {(current.Kind == ProblemReportKind.ReceiverStopped ? "receiver problem" : "error")} {id} — buyer's version {AppVersion.TrimStart('v')}";
 
             // The mail goes out on the thread pool so the main thread is not held for the network,
             // and its outcome is brought back through Conduct before any state is touched.
             Task.Run(async () =>
             {
-                await _options.ReportSender!.SendAsync(subject, attachment, current.FileName, address, CancellationToken.None);
+                await _options.ReportSender!.SendAsync(subject, attachment, Path.GetFileName(current.Path), address, CancellationToken.None);
                 Conduct(() =>
                 {
                     // The buyer may have dismissed the page before the mail went
@@ -188,7 +188,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 return;
             }
 
-            _report = _report with { Status = ReportStatus.Failed, SendFailure = problem, ServerResponse = serverSaid };
+            _report = _report with { Status = ReportStatus.Failed, Problem = problem, ServerSaid = serverSaid };
             PublishState();
         });
     }
@@ -231,7 +231,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     private void OfferSavedReport() =>
         _report = (_savedReport = _options.Reports?.Unseen()) is { } earlier
                       ? new ReportView(earlier.Kind, earlier.Id, earlier.Path, earlier.Text,
-                          ReportStatus.NotSent, HasReportSender: _options.ReportSender is not null)
+                          ReportStatus.NotSent, CanSend: _options.ReportSender is not null)
                       : null;
 
     /// <summary>
@@ -282,7 +282,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         ProblemReportInput report = new(kind, _time.GetLocalNow(), AppVersion)
         {
             Edition = _licence.Edition.ToString(),
-            Licence = _licence.Standing switch { Standing.None => "none", Standing.Valid => "valid", var other => other.ToString().ToLowerInvariant() },
+            Licence = _licence.Standing switch { Standing.Lite => "none", Standing.Full => "valid", var other => other.ToString().ToLowerInvariant() },
             InWindow = _options.InWindow?.Invoke() ?? false,
             ProcessorName = ProcessorName.Read(),
             Error = error,
@@ -321,7 +321,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             _savedReport?.Path ?? string.Empty,
             text,
             ReportStatus.NotSent,
-            HasReportSender: _options.ReportSender is not null) { ReceiverIndex = receiver };
+            CanSend: _options.ReportSender is not null) { ReceiverIndex = receiver };
 
         PublishState();
     }
@@ -424,74 +424,42 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     {
         try
         {
-            using HttpClient client = new() { Timeout = TimeSpan.FromSeconds(30) };
+            HttpClient client = _options.RevocationConnection ?? SharedRevocationConnection.Value;
             using HttpResponseMessage response = await client.GetAsync(source);
             response.EnsureSuccessStatusCode();
-            string signed = await response.Content.ReadAsStringAsync();
-            // A list is taken only when it verifies against the application's key, so an answer
-            // that is not signed cannot revoke anything.
-            IReadOnlyList<string>? identifiers = RevokedLicences.Read(JWebToken.Verify(signed.Trim(), AppVersion.Key));
-            if (identifiers is null)
+            string text = await response.Content.ReadAsStringAsync();
+            if (!RevokedLicences.TryParse(text, out IReadOnlySet<string> hashes))
             {
-                // Whatever the response was, it was not a signed list this
-                // version recognises: the licence stands, and the day is still
-                // marked.
-                LogRevocationsUnreachable(source, "the answer was not a signed list this version recognises");
+                // Whatever the response was, it was not a list this version recognises: the
+                // licence stands, and the day is still marked.
+                LogRevocationsUnreachable(source, "the answer was not a list this version recognises");
             }
             else
             {
-                LogRevocationsFetched(identifiers.Count);
-                using (_loopsGate.EnterScope())
+                LogRevocationsFetched(hashes.Count);
+                // The list is kept, so the next start judges the licence against it too, and the
+                // licence is judged again on the conductor with what it says.
+                _memory.Do(store => store.SetSetting(RevokedListKey, text));
+                Conduct(() =>
                 {
-                    // The licence text went away while the fetch was running: the day is marked,
-                    // but nothing on the list is applied to a licence that is no longer there.
-                    if (_licenceText is null)
-                    {
-                        _revokedRead = true;
-                        _memory.SetText(RevokedCheckedKey, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-                        return;
-                    }
-
-                    // The kept-open list is read before and after the revocations are applied, so
-                    // a list that grew can set the nag flag without knowing which entries were
-                    // added.
-                    IReadOnlyList<string> closed = Policy.KeptOpen(_licence.Edition, _abandonedKeepOpen, true);
-                    LicenceResult result = _licence.Revocations(identifiers, Cycle.ReadOwn(_cycleSnapshot));
-                    // The cycle is saved straight after Revocations, inside the lock, so what is
-                    // remembered matches the licence state just computed.
-                    SaveCycle();
-
-                    IReadOnlyList<string> revoked = Policy.KeptOpen(_licence.Edition, _abandonedKeepOpen, true);
-                    if (closed.Count < revoked.Count)
-                    {
-                        _durationNagged = true;
-                    }
-
-                    if (result.Removed)
-                    {
-                        LogLicenceRevoked(_memory.GetLicenceLine("Name") ?? "The buyer's");
-                        // A revoked licence has no duration left to watch, so its timer is stopped
-                        // here instead of firing later against the free version.
-                        _durationTimer?.Dispose();
-                        _durationTimer = null;
-                        UnprotectFiles();
-                    }
-                    else
-                    {
-                        if (result.Reinstated)
-                        {
-                            LogLicenceReinstated(_memory.GetLicenceLine("Name") ?? "The buyer's");
-                        }
-
-                        ArmLimit();
-                    }
-                }
+                    _revoked = hashes;
+                    // The licence text went away while the fetch was running: nothing on the list
+                    // is applied to a licence that is no longer there.
+                    if (_licenceText is null) return;
+                    LicenceState judged = LicenceState.Judge(_licenceText, _options.LicenceKeys, AppVersion, _revoked);
+                    string name = judged.Licence?.Name ?? _licence.Licence?.Name ?? "The buyer's";
+                    if (judged.Standing == Standing.Revoked && _licence.Standing != Standing.Revoked)
+                        LogLicenceRevoked(name);
+                    else if (judged.Standing != Standing.Revoked && _licence.Standing == Standing.Revoked)
+                        LogLicenceReinstated(name);
+                    ApplyLicence(judged);
+                });
             }
 
-            // The day is marked after an answer that did not verify as well, so a bad answer is
+            // The day is marked after an answer that was not a list as well, so a bad answer is
             // not asked for again until the interval has passed. Only the exceptions below leave
             // the day unmarked.
-            _memory.SetText(RevokedCheckedKey, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+            _memory.Do(store => store.SetSetting(RevokedCheckedKey, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or InvalidOperationException)
         {
@@ -704,7 +672,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     {
         // Turning transcription off is always accepted once models exist; turning it on also needs
         // the feature allowed.
-        if (_models is not null && _transcriptionOn != on && (!on || Allows(Feature.Transcription)))
+        if (_models is not null && _transcriptionOn != on && (!on || Allows(Feature.SpeechToText)))
         {
             _transcriptionOn = on;
             _memory.Remember(TranscriptionOnKey, on ? 1 : 0);
@@ -866,7 +834,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         _transcriptionLeftOut = 0;
         // All four conditions have to hold for a worker to run. Any one that fails leaves
         // transcription idle, and the problem and the left-out count are cleared.
-        if (_transcriptionOn && Allows(Feature.Transcription) && _models is not null && _downloadedModels.Contains(_modelId))
+        if (_transcriptionOn && Allows(Feature.SpeechToText) && _models is not null && _downloadedModels.Contains(_modelId))
         {
             WhisperModel? model = _options.TranscriptionModels.FirstOrDefault(model => model.Id == _modelId);
             if (model is not null)
@@ -935,7 +903,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // ends, rather than when its words come back.
             lock (_stateGate)
             {
-                NoteConversationText(entry.EndedAt, entry.FrequencyHz, null, conversational: true, transcript: false);
+                NoteConversationText(entry.EndedAt, entry.FrequencyHz, null, pending: true, leftOut: false);
             }
 
             // An empty language is passed as null, which asks the model to detect the language.
@@ -967,7 +935,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         {
             lock (_stateGate)
             {
-                NoteConversationText(heard.At, heard.FrequencyHz, null, conversational: false, transcript: true);
+                NoteConversationText(heard.At, heard.FrequencyHz, null, pending: false, leftOut: true);
             }
         }
 
@@ -1010,7 +978,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 _recent[index] = _recent[index] with { Text = said };
             }
 
-            NoteConversationText(heard.At, heard.FrequencyHz, said, conversational: false, transcript: false);
+            NoteConversationText(heard.At, heard.FrequencyHz, said, pending: false, leftOut: false);
         }
 
         PublishState();

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using Selrovel.App;
 using Selrovel.App.Diagnostics;
+using Selrovel.App.Updates;
 using Selrovel.Devices.RtlSdr;
 using Selrovel.Devices.Usb;
 using Microsoft.Extensions.DependencyInjection;
@@ -34,6 +35,9 @@ var options = error is null
         ErrorsToday = log.ErrorsToday,
         OpenLink = Open,
         OpenFolder = Open,
+        // --updates-feed URL lists the releases, --reports-to URL takes problem reports; without them neither is offered.
+        Updates = Argument("--updates-feed") is { } feed ? new UpdateClient(new Uri(feed), Path.Combine(Path.GetDirectoryName(SelrovelHost.DatabasePath(data))!, "Updates")) : null,
+        ReportSender = Argument("--reports-to") is { } reportsTo ? new ReportSender(new Uri(reportsTo)) : null,
     }, args, out error)
     : null;
 if (options is null)
@@ -52,6 +56,9 @@ Console.WriteLine($"Selrovel is running at {url}");
 Open(url);
 await app.WaitForShutdownAsync();
 return 0;
+
+// The value given after the option name, or null.
+string? Argument(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
 
 // Hands a link or a folder to the desktop; a computer without a browser or file manager just has
 // the address printed above.

@@ -140,7 +140,17 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // and its outcome is brought back through Conduct before any state is touched.
             Task.Run(async () =>
             {
-                await _options.ReportSender!.SendAsync(subject, attachment, Path.GetFileName(current.Path), address, CancellationToken.None);
+                try
+                {
+                    await _options.ReportSender!.SendAsync(subject, attachment, Path.GetFileName(current.Path), address, CancellationToken.None);
+                }
+                catch (Exception ex)
+                {
+                    // A refusal (a failure with a status) carries the server's reason as its message.
+                    bool refused = ex is HttpRequestException { StatusCode: not null };
+                    SendFailed(refused ? "Report_Error_Refused" : "Report_Error_Unreachable", refused ? ex.Message : null);
+                    return;
+                }
                 Conduct(() =>
                 {
                     // The buyer may have dismissed the page before the mail went

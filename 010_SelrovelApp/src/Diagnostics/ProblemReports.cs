@@ -15,7 +15,7 @@ public interface IProblemReportSender
 /// </summary>
 public sealed class ProblemReports(string folder)
 {
-    private const string Fresh = ".txt", Seen = ".seen.txt";
+    private const string Prefix = "selrovel-report-", Fresh = ".txt", Seen = ".seen.txt";
 
     /// <summary>Saves a report's text as a new unseen report.</summary>
     /// <exception cref="IOException">The folder cannot be written.</exception>
@@ -23,13 +23,13 @@ public sealed class ProblemReports(string folder)
     {
         Directory.CreateDirectory(folder);
         var id = ProblemReport.IdOf(text) ?? ProblemReport.NewId();
-        var path = Path.Combine(folder, $"selrovel-report-{id}{Fresh}");
+        var path = Path.Combine(folder, Prefix + id + Fresh);
         File.WriteAllText(path, text);
         return new SavedReport(path, id, kind, text);
     }
 
     /// <summary>Marks the report <paramref name="id"/> seen, as one being sent.</summary>
-    public void MarkSent(string id) => MarkSeen(UnseenFiles().Where(file => Path.GetFileName(file).Contains(id, StringComparison.Ordinal)));
+    public void MarkSent(string id) => MarkSeen(UnseenFiles().Where(file => IdOf(file) == id));
 
     /// <summary>Marks every unseen report seen.</summary>
     public void Dismiss() => MarkSeen(UnseenFiles());
@@ -42,8 +42,7 @@ public sealed class ProblemReports(string folder)
             try
             {
                 var text = File.ReadAllText(file);
-                return new SavedReport(file, ProblemReport.IdOf(text) ?? Path.GetFileNameWithoutExtension(file),
-                    ProblemReport.KindOf(text), text);
+                return new SavedReport(file, IdOf(file), ProblemReport.KindOf(text), text);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
@@ -54,8 +53,11 @@ public sealed class ProblemReports(string folder)
     }
 
     private IEnumerable<string> UnseenFiles() => Directory.Exists(folder)
-        ? [.. Directory.EnumerateFiles(folder, "*" + Fresh).Where(file => !file.EndsWith(Seen, StringComparison.Ordinal))]
+        ? [.. Directory.EnumerateFiles(folder, Prefix + "*" + Fresh).Where(file => !file.EndsWith(Seen, StringComparison.Ordinal))]
         : [];
+
+    /// <summary>The id a report's file is named by.</summary>
+    private static string IdOf(string file) => Path.GetFileName(file)[Prefix.Length..^Fresh.Length];
 
     private static void MarkSeen(IEnumerable<string> files)
     {

@@ -9,6 +9,8 @@ public sealed class WhisperTranscriber : ITranscriber, IDisposable
     private readonly WhisperFactory _factory;
     // One processor per language, built the first time the language is asked for.
     private readonly Dictionary<string, WhisperProcessor> _processors = new(StringComparer.Ordinal);
+    // Where the processors put each segment's words while a stretch is processed; one stretch at a time.
+    private readonly StringBuilder _words = new();
 
     /// <param name="modelPath">The model file.</param>
     /// <exception cref="TranscriptionUnavailableException">The model or the native runtime does not load.</exception>
@@ -28,11 +30,11 @@ public sealed class WhisperTranscriber : ITranscriber, IDisposable
     {
         var code = string.IsNullOrEmpty(language) ? "auto" : language;
         if (!_processors.TryGetValue(code, out var processor))
-            _processors[code] = processor = _factory.CreateBuilder().WithLanguage(code).Build();
-        var words = new StringBuilder();
-        foreach (var segment in processor.Process(audio16kHz))
-            words.Append(segment.Text);
-        return words.ToString().Trim();
+            _processors[code] = processor = _factory.CreateBuilder().WithLanguage(code)
+                .WithSegmentEventHandler(segment => _words.Append(segment.Text)).Build();
+        _words.Clear();
+        processor.Process(audio16kHz);
+        return _words.ToString().Trim();
     }
 
     public void Dispose()

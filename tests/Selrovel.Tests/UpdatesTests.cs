@@ -2,14 +2,20 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Selrovel.App;
 using Selrovel.App.Diagnostics;
 using Selrovel.App.Updates;
+using Selrovel.Ui.State;
 
 namespace Selrovel.Tests;
 
 /// <summary>
-/// Updates and problem reports: the program's <see cref="UpdateClient"/> and <see cref="ReportSender"/>
-/// against the stand-in release feed and report receiver in stubs/, each run on loopback.
+/// Updates and problem reports: the scanner with the program's <see cref="UpdateClient"/> and
+/// <see cref="ReportSender"/>, against the stand-in release feed and report receiver in stubs/, each run
+/// on loopback. No licence key exists, so the scanner passes no date of cover: the client's rule for
+/// one is tested on its own.
 /// </summary>
 public sealed class UpdatesTests : IDisposable
 {
@@ -49,73 +55,128 @@ public sealed class UpdatesTests : IDisposable
     }
 
     [Fact]
-    public async Task TheChosenReleaseIsDownloadedAndStarted()
+    public async Task TheScannerFetchesTheNewestReleaseAndRestartsIntoIt()
     {
         Uri feed = StartFeed("selrovel-2026.5.0.sh", "selrovel-2026.8.0.sh");
-        UpdateClient updates = new(feed, Path.Join(_folder, "downloads"), "2026.5.0");
-        List<double> progress = [];
+        await using WebApplication app = await StartScanner(new() { Updates = Client(feed) });
 
-        Assert.Equal(("2026.8.0", (string?)null), await updates.CheckAsync(new DateOnly(2026, 8, 1), false, CancellationToken.None));
-        await updates.DownloadAsync(new Progress(progress), CancellationToken.None);
-        updates.ApplyAndRestart();
+        Scanner(app).CheckForUpdates();
+        UpdateView ready = await Until(app, now => now.Updates is { Status: UpdateStatus.Ready or UpdateStatus.Failed } view ? view : null);
+        Scanner(app).RestartToUpdate();
 
-        Assert.Equal(1.0, progress[^1]);
+        Assert.Equal(new UpdateView("2026.5.0", UpdateStatus.Ready, "2026.8.0", 1), ready);
         string downloaded = Path.Join(_folder, "downloads", "selrovel-2026.8.0.sh");
         Assert.Equal(File.ReadAllBytes(Path.Join(_folder, "releases", "selrovel-2026.8.0.sh")), File.ReadAllBytes(downloaded));
-        // The release, a script here, was started: it leaves a file beside itself.
+        // The release, a script here, was started (it leaves a file beside itself), and this program stops.
         Stopwatch clock = Stopwatch.StartNew();
         while (!File.Exists(downloaded + ".started") && clock.Elapsed < TimeSpan.FromSeconds(10))
             Thread.Sleep(20);
         Assert.Equal("2026.8.0", File.ReadAllText(downloaded + ".started").Trim());
+        Assert.True(app.Lifetime.ApplicationStopping.IsCancellationRequested);
+    }
+
+    [Theory]
+    // The feed lists only the running release.
+    [InlineData(true, UpdateStatus.UpToDate, null)]
+    // Nothing answers at the feed's address.
+    [InlineData(false, UpdateStatus.Failed, "Updates_Error_Unreachable")]
+    public async Task TheScannerSaysWhenThereIsNoUpdate(bool feedUp, UpdateStatus status, string? problem)
+    {
+        Uri feed = feedUp ? StartFeed("selrovel-2026.5.0.sh") : new Uri($"http://127.0.0.1:{ClosedPort()}/releases");
+        await using WebApplication app = await StartScanner(new() { Updates = Client(feed) });
+
+        Scanner(app).CheckForUpdates();
+
+        Assert.Equal(new UpdateView("2026.5.0", status, Problem: problem),
+            await Until(app, now => now.Updates is { Status: UpdateStatus.UpToDate or UpdateStatus.Failed } view ? view : null));
     }
 
     [Fact]
     public async Task ADownloadThatIsNotTheListedFileIsRefused()
     {
         Uri feed = StartFeed("selrovel-2026.8.0.sh");
-        UpdateClient updates = new(feed, Path.Join(_folder, "downloads"), "2026.5.0");
+        UpdateClient updates = Client(feed);
         await updates.CheckAsync(null, false, CancellationToken.None);
         // The release changes after the list was read, so its hash no longer matches.
         File.AppendAllText(Path.Join(_folder, "releases", "selrovel-2026.8.0.sh"), "echo changed\n");
 
-        await Assert.ThrowsAsync<InvalidDataException>(() => updates.DownloadAsync(new Progress([]), CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidDataException>(() => updates.DownloadAsync(new Progress<double>(), CancellationToken.None));
         Assert.False(File.Exists(Path.Join(_folder, "downloads", "selrovel-2026.8.0.sh")));
         Assert.Throws<InvalidOperationException>(updates.ApplyAndRestart);
-    }
-
-    [Fact]
-    public async Task ACheckWithTheFeedDownFails()
-    {
-        UpdateClient updates = new(new Uri($"http://127.0.0.1:{ClosedPort()}/releases"), Path.Join(_folder, "downloads"), "2026.5.0");
-
-        await Assert.ThrowsAsync<HttpRequestException>(() => updates.CheckAsync(null, false, CancellationToken.None));
     }
 
     [Fact]
     public async Task AReportArrivesWholeWithItsReplyAddress()
     {
         Uri receiver = StartReceiver();
-        string report = "Problem report 7QX2\r\nÄußerst wichtig: the receiver stopped.\n" + new string('x', 5000);
+        await using WebApplication app = await StartScanner(new() { ReportSender = new ReportSender(receiver) });
 
-        await new ReportSender(receiver).SendAsync("SelrovelSDR error 7QX2", report, "selrovel-report-7QX2.txt", "buyer@example.org", CancellationToken.None);
+        Scanner(app).StartReport();
+        ReportView offered = await Until(app, now => now.Report);
+        Scanner(app).SendReport("  It stopped at 14:02.  ", "buyer@example.org");
+        ReportView sent = await Until(app, now => now.Report is { Status: ReportStatus.Sent or ReportStatus.Failed } report ? report : null);
 
+        Assert.Equal(ReportStatus.Sent, sent.Status);
         string kept = Assert.Single(Directory.GetFiles(Path.Join(_folder, "reports")));
-        Assert.EndsWith("-selrovel-report-7QX2.txt", kept);
-        Assert.Equal($"Subject: SelrovelSDR error 7QX2\nReply-To: buyer@example.org\nFile: selrovel-report-7QX2.txt\n\n{report}",
-            File.ReadAllText(kept, Encoding.UTF8));
+        string[] parts = File.ReadAllText(kept, Encoding.UTF8).Split("\n\n", 2);
+        Assert.StartsWith($"Subject: SelrovelSDR error {offered.Id} ", parts[0]);
+        Assert.Contains("\nReply-To: buyer@example.org\n", parts[0]);
+        Assert.EndsWith($"\nFile: {Path.GetFileName(offered.Path)}", parts[0]);
+        Assert.StartsWith($"What the buyer wrote:{Environment.NewLine}{Environment.NewLine}It stopped at 14:02.{Environment.NewLine}", parts[1]);
+        Assert.EndsWith(offered.Text, parts[1]);
     }
 
     [Fact]
-    public async Task ARefusedReportFailsWithTheServersReason()
+    public async Task ARefusedReportIsLeftFailedAndSaved()
     {
         Uri receiver = StartReceiver("--limit", "100");
+        await using WebApplication app = await StartScanner(new() { ReportSender = new ReportSender(receiver) });
 
-        var refused = await Assert.ThrowsAsync<HttpRequestException>(() =>
-            new ReportSender(receiver).SendAsync("SelrovelSDR error", new string('x', 500), "report.txt", null, CancellationToken.None));
+        Scanner(app).StartReport();
+        ReportView offered = await Until(app, now => now.Report);
+        Scanner(app).SendReport("", null);
+        ReportView failed = await Until(app, now => now.Report is { Status: ReportStatus.Sent or ReportStatus.Failed } report ? report : null);
 
-        Assert.Equal(HttpStatusCode.RequestEntityTooLarge, refused.StatusCode);
-        Assert.Equal("Reports are taken up to 100 bytes; this one has 500.", refused.Message);
+        Assert.Equal((ReportStatus.Failed, "Report_Error_Refused"), (failed.Status, failed.Problem));
+        Assert.StartsWith("Reports are taken up to 100 bytes;", failed.ServerSaid);
         Assert.Empty(Directory.GetFiles(Path.Join(_folder, "reports")));
+        // The report is still on the disk, to send again or to send by hand.
+        Assert.Contains(Directory.GetFiles(Path.Join(_folder, "data", "Reports")), file => File.ReadAllText(file) == offered.Text);
+    }
+
+    /// <summary>The program's update client on a feed, as the release 2026.5.0 running.</summary>
+    private UpdateClient Client(Uri feed) => new(feed, Path.Join(_folder, "downloads"), "2026.5.0");
+
+    /// <summary>
+    /// The host as the program builds it, on port 0 over a data folder in the test's folder, with one
+    /// simulated receiver and the reports kept where the program keeps them; started.
+    /// </summary>
+    private async Task<WebApplication> StartScanner(ScannerHostOptions options)
+    {
+        string data = Path.Join(_folder, "data");
+        WebApplication app = SelrovelHost.Create([], scanner: options with
+        {
+            ReceiverCount = 1,
+            Reports = new ProblemReports(SelrovelHost.ReportsPath(data)),
+        }, databasePath: SelrovelHost.DatabasePath(data));
+        await app.StartAsync();
+        return app;
+    }
+
+    private static ScannerHost Scanner(WebApplication app) => app.Services.GetRequiredService<ScannerHost>();
+
+    /// <summary>Waits, up to ten seconds, for the scanner's state to hold something.</summary>
+    private static async Task<T> Until<T>(WebApplication app, Func<ScannerSnapshot, T?> what) where T : class
+    {
+        ScannerState state = app.Services.GetRequiredService<ScannerState>();
+        Stopwatch clock = Stopwatch.StartNew();
+        while (clock.Elapsed < TimeSpan.FromSeconds(10))
+        {
+            if (what(state.Current) is { } found)
+                return found;
+            await Task.Delay(20);
+        }
+        throw new TimeoutException("The scanner's state did not come to that.");
     }
 
     /// <summary>
@@ -162,11 +223,5 @@ public sealed class UpdatesTests : IDisposable
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
-    }
-
-    /// <summary>Keeps every progress report, on the thread that makes it.</summary>
-    private sealed class Progress(List<double> reports) : IProgress<double>
-    {
-        public void Report(double value) => reports.Add(value);
     }
 }

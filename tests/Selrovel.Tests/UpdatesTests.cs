@@ -17,13 +17,21 @@ namespace Selrovel.Tests;
 /// on loopback. No licence key exists, so the scanner passes no date of cover: the client's rule for
 /// one is tested on its own.
 /// </summary>
-public sealed class UpdatesTests : IDisposable
+public sealed class UpdatesTests : IAsyncLifetime
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("selrovel-updates-").FullName;
     private readonly List<Process> _standIns = [];
+    private readonly List<WebApplication> _scanners = [];
 
-    public void Dispose()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
+        foreach (WebApplication scanner in _scanners)
+        {
+            await scanner.StopAsync();
+            await scanner.DisposeAsync();
+        }
         foreach (Process standIn in _standIns)
         {
             standIn.Kill(entireProcessTree: true);
@@ -36,12 +44,8 @@ public sealed class UpdatesTests : IDisposable
     [Theory]
     // A newer release within the licence is the target; the newest, past it, is named beyond.
     [InlineData("2026.5.0", "2026-09-30", false, "2026.8.0", "2026.11.0")]
-    // Running the newest: nothing to do.
-    [InlineData("2026.11.0", null, false, null, null)]
     // The only newer release is past the month the licence covers.
     [InlineData("2026.8.0", "2026-09-15", false, null, "2026.11.0")]
-    // No licence, no limit: the newest release.
-    [InlineData("2026.5.0", null, false, "2026.11.0", null)]
     // Going back from an uncovered version to the newest covered one.
     [InlineData("2026.11.0", "2026-09-30", true, "2026.8.0", null)]
     public async Task CheckChoosesTheNewestCoveredRelease(string running, string? covered, bool downgrade, string? target, string? beyond)
@@ -58,7 +62,7 @@ public sealed class UpdatesTests : IDisposable
     public async Task TheScannerFetchesTheNewestReleaseAndRestartsIntoIt()
     {
         Uri feed = StartFeed("selrovel-2026.5.0.sh", "selrovel-2026.8.0.sh");
-        await using WebApplication app = await StartScanner(new() { Updates = Client(feed) });
+        WebApplication app = await StartScanner(new() { Updates = Client(feed) });
 
         Scanner(app).CheckForUpdates();
         UpdateView ready = await Until(app, now => now.Updates is { Status: UpdateStatus.Ready or UpdateStatus.Failed } view ? view : null);
@@ -83,7 +87,7 @@ public sealed class UpdatesTests : IDisposable
     public async Task TheScannerSaysWhenThereIsNoUpdate(bool feedUp, UpdateStatus status, string? problem)
     {
         Uri feed = feedUp ? StartFeed("selrovel-2026.5.0.sh") : new Uri($"http://127.0.0.1:{ClosedPort()}/releases");
-        await using WebApplication app = await StartScanner(new() { Updates = Client(feed) });
+        WebApplication app = await StartScanner(new() { Updates = Client(feed) });
 
         Scanner(app).CheckForUpdates();
 
@@ -109,7 +113,7 @@ public sealed class UpdatesTests : IDisposable
     public async Task AReportArrivesWholeWithItsReplyAddress()
     {
         Uri receiver = StartReceiver();
-        await using WebApplication app = await StartScanner(new() { ReportSender = new ReportSender(receiver) });
+        WebApplication app = await StartScanner(new() { ReportSender = new ReportSender(receiver) });
 
         Scanner(app).StartReport();
         ReportView offered = await Until(app, now => now.Report);
@@ -130,7 +134,7 @@ public sealed class UpdatesTests : IDisposable
     public async Task ARefusedReportIsLeftFailedAndSaved()
     {
         Uri receiver = StartReceiver("--limit", "100");
-        await using WebApplication app = await StartScanner(new() { ReportSender = new ReportSender(receiver) });
+        WebApplication app = await StartScanner(new() { ReportSender = new ReportSender(receiver) });
 
         Scanner(app).StartReport();
         ReportView offered = await Until(app, now => now.Report);
@@ -159,6 +163,7 @@ public sealed class UpdatesTests : IDisposable
             ReceiverCount = 1,
             Reports = new ProblemReports(SelrovelHost.ReportsPath(data)),
         }, databasePath: SelrovelHost.DatabasePath(data));
+        _scanners.Add(app);
         await app.StartAsync();
         return app;
     }

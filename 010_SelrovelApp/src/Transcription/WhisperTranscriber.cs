@@ -19,6 +19,9 @@ public sealed class WhisperTranscriber : ITranscriber, IDisposable
         try
         {
             _factory = WhisperFactory.FromPath(modelPath);
+            // The factory reads the model only when first asked for a processor: asked here, so a
+            // model that does not load says so now, not half-way through a transcription.
+            _processors["auto"] = Build("auto");
         }
         catch (Exception e)
         {
@@ -30,12 +33,14 @@ public sealed class WhisperTranscriber : ITranscriber, IDisposable
     {
         var code = string.IsNullOrEmpty(language) ? "auto" : language;
         if (!_processors.TryGetValue(code, out var processor))
-            _processors[code] = processor = _factory.CreateBuilder().WithLanguage(code)
-                .WithSegmentEventHandler(segment => _words.Append(segment.Text)).Build();
+            _processors[code] = processor = Build(code);
         _words.Clear();
         processor.Process(audio16kHz);
         return _words.ToString().Trim();
     }
+
+    private WhisperProcessor Build(string language) =>
+        _factory.CreateBuilder().WithLanguage(language).WithSegmentEventHandler(segment => _words.Append(segment.Text)).Build();
 
     public void Dispose()
     {

@@ -1,0 +1,241 @@
+using Selrovel.App;
+using Selrovel.App.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Selrovel.Licensing;
+using Selrovel.Data;
+using Selrovel.Engine;
+using Selrovel.Simulation;
+using Selrovel.Ui.Frames;
+using Selrovel.Ui.State;
+
+namespace Selrovel.Tests;
+
+/// <summary>ScannerHost through IScannerControl, on simulated receivers clocked by the test.</summary>
+public sealed class ScannerHostTests : IDisposable
+{
+    private const long Pmr1 = 446_006_250, Pmr2 = 446_018_750, Pmr3 = 446_031_250;
+    private readonly string _folder = Directory.CreateTempSubdirectory("selrovel-host-").FullName;
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+    }
+
+    private static ScannerHostOptions Options(params Emitter[] emitters) => new()
+    {
+        Scene = new RfScene(emitters, -90),
+        Channels = [new ScanChannel(Pmr1, 12_500, Modulation.Nfm, "PMR446"),
+                    new ScanChannel(Pmr2, 12_500, Modulation.Nfm, "PMR446"),
+                    new ScanChannel(Pmr3, 12_500, Modulation.Nfm, "PMR446")],
+        ReceiverCount = 1,
+        SampleRateHz = 250_000,
+        RealTime = false,
+        VoiceDetection = false,
+        OnWindows = false,
+        TranscriptionModels = [],
+        Audio = null!,
+    };
+
+    private static (ScannerHost Host, ScannerState State) Start(ScannerHostOptions options, ChannelStore? store = null)
+    {
+        var state = new ScannerState();
+        var host = new ScannerHost(options, state, new ScanFrameHub(), store);
+        host.Start();
+        host.RunFor(TimeSpan.FromSeconds(1));
+        return (host, state);
+    }
+
+    [Fact]
+    public void A_voice_opens_on_the_channel_that_transmits()
+    {
+        var (host, state) = Start(Options(new NfmEmitter(Pmr2, -30, 2_500, 1_000)));
+        using (host)
+        {
+            host.RunFor(TimeSpan.FromSeconds(2));
+            Assert.True(state.Current.IsScanning);
+            Assert.Contains(state.Current.Vfos, vfo => vfo.FrequencyHz == Pmr2);
+            Assert.DoesNotContain(state.Current.Vfos, vfo => vfo.FrequencyHz == Pmr1);
+        }
+    }
+
+    [Fact]
+    public void A_locked_channel_is_not_opened_a_muted_one_opens_muted_and_a_steady_carrier_is_set_aside_until_let_in()
+    {
+        var (host, state) = Start(Options(new NfmEmitter(Pmr1, -30, 2_500, 1_000),
+            new NfmEmitter(Pmr2, -30, 2_500, 1_000), new CarrierEmitter(Pmr3, -30)));
+        using (host)
+        {
+            host.SetLocked(Pmr1, true);
+            host.SetMuted(Pmr2, true);
+            host.RunFor(TimeSpan.FromSeconds(12));
+            Assert.Equal([Pmr1], state.Current.LockedFrequencies);
+            Assert.DoesNotContain(state.Current.Vfos, vfo => vfo.FrequencyHz == Pmr1);
+            Assert.Contains(state.Current.Vfos, vfo => vfo.FrequencyHz == Pmr2 && vfo.IsMuted);
+            Assert.Contains(state.Current.SetAside, aside => aside.FrequencyHz == Pmr3);
+
+            host.LetIn(Pmr3);
+            host.RunFor(TimeSpan.FromSeconds(0.5));
+            Assert.DoesNotContain(state.Current.SetAside, aside => aside.FrequencyHz == Pmr3);
+        }
+    }
+
+    [Fact]
+    public void A_named_channel_is_kept_in_the_store_and_read_back_after_a_restart()
+    {
+        var path = Path.Combine(_folder, "selrovel.db");
+        using (var store = ChannelStore.Open(path))
+        {
+            var (host, _) = Start(Options(), store);
+            using (host)
+            {
+                host.SaveChannel(Pmr2, "Base camp");
+                host.RunFor(TimeSpan.FromSeconds(0.2));
+            }
+        }
+
+        using (var store = ChannelStore.Open(path))
+        {
+            var (host, state) = Start(Options(), store);
+            using (host)
+            {
+                var saved = Assert.Single(state.Current.SavedChannels);
+                Assert.Equal((Pmr2, "Base camp", 12_500, "NFM"), (saved.FrequencyHz, saved.Name, saved.BandwidthHz, saved.Modulation));
+                Assert.True(saved.IsScanned);
+            }
+        }
+    }
+
+    [Fact]
+    public void A_range_of_ones_own_is_scanned_and_an_exclusion_keeps_its_channels_out()
+    {
+        const long Own = 446_150_000;
+        var (host, state) = Start(Options(new NfmEmitter(Own, -30, 2_500, 1_000), new NfmEmitter(Pmr1, -30, 2_500, 1_000)));
+        using (host)
+        {
+            host.SaveRange("Mine", new RangeView(Own - 25_000, Own + 25_000, 12_500, 12_500, "NFM"));
+            host.AddExclusion(Pmr1 - 5_000, Pmr1 + 5_000);
+            host.RunFor(TimeSpan.FromSeconds(2));
+
+            var mine = Assert.Single(state.Current.Bands, band => band.Name == "Mine");
+            Assert.Equal((5, true), (mine.ChannelCount, mine.Range is not null));
+            Assert.Equal([new ExclusionView(Pmr1 - 5_000, Pmr1 + 5_000)], state.Current.Exclusions);
+            Assert.Equal(1, state.Current.Metrics.NotScannedCount);
+            Assert.Contains(state.Current.Vfos, vfo => vfo.FrequencyHz == Own);
+            Assert.DoesNotContain(state.Current.Vfos, vfo => vfo.FrequencyHz == Pmr1);
+        }
+    }
+
+    [Fact]
+    public void A_profile_saved_with_a_band_off_turns_it_off_again_when_applied()
+    {
+        var (host, state) = Start(Options(new NfmEmitter(Pmr2, -30, 2_500, 1_000)));
+        using (host)
+        {
+            host.SetBandEnabled("PMR446", false);
+            host.SaveProfile("Quiet");
+            host.SetBandEnabled("PMR446", true);
+            host.RunFor(TimeSpan.FromSeconds(1));
+            Assert.Contains(state.Current.Vfos, vfo => vfo.FrequencyHz == Pmr2);
+
+            host.ApplyProfile("Quiet");
+            host.RunFor(TimeSpan.FromSeconds(1));
+            Assert.False(Assert.Single(state.Current.Bands).IsEnabled);
+            Assert.Empty(state.Current.Vfos);
+        }
+    }
+
+    [Fact]
+    public void A_licence_text_that_does_not_verify_is_refused_and_the_edition_stays_lite()
+    {
+        var store = ChannelStore.OpenInMemory();
+        var (host, state) = Start(Options(), store);
+        using (host)
+        using (store)
+        {
+            host.EnterLicence("eyJhbGciOiJFUzI1NiJ9.eyJmb3JtYXQiOjEsImlkIjoiMSJ9.AAAA");
+            host.RunFor(TimeSpan.FromSeconds(0.1));
+            Assert.Equal(Licensing.Edition.Lite, host.Edition);
+            Assert.False(host.Allows(Licensing.Feature.SeveralReceivers));
+            Assert.Equal("Licence_Problem_Changed", state.Current.Licence.EntryProblem);
+            Assert.Null(store.GetSetting("licence"));
+        }
+    }
+
+    [Fact]
+    public void With_recording_set_up_a_transmission_is_recorded_into_the_folder()
+    {
+        var folder = Path.Combine(_folder, "recordings");
+        var (host, state) = Start(Options(new NfmEmitter(Pmr2, -30, 2_500, 1_000) { Schedule = [new(1, 3)] })
+            with { RecordingsFolder = folder });
+        using (host)
+        {
+            host.SetUpRecording(new RecordingSettingsView(folder, 100, true));
+            host.SetRecording(true);
+            host.RunFor(TimeSpan.FromSeconds(5));
+
+            Assert.True(state.Current.IsRecording);
+            Assert.Contains(state.Current.Recent, heard => heard.FrequencyHz == Pmr2 && heard.HasRecording);
+            Assert.NotEmpty(Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories));
+        }
+    }
+
+    [Fact]
+    public void A_problem_report_is_saved_and_offered_again_at_the_next_start_until_dismissed()
+    {
+        var options = Options() with { Reports = new ProblemReports(Path.Combine(_folder, "reports")) };
+        var (host, state) = Start(options);
+        ReportView report;
+        using (host)
+        {
+            host.StartReport();
+            host.RunFor(TimeSpan.FromSeconds(0.1));
+            report = state.Current.Report;
+            Assert.Equal(ProblemReportKind.Manual, report.Kind);
+            Assert.Equal(report.Text, File.ReadAllText(report.Path));
+        }
+
+        (host, state) = Start(options);
+        using (host)
+        {
+            Assert.Equal(report.Id, state.Current.Report?.Id);
+            host.DismissReport();
+            host.RunFor(TimeSpan.FromSeconds(0.1));
+            Assert.Null(state.Current.Report);
+        }
+
+        (host, state) = Start(options);
+        using (host) Assert.Null(state.Current.Report);
+    }
+
+    [Fact]
+    public async Task The_revocation_list_is_fetched_from_its_source_kept_and_the_day_marked()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        var list = RevokedLicences.Write([RevokedLicences.Hash("L-1")]);
+        var answered = Task.Run(async () =>
+        {
+            var context = await server.GetContextAsync();
+            await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(list));
+            context.Response.Close();
+        });
+
+        using var store = ChannelStore.OpenInMemory();
+        var options = Options() with { Licence = "not.a.licence", RevokedLicencesSource = $"http://127.0.0.1:{port}/revoked" };
+        using var host = new ScannerHost(options, new ScannerState(), new ScanFrameHub(), store);
+        await host.StartAsync(CancellationToken.None);
+        await answered.WaitAsync(TimeSpan.FromSeconds(10));
+        await host.RevocationCheck.WaitAsync(TimeSpan.FromSeconds(10));
+        await host.StopAsync(CancellationToken.None);
+
+        Assert.Equal(list, store.GetSetting("revokedLicences"));
+        Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM-dd"), store.GetSetting("revokedCheckedOn"));
+        Assert.Equal(Edition.Lite, host.Edition);
+    }
+}

@@ -45,19 +45,19 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     /// <summary>The recorders and their folders, the same whether this is the first start or a later one.</summary>
     private void OpenRecorders(string folder)
     {
-        _recorder = new TransmissionRecorder(folder, synchronous: true)
+        _recorder = new TransmissionRecorder(folder, runThread: _options.RealTime)
         {
             Limit = _recordingSetUp && _recordingSettings is { } settings ? LimitOf(settings) : null,
         };
         _recorder.Checked += OnRecordingsChecked;
         _recorder.Failed += OnRecordingFailed;
-        _iqRecorder = new IqRecorder(Path.Combine(folder, "IQ"), synchronous: true);
+        _iqRecorder = new IqRecorder(Path.Combine(folder, "IQ"), runThread: _options.RealTime);
         _iqRecorder.Failed += OnRecordingFailed;
     }
 
     private static FolderLimit? LimitOf(RecordingSettingsView settings) =>
         new((long)(settings.LimitMb * 1_000_000.0),
-            settings.DeleteOldest ? WhenFull.DeleteOldest : WhenFull.Stop);
+            settings.DeleteOldest ? WhenFull.DeleteOldest : WhenFull.StopRecording);
 
     /// <summary>What the housekeeping found, when the recordings have come close to their limit.</summary>
     private void OnRecordingsChecked(FolderCheck check)
@@ -181,7 +181,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // At most 20,000 entries are read. On a busier window, some names and tones may be
             // missing from the listing.
             foreach (var entry in _memory.GetActivity(limit: 20_000,
-                         from, from.AddDays(3), heardOnly: false))
+                         from, from.AddDays(3), talkOnly: false))
             {
                 var path = entry.RecordingPath;
                 if (path is not null)
@@ -451,17 +451,17 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // An index from the page that is out of range is ignored.
             if (receiverIndex < 0 || receiverIndex >= _lanes.Length) return;
             var lane = _lanes[receiverIndex];
-            var allowed = recording && Allows(Feature.IqRecording);
+            var allowed = recording && Allows(Feature.IqFiles);
             lane.Enqueue(() => lane.SetReceiverIqRecording(allowed, tuning, 0, long.MaxValue));
         });
 
     public void SetIqRecording(long frequencyHz, bool recording) =>
-        Conduct(() => ToEveryLane(lane => lane.SetIqRecording(frequencyHz, recording && Allows(Feature.IqRecording))));
+        Conduct(() => ToEveryLane(lane => lane.SetIqRecording(frequencyHz, recording && Allows(Feature.IqFiles))));
 
     /// <summary>Record a channel's own IQ stream, for the time asked, keeping it where it lives already.</summary>
     public void RecordIq(long frequencyHz, int seconds, int receiverIndex = -1) => Conduct(() =>
     {
-        if (!Allows(Feature.IqRecording) || _iqRecorder is null || _recordingSettings is null) return;
+        if (!Allows(Feature.IqFiles) || _iqRecorder is null || _recordingSettings is null) return;
         // The recording needs the scanner running.
         if (!_wantScanning) StartNow(); // the recording needs the scanner running
         if (receiverIndex < 0)
@@ -545,9 +545,9 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     /// Two spans overlap only if each starts before the other ends, so spans that only touch at an
     /// edge do not count as shared. For example, 100–200 and 200–300 are both free to record.
     /// </summary>
-    private bool RecordedByAnother(Lane lane, (long First, long Last) span) =>
+    private bool RecordedByAnother(Lane lane, (long Low, long High) span) =>
         _lanes.Any(other => other != lane && other.IqSpan is var theirs && theirs.HasValue
-                            && theirs.Value.First < span.Last && span.First < theirs.Value.Last);
+                            && theirs.Value.Low < span.High && span.Low < theirs.Value.High);
 
     private void IqEnded(Lane lane) => Conduct(() =>
     {

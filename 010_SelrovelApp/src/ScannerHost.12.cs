@@ -135,7 +135,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         bandViews.AddRange(unscheduled.Concat(stored.Where(channel => _saved[channel.FrequencyHz].Tags.Count > 0 && savedOn.Contains(channel.FrequencyHz)))
             .GroupBy(channel => channel.RangeName, StringComparer.Ordinal).Select(band => new BandView(band.Key ?? "",
                 band.DistinctBy(channel => channel.FrequencyHz).Count(),
-                !_bandsOff.Contains(band.Key ?? ""))
+                IsBandOn(band.Key ?? ""))
             {
                 LeftOutCount = leftOut.GetValueOrDefault(band.Key ?? ""),
                 ReceiverIndex = _bandReceiver.TryGetValue(band.Key ?? "", out var receiver) ? receiver : null,
@@ -158,7 +158,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // A saved station is scanned while it is switched on, by its tags or as untagged; a band or
         // range channel while its band is.
         IReadOnlyList<ScanChannel> scanned = [.. ordered.Where(channel => storedAt.Contains(channel.FrequencyHz)
-            ? savedOn.Contains(channel.FrequencyHz) : !_bandsOff.Contains(channel.RangeName))];
+            ? savedOn.Contains(channel.FrequencyHz) : IsBandOn(channel.RangeName))];
 
         // The names are rebuilt only when the channel list is a new instance, so a changed list
         // must come back as a new object to be noticed.

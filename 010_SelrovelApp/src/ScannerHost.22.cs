@@ -290,13 +290,13 @@ private sealed partial class Lane : IScannerSink, IDisposable
         // anything the receiver dropped from this call while it was heard means
         // the stored file does not carry the whole of it: say so, on the row
         var dropped = slot >= 0 && LostSince(slot);
-        // A call ended by timeout carries no Morse; with those and idle-only calls, all three
+        // A steady carrier, known not to be a call, carries no Morse; with those and idle-only calls, all three
         // takes are discarded and nothing is noted as heard.
-        var morseParts = reason == ReleaseReason.AutoSkipped ? Array.Empty<MorseSpan>() : vfo.MorseParts;
+        var morseParts = reason == ReleaseReason.SteadyCarrier ? Array.Empty<MorseSpan>() : vfo.MorseParts;
         var morseStretches = (List<SpeechStretch>?)null;
         if (slot >= 0)
         {
-            var keep = reason != ReleaseReason.AutoSkipped && !vfo.HeardOnlyIdle;
+            var keep = reason != ReleaseReason.SteadyCarrier && !vfo.HeardOnlyIdle;
             _recordings[slot]?.Owner.Stop(_recordings[slot]!, !keep);
             _rawRecordings[slot]?.Owner.Stop(_rawRecordings[slot]!, !keep);
             _iqRecordings[slot]?.Owner.Stop(_iqRecordings[slot]!, !keep);
@@ -337,7 +337,7 @@ private sealed partial class Lane : IScannerSink, IDisposable
             _speechCount[_open] = 0;
         }
         _mixerSink.OnReleased(vfo, reason, signalTime);
-        if (reason != ReleaseReason.AutoSkipped && !vfo.HeardOnlyIdle)
+        if (reason != ReleaseReason.SteadyCarrier && !vfo.HeardOnlyIdle)
             _host.NoteHeard(vfo, Index, signalTime - vfo.ActivatedAt, stored, heardSpeech, storedAt,
                 morseParts, morseStretches, dropped);
         Report(true);
@@ -528,6 +528,69 @@ private sealed partial class Lane : IScannerSink, IDisposable
 
     void IScannerSink.OnSpectrumMeasured(int screenIndex, ReadOnlySpan<float> snrDb)
         => _host._hub.PublishSpectrum(_firstScreen + screenIndex, snrDb);
+
+    void IScannerSink.OnScreenMeasured(int screenIndex, ReadOnlySpan<float> snrDb)
+    {
+        if (_scanner is not { } scanner || screenIndex >= _flags.Length) return;
+        // What is true of each channel, beside its level, for the chart: the flag board of the
+        // screen is filled in place and handed to the frame with the levels.
+        var flags = _flags[screenIndex];
+        var channels = _screens[screenIndex].Channels;
+        var named = screenIndex < _named.Length ? _named[screenIndex] : [];
+        var forNow = _host._lockedForNowSorted;
+        var open = _openFrequencies;
+        for (var i = 0; i < flags.Length; i++)
+        {
+            var hz = channels[i].FrequencyHz;
+            flags[i] = (scanner.IsLocked(hz)
+                    ? Array.BinarySearch(forNow, hz) >= 0 ? ChannelFlags.LockedUntilRestart : ChannelFlags.Locked
+                    : ChannelFlags.None)
+                | (i < named.Length && named[i] ? ChannelFlags.Named : ChannelFlags.None)
+                | (Array.IndexOf(open, hz) >= 0 ? ChannelFlags.Open : ChannelFlags.None)
+                | (scanner.IsMuted(hz) ? ChannelFlags.Muted : ChannelFlags.None)
+                | (scanner.IsAutoSkipped(hz) ? ChannelFlags.AutoSkipped : ChannelFlags.None)
+                | (scanner.IsSetAside(hz) ? ChannelFlags.SetAside : ChannelFlags.None);
+        }
+        _host._hub.Publish(_firstScreen + screenIndex, (float)scanner.SquelchDb, snrDb, flags,
+            staying: _heldScreen == screenIndex);
+        _host.NoteMeasured(_firstScreen + screenIndex, this);
+        Tick(SignalTime);
+    }
+
+    /// <summary>
+    /// What runs on the signal's clock as the screens are measured: each second the data rate
+    /// and the level shown; at the chart's pace how long a screen has been held, the open
+    /// channels' envelopes and, on the lane that keeps the tick, the sharing of the screens,
+    /// which of them nobody watches, and the waterfall's next row.
+    /// </summary>
+    private void Tick(TimeSpan now)
+    {
+        if (now - _lastRateTick >= TimeSpan.FromSeconds(1))
+        {
+            _lastRateTick = now;
+            MeasureDataRate(now);
+            _shownPeakDbfs = double.IsNegativeInfinity(_peakDbfs) ? null : Math.Round(_peakDbfs, 1);
+            _peakDbfs = double.NegativeInfinity;
+            Report(force: true);
+        }
+        var frame = TimeSpan.FromSeconds(1.0 / Math.Max(1, _host._chartFramesPerSecond));
+        if (now - _lastTick < frame) return;
+        var elapsed = _lastTick == TimeSpan.Zero ? TimeSpan.Zero : now - _lastTick;
+        _lastTick = now;
+        Volatile.Write(ref _heldForTicks, _heldScreen >= 0 ? _heldForTicks + elapsed.Ticks : 0);
+        // Once more after the last channel closed, so the page clears its envelopes.
+        if (_open > 0 || _envelopesShown)
+        {
+            _host._hub.PublishEnvelopes(Index, _envelopes, _open);
+            _envelopesShown = _open > 0;
+        }
+        if (!_host.KeepsTheTick(this)) return;
+        _host.Schedule();
+        _host.SayWhatIsWatched();
+        if (now - _lastRow < frame) return;
+        _lastRow = now;
+        _host._hub.PublishRow();
+    }
 
     private void MeasureDataRate(TimeSpan signalTime)
     {

@@ -37,25 +37,33 @@ public sealed class ScannerHostTests : IDisposable
         Audio = null!,
     };
 
-    private static (ScannerHost Host, ScannerState State) Start(ScannerHostOptions options, ChannelStore? store = null)
+    private static (ScannerHost Host, ScannerState State) Start(ScannerHostOptions options, ChannelStore? store = null,
+        ScanFrameHub? hub = null)
     {
         var state = new ScannerState();
-        var host = new ScannerHost(options, state, new ScanFrameHub(), store);
+        var host = new ScannerHost(options, state, hub ?? new ScanFrameHub(), store);
         host.Start();
         host.RunFor(TimeSpan.FromSeconds(1));
         return (host, state);
     }
 
     [Fact]
-    public void A_voice_opens_on_the_channel_that_transmits()
+    public void A_voice_opens_on_the_channel_that_transmits_and_the_chart_is_sent_its_frames()
     {
-        var (host, state) = Start(Options(new NfmEmitter(Pmr2, -30, 2_500, 1_000)));
+        var hub = new ScanFrameHub();
+        using var chart = hub.Subscribe();
+        var (host, state) = Start(Options(new NfmEmitter(Pmr2, -30, 2_500, 1_000)), hub: hub);
         using (host)
         {
             host.RunFor(TimeSpan.FromSeconds(2));
             Assert.True(state.Current.IsScanning);
             Assert.Contains(state.Current.Vfos, vfo => vfo.FrequencyHz == Pmr2);
             Assert.DoesNotContain(state.Current.Vfos, vfo => vfo.FrequencyHz == Pmr1);
+
+            var kinds = new HashSet<byte>();
+            Assert.True(chart.TryRead(out var layout) && layout.IsText);
+            while (chart.TryRead(out var message)) if (!message.IsText) kinds.Add(message.Payload.Span[0]);
+            Assert.Superset(new HashSet<byte> { ScanFrameEncoder.MeasurementType, ScanFrameEncoder.EnvelopeType }, kinds);
         }
     }
 

@@ -24,7 +24,7 @@ public static class DemoScene
     /// <summary>The scene: each transmission keyed for a few seconds in a cycle of its own.</summary>
     public static RfScene Scene { get; } = new(
     [
-        new NfmEmitter(156_800_000, -48, 2_500, 1_000) { Schedule = [new(1, 5)], RepeatSeconds = 20 },
+        new NfmEmitter(156_800_000, -48, 2_500, 1_000) { Schedule = [new(1, 8)], RepeatSeconds = 24 },
         new NfmEmitter(145_500_000, -52, 2_500, 1_200) { CtcssHz = 88.5, Schedule = [new(6, 12)], RepeatSeconds = 30 },
         new AmEmitter(122_000_000, -50, 0.8, 900) { Schedule = [new(3, 7)], RepeatSeconds = 25 },
         new CwEmitter(144_050_000, -55, "CQ CQ DE N0CALL K", 18) { PauseSeconds = 6 },

@@ -14,6 +14,10 @@ public sealed class FileLog(string folder, TimeProvider? time = null) : ILoggerP
     private readonly Lock _gate = new();
     private StreamWriter? _writer;
     private DateOnly _day;
+    // Today's errors, counted from the file once a day and then as they are written, since the
+    // page asks on every redraw.
+    private int _errors;
+    private DateOnly? _errorsDay;
 
     public ILogger CreateLogger(string categoryName) => new Writer(this, categoryName);
 
@@ -22,13 +26,8 @@ public sealed class FileLog(string folder, TimeProvider? time = null) : ILoggerP
     {
         using (_gate.EnterScope())
         {
-            _writer?.Flush();
-            var path = PathOf(Today);
-            if (!File.Exists(path))
-                return [];
-            using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
             var lines = new Queue<string>();
-            while (reader.ReadLine() is { } line)
+            foreach (var line in TodaysLines())
             {
                 lines.Enqueue(line);
                 if (lines.Count > count)
@@ -39,8 +38,14 @@ public sealed class FileLog(string folder, TimeProvider? time = null) : ILoggerP
     }
 
     /// <summary>How many errors today's log holds.</summary>
-    public int ErrorsToday() => LogLines(int.MaxValue).Count(line =>
-        line.Contains("[Error]", StringComparison.Ordinal) || line.Contains("[Critical]", StringComparison.Ordinal));
+    public int ErrorsToday()
+    {
+        using (_gate.EnterScope())
+        {
+            CountErrors();
+            return _errors;
+        }
+    }
 
     public void Dispose()
     {
@@ -55,6 +60,28 @@ public sealed class FileLog(string folder, TimeProvider? time = null) : ILoggerP
 
     private string PathOf(DateOnly day) =>
         Path.Combine(folder, $"selrovel-{day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}.log");
+
+    /// <summary>Today's lines as written so far; none when there is no file yet. Called with the gate taken.</summary>
+    private IEnumerable<string> TodaysLines()
+    {
+        _writer?.Flush();
+        var path = PathOf(Today);
+        if (!File.Exists(path))
+            yield break;
+        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        while (reader.ReadLine() is { } line)
+            yield return line;
+    }
+
+    /// <summary>Counts the errors in today's file when the day has not been counted yet. Called with the gate taken.</summary>
+    private void CountErrors()
+    {
+        if (_errorsDay == Today)
+            return;
+        _errorsDay = Today;
+        _errors = TodaysLines().Count(line =>
+            line.Contains("[Error]", StringComparison.Ordinal) || line.Contains("[Critical]", StringComparison.Ordinal));
+    }
 
     private void Write(LogLevel level, string category, string message, Exception? exception)
     {
@@ -75,7 +102,10 @@ public sealed class FileLog(string folder, TimeProvider? time = null) : ILoggerP
                     _writer = new StreamWriter(new FileStream(PathOf(_day), FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
                         { AutoFlush = true };
                 }
+                CountErrors();
                 _writer.WriteLine(text);
+                if (level >= LogLevel.Error)
+                    _errors++;
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Selrovel.App;
 using Selrovel.App.Diagnostics;
 using Selrovel.Data;
@@ -237,6 +238,34 @@ public sealed class AppTests
             Assert.Equal("not a report", reports.Unseen()?.Text);
             reports.Dismiss();
             Assert.Null(reports.Unseen());
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public void FileLogGivesTheDaysLastLinesAndCountsItsErrorsAcrossARestart()
+    {
+        var folder = Directory.CreateTempSubdirectory("selrovel-logs-").FullName;
+        try
+        {
+            using (var log = new FileLog(folder))
+            {
+                var logger = log.CreateLogger("Test");
+                logger.LogInformation("one");
+                logger.LogError(new InvalidOperationException("boom"), "two");
+                logger.LogWarning("three");
+                Assert.Equal(1, log.ErrorsToday());
+                var last = log.LogLines(2);
+                Assert.StartsWith("System.InvalidOperationException: boom", last[0]);
+                Assert.EndsWith(" [Warning] Test: three", last[1]);
+            }
+            using var again = new FileLog(folder);
+            Assert.Equal(1, again.ErrorsToday());
+            again.CreateLogger("Test").LogCritical("four");
+            Assert.Equal(2, again.ErrorsToday());
         }
         finally
         {

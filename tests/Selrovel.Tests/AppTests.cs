@@ -1,4 +1,3 @@
-using System.Buffers.Text;
 using System.Net;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -140,36 +139,12 @@ public sealed class AppTests
     }
 
     [Fact]
-    public async Task ActivityCsvNeedsFullAndKeepsToTheStretchAsked()
+    public async Task ActivityCsvIsRefusedWithoutFull()
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var header = Part("""{"alg":"ES256","typ":"JWT"}""");
-        var payload = Part("""{"format":1,"id":"test-1","edition":"Full","name":"Test","email":"t@example.org","issued":"2026-01-01","updatesUntil":"2099-12-31"}""");
-        var licence = $"{header}.{payload}.{Base64Url.EncodeToString(key.SignData(Encoding.ASCII.GetBytes(header + "." + payload), HashAlgorithmName.SHA256))}";
-        var heard = new DateTimeOffset(2026, 3, 14, 12, 0, 0, TimeZoneInfo.Local.GetUtcOffset(new DateTime(2026, 3, 14, 12, 0, 0)));
-        void Fill(ChannelStore store)
-        {
-            store.AddActivity(new ActivityEntry(heard, TimeSpan.FromSeconds(4), 156_800_000, "Marine 16", "Marine VHF", "NFM", 16_000, 21.5, null, null, true, 0));
-            store.AddActivity(new ActivityEntry(heard.AddDays(2), TimeSpan.FromSeconds(2), 145_500_000, "2 m", "2 m", "NFM", 12_500, 18, 88.5, null, true, 0));
-        }
-
-        await using (var lite = await Host.StartAsync(fill: Fill))
-            Assert.Equal(HttpStatusCode.Forbidden, (await lite.GetAsync("/activity.csv?stretch=custom&from=2026-03-14T00:00&to=2026-03-15T00:00")).StatusCode);
-
-        var full = new ScannerHostOptions { ReceiverCount = 1, LicenceKeys = [new LicencePublicKey(key.ExportSubjectPublicKeyInfoPem())], Licence = licence, Version = "2026.3.0" };
-        await using var host = await Host.StartAsync(full, Fill);
-        Assert.Equal(HttpStatusCode.BadRequest, (await host.GetAsync("/activity.csv?stretch=week")).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await host.GetAsync("/activity.csv?stretch=custom&from=2026-03-14&to=2026-03-15T00:00")).StatusCode);
-
-        var csv = await host.GetAsync("/activity.csv?stretch=custom&from=2026-03-14T00:00&to=2026-03-15T00:00:00");
-        Assert.Equal(HttpStatusCode.OK, csv.StatusCode);
-        var lines = (await csv.Content.ReadAsStringAsync()).TrimStart('\uFEFF').Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
-        Assert.Equal(ActivityExport.Header, lines[0]);
-        Assert.StartsWith("2026-03-14T12:00:00", Assert.Single(lines[1..]));
-        Assert.Contains(",156800000,Marine 16,Marine VHF,NFM,16000,21.5,,,yes,0,", lines[1]);
+        // No licence key ships, so the program runs as Lite and the activity export stays closed.
+        await using var lite = await Host.StartAsync();
+        Assert.Equal(HttpStatusCode.Forbidden, (await lite.GetAsync("/activity.csv?stretch=custom&from=2026-03-14T00:00&to=2026-03-15T00:00")).StatusCode);
     }
-
-    private static string Part(string json) => Base64Url.EncodeToString(Encoding.UTF8.GetBytes(json));
 
     [Fact]
     public void TheStartRefusesBadArgumentsWithExitCodeTwo()

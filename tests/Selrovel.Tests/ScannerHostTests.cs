@@ -1,9 +1,9 @@
-using Selrovel.App;
-using Selrovel.App.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using Selrovel.Licensing;
+using Selrovel.App;
+using Selrovel.App.Diagnostics;
 using Selrovel.Data;
+using Selrovel.Licensing;
 using Selrovel.Engine;
 using Selrovel.Simulation;
 using Selrovel.Ui.Frames;
@@ -34,7 +34,7 @@ public sealed class ScannerHostTests : IDisposable
         VoiceDetection = false,
         OnWindows = false,
         TranscriptionModels = [],
-        Audio = null!,
+        Audio = null!, // no sound card: the mixer is read by nobody
     };
 
     private static (ScannerHost Host, ScannerState State) Start(ScannerHostOptions options, ChannelStore? store = null,

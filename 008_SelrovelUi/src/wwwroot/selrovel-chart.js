@@ -5,7 +5,7 @@
 
 const TOP = 40;       // room for the open labels and the envelopes above the bars
 const BOTTOM = 32;    // two rows of axis captions under them
-const LEFT = 40;      // the level captions
+const LEFT = 56;      // the level captions, and the waterfall's "now" and "ago"
 
 // .NET-style placeholders: {0}, {1:0.0}, {0:0.###}.
 function fmt(text, ...args) {

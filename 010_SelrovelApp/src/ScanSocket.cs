@@ -33,6 +33,10 @@ internal static partial class ScanSocket
         using var ending = CancellationTokenSource.CreateLinkedTokenSource(
             context.RequestAborted, lifetime.ApplicationStopping);
         using var subscription = hub.Subscribe();
+        // Sends end only when the client or the app goes: cancelling a send aborts the socket, which
+        // would drop the close handshake that a page's close asks for.
+        using var leaving = CancellationTokenSource.CreateLinkedTokenSource(
+            context.RequestAborted, lifetime.ApplicationStopping);
 
         // Listening for the client is its own activity rather than part of the send,
         // so a machine whose browser runs calmly does not wait on a receive while
@@ -42,7 +46,7 @@ internal static partial class ScanSocket
 
         try
         {
-            while (true)
+            while (!ending.IsCancellationRequested)
             {
                 // Everything already buffered is sent before waiting again, so a burst goes out
                 // without one wait per message.
@@ -51,7 +55,7 @@ internal static partial class ScanSocket
                     await socket.SendAsync(message.Payload, message.IsText
                             ? WebSocketMessageType.Text
                             : WebSocketMessageType.Binary,
-                        endOfMessage: true, ending.Token);
+                        endOfMessage: true, leaving.Token);
                     continue;
                 }
                 // False means the subscription has no more messages, so the loop ends as if the

@@ -100,7 +100,7 @@ public sealed class AppTests
     }
 
     [Fact]
-    public async Task ScanSocketSendsTheLayoutOfTheSimulatorsScan()
+    public async Task ScanSocketSendsTheLayoutThenMeasurementsOfTheSimulatorsScan()
     {
         await using var host = await Host.StartAsync();
         using var socket = new ClientWebSocket();
@@ -113,6 +113,12 @@ public sealed class AppTests
         var first = await socket.ReceiveAsync(buffer, timeout.Token);
         Assert.Equal(WebSocketMessageType.Text, first.MessageType);
         Assert.Contains("\"type\":\"layout\"", Encoding.UTF8.GetString(buffer, 0, first.Count));
+        WebSocketReceiveResult next;
+        do
+        {
+            next = await socket.ReceiveAsync(buffer, timeout.Token);
+        }
+        while (next.MessageType != WebSocketMessageType.Binary || buffer[0] != 1); // 1: a measurement frame
         await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, timeout.Token);
         Assert.Equal(WebSocketState.Closed, socket.State);
     }

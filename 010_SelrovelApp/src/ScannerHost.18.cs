@@ -104,13 +104,13 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                     Conduct(() => _updateStatus = UpdateStatus.Ready);
                     Conduct(PublishState);
                 }
-                catch (OperationCanceledException) { return; }
+                catch (OperationCanceledException) when (_findingCancel.IsCancellationRequested) { return; }
                 catch (Exception ex)
                 {
                     LogUpdateFailed(ex);
                     // Network failures and timeouts are told apart from every other failure so the
                     // screen can say the update server could not be reached.
-                    var unreachable = ex is HttpRequestException or TimeoutException;
+                    var unreachable = ex is HttpRequestException or TimeoutException or TaskCanceledException { InnerException: TimeoutException };
                     var problem = unreachable ? "Updates_Error_Unreachable" : "Updates_Error_Other";
                     Conduct(() => { _updateStatus = UpdateStatus.Failed; _updateProblem = problem; });
                     Conduct(PublishState);

@@ -1,4 +1,6 @@
-using System.Diagnostics;
+using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
 using Selrovel.Audio;
 using Selrovel.Engine;
 using Selrovel.Simulation;
@@ -80,23 +82,68 @@ public sealed class AudioTests
     }
 
     [Fact]
-    public void OutputPullsItsSourceAtTheSourcesRate()
+    public void TheMixIsSharedWithAProgramConnectedOnLoopback()
     {
-        var source = new CountingSource(8000);
-        var clock = Stopwatch.StartNew();
-        using (var output = new AudioOutput(source, new AudioOutputOptions { LatencySeconds = 0.02 }))
-        {
-            output.Start();
-            Thread.Sleep(400);
-            output.Stop();
-            clock.Stop();
-            Assert.Equal(source.Frames, output.FramesPlayed);
-        }
+        var mixer = new AudioMixer(48_000, 1.0);
+        using var share = new AudioShare(0, mixer.SampleRate, 1.0, 2, 32767f);
+        mixer.Tap = share;
+        using var program = new TcpClient { ReceiveTimeout = 5000 };
+        program.Connect(IPAddress.Loopback, share.Port);
+        Assert.True(SpinWait.SpinUntil(() => share.Programs == 1, TimeSpan.FromSeconds(5)));
 
-        // Two blocks of 160 frames are asked for ahead; never faster than real time, and (on a busy machine) not
-        // far behind it.
-        var seconds = clock.Elapsed.TotalSeconds;
-        Assert.InRange(source.Frames, seconds * 8000 / 2, seconds * 8000 + 2 * 160);
+        mixer.AddInput(145_000_000).Write([0.5f, -0.25f]);
+        mixer.Read(new float[4]);
+
+        var pcm = new byte[8];
+        program.GetStream().ReadExactly(pcm);
+        Assert.Equal([16384, 16384, -8192, -8192],
+            Enumerable.Range(0, 4).Select(i => (int)BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan(2 * i))));
+    }
+
+    [Fact]
+    public void SharedLinesAreToldOnConnectingAndAsTheyChange()
+    {
+        using var share = new LineShare(0);
+        share.Set("1", "145.5000 MHz Rpt");
+        share.Set("2", "118.1000 MHz Tower");
+        share.Remove("2");
+        using var program = new TcpClient { ReceiveTimeout = 5000 };
+        program.Connect(IPAddress.Loopback, share.Port);
+        using var lines = new StreamReader(program.GetStream());
+
+        Assert.Equal("145.5000 MHz Rpt", lines.ReadLine());
+        Assert.True(SpinWait.SpinUntil(() => share.Programs == 1, TimeSpan.FromSeconds(5)));
+        share.Set("1", "156.8000 MHz Ch 16");
+        Assert.Equal("156.8000 MHz Ch 16", lines.ReadLine());
+    }
+
+    [Fact]
+    public void OneAtATimeKeepsTheTurnUntilAnotherIsTakenOrItCloses()
+    {
+        var heard = new List<long>();
+        var turns = new OneAtATime { On = true, Changed = heard.Add };
+
+        turns.Opened(145_000_000);
+        turns.Opened(446_000_000);
+        Assert.False(turns.IsHeard(446_000_000));
+        turns.Take(446_000_000);
+        turns.Closed(446_000_000);
+        turns.On = false;
+
+        Assert.Equal([145_000_000L, 446_000_000L, 145_000_000L, 0L], heard);
+        Assert.True(turns.IsHeard(446_000_000));
+    }
+
+    [Fact]
+    public void RawSoundIsPlayedOnBothSidesAtAQuarterAndSilenceAfter()
+    {
+        var source = new RawSoundSource(48_000, 1.0);
+        source.OnMixed([0.4f, -0.8f]);
+
+        var block = new float[6];
+        source.Read(block);
+
+        Assert.Equal([0.1f, 0.1f, -0.2f, -0.2f, 0f, 0f], block);
     }
 
     /// <summary>The share of the audio's power that lies in one tone at 48 kHz (1 for a pure tone at that pitch).</summary>
@@ -117,12 +164,5 @@ public sealed class AudioTests
     {
         public float[] Mixed { get; private set; } = [];
         public void OnMixed(ReadOnlySpan<float> interleaved) => Mixed = interleaved.ToArray();
-    }
-
-    private sealed class CountingSource(int sampleRate) : IAudioSource
-    {
-        public int SampleRate => sampleRate;
-        public long Frames { get; private set; }
-        public void Read(Span<float> stereoInterleaved) => Frames += stereoInterleaved.Length / 2;
     }
 }

@@ -78,6 +78,28 @@ public sealed class RecordingTests : IDisposable
     }
 
     [Fact]
+    public void DiscriminatorAudioIsFiledOnlyOnceConfirmedAndReadsBackAtFullScale()
+    {
+        using var recorder = new TransmissionRecorder(_folder, runThread: false);
+        var tone = Tone(4800);
+        var never = recorder.StartRaw(Info(9), RecordingKind.Discriminator);
+        recorder.Write(never, tone);
+        recorder.Stop(never);
+        var handle = recorder.StartRaw(Info(9), RecordingKind.Discriminator);
+        recorder.Write(handle, tone);
+        recorder.Confirm(handle, Info(9) with { Protocol = "DMR" });
+        recorder.Stop(handle);
+        recorder.Flush();
+
+        var path = Assert.Single(Directory.GetFiles(_folder, "*.wav", SearchOption.AllDirectories));
+        Assert.EndsWith(" DMR.disc.wav", path);
+        var (rate, back) = WavFileReader.ReadRaw(path);
+        Assert.Equal(48_000, rate);
+        Assert.Equal(tone.Length, back.Length);
+        for (var i = 0; i < tone.Length; i++) Assert.Equal(tone[i], back[i], 0.001f);
+    }
+
+    [Fact]
     public void IqRecordingIsWrittenAsWavAndAsSigMfAndPlayedBack()
     {
         ComplexF[] samples = [.. Enumerable.Range(0, 4800).Select(i => new ComplexF(0.5f * MathF.Cos(0.1f * i), 0.5f * MathF.Sin(0.1f * i)))];

@@ -40,6 +40,9 @@ public sealed class DataTests : IDisposable
         Assert.Equal("Air", reopened.GetScanChannels(["Air"]).Single().RangeName);
         Assert.Equal(1, reopened.DeleteImported());
         Assert.Equal(2, reopened.GetChannels().Count);
+        // Saving over a channel replaces its tags too.
+        reopened.Save(Channels[0] with { Tags = ["Local", "Tower"] });
+        Assert.Equal(["Local", "Tower"], reopened.GetChannels()[0].Tags);
     }
 
     [Fact]

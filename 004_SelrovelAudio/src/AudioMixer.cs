@@ -50,7 +50,7 @@ public sealed class AudioMixer : IAudioSource
     /// <summary>A new input for the channel on the given frequency, heard from now until it is removed.</summary>
     public MixerInput AddInput(long frequencyHz)
     {
-        MixerInput input = new(frequencyHz, _inputLength);
+        MixerInput input = new(_inputLength);
         lock (_gate) _inputs = [.. _inputs, input];
         return input;
     }
@@ -97,14 +97,7 @@ public sealed class MixerInput
     private long _read;     // Samples ever mixed: only by MixInto.
     private volatile bool _muted;
 
-    internal MixerInput(long frequencyHz, int length)
-    {
-        FrequencyHz = frequencyHz;
-        _ring = new float[length];
-    }
-
-    /// <summary>The frequency of the channel heard through this input.</summary>
-    public long FrequencyHz { get; }
+    internal MixerInput(int length) => _ring = new float[length];
 
     /// <summary>A muted input is still read, so its audio does not pile up, but is not heard.</summary>
     public bool IsMuted { get => _muted; set => _muted = value; }

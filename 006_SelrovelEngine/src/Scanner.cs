@@ -518,7 +518,7 @@ public sealed class Scanner : IDisposable
             {
                 if (vfo.Modulation == Modulation.Cw)
                 {
-                    if (_settings.NoSpeechSkipAfter is TimeSpan silentFor && _settings.DecodeMorse
+                    if (_settings.NoSpeechSkipAfter is TimeSpan silentFor && DecodeMorse
                         && !vfo.HeardMorse && now - vfo.ActivatedAt >= silentFor)
                     {
                         SetAside(vfo, SetAsideReason.NothingSent, ReleaseReason.NothingSent, now);
@@ -798,7 +798,7 @@ public sealed class Scanner : IDisposable
         if (vfo.Protocol is not null)
             return false;
         if (vfo.Modulation == Modulation.Cw)
-            return _settings.DecodeMorse && !vfo.HeardMorse;
+            return DecodeMorse && !vfo.HeardMorse;
         return vfo.CanDetectVoice && !vfo.HeardVoice;
     }
 

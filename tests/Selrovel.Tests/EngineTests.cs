@@ -91,6 +91,24 @@ public class EngineTests
     }
 
     [Fact]
+    public void MorseTurnedOffWhileScanningLeavesACwChannelOpen()
+    {
+        var scene = new RfScene([new CarrierEmitter(145_450_000, -30)], -45) { Seed = 7 };
+        ScanChannel[] channels = [new(145_450_000, 500, Modulation.Cw, "cw")];
+        using var receiver = Receiver(scene, 145_450_000);
+        var plan = ScanPlanner.PlanChannels(channels, [], Rate, receiver.Capabilities.UsableFraction);
+        var sink = new Recorder();
+        using var scanner = new Scanner(receiver, plan, new ScannerSettings { NoSpeechSkipAfter = TimeSpan.FromSeconds(1) }, sink);
+
+        // As a lane does when Morse decoding is switched off: nothing can then tell that the CW sent nothing.
+        scanner.DecodeMorse = false;
+        scanner.RunFor(TimeSpan.FromSeconds(3));
+
+        Assert.Single(sink.Activated);
+        Assert.Empty(sink.Released);
+    }
+
+    [Fact]
     public void PlannerSplitsRangesIntoScreensClearOfTheCentre()
     {
         var ranges = new[]

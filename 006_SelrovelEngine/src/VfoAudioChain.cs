@@ -421,7 +421,7 @@ sealed class VfoAudioChain
         // What the radio heard, before anything is filtered, for RawAudio.
         if (_rawResampler is not null)
         {
-            ulong length = (ulong)blocks.Length;
+            ulong length = (ulong)_rawResampler.MaxOutputLength(blocks.Length);
             // Both sides are widened to ulong so the sum can't overflow. A block that doesn't fit
             // in what's left is dropped whole, never cut short; the buffer holds one block's worth
             // at 48 kHz.
@@ -440,7 +440,7 @@ sealed class VfoAudioChain
                 (_iqRe[i], _iqIm[i]) = (blocks[i].Re, blocks[i].Im);
             // The room check uses the block length the buffers were sized for, not this call's
             // length.
-            ulong length = (ulong)_iqRe.Length;
+            ulong length = (ulong)iqI.MaxOutputLength(_iqRe.Length);
             if ((ulong)_iqLength + length <= (ulong)_iqOutRe.Length)
             {
                 int samples = iqI.Process(_iqRe, _iqOutRe.AsSpan(_iqLength));

@@ -24,6 +24,9 @@ public class EngineTests
             if (!Audio.TryGetValue(vfo, out var kept)) Audio[vfo] = kept = [];
             kept.AddRange(audio.ToArray());
         }
+        public void OnRawAudio(Vfo vfo, ReadOnlySpan<float> audio) => RawAudio += audio.Length;
+        public void OnRawIq(Vfo vfo, ReadOnlySpan<ComplexF> samples) => RawIq += samples.Length;
+        public int RawAudio, RawIq;
         public void OnLevelMeasured(int screenIndex, double peakDbfs) => Level?.Invoke(peakDbfs);
         public void OnSweepCompleted(TimeSpan signalTime) => Sweep?.Invoke();
     }
@@ -106,6 +109,24 @@ public class EngineTests
 
         Assert.Single(sink.Activated);
         Assert.Empty(sink.Released);
+    }
+
+    [Fact]
+    public void WideDigitalChannelHandsOnItsRawAudioAndIq()
+    {
+        // A 25 kHz channel runs above the 48 kHz the raw audio and IQ are resampled to.
+        var scene = new RfScene([new NfmEmitter(145_500_000, -30, 5000, 1000)], -45) { Seed = 7 };
+        ScanChannel[] channels = [new(145_500_000, 25_000, Modulation.Nfm, "nfm")];
+        using var receiver = Receiver(scene, 145_500_000);
+        var plan = ScanPlanner.PlanChannels(channels, [], Rate, receiver.Capabilities.UsableFraction);
+        var sink = new Recorder();
+        using var scanner = new Scanner(receiver, plan, new ScannerSettings { Digital = true, RawAudio = true, RawIq = true }, sink);
+
+        scanner.RunFor(TimeSpan.FromSeconds(2));
+
+        var heard = sink.Audio[Assert.Single(sink.Activated)].Count;
+        Assert.InRange(sink.RawAudio, heard * 0.9, heard * 1.1);
+        Assert.InRange(sink.RawIq, heard * 0.9, heard * 1.1);
     }
 
     [Fact]

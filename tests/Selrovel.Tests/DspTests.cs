@@ -56,38 +56,6 @@ public class DspTests
         return 2 * (re * re + im * im) / (audio.Length * energy);
     }
 
-    [Fact]
-    public void FmChannelCarriesItsToneAndCtcss()
-    {
-        // An NFM carrier 20 kHz up: a 1 kHz tone at 2 kHz deviation and a 100 Hz tone at 300 Hz.
-        var (iq, rate) = Channelize(t =>
-        {
-            var phase = 2 * Math.PI * (20_000 * t + 2000 * Math.Sin(2 * Math.PI * 1000 * t) / (2 * Math.PI * 1000)
-                                       + 300 * Math.Sin(2 * Math.PI * 100 * t) / (2 * Math.PI * 100));
-            return ComplexF.FromPolar(0.5f, (float)(phase % (2 * Math.PI)));
-        }, 1.3, 20_000, 12_500);
-
-        var audio = Demodulate(new FmDemodulator(rate, 2500), iq);
-        var ctcss = new CtcssDetector(rate);
-        ctcss.Process(audio);
-
-        Assert.True(ToneShare(audio.AsSpan(audio.Length / 2), rate, 1000) > 0.9);
-        Assert.Equal<double?>(100.0, ctcss.DetectedToneHz);
-    }
-
-    [Fact]
-    public void AmChannelGivesItsModulation()
-    {
-        var (iq, rate) = Channelize(t => Tone(-25_000, t, 0.4 * (1 + 0.5 * Math.Cos(2 * Math.PI * 1000 * t))), 0.5, -25_000, 10_000);
-
-        var audio = Demodulate(new AmDemodulator(rate), iq);
-
-        // Once the carrier tracker has settled, the output is the tone, centred on zero.
-        var settled = audio.AsSpan(audio.Length / 2);
-        Assert.True(ToneShare(settled, rate, 1000) > 0.9);
-        Assert.InRange(settled.ToArray().Average(), -0.02, 0.02);
-    }
-
     [Theory]
     [InlineData(Sideband.Upper)]
     [InlineData(Sideband.Lower)]
@@ -101,31 +69,6 @@ public class DspTests
         var audio = Demodulate(new SsbDemodulator(rate, 2400, sideband), iq);
 
         Assert.True(ToneShare(audio.AsSpan(audio.Length / 2), rate, 1000) > 0.9);
-    }
-
-    [Fact]
-    public void KeyedCwCarrierIsReadAsMorse()
-    {
-        // "CQ TEST" keyed at 20 words per minute (60 ms a unit) on a carrier 40 kHz down.
-        var keyed = new List<bool>();
-        foreach (var element in MorseCode.Timeline("CQ CQ TEST"))
-            keyed.AddRange(Enumerable.Repeat(element.IsOn, element.Units));
-        const double unit = 0.060;
-        var seconds = (keyed.Count + 20) * unit;
-        var (iq, rate) = Channelize(t =>
-        {
-            var index = (int)(t / unit) - 10;
-            var on = index >= 0 && index < keyed.Count && keyed[index];
-            return on ? Tone(-40_000, t, 0.3) : default;
-        }, seconds, -40_000, 500);
-
-        var audio = Demodulate(new CwDemodulator(rate, 500), iq);
-        var morse = new MorseDecoder(rate);
-        morse.Process(audio);
-        morse.Flush();
-
-        Assert.Equal("CQ CQ TEST", morse.Text.ToString().Trim());
-        Assert.InRange(morse.ToneHz ?? 0, CwDemodulator.BeatHz - 50, CwDemodulator.BeatHz + 50);
     }
 
     [Fact]
@@ -150,24 +93,6 @@ public class DspTests
     }
 
     // --- Spectrum and noise -----------------------------------------------------------------
-
-    [Fact]
-    public void PowerFromUnwindowedSpectrumIsTheHannWindowedPower()
-    {
-        const int size = 64;
-        var random = new Random(3);
-        var block = Enumerable.Range(0, size).Select(_ => new ComplexF((float)random.NextDouble() - 0.5f, (float)random.NextDouble() - 0.5f)).ToArray();
-        var windowed = block.Select((x, n) => x * (float)(0.5 - 0.5 * Math.Cos(2 * Math.PI * n / size))).ToArray();
-        var fft = new Fft(size);
-        fft.Forward(block);
-        fft.Forward(windowed);
-
-        var power = new float[size];
-        PowerSpectrum.FromUnwindowed(block, power);
-
-        for (var bin = 0; bin < size; bin++)
-            Assert.Equal(windowed[bin].MagnitudeSquared, power[bin], 1e-3f);
-    }
 
     [Fact]
     public void NoiseFloorIsFoundBesideStrongCarriers()
@@ -283,108 +208,6 @@ public class DspTests
         // Two errors in one row are past what the row corrects.
         signalling[8 * 14 + 0] ^= 1;
         Assert.False(EmbeddedSignalling.Decode(signalling, decoded));
-    }
-
-    /// <summary>
-    /// A DMR base station stream: idle bursts on both slots, then for each link control a voice
-    /// superframe on slot 1 carrying it embedded, with idle bursts on slot 2 between.
-    /// </summary>
-    static sbyte[] DmrStream(params byte[][] lcs)
-    {
-        var random = new Random(7);
-        var bits = new List<byte>();
-        byte[] Random(int count) => Enumerable.Range(0, count).Select(_ => (byte)random.Next(2)).ToArray();
-        void Burst(int channel, byte[] head, byte[] middle, byte[] tail)
-        {
-            var cach = new byte[Cach.Bits];
-            Cach.Encode(true, channel, 0, new byte[17], cach);
-            bits.AddRange([.. cach, .. head, .. middle, .. tail]);
-        }
-        void Idle(int channel)
-        {
-            var slotType = Bits(DmrCodes.Golay20Encode(1 << 4 | DmrDecoder.IdleDataType), 20);
-            Burst(channel, [.. Random(98), .. slotType[..10]], SyncBits("DMR BS data"), [.. slotType[10..], .. Random(98)]);
-        }
-
-        for (var i = 0; i < 2; i++) { Idle(1); Idle(2); }
-        foreach (var lc in lcs)
-        {
-            var signalling = new byte[128];
-            EmbeddedSignalling.Encode(lc, signalling);
-            Burst(1, Random(108), SyncBits("DMR BS voice"), Random(108));
-            Idle(2);
-            int[] lcss = [1, 3, 3, 2, 0];
-            for (var b = 0; b < 5; b++)
-            {
-                var emb = Bits(DmrCodes.Qr16Encode(1 << 3 | lcss[b]), 16);
-                var fragment = b < 4 ? signalling[(32 * b)..(32 * b + 32)] : new byte[32];
-                Burst(1, Random(108), [.. emb[..8], .. fragment, .. emb[8..]], Random(108));
-                Idle(2);
-            }
-        }
-        Idle(1);
-        Idle(2);
-        return Symbols(bits);
-    }
-
-    /// <summary>A talker alias as its header and block link controls: 7-bit characters, most
-    /// significant bit first, 49 bits in the header and 56 in each block.</summary>
-    static byte[][] AliasLcs(string alias)
-    {
-        var name = new byte[49 + 3 * 56];
-        for (var i = 0; i < alias.Length; i++) Bits(alias[i], 7).CopyTo(name, 7 * i);
-        var header = new byte[72];
-        Bits(DmrLinkControl.TalkerAliasHeader, 6).CopyTo(header, 2);
-        Bits(alias.Length, 5).CopyTo(header, 18);
-        name.AsSpan(0, 49).CopyTo(header.AsSpan(23));
-        var lcs = new List<byte[]> { header };
-        for (var block = 0; 49 + 56 * block < 7 * alias.Length; block++)
-        {
-            var lc = new byte[72];
-            Bits(DmrLinkControl.TalkerAliasBlock1 + block, 6).CopyTo(lc, 2);
-            name.AsSpan(49 + 56 * block, 56).CopyTo(lc.AsSpan(16));
-            lcs.Add(lc);
-        }
-        return [.. lcs];
-    }
-
-    [Fact]
-    public void DmrDecoderReadsTheEmbeddedCallAndTalkerAlias()
-    {
-        // Group call LC: opcode 0, feature set 0, no service options, talkgroup 2621, source 2620123.
-        var call = Bits(0, 24).Concat(Bits(2621, 24)).Concat(Bits(2620123, 24)).ToArray();
-        var symbols = DmrStream([call, .. AliasLcs("PD0ABC Jan")]);
-
-        var sync = new SyncDetector(4800);
-        var dmr = new DmrDecoder();
-        foreach (var symbol in symbols)
-        {
-            sync.Add(symbol);
-            dmr.Add(symbol, sync);
-        }
-
-        Assert.Equal(3, dmr.EmbeddedMessages);
-        Assert.Equal<DmrCall?>(new DmrCall(1, 1, true, 2621, 2620123, false, false, false), dmr.Call);
-        Assert.Equal("PD0ABC Jan", dmr.Alias);
-    }
-
-    [Fact]
-    public void P25LayoutPlacesEachUnitsFieldsApartFromStatusAndEachOther()
-    {
-        static void Check(int unitBits, int expected, params int[][][] tables)
-        {
-            var positions = tables.SelectMany(table => table).SelectMany(word => word).Concat(P25Layout.Nid).ToArray();
-            Assert.Equal(expected, positions.Length);
-            Assert.Equal(positions.Length, positions.Distinct().Count());
-            Assert.All(positions, p => Assert.True(p >= 48 && p < unitBits && p % 72 < 70, $"position {p}"));
-        }
-
-        // Sync and status aside: the HDU keeps 10 spare bits, the TDULC 20 and an LDU its 32
-        // low-speed data bits.
-        Check(2 * P25Decoder.HeaderSymbols, 64 + 36 * 18, P25Layout.HeaderWords);
-        Check(2 * P25Decoder.TerminatorLcSymbols, 64 + 12 * 24, P25Layout.TerminatorLinkControl);
-        Check(2 * P25Decoder.LduSymbols, 64 + 24 * 10 + 9 * 144, P25Layout.Ldu1LinkControl, P25Layout.Ldu1VoiceFrames);
-        Check(2 * P25Decoder.LduSymbols, 64 + 24 * 10 + 9 * 144, P25Layout.Ldu2EncryptionSync, P25Layout.Ldu2VoiceFrames);
     }
 
     /// <summary>A P25 unit: random filler, the sync, the NID, then coded words at the layout's

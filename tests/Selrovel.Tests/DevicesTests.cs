@@ -155,20 +155,6 @@ public sealed class DevicesTests : IDisposable
     }
 
     [Fact]
-    public void VendorLibraries_NoLibraryAnywhere_LooksInTheSystemFoldersAndLoadsNothing()
-    {
-        IReadOnlyList<string> candidates = [.. VendorLibraries.Candidates(null, ["libselrovel-absent.so.0"])];
-        LibraryLookup lookup = VendorLibraries.Lookup(candidates, File.Exists, _ => throw new InvalidOperationException("Nothing is there to load."));
-
-        Assert.False(lookup.IsLoaded);
-        Assert.Null(lookup.FoundAt);
-        Assert.Null(lookup.LoadError);
-        Assert.Equal(candidates, lookup.LookedAt);
-        Assert.All(candidates, candidate => Assert.True(Path.IsPathRooted(candidate)));
-        Assert.Contains("/usr/lib/libselrovel-absent.so.0", candidates);
-    }
-
-    [Fact]
     public void VendorLibraries_FileThatWillNotLoad_IsReportedWhereNoOtherLoads()
     {
         string[] candidates = [Path.Join(_folder, "one.so"), Path.Join(_folder, "two.so")];

@@ -24,6 +24,9 @@ public class EngineTests
             if (!Audio.TryGetValue(vfo, out var kept)) Audio[vfo] = kept = [];
             kept.AddRange(audio.ToArray());
         }
+        public void OnRawAudio(Vfo vfo, ReadOnlySpan<float> audio) => RawAudio += audio.Length;
+        public void OnRawIq(Vfo vfo, ReadOnlySpan<ComplexF> samples) => RawIq += samples.Length;
+        public int RawAudio, RawIq;
         public void OnLevelMeasured(int screenIndex, double peakDbfs) => Level?.Invoke(peakDbfs);
         public void OnSweepCompleted(TimeSpan signalTime) => Sweep?.Invoke();
     }
@@ -88,6 +91,42 @@ public class EngineTests
         Assert.Equal(88.5, nfm.CtcssHz);
         Assert.Null(am.CtcssHz);
         Assert.Contains("TEST", cw.MorseText);
+    }
+
+    [Fact]
+    public void MorseTurnedOffWhileScanningLeavesACwChannelOpen()
+    {
+        var scene = new RfScene([new CarrierEmitter(145_450_000, -30)], -45) { Seed = 7 };
+        ScanChannel[] channels = [new(145_450_000, 500, Modulation.Cw, "cw")];
+        using var receiver = Receiver(scene, 145_450_000);
+        var plan = ScanPlanner.PlanChannels(channels, [], Rate, receiver.Capabilities.UsableFraction);
+        var sink = new Recorder();
+        using var scanner = new Scanner(receiver, plan, new ScannerSettings { NoSpeechSkipAfter = TimeSpan.FromSeconds(1) }, sink);
+
+        // As a lane does when Morse decoding is switched off: nothing can then tell that the CW sent nothing.
+        scanner.DecodeMorse = false;
+        scanner.RunFor(TimeSpan.FromSeconds(3));
+
+        Assert.Single(sink.Activated);
+        Assert.Empty(sink.Released);
+    }
+
+    [Fact]
+    public void WideDigitalChannelHandsOnItsRawAudioAndIq()
+    {
+        // A 25 kHz channel runs above the 48 kHz the raw audio and IQ are resampled to.
+        var scene = new RfScene([new NfmEmitter(145_500_000, -30, 5000, 1000)], -45) { Seed = 7 };
+        ScanChannel[] channels = [new(145_500_000, 25_000, Modulation.Nfm, "nfm")];
+        using var receiver = Receiver(scene, 145_500_000);
+        var plan = ScanPlanner.PlanChannels(channels, [], Rate, receiver.Capabilities.UsableFraction);
+        var sink = new Recorder();
+        using var scanner = new Scanner(receiver, plan, new ScannerSettings { Digital = true, RawAudio = true, RawIq = true }, sink);
+
+        scanner.RunFor(TimeSpan.FromSeconds(2));
+
+        var heard = sink.Audio[Assert.Single(sink.Activated)].Count;
+        Assert.InRange(sink.RawAudio, heard * 0.9, heard * 1.1);
+        Assert.InRange(sink.RawIq, heard * 0.9, heard * 1.1);
     }
 
     [Fact]

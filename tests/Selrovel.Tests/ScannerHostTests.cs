@@ -115,6 +115,33 @@ public sealed class ScannerHostTests : IDisposable
     }
 
     [Fact]
+    public void A_channel_list_is_imported_with_its_lines_left_out_told_by_number_and_reason_until_dismissed()
+    {
+        var (host, state) = Start(Options());
+        using (host)
+        {
+            host.SaveChannel(Pmr1, "Old name");
+            host.RunFor(TimeSpan.FromSeconds(0.2));
+            host.ImportChannels("frequency_hz,name,bandwidth_hz,modulation,tags\n" +
+                $"{Pmr1},Base camp,12500,NFM\n{Pmr2},Too few,12500\n{Pmr3},Too wide,300000,NFM\n446043750,Hill,12500,NFM,walk\n");
+            host.RunFor(TimeSpan.FromSeconds(0.2));
+
+            var imported = state.Current.ChannelImport;
+            Assert.Equal((1, 1), (imported.Added, imported.Replaced));
+            Assert.Equal([(3, "Channels_Import_Columns"), (4, "Channel_Error_Bandwidth")],
+                imported.Skipped.Select(skip => (skip.Line, skip.Problem)));
+            // Each reason is one the page has words for.
+            var text = UiTexts.Plain();
+            Assert.All(imported.Skipped, skip => Assert.False(text[skip.Problem].ResourceNotFound, skip.Problem));
+            Assert.Contains(state.Current.SavedChannels, saved => saved is { FrequencyHz: Pmr1, Name: "Base camp" });
+
+            host.DismissChannelImport();
+            host.RunFor(TimeSpan.FromSeconds(0.2));
+            Assert.Null(state.Current.ChannelImport);
+        }
+    }
+
+    [Fact]
     public void A_range_of_ones_own_is_scanned_and_an_exclusion_keeps_its_channels_out()
     {
         const long Own = 446_150_000;

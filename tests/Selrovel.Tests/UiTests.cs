@@ -275,4 +275,45 @@ public class UiTests
         using IServiceScope one = services.CreateScope(), two = services.CreateScope();
         Assert.NotSame(one.ServiceProvider.GetRequiredService<SettingsGuide>(), two.ServiceProvider.GetRequiredService<SettingsGuide>());
     }
+
+    // Keyboard focus
+
+    [Fact]
+    public async Task FocusMovesStartedTogetherShareOneImport()
+    {
+        var js = new ScriptStandIn();
+        var focus = new Selrovel.Ui.Components.KeyboardFocus(js);
+
+        ValueTask first = focus.MoveToAsync("a"), second = focus.MoveToAsync("b");
+        Assert.Single(js.Imports);
+        js.Imports[0].SetResult(js);
+        await first;
+        await second;
+
+        Assert.Equal(["a", "b"], js.Moves.Order());
+    }
+
+    /// <summary>A page's scripts: imports wait until the test lets them finish; moves are noted.</summary>
+    private sealed class ScriptStandIn : Microsoft.JSInterop.IJSRuntime, Microsoft.JSInterop.IJSObjectReference
+    {
+        public List<TaskCompletionSource<Microsoft.JSInterop.IJSObjectReference>> Imports { get; } = [];
+        public List<string> Moves { get; } = [];
+
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args)
+        {
+            if (identifier == "import")
+            {
+                var import = new TaskCompletionSource<Microsoft.JSInterop.IJSObjectReference>();
+                Imports.Add(import);
+                return new ValueTask<TValue>(import.Task.ContinueWith(task => (TValue)task.Result, TaskScheduler.Default));
+            }
+            Moves.Add((string)args![0]!);
+            return ValueTask.FromResult(default(TValue)!);
+        }
+
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) =>
+            InvokeAsync<TValue>(identifier, args);
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
 }

@@ -17,13 +17,17 @@ public sealed class KeyboardFocus(IJSRuntime js) : IAsyncDisposable
 
     private IJSObjectReference? _module;
 
+    /// <summary>The one import, shared by moves that start before it has finished.</summary>
+    private Task<IJSObjectReference>? _import;
+
     public async ValueTask MoveToAsync(string elementId, string? fallbackId = null, string? goneId = null)
     {
         // Only a lost circuit is swallowed; any other script failure reaches the caller.
         try
         {
-            // The module is imported on the first move and reused by later ones.
-            _module ??= await js.InvokeAsync<IJSObjectReference>("import", Module);
+            // The module is imported on the first move and reused by later ones; moves that start
+            // together wait on the same import, so they land in the order they were asked for.
+            _module ??= await (_import ??= js.InvokeAsync<IJSObjectReference>("import", Module).AsTask());
             await _module.InvokeVoidAsync("moveTo", elementId, fallbackId, goneId);
         }
         catch (JSDisconnectedException)

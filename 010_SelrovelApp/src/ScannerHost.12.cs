@@ -176,7 +176,8 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
 
         var exclusions = _exclusions.ToArray();
         var distinct = scanned.DistinctBy(channel => channel.FrequencyHz).ToArray();
-        _exclusionView = [.. exclusions.Select(span => new ExclusionView(span.StartHz, span.EndHz))];
+        _exclusionView = [.. exclusions.Select(span => new ExclusionView(span.StartHz, span.EndHz)
+            { ChannelCount = storedAt.Count(hz => span.StartHz <= hz && hz <= span.EndHz) })];
         var pinsNow = new Dictionary<string, int>(_bandReceiver, StringComparer.Ordinal);
         foreach (var (band, receiver) in _iqPins)
             pinsNow[band] = receiver;

@@ -316,4 +316,74 @@ public class UiTests
 
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
+
+    // The first-run guide
+
+    [Fact]
+    public async Task TheGuideOpensWhereItsChannelsComeFrom()
+    {
+        using ServiceProvider services = new ServiceCollection().AddLogging().AddSelrovelUi()
+            .AddSingleton(System.Reflection.DispatchProxy.Create<IScannerControl, NothingDone>()).BuildServiceProvider();
+        services.GetRequiredService<ScannerState>().Update(new ScannerSnapshot
+            { ShowGuide = true, Region = "europe", Regions = [new RegionView("europe", ["A band plan"])] });
+        using var page = new PageStandIn(services);
+
+        await page.RenderAsync<Selrovel.Ui.Components.FirstRunGuide>();
+        await page.ClickAsync("guide-sources-toggle");
+
+        Assert.Empty(page.Failures);
+        Assert.Contains(("guide-sources", "class"), page.Attributes.Keys);
+    }
+
+    /// <summary>A control that does nothing, for a component that is only looked at.</summary>
+    public class NothingDone : System.Reflection.DispatchProxy
+    {
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) =>
+            method!.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+    }
+
+    /// <summary>
+    /// A page with no browser: renders a component, keeps each element's attributes and click
+    /// handlers by the element's id, and clicks them as a browser would.
+    /// </summary>
+    private sealed class PageStandIn(IServiceProvider services)
+        : Microsoft.AspNetCore.Components.RenderTree.Renderer(services, Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance)
+    {
+        public Dictionary<(string Id, string Name), string> Attributes { get; } = [];
+        public Dictionary<string, ulong> Clicks { get; } = [];
+        public List<Exception> Failures { get; } = [];
+
+        public override Microsoft.AspNetCore.Components.Dispatcher Dispatcher { get; } = Microsoft.AspNetCore.Components.Dispatcher.CreateDefault();
+
+        public Task RenderAsync<TComponent>() where TComponent : Microsoft.AspNetCore.Components.IComponent =>
+            Dispatcher.InvokeAsync(() => RenderRootComponentAsync(AssignRootComponentId(InstantiateComponent(typeof(TComponent)))));
+
+        public Task ClickAsync(string id) =>
+            Dispatcher.InvokeAsync(() => DispatchEventAsync(Clicks[id], null, new Microsoft.AspNetCore.Components.Web.MouseEventArgs()));
+
+        protected override void HandleException(Exception exception) => Failures.Add(exception);
+
+        protected override Task UpdateDisplayAsync(in Microsoft.AspNetCore.Components.RenderTree.RenderBatch batch)
+        {
+            var frames = batch.ReferenceFrames;
+            for (int i = 0; i < frames.Count; i++)
+            {
+                var element = frames.Array[i];
+                if (element.FrameType != Microsoft.AspNetCore.Components.RenderTree.RenderTreeFrameType.Element)
+                    continue;
+                var attributes = frames.Array.Skip(i + 1).Take(element.ElementSubtreeLength - 1)
+                    .TakeWhile(frame => frame.FrameType == Microsoft.AspNetCore.Components.RenderTree.RenderTreeFrameType.Attribute).ToArray();
+                if (attributes.FirstOrDefault(frame => frame.AttributeName == "id").AttributeValue is not string id)
+                    continue;
+                foreach (var attribute in attributes)
+                {
+                    if (attribute.AttributeEventHandlerId != 0 && attribute.AttributeName == "onclick")
+                        Clicks[id] = attribute.AttributeEventHandlerId;
+                    else if (attribute.AttributeValue is string value)
+                        Attributes[(id, attribute.AttributeName)] = value;
+                }
+            }
+            return Task.CompletedTask;
+        }
+    }
 }

@@ -122,12 +122,14 @@ public sealed class ScannerHostTests : IDisposable
         using (host)
         {
             host.SaveRange("Mine", new RangeView(Own - 25_000, Own + 25_000, 12_500, 12_500, "NFM"));
+            host.SaveChannel(Pmr1, "Gate");
             host.AddExclusion(Pmr1 - 5_000, Pmr1 + 5_000);
             host.RunFor(TimeSpan.FromSeconds(2));
 
             var mine = Assert.Single(state.Current.Bands, band => band.Name == "Mine");
             Assert.Equal((5, true), (mine.ChannelCount, mine.Range is not null));
-            Assert.Equal([new ExclusionView(Pmr1 - 5_000, Pmr1 + 5_000)], state.Current.Exclusions);
+            // The exclusion counts the saved channel inside it.
+            Assert.Equal([new ExclusionView(Pmr1 - 5_000, Pmr1 + 5_000) { ChannelCount = 1 }], state.Current.Exclusions);
             Assert.Equal(1, state.Current.Metrics.NotScannedCount);
             Assert.Contains(state.Current.Vfos, vfo => vfo.FrequencyHz == Own);
             Assert.DoesNotContain(state.Current.Vfos, vfo => vfo.FrequencyHz == Pmr1);

@@ -55,7 +55,9 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             fixedWindows.Select(window => window.centre + (long)window.reach).DefaultIfEmpty(0).Max());
 
         var schedulable = new List<ScanChannel>();
-        schedulable.AddRange(channels.Where(channel => channel.FrequencyHz < maximumHz));
+        // A shortwave channel is scanned only when the receivers reach down to it.
+        schedulable.AddRange(channels.Where(channel => channel.FrequencyHz < maximumHz
+            && (shortwave || channel.FrequencyHz >= ShortwaveReachHz)));
         // Each range is expanded into at most 20,000 steps; a range from 100,000,000 to
         // 100,100,000 Hz at 25,000 Hz steps gives 5 channels, at the start and every step to the
         // end inclusive.

@@ -137,6 +137,22 @@ public sealed class ScannerHostTests : IDisposable
     }
 
     [Fact]
+    public void A_shortwave_channel_no_receiver_reaches_is_left_out_and_the_receiver_keeps_scanning()
+    {
+        var options = Options(new NfmEmitter(Pmr1, -30, 2_500, 1_000));
+        options = options with { Channels = [.. options.Channels!, new ScanChannel(1_840_000, 500, Modulation.Cw, "160 m")] };
+        var (host, state) = Start(options);
+        using (host)
+        {
+            host.RunFor(TimeSpan.FromSeconds(1));
+
+            Assert.DoesNotContain(state.Current.Receivers, receiver => receiver.HasFailed);
+            Assert.Equal(3, state.Current.Metrics.ChannelCount);
+            Assert.Contains(state.Current.Vfos, vfo => vfo.FrequencyHz == Pmr1);
+        }
+    }
+
+    [Fact]
     public void A_profile_saved_with_a_band_off_turns_it_off_again_when_applied()
     {
         var (host, state) = Start(Options(new NfmEmitter(Pmr2, -30, 2_500, 1_000)));

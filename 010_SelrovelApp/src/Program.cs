@@ -47,7 +47,8 @@ if (options is null)
 }
 options = SimulatedDigital.Apply(options, args, out _);
 
-var app = SelrovelHost.Create(args, scanner: options, databasePath: SelrovelHost.DatabasePath(data), fileLog: log);
+// Disposed at the end, so the receivers close with it and an rtl_tcp the program started stops too.
+await using var app = SelrovelHost.Create(args, scanner: options, databasePath: SelrovelHost.DatabasePath(data), fileLog: log);
 // Closing the last page stops the program, once the grace for a reload has passed.
 app.Services.GetRequiredService<PageWatch>().LastPageGone += app.Lifetime.StopApplication;
 await app.StartAsync();

@@ -43,7 +43,7 @@ public static class StarterBands
     /// </summary>
     public static IEnumerable<ScanChannel> MarineVhf()
     {
-        int[] singleFrequency = [6, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 67, 68, 69, 71, 72, 73, 74, 77, 87, 88];
+        int[] singleFrequency = [6, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 67, 68, 69, 70, 71, 72, 73, 74, 75, 76, 77, 87, 88];
         foreach (var channel in Enumerable.Range(1, 28).Concat(Enumerable.Range(60, 29)))
         {
             // Channels 1-28 start at 156.050 MHz and 60-88 at 156.025 MHz, 50 kHz apart; a coast

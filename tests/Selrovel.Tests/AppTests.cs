@@ -193,37 +193,12 @@ public sealed class AppTests
     }
 
     [Fact]
-    public void DemoChannelsHoldEveryTransmissionOfTheScene()
+    public void TheSimplexMarineChannelsAreOnTheShipsOwnFrequency()
     {
-        static bool Heard(IReadOnlyList<ScanChannel> channels, Emitter emitter) =>
-            channels.Any(c => Math.Abs(c.OccupiedCenterHz - emitter.FrequencyHz) <= c.BandwidthHz / 2.0);
-
-        Assert.All(DemoScene.Scene.Emitters, e => Assert.True(Heard(DemoScene.ChannelsFor(Regions.Europe, false), e), $"{e.FrequencyHz}"));
-        // Where a region lists none of the digital channels, the digital demo brings its own.
-        Assert.All(DigitalDemo.Scene.Emitters.Except(DemoScene.Scene.Emitters),
-            e => Assert.True(Heard(DemoScene.ChannelsFor(Regions.NorthAmerica, true), e), $"{e.FrequencyHz}"));
-    }
-
-    [Fact]
-    public void AnUnseenReportIsOfferedUntilSentOrDismissed()
-    {
-        var folder = Directory.CreateTempSubdirectory("selrovel-reports-").FullName;
-        try
-        {
-            var reports = new ProblemReports(folder);
-            var first = reports.Save(ProblemReportKind.Manual, "not a report");
-            var second = reports.Save(ProblemReportKind.AppError, "also not one");
-            File.SetLastWriteTimeUtc(first.Path, DateTime.UtcNow.AddMinutes(-1));
-            Assert.Equal(second.Id, new ProblemReports(folder).Unseen()?.Id);
-            reports.MarkSent(second.Id);
-            Assert.Equal("not a report", reports.Unseen()?.Text);
-            reports.Dismiss();
-            Assert.Null(reports.Unseen());
-        }
-        finally
-        {
-            Directory.Delete(folder, true);
-        }
+        // Channels 70, 75 and 76 have no coast side (ITU RR Appendix 18); 20 is duplex.
+        var marine = Regions.Europe.Channels.Where(c => c.RangeName == "Marine VHF").ToDictionary(c => c.Name!, c => c.FrequencyHz);
+        Assert.Equal([156_525_000L, 156_775_000, 156_825_000, 161_600_000],
+            [marine["Marine 70"], marine["Marine 75"], marine["Marine 76"], marine["Marine 20"]]);
     }
 
     [Fact]

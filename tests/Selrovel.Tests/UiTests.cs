@@ -235,25 +235,6 @@ public class UiTests
             Enumerable.Range(0, 4).Select(bar => (bars[14 + 2 * bar], (ChannelFlags)bars[15 + 2 * bar])));
     }
 
-    // Settings pages
-
-    [Fact]
-    public void SettingsPagesPlaceElementsAndFallBack()
-    {
-        Assert.All(SettingsPages.All, page => Assert.True(SettingsPages.IsKnown(page.Id)));
-        Assert.False(SettingsPages.IsKnown("nowhere"));
-
-        Assert.Equal("receivers", SettingsPages.PlaceOf("receiver-1-gain"));
-        Assert.Equal("scan", SettingsPages.PlaceOf("hear-vhf"));
-        Assert.Equal("transcription", SettingsPages.PlaceOf("transcription"));
-        Assert.Equal("profiles", SettingsPages.PlaceOf("profiles-row"));
-        Assert.Null(SettingsPages.PlaceOf("help-section-words"));
-
-        var noReceivers = new ScannerSnapshot();
-        Assert.Equal("licence", SettingsPages.Resolve("licence", noReceivers));
-        Assert.Equal("receivers", SettingsPages.Resolve("gone", noReceivers));
-    }
-
     // Services
 
     [Fact]

@@ -238,10 +238,13 @@ public sealed class DevicesTests : IDisposable
     }
 
     /// <summary>8192 samples, taken after what the last tuning leaves in the buffers.</summary>
-    private static ComplexF[] Settled(IReceiver receiver)
+    private static ComplexF[] Settled(IReceiver receiver) =>
+        Take(receiver, (long)(receiver.Capabilities.RetuneSettleTime.TotalSeconds * receiver.SampleRateHz * 2));
+
+    /// <summary>8192 samples, after skipping as many as asked.</summary>
+    internal static ComplexF[] Take(IReceiver receiver, long skip)
     {
         ComplexF[] samples = new ComplexF[8192];
-        long skip = (long)(receiver.Capabilities.RetuneSettleTime.TotalSeconds * receiver.SampleRateHz * 2);
         for (long skipped = 0; skipped < skip;)
         {
             skipped += receiver.Read(samples.AsSpan(0, (int)Math.Min(samples.Length, skip - skipped)));
@@ -256,7 +259,7 @@ public sealed class DevicesTests : IDisposable
     }
 
     /// <summary>The power of the samples at one frequency offset.</summary>
-    private static double Power(ComplexF[] samples, double offsetHz, double rateHz)
+    internal static double Power(ComplexF[] samples, double offsetHz, double rateHz)
     {
         double re = 0, im = 0;
         for (int index = 0; index < samples.Length; index++)

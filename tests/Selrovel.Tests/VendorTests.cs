@@ -208,12 +208,12 @@ public sealed class VendorTests
         receiver.Start();
         Assert.True(receiver.IsStreaming);
 
-        ComplexF[] samples = Take(receiver, 0);
-        Assert.True(Power(samples, 100_000, rate) > 100 * Power(samples, -100_000, rate));
+        ComplexF[] samples = DevicesTests.Take(receiver, 0);
+        Assert.True(DevicesTests.Power(samples, 100_000, rate) > 100 * DevicesTests.Power(samples, -100_000, rate));
 
         receiver.Tune(Retuning);
-        samples = Take(receiver, (long)(receiver.Capabilities.RetuneSettleTime.TotalSeconds * rate * 2));
-        Assert.True(Power(samples, -100_000, rate) > 100 * Power(samples, 100_000, rate));
+        samples = DevicesTests.Take(receiver, (long)(receiver.Capabilities.RetuneSettleTime.TotalSeconds * rate * 2));
+        Assert.True(DevicesTests.Power(samples, -100_000, rate) > 100 * DevicesTests.Power(samples, 100_000, rate));
 
         receiver.Stop();
         Assert.False(receiver.IsStreaming);
@@ -236,31 +236,6 @@ public sealed class VendorTests
         ComplexF[] samples = new ComplexF[8192];
         for (Stopwatch clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(10);)
             receiver.Read(samples);
-    }
-
-    /// <summary>8192 samples, after skipping as many as asked.</summary>
-    private static ComplexF[] Take(IReceiver receiver, long skip)
-    {
-        ComplexF[] samples = new ComplexF[8192];
-        for (long skipped = 0; skipped < skip;)
-            skipped += receiver.Read(samples.AsSpan(0, (int)Math.Min(samples.Length, skip - skipped)));
-        for (int have = 0; have < samples.Length;)
-            have += receiver.Read(samples.AsSpan(have));
-        return samples;
-    }
-
-    /// <summary>The power at one frequency offset, by a single-bin DFT.</summary>
-    private static double Power(ComplexF[] samples, double offsetHz, double rateHz)
-    {
-        double re = 0, im = 0;
-        for (int index = 0; index < samples.Length; index++)
-        {
-            (double sin, double cos) = Math.SinCos(-2 * Math.PI * offsetHz * index / rateHz);
-            re += (samples[index].Re * cos) - (samples[index].Im * sin);
-            im += (samples[index].Re * sin) + (samples[index].Im * cos);
-        }
-
-        return (re * re) + (im * im);
     }
 
     /// <summary>The process's own environment, which the stand-ins read (.NET keeps a copy of its own).</summary>

@@ -108,13 +108,7 @@ public sealed partial class AirspyNativeLibrary : IAirspyNative
         // be kept alive for the garbage collector while streaming. The context travels back to
         // OnTransfer in each transfer record: a handle to the sink, freed by StopRx.
         delegate* unmanaged[Cdecl]<Transfer*, int> callback = &OnTransfer;
-        GCHandle handle = GCHandle.Alloc(sink);
-        if (Sinks.TryRemove(device, out GCHandle earlier)) earlier.Free();
-        Sinks[device] = handle;
-        int rc = airspy_start_rx(device, callback, GCHandle.ToIntPtr(handle));
-        // A start that failed delivers nothing, so its handle is not kept.
-        if (rc != 0 && Sinks.TryRemove(device, out handle)) handle.Free();
-        return rc;
+        return SinkHandles.Start(Sinks, device, sink, context => airspy_start_rx(device, callback, context));
     }
 
     public int StopRx(nint device)

@@ -107,13 +107,7 @@ public sealed partial class AirspyHfNativeLibrary : IAirspyHfNative
         // A static unmanaged function pointer needs no delegate pinned for the life of the stream.
         // The context is a handle to the sink, which Stop frees.
         delegate* unmanaged[Cdecl]<Transfer*, int> callback = &OnTransfer;
-        GCHandle handle = GCHandle.Alloc(sink);
-        if (Sinks.TryRemove(device, out GCHandle earlier)) earlier.Free();
-        Sinks[device] = handle;
-        int rc = airspyhf_start(device, callback, GCHandle.ToIntPtr(handle));
-        // A start that failed delivers nothing, so its handle is not kept.
-        if (rc != 0 && Sinks.TryRemove(device, out handle)) handle.Free();
-        return rc;
+        return SinkHandles.Start(Sinks, device, sink, context => airspyhf_start(device, callback, context));
     }
 
     public int Stop(nint device)

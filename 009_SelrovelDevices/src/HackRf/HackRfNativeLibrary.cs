@@ -93,16 +93,8 @@ public sealed partial class HackRfNativeLibrary : IHackRfNative
 
     public int SetAntennaEnable(nint device, byte on) => hackrf_set_antenna_enable(device, on);
 
-    public unsafe int StartRx(nint device, IHackRfSampleSink sink)
-    {
-        GCHandle handle = GCHandle.Alloc(sink);
-        if (Sinks.TryRemove(device, out GCHandle earlier)) earlier.Free();
-        Sinks[device] = handle;
-        int status = hackrf_start_rx(device, &OnTransfer, GCHandle.ToIntPtr(handle));
-        // A start that failed delivers nothing, so its handle is not kept.
-        if (status != 0 && Sinks.TryRemove(device, out handle)) handle.Free();
-        return status;
-    }
+    public unsafe int StartRx(nint device, IHackRfSampleSink sink) =>
+        SinkHandles.Start(Sinks, device, sink, context => hackrf_start_rx(device, &OnTransfer, context));
 
     public int StopRx(nint device)
     {

@@ -59,12 +59,12 @@ public sealed class AirspyHfReceiver : IReceiver, IAirspyHfSampleSink
         if (native.Open(serial, out _device) != 0)
         {
             // A device listed that would not open is held by another program.
-            ulong[] listed = List(native).Select(text => ulong.Parse(text, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture)).ToArray();
-            throw (serial == 0 ? listed.Length > 0 : listed.Contains(serial))
+            IReadOnlyList<string> listed = List(native);
+            throw (serial == 0 ? listed.Count > 0 : listed.Contains(Format(serial)))
                 ? new ReceiverException(ReceiverProblem.InUse, "The Airspy HF+ is in use by another program. Close that program and try again.")
                 : new ReceiverException(ReceiverProblem.NotFound, serial == 0 ? "No Airspy HF+ is plugged in." : $"The Airspy HF+ {Format(serial)} is not plugged in.")
                 {
-                    Said = listed.Length > 0 ? string.Join(", ", listed.Select(Format)) : null,
+                    Said = listed.Count > 0 ? string.Join(", ", listed) : null,
                 };
         }
 

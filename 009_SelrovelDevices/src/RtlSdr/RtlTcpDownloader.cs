@@ -22,6 +22,8 @@ public sealed class RtlTcpDownloader(string programsFolder, HttpClient connectio
     {
         ArgumentNullException.ThrowIfNull(release);
         string archive = Path.Join(_folder, Path.GetRandomFileName());
+        using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        long written = 0;
         try
         {
             Directory.CreateDirectory(_folder);
@@ -36,9 +38,9 @@ public sealed class RtlTcpDownloader(string programsFolder, HttpClient connectio
                 await using Stream body = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false);
                 await using FileStream file = File.Create(archive);
                 byte[] buffer = new byte[1 << 16];
-                long written = 0;
                 for (int read; (read = await body.ReadAsync(buffer, cancel).ConfigureAwait(false)) > 0;)
                 {
+                    hash.AppendData(buffer, 0, read);
                     await file.WriteAsync(buffer.AsMemory(0, read), cancel).ConfigureAwait(false);
                     written += read;
                     if (total > 0)
@@ -48,8 +50,8 @@ public sealed class RtlTcpDownloader(string programsFolder, HttpClient connectio
                 }
             }
 
-            if (release.Bytes > 0 && new FileInfo(archive).Length != release.Bytes
-                || release.Sha256 is { } expected && !Convert.ToHexString(await HashAsync(archive, cancel).ConfigureAwait(false)).Equals(expected, StringComparison.OrdinalIgnoreCase))
+            if (release.Bytes > 0 && written != release.Bytes
+                || release.Sha256 is { } expected && !Convert.ToHexString(hash.GetHashAndReset()).Equals(expected, StringComparison.OrdinalIgnoreCase))
             {
                 return ProgramDownload.Mismatch;
             }
@@ -91,11 +93,5 @@ public sealed class RtlTcpDownloader(string programsFolder, HttpClient connectio
                 File.Delete(archive);
             }
         }
-    }
-
-    private static async Task<byte[]> HashAsync(string path, CancellationToken cancel)
-    {
-        await using FileStream file = File.OpenRead(path);
-        return await SHA256.HashDataAsync(file, cancel).ConfigureAwait(false);
     }
 }

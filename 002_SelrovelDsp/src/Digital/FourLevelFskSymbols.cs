@@ -1,3 +1,5 @@
+using Selrovel.Dsp.Digital.Tetra;
+
 namespace Selrovel.Dsp.Digital;
 
 /// <summary>
@@ -112,13 +114,7 @@ public sealed class FourLevelFskSymbols
         }
 
         var scaled = _outer > 0 ? centre / _outer * 3 : 0;
-        sbyte decided = scaled switch
-        {
-            > 2f => 3,
-            > 0f => 1,
-            > -2f => -1,
-            _ => -3,
-        };
+        var decided = TetraSymbols.IdealLevel(scaled);
         // The centre follows what is left once the decided level is taken away, so it is not pulled by data
         // that dwells on one side, such as M17's end-of-transmission marker.
         _offset += OffsetGain * (centre - decided * _outer / 3);

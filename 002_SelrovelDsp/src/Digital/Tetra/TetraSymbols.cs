@@ -150,7 +150,7 @@ public sealed class TetraSymbols
 	}
 
 	/// <summary>The level nearest a scaled deviation: -3, -1, 1 or 3.</summary>
-	private static sbyte IdealLevel(float scaled) => scaled switch
+	internal static sbyte IdealLevel(float scaled) => scaled switch
 	{
 		> 2f => (sbyte)3,
 		> 0f => (sbyte)1,

@@ -22,6 +22,7 @@ public sealed class FourLevelFskSymbols
     private double _nextMiddle, _nextCentre;
     private long _sample;
     private float _previous, _middle, _lastCentre;
+    // The output a +3 symbol is read at, from the centre, and the centre itself: midway between +1 and -1.
     private float _outer, _offset;
 
     /// <param name="sampleRate">The discriminator's sample rate.</param>
@@ -42,12 +43,6 @@ public sealed class FourLevelFskSymbols
 
     /// <summary>Symbols per second.</summary>
     public int SymbolRate { get; }
-
-    /// <summary>The discriminator output a +3 symbol is read at, relative to <see cref="Offset"/>.</summary>
-    public float Outer => _outer;
-
-    /// <summary>The discriminator output midway between the +1 and -1 levels.</summary>
-    public float Offset => _offset;
 
     /// <summary>The most symbols <paramref name="samples"/> of discriminator output can hold, with margin.</summary>
     public static int MaxSymbols(int samples, double sampleRate, int symbolRate) =>

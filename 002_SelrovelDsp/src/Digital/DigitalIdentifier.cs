@@ -74,14 +74,13 @@ public sealed class DigitalIdentifier
     public DigitalProtocol? Protocol => Reporting(declaredOnly: true)?.Sync.Declared;
 
     /// <summary>The sync last reported: the declared mode's, else the last one heard at all.</summary>
-    public string? SyncName => Reporting(declaredOnly: true) is { } declared
-        ? declared.Sync.ReportedSync?.Name
-        : Reporting(declaredOnly: false)?.Sync.ReportedSync?.Name;
+    public string? SyncName => Reported?.Sync.ReportedSync?.Name;
 
     /// <summary>How long ago <see cref="SyncName"/>'s sync was heard; <see cref="TimeSpan.MaxValue"/> before any.</summary>
-    public TimeSpan SinceSync => (Reporting(declaredOnly: true) ?? Reporting(declaredOnly: false)) is { } lane
-        ? lane.SinceReportedSync
-        : TimeSpan.MaxValue;
+    public TimeSpan SinceSync => Reported?.SinceReportedSync ?? TimeSpan.MaxValue;
+
+    /// <summary>The lane <see cref="SyncName"/> is read from: the declared mode's, else the last one heard.</summary>
+    private Lane? Reported => Reporting(declaredOnly: true) ?? Reporting(declaredOnly: false);
 
     /// <summary>Reads a block of discriminator output, at the channel rate, and decodes what it carries.</summary>
     public void Process(ReadOnlySpan<float> discriminator)

@@ -1,3 +1,5 @@
+using Selrovel.Dsp.Digital.Tetra;
+
 namespace Selrovel.Dsp.Digital;
 
 /// <summary>
@@ -20,6 +22,7 @@ public sealed class FourLevelFskSymbols
     private double _nextMiddle, _nextCentre;
     private long _sample;
     private float _previous, _middle, _lastCentre;
+    // The output a +3 symbol is read at, from the centre, and the centre itself: midway between +1 and -1.
     private float _outer, _offset;
 
     /// <param name="sampleRate">The discriminator's sample rate.</param>
@@ -40,12 +43,6 @@ public sealed class FourLevelFskSymbols
 
     /// <summary>Symbols per second.</summary>
     public int SymbolRate { get; }
-
-    /// <summary>The discriminator output a +3 symbol is read at, relative to <see cref="Offset"/>.</summary>
-    public float Outer => _outer;
-
-    /// <summary>The discriminator output midway between the +1 and -1 levels.</summary>
-    public float Offset => _offset;
 
     /// <summary>The most symbols <paramref name="samples"/> of discriminator output can hold, with margin.</summary>
     public static int MaxSymbols(int samples, double sampleRate, int symbolRate) =>
@@ -112,13 +109,7 @@ public sealed class FourLevelFskSymbols
         }
 
         var scaled = _outer > 0 ? centre / _outer * 3 : 0;
-        sbyte decided = scaled switch
-        {
-            > 2f => 3,
-            > 0f => 1,
-            > -2f => -1,
-            _ => -3,
-        };
+        var decided = TetraSymbols.IdealLevel(scaled);
         // The centre follows what is left once the decided level is taken away, so it is not pulled by data
         // that dwells on one side, such as M17's end-of-transmission marker.
         _offset += OffsetGain * (centre - decided * _outer / 3);

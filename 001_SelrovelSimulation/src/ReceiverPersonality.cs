@@ -1,4 +1,5 @@
 using Selrovel.Devices;
+using Selrovel.Devices.RtlSdr;
 
 namespace Selrovel.Simulation;
 
@@ -18,11 +19,11 @@ public sealed record ReceiverPersonality
     /// </summary>
     public static ReceiverPersonality RtlSdr { get; } = new()
     {
-        TuningRange = new(24_000_000, 1_766_000_000),
-        SampleRatesHz = [250_000, 1_024_000, 1_536_000, 1_792_000, 1_920_000, 2_048_000, 2_160_000, 2_400_000, 2_560_000, 2_880_000, 3_200_000],
+        TuningRange = RtlTcpReceiver.TunerRange,
+        SampleRatesHz = RtlTcpReceiver.SampleRates,
         // The anti-alias filter rolls off towards the band edges; the middle 80% is flat.
         UsableFraction = 0.8,
-        GainStepsDb = [0.0, 0.9, 1.4, 2.7, 3.7, 7.7, 8.7, 12.5, 14.4, 15.7, 16.6, 19.7, 20.7, 22.9, 25.4, 28.0, 29.7, 32.8, 33.8, 36.4, 37.2, 38.6, 40.2, 42.1, 43.4, 43.9, 44.5, 48.0, 49.6],
+        GainStepsDb = RtlTcpReceiver.GainSteps,
         ReferenceGainDb = 29.7,
         // A few steps of the 8-bit ADC: the dongle's own floor, whatever the gain.
         InternalNoiseDbfs = -45,

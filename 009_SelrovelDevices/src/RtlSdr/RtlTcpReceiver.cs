@@ -19,15 +19,15 @@ public sealed class RtlTcpReceiver(string host, int port, RtlTcpOptions? options
     public const string Kind = "rtltcp";
 
     /// <summary>The gains an R820T offers, in dB, which rtl_tcp rounds the gain asked for to on other tuners too.</summary>
-    private static readonly double[] GainSteps =
+    internal static readonly double[] GainSteps =
         [0.0, 0.9, 1.4, 2.7, 3.7, 7.7, 8.7, 12.5, 14.4, 15.7, 16.6, 19.7, 20.7, 22.9, 25.4, 28.0, 29.7, 32.8, 33.8, 36.4, 37.2, 38.6, 40.2, 42.1, 43.4, 43.9, 44.5, 48.0, 49.6];
 
     /// <summary>The rates rtl_tcp clocks the dongle at reliably.</summary>
-    private static readonly int[] SampleRates =
+    internal static readonly int[] SampleRates =
         [250_000, 1_024_000, 1_536_000, 1_792_000, 1_920_000, 2_048_000, 2_160_000, 2_400_000, 2_560_000, 2_880_000, 3_200_000];
 
     /// <summary>The tuner's range, and the range of direct sampling, which bypasses it.</summary>
-    private static readonly FrequencyRange TunerRange = new(24_000_000, 1_766_000_000);
+    internal static readonly FrequencyRange TunerRange = new(24_000_000, 1_766_000_000);
     private static readonly FrequencyRange DirectRange = new(0, 28_800_000);
 
     /// <summary>Samples a retune leaves in the dongle's and the connection's buffers, taken at the old frequency.</summary>

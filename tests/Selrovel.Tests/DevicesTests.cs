@@ -228,7 +228,8 @@ public sealed class DevicesTests : IDisposable
         return server;
     }
 
-    private static int FreePort()
+    /// <summary>A loopback port that nothing listens on.</summary>
+    internal static int FreePort()
     {
         TcpListener listener = new(IPAddress.Loopback, 0);
         listener.Start();

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Selrovel.App;
 using Selrovel.App.Diagnostics;
 using Selrovel.Data;
@@ -264,10 +263,7 @@ public sealed class ScannerHostTests : IDisposable
     [Fact]
     public async Task The_revocation_list_is_fetched_from_its_source_kept_and_the_day_marked()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = DevicesTests.FreePort();
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -86,7 +84,7 @@ public sealed class UpdatesTests : IAsyncLifetime
     [InlineData(false, UpdateStatus.Failed, "Updates_Error_Unreachable")]
     public async Task TheScannerSaysWhenThereIsNoUpdate(bool feedUp, UpdateStatus status, string? problem)
     {
-        Uri feed = feedUp ? StartFeed("selrovel-2026.5.0.sh") : new Uri($"http://127.0.0.1:{ClosedPort()}/releases");
+        Uri feed = feedUp ? StartFeed("selrovel-2026.5.0.sh") : new Uri($"http://127.0.0.1:{DevicesTests.FreePort()}/releases");
         WebApplication app = await StartScanner(new() { Updates = Client(feed) });
 
         Scanner(app).CheckForUpdates();
@@ -219,14 +217,5 @@ public sealed class UpdatesTests : IAsyncLifetime
         standIn.BeginOutputReadLine();
         Assert.True(firstLine.Task.Wait(TimeSpan.FromSeconds(20)), $"{name} did not start");
         return new Uri(firstLine.Task.Result.Split(' ').Single(word => word.StartsWith("http://", StringComparison.Ordinal)));
-    }
-
-    private static int ClosedPort()
-    {
-        TcpListener listener = new(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -191,8 +191,8 @@ public sealed class DevicesTests : IDisposable
         Assert.Equal(new[] { "rtlusb", null }, devices.Select(ReceiverFamilies.KindOf));
     }
 
-    /// <summary>The stand-in rtl_tcp, built into stubs/rtl_tcp/bin beside the solution.</summary>
-    private static string StandInPath
+    /// <summary>The stubs/ folder beside the solution.</summary>
+    internal static string Stubs
     {
         get
         {
@@ -202,15 +202,19 @@ public sealed class DevicesTests : IDisposable
                 folder = folder.Parent;
             }
 
-            return Path.Join(folder!.FullName, "stubs", "rtl_tcp", "bin", OperatingSystem.IsWindows() ? "rtl_tcp.exe" : "rtl_tcp");
+            return Path.Join(folder!.FullName, "stubs");
         }
     }
+
+    /// <summary>A stand-in program, built into stubs/<paramref name="name"/>/bin.</summary>
+    internal static string StandInProgram(string name) =>
+        Path.Join(Stubs, name, "bin", OperatingSystem.IsWindows() ? name + ".exe" : name);
 
     /// <summary>The program's own runner, with the stand-in chosen as rtl_tcp the way a person chooses one.</summary>
     private static ProgramRunner StandInRunner()
     {
         ProgramRunner runner = new();
-        runner.Choose("rtl_tcp", StandInPath);
+        runner.Choose("rtl_tcp", StandInProgram("rtl_tcp"));
         return runner;
     }
 

@@ -200,10 +200,7 @@ public sealed class UpdatesTests : IAsyncLifetime
     /// <summary>Runs a stand-in from its bin/ beside the solution on a free port, and returns the address it prints.</summary>
     private Uri StartStandIn(string name, params string[] options)
     {
-        DirectoryInfo? root = new(AppContext.BaseDirectory);
-        while (root is not null && !File.Exists(Path.Join(root.FullName, "Selrovel.slnx")))
-            root = root.Parent;
-        ProcessStartInfo start = new(Path.Join(root!.FullName, "stubs", name, "bin", OperatingSystem.IsWindows() ? name + ".exe" : name))
+        ProcessStartInfo start = new(DevicesTests.StandInProgram(name))
         {
             RedirectStandardOutput = true,
         };

@@ -265,10 +265,7 @@ public sealed class VendorLibrariesFixture : IDisposable
 
     public VendorLibrariesFixture()
     {
-        DirectoryInfo? root = new(AppContext.BaseDirectory);
-        while (root is not null && !File.Exists(Path.Join(root.FullName, "Selrovel.slnx")))
-            root = root.Parent;
-        string stubs = Path.Join(root!.FullName, "stubs", "vendor-libs");
+        string stubs = Path.Join(DevicesTests.Stubs, "vendor-libs");
 
         using (Process build = Process.Start(new ProcessStartInfo("bash", [Path.Join(stubs, "build.sh")]) { RedirectStandardError = true })!)
         {

@@ -243,7 +243,7 @@ public sealed class DevicesTests : IDisposable
     }
 
     /// <summary>8192 samples, taken after what the last tuning leaves in the buffers.</summary>
-    private static ComplexF[] Settled(IReceiver receiver) =>
+    internal static ComplexF[] Settled(IReceiver receiver) =>
         Take(receiver, (long)(receiver.Capabilities.RetuneSettleTime.TotalSeconds * receiver.SampleRateHz * 2));
 
     /// <summary>8192 samples, after skipping as many as asked.</summary>

@@ -212,7 +212,7 @@ public sealed class VendorTests
         Assert.True(DevicesTests.Power(samples, 100_000, rate) > 100 * DevicesTests.Power(samples, -100_000, rate));
 
         receiver.Tune(Retuning);
-        samples = DevicesTests.Take(receiver, (long)(receiver.Capabilities.RetuneSettleTime.TotalSeconds * rate * 2));
+        samples = DevicesTests.Settled(receiver);
         Assert.True(DevicesTests.Power(samples, -100_000, rate) > 100 * DevicesTests.Power(samples, 100_000, rate));
 
         receiver.Stop();

@@ -59,7 +59,7 @@ public sealed class AudioTests
         scanner.RunFor(TimeSpan.FromSeconds(1.5));
         mixer.Read(block);
         float[] left = [.. block.Where((_, i) => i % 2 == 0)];
-        Assert.True(ToneShare(left, 1000) > 0.5);
+        Assert.True(DspTests.ToneShare(left, mixer.SampleRate, 1000) > 0.5);
 
         // Once the transmission is over and the channel released, its input is gone from the mix.
         scanner.RunFor(TimeSpan.FromSeconds(3));
@@ -144,20 +144,6 @@ public sealed class AudioTests
         source.Read(block);
 
         Assert.Equal([0.1f, 0.1f, -0.2f, -0.2f, 0f, 0f], block);
-    }
-
-    /// <summary>The share of the audio's power that lies in one tone at 48 kHz (1 for a pure tone at that pitch).</summary>
-    private static double ToneShare(float[] audio, double toneHz)
-    {
-        double c = 0, s = 0, power = 0;
-        for (var i = 0; i < audio.Length; i++)
-        {
-            var phase = 2 * Math.PI * toneHz * i / 48_000;
-            c += audio[i] * Math.Cos(phase);
-            s += audio[i] * Math.Sin(phase);
-            power += audio[i] * audio[i];
-        }
-        return 2 * (c * c + s * s) / audio.Length / power;
     }
 
     private sealed class Tap : IMixTap

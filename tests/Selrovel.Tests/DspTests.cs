@@ -43,7 +43,7 @@ public class DspTests
 
     /// <summary>The share of the audio's power in a tone: about 1 for a pure tone at that
     /// pitch, near 0 for anything else.</summary>
-    static double ToneShare(ReadOnlySpan<float> audio, double rate, double hz)
+    internal static double ToneShare(ReadOnlySpan<float> audio, double rate, double hz)
     {
         double re = 0, im = 0, energy = 0;
         for (var n = 0; n < audio.Length; n++)

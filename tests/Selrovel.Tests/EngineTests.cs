@@ -31,20 +31,6 @@ public class EngineTests
         public void OnSweepCompleted(TimeSpan signalTime) => Sweep?.Invoke();
     }
 
-    /// <summary>The share of the audio's power that lies in one tone (1 for a pure tone at that pitch).</summary>
-    private static double ToneShare(IReadOnlyList<float> audio, double toneHz)
-    {
-        double c = 0, s = 0, power = 0;
-        for (var i = 0; i < audio.Count; i++)
-        {
-            var phase = 2 * Math.PI * toneHz * i / Vfo.RawSampleRate;
-            c += audio[i] * Math.Cos(phase);
-            s += audio[i] * Math.Sin(phase);
-            power += audio[i] * audio[i];
-        }
-        return 2 * (c * c + s * s) / audio.Count / power;
-    }
-
     private static SimulatedReceiver Receiver(RfScene scene, long centerHz, IReadOnlyList<ReceiverFault>? faults = null,
         Action<TimeSpan>? wait = null) =>
         new(scene, new SimulatedReceiverOptions
@@ -85,9 +71,9 @@ public class EngineTests
         var nfm = sink.Activated.Single(vfo => vfo.Modulation == Modulation.Nfm);
         var am = sink.Activated.Single(vfo => vfo.Modulation == Modulation.Am);
         var cw = sink.Activated.Single(vfo => vfo.Modulation == Modulation.Cw);
-        Assert.True(ToneShare(sink.Audio[nfm], 1000) > 0.5);
-        Assert.True(ToneShare(sink.Audio[am], 1000) > 0.5);
-        Assert.True(ToneShare(sink.Audio[cw], CwDemodulator.BeatHz) > 0.3);
+        Assert.True(DspTests.ToneShare(sink.Audio[nfm].ToArray(), Vfo.RawSampleRate, 1000) > 0.5);
+        Assert.True(DspTests.ToneShare(sink.Audio[am].ToArray(), Vfo.RawSampleRate, 1000) > 0.5);
+        Assert.True(DspTests.ToneShare(sink.Audio[cw].ToArray(), Vfo.RawSampleRate, CwDemodulator.BeatHz) > 0.3);
         Assert.Equal(88.5, nfm.CtcssHz);
         Assert.Null(am.CtcssHz);
         Assert.Contains("TEST", cw.MorseText);

@@ -21,7 +21,7 @@ public sealed class AppTests
     private const string Token = "0123456789abcdef0123456789abcdef";
 
     /// <summary>The web host as the program builds it, on port 0 over a folder of its own, started.</summary>
-    private sealed class Host : IAsyncDisposable
+    internal sealed class Host : IAsyncDisposable
     {
         private Host(WebApplication app, string folder)
         {

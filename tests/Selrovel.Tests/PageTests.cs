@@ -6,8 +6,6 @@ namespace Selrovel.Tests;
 
 public sealed class PageTests
 {
-    private const string Token = "fedcba9876543210fedcba9876543210";
-
     /// <summary>
     /// The main page as the browser first gets it, through the token's cookie: prerendered, with
     /// its controls in words rather than keys, and the stylesheet and scripts it loads served.
@@ -15,47 +13,33 @@ public sealed class PageTests
     [Fact]
     public async Task MainPageIsServedWithItsControlsInWords()
     {
-        var folder = Directory.CreateTempSubdirectory("selrovel-page-").FullName;
-        var app = SelrovelHost.Create([], 0, Token, new ScannerHostOptions { ReceiverCount = 1 }, SelrovelHost.DatabasePath(folder));
-        await app.StartAsync();
-        try
+        await using var host = await AppTests.Host.StartAsync();
+
+        var page = await host.GetAsync("/");
+        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+        var html = await page.Content.ReadAsStringAsync();
+
+        // The controls: start, settings and help, the chart, the listening controls, the tabs,
+        // the side panels and the trust line.
+        foreach (var id in new[]
         {
-            var root = new Uri(app.Urls.First());
-            using var client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = root };
-            client.DefaultRequestHeaders.Add("Cookie", $"selrovel_session_{root.Port}={Token}");
+            "scan-button", "settings-button", "help-button", "chart-canvas", "chart-legend",
+            "listening-volume", "listening-squelch", "listening-move-on", "tab-open", "tab-recent",
+            "tab-digital", "tab-conversation", "tab-saved", "tab-blocked", "tab-setaside", "panel-open",
+            "settings", "settings-page-scan", "help", "help-contents", "trust",
+        })
+            Assert.Contains($"id=\"{id}\"", html);
 
-            var page = await client.GetAsync("/");
-            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
-            var html = await page.Content.ReadAsStringAsync();
-
-            // The controls: start, settings and help, the chart, the listening controls, the tabs,
-            // the side panels and the trust line.
-            foreach (var id in new[]
-            {
-                "scan-button", "settings-button", "help-button", "chart-canvas", "chart-legend",
-                "listening-volume", "listening-squelch", "listening-move-on", "tab-open", "tab-recent",
-                "tab-digital", "tab-conversation", "tab-saved", "tab-blocked", "tab-setaside", "panel-open",
-                "settings", "settings-page-scan", "help", "help-contents", "trust",
-            })
-                Assert.Contains($"id=\"{id}\"", html);
-
-            // Their words come from the strings, not the keys.
-            var text = UiTexts.Plain();
-            foreach (var key in new[] { "Home_Start", "Home_Settings", "Home_Help", "Tab_Recent", "Listening_Volume", "Settings_Title" })
-            {
-                Assert.False(text[key].ResourceNotFound, key);
-                Assert.Contains(HtmlEncoder.Default.Encode(text[key].Value), html);
-            }
-
-            Assert.Contains("_content/Selrovel.Ui/selrovel.css", html);
-            foreach (var file in new[] { "selrovel.css", "selrovel-chart.js", "selrovel-focus.js", "selrovel-tooltips.js" })
-                Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/_content/Selrovel.Ui/" + file)).StatusCode);
-        }
-        finally
+        // Their words come from the strings, not the keys.
+        var text = UiTexts.Plain();
+        foreach (var key in new[] { "Home_Start", "Home_Settings", "Home_Help", "Tab_Recent", "Listening_Volume", "Settings_Title" })
         {
-            await app.StopAsync();
-            await app.DisposeAsync();
-            try { Directory.Delete(folder, true); } catch (IOException) { }
+            Assert.False(text[key].ResourceNotFound, key);
+            Assert.Contains(HtmlEncoder.Default.Encode(text[key].Value), html);
         }
+
+        Assert.Contains("_content/Selrovel.Ui/selrovel.css", html);
+        foreach (var file in new[] { "selrovel.css", "selrovel-chart.js", "selrovel-focus.js", "selrovel-tooltips.js" })
+            Assert.Equal(HttpStatusCode.OK, (await host.GetAsync("/_content/Selrovel.Ui/" + file)).StatusCode);
     }
 }

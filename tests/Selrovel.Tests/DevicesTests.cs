@@ -45,22 +45,12 @@ public sealed class DevicesTests : IDisposable
         receiver.SetSampleRate(1_024_000);
         receiver.Start();
 
-        ComplexF[] buffer = new ComplexF[16384];
-        Stopwatch clock = Stopwatch.StartNew();
-        while (clock.Elapsed < TimeSpan.FromSeconds(0.5))
-        {
-            receiver.Read(buffer); // what was sent before the rate command, and what the socket holds
-        }
-
+        ReadFor(receiver, TimeSpan.FromSeconds(0.5)); // what was sent before the rate command, and what the socket holds
         long first = receiver.SamplesRead;
-        clock.Restart();
-        while (clock.Elapsed < TimeSpan.FromSeconds(1.5))
-        {
-            receiver.Read(buffer);
-        }
+        TimeSpan took = ReadFor(receiver, TimeSpan.FromSeconds(1.5));
 
         // The stand-in starts at 2.048 MS/s, so only the rate sent gives about a million a second.
-        double rate = (receiver.SamplesRead - first) / clock.Elapsed.TotalSeconds;
+        double rate = (receiver.SamplesRead - first) / took.TotalSeconds;
         Assert.InRange(rate, 0.8 * 1_024_000, 1.2 * 1_024_000);
     }
 
@@ -77,14 +67,7 @@ public sealed class DevicesTests : IDisposable
         server.Dispose();
 
         // What was already on its way is read first.
-        Stopwatch clock = Stopwatch.StartNew();
-        ReceiverException dropped = Assert.Throws<ReceiverException>(() =>
-        {
-            while (clock.Elapsed < TimeSpan.FromSeconds(10))
-            {
-                receiver.Read(buffer);
-            }
-        });
+        ReceiverException dropped = Assert.Throws<ReceiverException>(() => ReadFor(receiver, TimeSpan.FromSeconds(10)));
         Assert.Equal(ReceiverProblem.Unplugged, dropped.Problem);
         Assert.False(receiver.IsStreaming);
     }
@@ -240,6 +223,19 @@ public sealed class DevicesTests : IDisposable
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
+    }
+
+    /// <summary>Reads for as long as asked, and says how long that took.</summary>
+    internal static TimeSpan ReadFor(IReceiver receiver, TimeSpan time)
+    {
+        ComplexF[] buffer = new ComplexF[16384];
+        Stopwatch clock = Stopwatch.StartNew();
+        while (clock.Elapsed < time)
+        {
+            receiver.Read(buffer);
+        }
+
+        return clock.Elapsed;
     }
 
     /// <summary>8192 samples, taken after what the last tuning leaves in the buffers.</summary>

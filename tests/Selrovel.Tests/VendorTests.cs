@@ -233,9 +233,7 @@ public sealed class VendorTests
             unsetenv("SELROVEL_STANDIN_UNPLUG_MS");
         }
 
-        ComplexF[] samples = new ComplexF[8192];
-        for (Stopwatch clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(10);)
-            receiver.Read(samples);
+        DevicesTests.ReadFor(receiver, TimeSpan.FromSeconds(10));
     }
 
     /// <summary>The process's own environment, which the stand-ins read (.NET keeps a copy of its own).</summary>

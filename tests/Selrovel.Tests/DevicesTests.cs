@@ -45,22 +45,12 @@ public sealed class DevicesTests : IDisposable
         receiver.SetSampleRate(1_024_000);
         receiver.Start();
 
-        ComplexF[] buffer = new ComplexF[16384];
-        Stopwatch clock = Stopwatch.StartNew();
-        while (clock.Elapsed < TimeSpan.FromSeconds(0.5))
-        {
-            receiver.Read(buffer); // what was sent before the rate command, and what the socket holds
-        }
-
+        ReadFor(receiver, TimeSpan.FromSeconds(0.5)); // what was sent before the rate command, and what the socket holds
         long first = receiver.SamplesRead;
-        clock.Restart();
-        while (clock.Elapsed < TimeSpan.FromSeconds(1.5))
-        {
-            receiver.Read(buffer);
-        }
+        TimeSpan took = ReadFor(receiver, TimeSpan.FromSeconds(1.5));
 
         // The stand-in starts at 2.048 MS/s, so only the rate sent gives about a million a second.
-        double rate = (receiver.SamplesRead - first) / clock.Elapsed.TotalSeconds;
+        double rate = (receiver.SamplesRead - first) / took.TotalSeconds;
         Assert.InRange(rate, 0.8 * 1_024_000, 1.2 * 1_024_000);
     }
 
@@ -77,14 +67,7 @@ public sealed class DevicesTests : IDisposable
         server.Dispose();
 
         // What was already on its way is read first.
-        Stopwatch clock = Stopwatch.StartNew();
-        ReceiverException dropped = Assert.Throws<ReceiverException>(() =>
-        {
-            while (clock.Elapsed < TimeSpan.FromSeconds(10))
-            {
-                receiver.Read(buffer);
-            }
-        });
+        ReceiverException dropped = Assert.Throws<ReceiverException>(() => ReadFor(receiver, TimeSpan.FromSeconds(10)));
         Assert.Equal(ReceiverProblem.Unplugged, dropped.Problem);
         Assert.False(receiver.IsStreaming);
     }
@@ -191,8 +174,8 @@ public sealed class DevicesTests : IDisposable
         Assert.Equal(new[] { "rtlusb", null }, devices.Select(ReceiverFamilies.KindOf));
     }
 
-    /// <summary>The stand-in rtl_tcp, built into stubs/rtl_tcp/bin beside the solution.</summary>
-    private static string StandInPath
+    /// <summary>The stubs/ folder beside the solution.</summary>
+    internal static string Stubs
     {
         get
         {
@@ -202,15 +185,19 @@ public sealed class DevicesTests : IDisposable
                 folder = folder.Parent;
             }
 
-            return Path.Join(folder!.FullName, "stubs", "rtl_tcp", "bin", OperatingSystem.IsWindows() ? "rtl_tcp.exe" : "rtl_tcp");
+            return Path.Join(folder!.FullName, "stubs");
         }
     }
+
+    /// <summary>A stand-in program, built into stubs/<paramref name="name"/>/bin.</summary>
+    internal static string StandInProgram(string name) =>
+        Path.Join(Stubs, name, "bin", OperatingSystem.IsWindows() ? name + ".exe" : name);
 
     /// <summary>The program's own runner, with the stand-in chosen as rtl_tcp the way a person chooses one.</summary>
     private static ProgramRunner StandInRunner()
     {
         ProgramRunner runner = new();
-        runner.Choose("rtl_tcp", StandInPath);
+        runner.Choose("rtl_tcp", StandInProgram("rtl_tcp"));
         return runner;
     }
 
@@ -228,7 +215,8 @@ public sealed class DevicesTests : IDisposable
         return server;
     }
 
-    private static int FreePort()
+    /// <summary>A loopback port that nothing listens on.</summary>
+    internal static int FreePort()
     {
         TcpListener listener = new(IPAddress.Loopback, 0);
         listener.Start();
@@ -237,8 +225,21 @@ public sealed class DevicesTests : IDisposable
         return port;
     }
 
+    /// <summary>Reads for as long as asked, and says how long that took.</summary>
+    internal static TimeSpan ReadFor(IReceiver receiver, TimeSpan time)
+    {
+        ComplexF[] buffer = new ComplexF[16384];
+        Stopwatch clock = Stopwatch.StartNew();
+        while (clock.Elapsed < time)
+        {
+            receiver.Read(buffer);
+        }
+
+        return clock.Elapsed;
+    }
+
     /// <summary>8192 samples, taken after what the last tuning leaves in the buffers.</summary>
-    private static ComplexF[] Settled(IReceiver receiver) =>
+    internal static ComplexF[] Settled(IReceiver receiver) =>
         Take(receiver, (long)(receiver.Capabilities.RetuneSettleTime.TotalSeconds * receiver.SampleRateHz * 2));
 
     /// <summary>8192 samples, after skipping as many as asked.</summary>

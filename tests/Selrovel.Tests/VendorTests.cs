@@ -212,7 +212,7 @@ public sealed class VendorTests
         Assert.True(DevicesTests.Power(samples, 100_000, rate) > 100 * DevicesTests.Power(samples, -100_000, rate));
 
         receiver.Tune(Retuning);
-        samples = DevicesTests.Take(receiver, (long)(receiver.Capabilities.RetuneSettleTime.TotalSeconds * rate * 2));
+        samples = DevicesTests.Settled(receiver);
         Assert.True(DevicesTests.Power(samples, -100_000, rate) > 100 * DevicesTests.Power(samples, 100_000, rate));
 
         receiver.Stop();
@@ -233,9 +233,7 @@ public sealed class VendorTests
             unsetenv("SELROVEL_STANDIN_UNPLUG_MS");
         }
 
-        ComplexF[] samples = new ComplexF[8192];
-        for (Stopwatch clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(10);)
-            receiver.Read(samples);
+        DevicesTests.ReadFor(receiver, TimeSpan.FromSeconds(10));
     }
 
     /// <summary>The process's own environment, which the stand-ins read (.NET keeps a copy of its own).</summary>
@@ -265,10 +263,7 @@ public sealed class VendorLibrariesFixture : IDisposable
 
     public VendorLibrariesFixture()
     {
-        DirectoryInfo? root = new(AppContext.BaseDirectory);
-        while (root is not null && !File.Exists(Path.Join(root.FullName, "Selrovel.slnx")))
-            root = root.Parent;
-        string stubs = Path.Join(root!.FullName, "stubs", "vendor-libs");
+        string stubs = Path.Join(DevicesTests.Stubs, "vendor-libs");
 
         using (Process build = Process.Start(new ProcessStartInfo("bash", [Path.Join(stubs, "build.sh")]) { RedirectStandardError = true })!)
         {

@@ -1,5 +1,4 @@
 using System.Buffers.Text;
-using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -110,7 +109,9 @@ public sealed class LicenceState
         if (algorithm != "ES256" || !keys.Any(key => key.Verifies(signed, signature)))
             return Unusable(LicenceProblem.Changed);
 
-        if (Read(payload) is not { } licence) return Unusable(LicenceProblem.NotALicence);
+        // The fields are read as a kept record reads them; an edition given as a number must name one.
+        if (LicenceRecord.ReadLicence(payload) is not { } licence || !Enum.IsDefined(licence.Edition))
+            return Unusable(LicenceProblem.NotALicence);
         if (revoked.Contains(RevokedLicences.Hash(licence.Id))) return new(Edition.Lite, Standing.Revoked, licence);
         if (ReleaseMonth.Of(version) is { } release && release > new DateOnly(licence.UpdatesUntil.Year, licence.UpdatesUntil.Month, 1))
             return new(Edition.Lite, Standing.Uncovered, licence);
@@ -118,20 +119,4 @@ public sealed class LicenceState
     }
 
     private static LicenceState Unusable(LicenceProblem problem) => new(Edition.Lite, Standing.Invalid, problem: problem);
-
-    /// <summary>The licence in a verified payload, with the fields and forms <see cref="LicenceRecord"/> keeps;
-    /// null when one is missing or not of its form.</summary>
-    private static Licence? Read(JsonElement payload)
-    {
-        string? Field(string name) =>
-            payload.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-        DateOnly? Day(string name) =>
-            DateOnly.TryParseExact(Field(name), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day) ? day : null;
-
-        if (Field("id") is not { } id || Field("name") is not { } name || Field("email") is not { } email
-            || !Enum.TryParse<Edition>(Field("edition"), false, out var edition) || !Enum.IsDefined(edition)
-            || Day("issued") is not { } issued || Day("updatesUntil") is not { } until)
-            return null;
-        return new Licence(id, edition, name, email, issued, until);
-    }
 }

@@ -72,30 +72,42 @@ public sealed record LicenceRecord(
             // record.
             if (root.ValueKind != System.Text.Json.JsonValueKind.Object) return null;
 
-            var id = Field(root, "id");
-            var name = Field(root, "name");
-            var email = Field(root, "email");
             var licence = Field(root, "licence");
             var source = Field(root, "source");
             // Each of these fields must be present as a JSON string. A missing field or one of
             // another kind makes the whole file not a record.
-            if (id is null || name is null || email is null || licence is null || source is null)
+            if (licence is null || source is null || ReadLicence(root) is not { } read)
                 return null;
-            // The edition is matched case-sensitively against the enum names, as Write stores them
-            // with ToString.
-            if (!System.Enum.TryParse<Edition>(Field(root, "edition"), false, out var edition)) return null;
-            if (!System.DateOnly.TryParseExact(Field(root, "issued"), "yyyy-MM-dd",
-                    System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var issued)) return null;
-            if (!System.DateOnly.TryParseExact(Field(root, "updatesUntil"), "yyyy-MM-dd",
-                    System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var updatesUntil)) return null;
             // RoundtripKind keeps the offset that the "o" format wrote, so Kept reads back as the
             // same instant and offset.
             if (!System.DateTimeOffset.TryParse(Field(root, "kept"), System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.RoundtripKind, out var kept)) return null;
 
-            return new LicenceRecord(new Licence(id, edition, name, email, issued, updatesUntil), licence, source, kept);
+            return new LicenceRecord(read, licence, source, kept);
         }
         catch (System.Text.Json.JsonException) { return null; }
+    }
+
+    /// <summary>
+    /// The licence's fields in a JSON object, in the forms <see cref="Write"/> gives them: id,
+    /// name and email as strings, the edition by name, issued and updatesUntil as yyyy-MM-dd.
+    /// Null when one is missing or not of its form.
+    /// </summary>
+    internal static Licence? ReadLicence(System.Text.Json.JsonElement root)
+    {
+        var id = Field(root, "id");
+        var name = Field(root, "name");
+        var email = Field(root, "email");
+        if (id is null || name is null || email is null)
+            return null;
+        // The edition is matched case-sensitively against the enum names, as Write stores them
+        // with ToString.
+        if (!System.Enum.TryParse<Edition>(Field(root, "edition"), false, out var edition)) return null;
+        if (!System.DateOnly.TryParseExact(Field(root, "issued"), "yyyy-MM-dd",
+                System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var issued)) return null;
+        if (!System.DateOnly.TryParseExact(Field(root, "updatesUntil"), "yyyy-MM-dd",
+                System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var updatesUntil)) return null;
+        return new Licence(id, edition, name, email, issued, updatesUntil);
     }
 
     /// <summary>

@@ -32,7 +32,6 @@ public sealed class OpusOggReadStream
         // 120 ms, the longest an Opus packet runs.
         _pcm = new short[decoder.SampleRate / 1000 * 120 * decoder.NumChannels];
 
-        var start = oggStream.CanSeek ? oggStream.Position : 0;
         var first = OggPages.Read(oggStream) ?? throw new InvalidDataException("The stream holds no Ogg page.");
         _serial = first.Serial;
         var head = OggPages.Packets(first).FirstOrDefault().Part;
@@ -42,14 +41,14 @@ public sealed class OpusOggReadStream
 
         if (oggStream.CanSeek)
         {
-            // The length is read from the last granule position of the stream, then reading begins again.
+            // The length is read from the last granule position of the stream, then reading goes on
+            // after the identification header.
+            var afterHead = oggStream.Position;
             long granule = 0;
             for (var page = OggPages.Read(oggStream); page is not null; page = OggPages.Read(oggStream))
                 if (page.Serial == _serial && page.Granule >= 0) granule = page.Granule;
             TotalTime = TimeSpan.FromSeconds(Math.Max(0, granule - _preSkip) / (double)GranuleRate);
-            oggStream.Position = start;
-            Fill();
-            _packets.Dequeue();
+            oggStream.Position = afterHead;
         }
 
         // A stream that ends before its comment header has no tags.

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Selrovel.App;
 
 namespace Selrovel.Transcription;
 
@@ -24,25 +25,9 @@ public sealed class ModelStore(string folder, HttpClient connection)
         try
         {
             Directory.CreateDirectory(folder);
-            using var response = await connection.GetAsync(model.Url, HttpCompletionOption.ResponseHeadersRead, cancel).ConfigureAwait(false);
-            response.EnsureSuccessStatusCode();
-            var total = response.Content.Headers.ContentLength ?? model.Bytes;
-            using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
-            await using (var source = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false))
-            await using (var target = File.Create(part))
-            {
-                var buffer = new byte[81920];
-                long done = 0;
-                int read;
-                while ((read = await source.ReadAsync(buffer, cancel).ConfigureAwait(false)) > 0)
-                {
-                    hash.AppendData(buffer, 0, read);
-                    await target.WriteAsync(buffer.AsMemory(0, read), cancel).ConfigureAwait(false);
-                    done += read;
-                    if (total > 0) progress.Report(Math.Min(1.0, done / (double)total));
-                }
-            }
-            if (!string.Equals(Convert.ToHexStringLower(hash.GetHashAndReset()), model.Sha1, StringComparison.OrdinalIgnoreCase))
+            var (_, hash) = await HashedDownload.ToFileAsync(connection, new Uri(model.Url, UriKind.RelativeOrAbsolute), part,
+                HashAlgorithmName.SHA1, model.Bytes, progress, cancel).ConfigureAwait(false);
+            if (!string.Equals(hash, model.Sha1, StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(part);
                 return ModelDownload.HashMismatch;

@@ -71,24 +71,9 @@ public sealed class UpdateClient(Uri feed, string folder, string? currentVersion
         var path = Path.Combine(folder, Path.GetFileName(Uri.UnescapeDataString(address.AbsolutePath)));
         _downloaded = null;
 
-        using var response = await Connection.GetAsync(address, HttpCompletionOption.ResponseHeadersRead, cancel).ConfigureAwait(false);
-        response.EnsureSuccessStatusCode();
-        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        long done = 0;
-        await using (var source = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false))
-        await using (var file = File.Create(path))
-        {
-            var buffer = new byte[81920];
-            for (int read; (read = await source.ReadAsync(buffer, cancel).ConfigureAwait(false)) > 0;)
-            {
-                hash.AppendData(buffer, 0, read);
-                await file.WriteAsync(buffer.AsMemory(0, read), cancel).ConfigureAwait(false);
-                done += read;
-                progress.Report(release.Size > 0 ? Math.Min(1, (double)done / release.Size) : 0);
-            }
-        }
-
-        if (done != release.Size || !Convert.ToHexString(hash.GetHashAndReset()).Equals(release.Sha256, StringComparison.OrdinalIgnoreCase))
+        var (done, hash) = await HashedDownload.ToFileAsync(Connection, address, path, HashAlgorithmName.SHA256, release.Size,
+            progress, cancel).ConfigureAwait(false);
+        if (done != release.Size || !hash.Equals(release.Sha256, StringComparison.OrdinalIgnoreCase))
         {
             File.Delete(path);
             throw new InvalidDataException($"The download of {release.Version} is not the file the list of releases describes.");

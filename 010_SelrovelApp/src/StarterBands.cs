@@ -22,8 +22,7 @@ public static class StarterBands
             new ScanChannel(118_000_000 + (long)Math.Round(i * 25_000 / 3.0), 8_330, Modulation.Am, "Airband"))
             .Select(c => c.FrequencyHz == 121_500_000 ? c with { Name = "Emergency 121.5" } : c),
         // 2 m FM on a 12.5 kHz raster, outside the telegraphy segment (IARU Region 1).
-        .. CwSegments.Outside(Enumerable.Range(0, 160).Select(i =>
-            new ScanChannel(144_000_000 + i * 12_500L, 12_500, Modulation.Nfm, "2 m"))
+        .. CwSegments.Outside(FmSegments.Of("2 m", 12_500, 12_500, (144_000_000, 145_987_500))
             .Select(c => c.FrequencyHz == 145_500_000 ? c with { Name = "2 m calling" } : c), 144_025_000, 144_100_000),
         .. CwSegments.Of("2 m CW", 144_025_000, 144_100_000),
         .. CwSegments.Of("70 cm CW", 432_000_000, 432_100_000),

@@ -72,8 +72,8 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     public void SaveChannel(long frequencyHz, string name) => Conduct(() =>
     {
         _saved.TryGetValue(frequencyHz, out StoredChannel? known);
-        if (known is null && !_bandChannels.TryGetValue(frequencyHz, out _)) return;
-        ScanChannel? band = known is null ? _bandChannels[frequencyHz] : null;
+        _bandChannels.TryGetValue(frequencyHz, out ScanChannel? band);
+        if (known is null && band is null) return;
         SaveChannelDetails(new SavedChannelView(frequencyHz, name, known?.BandwidthHz ?? band!.BandwidthHz,
             ModulationName(known?.Modulation ?? band!.Modulation), known?.Tags ?? []));
     });

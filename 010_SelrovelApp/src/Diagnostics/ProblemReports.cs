@@ -23,13 +23,13 @@ public sealed class ProblemReports(string folder)
     {
         Directory.CreateDirectory(folder);
         var id = ProblemReport.IdOf(text) ?? ProblemReport.NewId();
-        var path = Path.Combine(folder, Prefix + id + Fresh);
+        var path = PathOf(id);
         File.WriteAllText(path, text);
         return new SavedReport(path, id, kind, text);
     }
 
     /// <summary>Marks the report <paramref name="id"/> seen, as one being sent.</summary>
-    public void MarkSent(string id) => MarkSeen(UnseenFiles().Where(file => IdOf(file) == id));
+    public void MarkSent(string id) => MarkSeen([PathOf(id)]);
 
     /// <summary>Marks every unseen report seen.</summary>
     public void Dismiss() => MarkSeen(UnseenFiles());
@@ -55,6 +55,9 @@ public sealed class ProblemReports(string folder)
     private IEnumerable<string> UnseenFiles() => Directory.Exists(folder)
         ? [.. Directory.EnumerateFiles(folder, Prefix + "*" + Fresh).Where(file => !file.EndsWith(Seen, StringComparison.Ordinal))]
         : [];
+
+    /// <summary>The file an unseen report is kept in.</summary>
+    private string PathOf(string id) => Path.Combine(folder, Prefix + id + Fresh);
 
     /// <summary>The id a report's file is named by.</summary>
     private static string IdOf(string file) => Path.GetFileName(file)[Prefix.Length..^Fresh.Length];

@@ -121,7 +121,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     [LoggerMessage(Level = LogLevel.Information, Message = "Receiver {Receiver}: let go of a channel of {Band}, {What}")]
     private partial void LogLetGo(int receiver, string band, string what);
 
-    private bool DigitalNow => _digital;
+    private bool DigitalNow => _digital && Allows(Feature.DigitalSignals);
     private bool RawAudioNow =>
         DigitalNow
         && Allows(Feature.DigitalSignals)

@@ -215,6 +215,28 @@ public sealed class ScannerHostTests : IDisposable
     }
 
     [Fact]
+    public void In_lite_a_digital_call_is_heard_but_neither_decoded_nor_logged_as_a_call()
+    {
+        var lc = Selrovel.Simulation.Digital.DmrFrames.VoiceLc(true, 9, 2_620_001);
+        var store = ChannelStore.OpenInMemory();
+        var (host, state) = Start(Options(new FourLevelFskEmitter(Pmr2, -30, 4_800, 1_944,
+            Selrovel.Simulation.Digital.DmrFrames.Transmission(lc, 6)) { Schedule = [new(0, 2)], RepeatSeconds = 60 }), store);
+        using (host)
+        using (store)
+        {
+            var vfo = Assert.Single(state.Current.Vfos, vfo => vfo.FrequencyHz == Pmr2);
+            Assert.Equal((null, null), (vfo.Protocol, vfo.Call));
+            host.RunFor(TimeSpan.FromSeconds(4));
+
+            var heard = Assert.Single(state.Current.Recent, recent => recent.FrequencyHz == Pmr2);
+            Assert.Equal((null, null, null, null), (heard.Protocol, heard.Call, heard.Talkgroup, heard.Radio));
+            Assert.Empty(state.Current.Digital);
+            var logged = Assert.Single(store.GetActivity(10), entry => entry.FrequencyHz == Pmr2);
+            Assert.Equal((null, null, null), (logged.Protocol, logged.Talkgroup, logged.Radio));
+        }
+    }
+
+    [Fact]
     public void With_recording_set_up_a_transmission_is_recorded_into_the_folder()
     {
         var folder = Path.Combine(_folder, "recordings");

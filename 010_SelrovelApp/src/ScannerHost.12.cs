@@ -56,8 +56,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
 
         var schedulable = new List<ScanChannel>();
         // A shortwave channel is scanned only when the receivers reach down to it.
-        schedulable.AddRange(channels.Where(channel => channel.FrequencyHz < maximumHz
-            && (shortwave || channel.FrequencyHz >= ShortwaveReachHz)));
+        schedulable.AddRange(channels.Where(channel => Reached(channel.FrequencyHz)));
         // Each range is expanded into at most 20,000 steps; a range from 100,000,000 to
         // 100,100,000 Hz at 25,000 Hz steps gives 5 channels, at the start and every step to the
         // end inclusive.
@@ -93,9 +92,10 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 }
             }
 
+            // A saved station no receiver reaches is left out, as a band channel is.
             savedOn = new HashSet<long>();
             foreach (var frequency in _saved.Values.Where(Enabled)
-                         .Select(channel => channel.FrequencyHz))
+                         .Select(channel => channel.FrequencyHz).Where(Reached))
                 savedOn.Add(frequency);
 
             foreach (var channel in _saved.Values)
@@ -270,6 +270,10 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         IEnumerable<int?> receiversForTags(IEnumerable<string> tags) => tags
             .Where(tag => !_tagsOff.Contains(tag) && _tagReceiver.ContainsKey(tag))
             .Select(tag => (int?)_tagReceiver[tag]);
+
+        // Whether the receivers reach a frequency: below the highest they reach, and shortwave only
+        // when they reach down to it.
+        bool Reached(long frequencyHz) => frequencyHz < maximumHz && (shortwave || frequencyHz >= ShortwaveReachHz);
 
         // Whether a frequency sits inside an exclusion.
         bool Covered(long frequencyHz) => _exclusions.Any(span => span.StartHz <= frequencyHz && frequencyHz <= span.EndHz);

@@ -20,7 +20,11 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // rather than thrown from here.
         _memory.Do(store =>
         {
-            try { result = SdrSharpImporter.ImportFrequencies(store, new StringReader(text)); }
+            try
+            {
+                result = SdrSharpImporter.ImportFrequencies(store, new StringReader(text), channel => ChannelRules.Problem(
+                    new SavedChannelView(channel.FrequencyHz, channel.Name, channel.BandwidthHz, ModulationName(channel.Modulation), channel.Tags), _tunable));
+            }
             catch (FormatException e) { notIt = e; }
         });
         _memory.Flush();
@@ -48,12 +52,13 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // Every lane is stopped and resumed once so scanning picks up the new channel set.
         WithEveryLaneStopped(() => { });
         _channelImport = new ChannelImportView(result.Imported, 0,
-            [.. result.UnsupportedModes.Concat(result.Duplicates).Select(entry => new ChannelImportSkip(0,
+            [.. result.UnsupportedModes.Concat(result.Duplicates).Concat(result.Refused).Select(entry => new ChannelImportSkip(0,
                 FormattableString.Invariant($"{entry.Name}, {entry.FrequencyHz / 1e6:0.####} MHz"),
                 entry.Kind switch
                 {
                     ImportSkipKind.UnknownMode => "Channels_Import_UnknownMode",
                     ImportSkipKind.YourOwn => "Channels_Import_YourOwn",
+                    ImportSkipKind.Refused => entry.Reason!,
                     _ => "Channels_Import_Duplicate",
                 }))]);
         PublishState();

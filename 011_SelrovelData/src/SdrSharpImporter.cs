@@ -17,13 +17,16 @@ public enum ImportSkipKind
 
     /// <summary>An earlier entry of the same list already took its frequency.</summary>
     Duplicate,
+
+    /// <summary>The caller's check refused it, for the reason it gave.</summary>
+    Refused,
 }
 
 /// <summary>An entry that was not taken.</summary>
-public sealed record ImportSkip(string Name, long FrequencyHz, ImportSkipKind Kind);
+public sealed record ImportSkip(string Name, long FrequencyHz, ImportSkipKind Kind, string? Reason = null);
 
 /// <summary>What an import stored, and what it left out.</summary>
-public sealed record ImportResult(int Imported, IReadOnlyList<ImportSkip> UnsupportedModes, IReadOnlyList<ImportSkip> Duplicates);
+public sealed record ImportResult(int Imported, IReadOnlyList<ImportSkip> UnsupportedModes, IReadOnlyList<ImportSkip> Duplicates, IReadOnlyList<ImportSkip> Refused);
 
 /// <summary>
 /// Reads the frequency manager list SDR# keeps (an <c>ArrayOfMemoryEntry</c> of <c>MemoryEntry</c>
@@ -33,8 +36,9 @@ public sealed record ImportResult(int Imported, IReadOnlyList<ImportSkip> Unsupp
 public static class SdrSharpImporter
 {
     /// <summary>Imports the list in one transaction.</summary>
+    /// <param name="problem">The reason a channel can't be scanned, or null when it can; a channel with a reason is not stored.</param>
     /// <exception cref="FormatException">The text is not such a list.</exception>
-    public static ImportResult ImportFrequencies(ChannelStore store, TextReader reader)
+    public static ImportResult ImportFrequencies(ChannelStore store, TextReader reader, Func<StoredChannel, string?>? problem = null)
     {
         ArgumentNullException.ThrowIfNull(store);
         ArgumentNullException.ThrowIfNull(reader);
@@ -56,6 +60,7 @@ public static class SdrSharpImporter
         var taken = new Dictionary<long, StoredChannel>();
         var unsupported = new List<ImportSkip>();
         var duplicates = new List<ImportSkip>();
+        var refused = new List<ImportSkip>();
         foreach (var entry in root.Elements().Where(element => element.Name.LocalName == "MemoryEntry"))
         {
             var name = (Value(entry, "Name") ?? string.Empty).Trim();
@@ -82,17 +87,21 @@ public static class SdrSharpImporter
             else
             {
                 var group = Value(entry, "GroupName")?.Trim();
-                taken[frequency] = new StoredChannel(frequency, name,
+                var channel = new StoredChannel(frequency, name,
                     int.TryParse(Value(entry, "FilterBandwidth"), NumberStyles.None, CultureInfo.InvariantCulture, out var width) ? width : 0,
                     modulation.Value, string.IsNullOrEmpty(group) ? [] : [group])
                 {
                     Source = ChannelSource.Imported,
                 };
+                if (problem?.Invoke(channel) is { } reason)
+                    refused.Add(new ImportSkip(name, frequency, ImportSkipKind.Refused, reason));
+                else
+                    taken[frequency] = channel;
             }
         }
 
         store.SaveAll(taken.Values);
-        return new ImportResult(taken.Count, unsupported, duplicates);
+        return new ImportResult(taken.Count, unsupported, duplicates, refused);
     }
 
     private static string? Value(XElement entry, string name) =>

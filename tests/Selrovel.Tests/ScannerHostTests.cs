@@ -141,6 +141,41 @@ public sealed class ScannerHostTests : IDisposable
     }
 
     [Fact]
+    public void An_sdr_sharp_list_stores_only_what_can_be_scanned_and_a_channel_out_of_reach_stops_neither_scan_nor_start()
+    {
+        const long Hill = 446_043_750;
+        var path = Path.Combine(_folder, "selrovel.db");
+        using (var store = ChannelStore.Open(path))
+        {
+            // Saved when a receiver that reached it was there.
+            store.SaveAll([new StoredChannel(2_400_000_000, "Far", 12_500, Modulation.Nfm, [])]);
+            var (host, state) = Start(Options(new NfmEmitter(Hill, -30, 2_500, 1_000)), store);
+            using (host)
+            {
+                host.ImportChannels("<ArrayOfMemoryEntry>" +
+                    "<MemoryEntry><Name>No width</Name><Frequency>145825000</Frequency><DetectorType>NFM</DetectorType></MemoryEntry>" +
+                    "<MemoryEntry><Name>Too high</Name><Frequency>9999968750</Frequency><DetectorType>NFM</DetectorType><FilterBandwidth>12500</FilterBandwidth></MemoryEntry>" +
+                    $"<MemoryEntry><Name>Hill</Name><Frequency>{Hill}</Frequency><DetectorType>NFM</DetectorType><FilterBandwidth>12500</FilterBandwidth></MemoryEntry>" +
+                    "</ArrayOfMemoryEntry>");
+                host.RunFor(TimeSpan.FromSeconds(2));
+
+                Assert.Equal(1, state.Current.ChannelImport!.Added);
+                Assert.Equal(["Channel_Error_Bandwidth", "Channel_Error_Tunable"], state.Current.ChannelImport.Skipped.Select(skip => skip.Problem));
+                Assert.True(state.Current.IsScanning);
+                Assert.DoesNotContain(state.Current.Receivers, receiver => receiver.HasFailed);
+                Assert.Contains(state.Current.Vfos, vfo => vfo.FrequencyHz == Hill);
+            }
+        }
+
+        using (var store = ChannelStore.Open(path))
+        {
+            var (host, state) = Start(Options(), store);
+            using (host)
+                Assert.Equal([Hill, 2_400_000_000], state.Current.SavedChannels.Select(saved => saved.FrequencyHz).Order());
+        }
+    }
+
+    [Fact]
     public void A_range_of_ones_own_is_scanned_and_an_exclusion_keeps_its_channels_out()
     {
         const long Own = 446_150_000;

@@ -22,7 +22,7 @@ public class StringsTests
         // A key written out in the code.
         Assert.Equal("Start listening", text["Guide_Start"].Value);
 
-        // Keys built at run time from the lists the pages draw.
+        // Keys built at run time from the lists the pages draw, and keys the host sets into the view.
         List<string> built =
         [
             .. Presets.Ids.Select(id => "Preset_" + id),
@@ -31,6 +31,7 @@ public class StringsTests
             .. SettingsPages.All.Select(page => page.TitleKey),
             .. Help.Devices.Select(device => device.NameKey),
             .. MorseAbbreviations.Terms.Select(MorseAbbreviations.MeaningKey),
+            "Report_Error_Refused", "Report_Error_Unreachable",
         ];
         Assert.All(built, key => Assert.False(text[key].ResourceNotFound, key));
         Assert.Equal("Walkie-talkies", text["Preset_walkie"].Value);

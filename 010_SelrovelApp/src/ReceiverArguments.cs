@@ -57,8 +57,8 @@ public sealed record ReceiverArguments(IReadOnlyList<RtlTcpEndpoint> Endpoints, 
             {
                 continue;
             }
-            // The value is consumed only when one follows; the short-circuit skips ++i otherwise.
-            if (i + 1 >= args.Count || !TryParseEndpoint(args[++i], out var endpoint))
+            // The value is the next argument; with none, i passes the end and the address is missing.
+            if (++i >= args.Count || !TryParseEndpoint(args[i], out var endpoint))
             {
                 var what = i < args.Count ? $"\"{args[i]}\" is not an address. " : "An address is missing. ";
                 return new ReceiverArguments([], $"{Option}: {what}{Usage}");

@@ -161,16 +161,17 @@ public sealed class AppTests
     }
 
     [Theory]
-    [InlineData(new[] { "--rtl-tcp", "1234", "--other", "x", "--rtl-tcp", "radio.lan:1235" }, "127.0.0.1:1234 radio.lan:1235", "", false)]
-    [InlineData(new[] { "--iq-file", "a.wav", "--iq-file", "b.wav" }, "", "a.wav b.wav", false)]
-    [InlineData(new[] { "--rtl-tcp", "host:65536" }, "", "", true)]
-    [InlineData(new[] { "--rtl-tcp", "1234", "--rtl-tcp" }, "", "", true)]
-    [InlineData(new[] { "--rtl-tcp", "--iq-file", "a.wav" }, "", "", true)]
-    [InlineData(new[] { "--iq-file", "--rtl-tcp", "1234" }, "", "", true)]
-    public void ReceiverArgumentsReadEndpointsAndFilesOrRefuseAll(string[] args, string endpoints, string files, bool refused)
+    [InlineData(new[] { "--rtl-tcp", "1234", "--other", "x", "--rtl-tcp", "radio.lan:1235" }, "127.0.0.1:1234 radio.lan:1235", "", null)]
+    [InlineData(new[] { "--iq-file", "a.wav", "--iq-file", "b.wav" }, "", "a.wav b.wav", null)]
+    [InlineData(new[] { "--rtl-tcp", "host:65536" }, "", "", "--rtl-tcp: \"host:65536\" is not an address.")]
+    [InlineData(new[] { "--rtl-tcp", "1234", "--rtl-tcp" }, "", "", "--rtl-tcp: An address is missing.")]
+    [InlineData(new[] { "--rtl-tcp", "--iq-file", "a.wav" }, "", "", "--rtl-tcp: \"--iq-file\" is not an address.")]
+    [InlineData(new[] { "--iq-file", "--rtl-tcp", "1234" }, "", "", "--iq-file: the file is missing.")]
+    public void ReceiverArgumentsReadEndpointsAndFilesOrRefuseAll(string[] args, string endpoints, string files, string? refused)
     {
         var read = ReceiverArguments.Parse(args);
-        Assert.Equal(refused, read.Error is not null);
+        Assert.Equal(refused is not null, read.Error is not null);
+        Assert.StartsWith(refused ?? "", read.Error ?? "");
         Assert.Equal(endpoints, string.Join(' ', read.Endpoints.Select(e => $"{e.Host}:{e.Port}")));
         Assert.Equal(files, string.Join(' ', read.IqFiles));
     }

@@ -257,6 +257,10 @@ public partial class Home : ComponentBase, IDisposable
 		? Text["Iq_Size_Gb", megabytes / 1e3]
 		: Text["Iq_Size_Mb", megabytes];
 
+	// The squelch tone it was heard with, CTCSS or DCS, or null with neither.
+	private string? Tone(double? ctcssHz, int? dcsCode) =>
+		ctcssHz is { } hz ? Text["Home_Ctcss", hz] : dcsCode is { } code ? Text["Home_Dcs", code] : null;
+
 	protected override void OnAfterRender(bool firstRender)
 	{
 		// The tooltip script loads once the page has rendered.

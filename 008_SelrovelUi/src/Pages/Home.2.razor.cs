@@ -396,6 +396,10 @@ public partial class Home : ComponentBase, IDisposable
 	private bool OnTheAir(long frequencyHz) =>
 		_view.Vfos.Any(vfo => vfo.FrequencyHz == frequencyHz);
 
+	// The name saved for the frequency, or null when only a built-in one (or none) names it.
+	private string? SavedName(long frequencyHz) =>
+		_view.SavedChannels.FirstOrDefault(saved => saved.FrequencyHz == frequencyHz)?.Name;
+
 	// The system a digital call belongs to: the TETRA network, DMR's control
 	// channel, a D-STAR repeater, or the system number.
 	private string SystemText(string protocol, DigitalCallView call)

@@ -92,8 +92,8 @@ public partial class Home : ComponentBase, IDisposable
 		Control.ShowGuide();
 	}
 
-	// A settings field's help, open with the word in view (WCAG 3.2.1): the
-	// help panel takes no focus, so nothing changes under the cursor.
+	// A term's help, open with the word in view (WCAG 3.2.1): the focus goes
+	// to the word's entry, not to the panel's close button.
 	private void OnGlossaryAsked(string term, string from)
 	{
 		// Glossary requests may arrive off the renderer's context, so the state change and the
@@ -101,6 +101,10 @@ public partial class Home : ComponentBase, IDisposable
 		InvokeAsync(() =>
 		{
 			_glossaryFrom = from;
+			// Moved to once help has rendered open (OnAfterRenderAsync); the render shows it when
+			// help is open already.
+			_wordToShow = term;
+			StateHasChanged();
 			return OpenHelp(takeFocus: false);
 		});
 	}
@@ -293,6 +297,16 @@ public partial class Home : ComponentBase, IDisposable
 				_receivers.ShowList();
 				_receivers.Refresh();
 			}
+		}
+	}
+
+	protected override async Task OnAfterRenderAsync(bool firstRender)
+	{
+		// The word asked in help, focused so that it scrolls into view, once help shows it.
+		if (_wordToShow is { } word && _helpOpen)
+		{
+			_wordToShow = null;
+			await Focus.MoveToAsync($"help-word-{word}");
 		}
 	}
 

@@ -4,6 +4,7 @@ using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using Selrovel.Licensing;
 using Selrovel.Ui.Resources;
+using Selrovel.Ui.Components;
 
 namespace Selrovel.Ui.Pages;
 
@@ -20,6 +21,9 @@ public partial class Home
 
     [Inject]
     private GlossaryGuide Glossary { get; set; } = null!;
+
+    [Inject]
+    private KeyboardFocus Focus { get; set; } = null!;
 
     [Inject]
     private IScannerControl Control { get; set; } = null!;

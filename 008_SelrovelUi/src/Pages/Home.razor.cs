@@ -15,6 +15,7 @@ public partial class Home : ComponentBase, IDisposable
     private bool _reportCopyFailed;
     private bool _helpOpen;
     private string? _glossaryFrom = null;
+    private string? _wordToShow;
     private ReceiverPanel? _receivers;
     private (bool Now, string Status)? _recordingToOpen;
     private IqDialog? _iqDialog;

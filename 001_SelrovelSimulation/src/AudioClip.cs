@@ -30,7 +30,7 @@ public sealed record AudioClip
 		for (var at = 12; at + 8 <= wav.Length;)
 		{
 			var id = wav.Slice(at, 4);
-			var size = BinaryPrimitives.ReadInt32LittleEndian(wav.Slice(at + 4));
+			var size = (int)Math.Min(BinaryPrimitives.ReadUInt32LittleEndian(wav.Slice(at + 4)), (uint)(wav.Length - at - 8));
 			// never trust a chunk length that runs past the end of what was handed in
 			var body = wav.Slice(at + 8, Math.Min(size, wav.Length - at - 8));
 			if (id.SequenceEqual("fmt "u8))

@@ -67,6 +67,7 @@ public sealed class DpmrDecoder
     public void Reset()
     {
         _at = _decodeAt = -1;
+        _called = _calling = -1;
         _calledHigh = _calledLow = _callingHigh = _callingLow = -1;
         _hasCall = _ended = false;
         Version++;
@@ -210,6 +211,7 @@ public sealed class DpmrDecoder
 
         _called = Field(4, 24);
         _calling = Field(28, 24);
+        _calledHigh = _calledLow = _callingHigh = _callingLow = -1;
         _mode = Field(52, 3);
         // Only a field value of 0 counts as broadcast.
         _broadcast = Field(57, 2) == 0;
@@ -248,7 +250,7 @@ public sealed class DpmrDecoder
         _broadcast = Field(19, 2) == 0;
         _emergency = Field(21, 1) != 0;
 
-        // An ID is rebuilt only once both halves have arrived since the last Reset; until then it
+        // An ID is rebuilt only once both halves have arrived since the last Reset or header; until then it
         // keeps any value from a header, or -1.
         if (_calledHigh >= 0 && _calledLow >= 0) _called = (_calledHigh << 12) | _calledLow;
         if (_callingHigh >= 0 && _callingLow >= 0) _calling = (_callingHigh << 12) | _callingLow;

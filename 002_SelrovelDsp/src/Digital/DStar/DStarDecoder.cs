@@ -149,7 +149,7 @@ public sealed class DStarDecoder
 
         // The voice is the first 72 bits of the frame; the 24 data bits behind them are not read.
         for (int i = 0; i < VoiceBits; i++) _voice[i] = Bit(_frameStart + i);
-        frames.OnVoiceFrame(DigitalProtocol.DStar, 0, _voice);
+        frames.OnVoiceFrame(DigitalProtocol.DStar, 1, _voice);
     }
 
     private byte Bit(long at)

@@ -174,7 +174,7 @@ public sealed class DpmrDecoder
         {
             for (int i = 0; i < 72; i++)
                 _voice[i] = (byte)Bit(72 + (slot * 72) + i, _inverted);
-            frames.OnVoiceFrame(DigitalProtocol.Dpmr, 0, _voice);
+            frames.OnVoiceFrame(DigitalProtocol.Dpmr, 1, _voice);
         }
     }
 

@@ -220,8 +220,8 @@ public sealed class M17Decoder
 
         // The payload is bits 16-143; bit 0 is set on the last frame
         _decoded.AsSpan(16, 128).CopyTo(_voice);
-        // The data type is bits 1-2 of TYPE, as in the Call property.
-        VoiceFrames?.OnVoiceFrame(DigitalProtocol.M17, _type >> 1 & 0b11, _voice);
+        // M17 carries a single voice channel, so the frame always goes to slot 1.
+        VoiceFrames?.OnVoiceFrame(DigitalProtocol.M17, 1, _voice);
 
         if (_decoded[0] != 0) End();
         return true;

@@ -269,7 +269,7 @@ public sealed class NxdnDecoder
             // Voice frames use 36 symbols each, at fromSymbol and fromSymbol + 36; _voice is
             // reused, so a sink must copy what it keeps before the call returns.
             Bits(fromSymbol + frame * 36, 36, _voice);
-            sink.OnVoiceFrame(DigitalProtocol.Nxdn, 0, _voice);
+            sink.OnVoiceFrame(DigitalProtocol.Nxdn, 1, _voice);
         }
     }
 

@@ -240,7 +240,7 @@ public sealed class P25Decoder
 
             // The same buffer is refilled for every frame, so its contents last only until the
             // next frame is handed out.
-            sink.OnVoiceFrame(DigitalProtocol.P25, 0, _voice);
+            sink.OnVoiceFrame(DigitalProtocol.P25, 1, _voice);
         }
     }
 

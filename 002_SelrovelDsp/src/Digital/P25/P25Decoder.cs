@@ -356,6 +356,7 @@ public sealed class P25Decoder
                 return; // a data or control format: the voice facts are unchanged
         }
 
+        _ended = false;
         _hasCall = true;
         Version++;
     }

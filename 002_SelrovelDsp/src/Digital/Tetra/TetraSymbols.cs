@@ -92,6 +92,8 @@ public sealed class TetraSymbols
 							// Taken from clock 0 alone, before any clock is chosen; the 75th
 							// percentile of 48 sorted magnitudes approximates the outer level.
 							_outer = _learning[/* the 75th percentile */ 36];
+							// A silent start gives no level to scale by, so learning begins again.
+							if (_outer <= 0) _learnt = 0;
 						}
 					}
 

@@ -183,7 +183,9 @@ public sealed class AudioShare : IMixTap, IDisposable
             pcm.Slice(first, bytes - first).CopyTo(_ring);
             // Published only after the copy, so Send never reads bytes not yet written.
             Volatile.Write(ref _written, written + bytes);          // After the bytes it tells you about.
-            _queued.Set();
+            // The program may have been disposed meanwhile; then nothing is waiting to be woken.
+            try { _queued.Set(); }
+            catch (ObjectDisposedException) { }
             return pcm.Length - bytes;
         }
 

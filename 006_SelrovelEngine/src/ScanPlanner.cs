@@ -198,8 +198,8 @@ public static class ScanPlanner
         bool inside,
         out long center)
     {
-        var low = LowEdge(channels[first]);
-        var high = HighEdge(channels[last]);
+        var low = channels[first..(last + 1)].Min(c => LowEdge(c));
+        var high = channels[first..(last + 1)].Max(c => HighEdge(c));
         var ideal = (low + high) / 2.0;
 
         // Candidates: the rounded midpoint, and the whole hertz just outside each channel's guarded edges,

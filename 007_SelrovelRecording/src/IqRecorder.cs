@@ -157,7 +157,7 @@ public sealed class IqRecorder : IDisposable
                                 $"{info.StartedAt:HH-mm-ss}_{info.CenterFrequencyHz}Hz_{info.SampleRateHz}sps");
     string relativePath = Path.Combine(day, stem + "_IQ.wav");
     // Never overwrite an earlier recording started in the same second.
-    for(int copy = 2; File.Exists(Path.Combine(_folder, relativePath)); copy++)
+    for(int copy = 2; !Reserve(relativePath); copy++)
     {
       relativePath = Path.Combine(day, $"{stem}-{copy}_IQ.wav");
     }
@@ -260,6 +260,8 @@ public sealed class IqRecorder : IDisposable
           handle.File.Write(new byte[HeaderBytes]);
           _open.Add(handle);
         });
+        // Once created (or failed), the file itself keeps the name from being reused.
+        _reserved.TryRemove(handle.RelativePath, out _);
       }
       else if(_open.Contains(handle))
       {
@@ -277,6 +279,22 @@ public sealed class IqRecorder : IDisposable
     {
       Try(handle, () => handle.Drain(_buffer));
     }
+  }
+
+  private bool Reserve(string relativePath)
+  {
+    if(!_reserved.TryAdd(relativePath, 0))
+    {
+      return false;
+    }
+
+    if(!File.Exists(Path.Combine(_folder, relativePath)))
+    {
+      return true;
+    }
+
+    _reserved.TryRemove(relativePath, out _);
+    return false;
   }
 
   private void Try(IqRecordingHandle handle, Action work)
@@ -336,6 +354,7 @@ public sealed class IqRecorder : IDisposable
   private readonly string _folder;
   private readonly ConcurrentQueue<(IqRecordingHandle Handle, bool Stop)> _commands = new();
   private readonly List<IqRecordingHandle> _open = new();
+  private readonly ConcurrentDictionary<string, byte> _reserved = new();
   private readonly Lock _gate = new();
   private readonly AutoResetEvent _wake = new(false);
   private readonly Thread? _thread;

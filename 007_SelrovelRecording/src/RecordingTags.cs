@@ -66,7 +66,7 @@ public static class RecordingTags
         fields[FrequencyHz] = info.FrequencyHz.ToString(CultureInfo.InvariantCulture);
         // Band is written even when empty, unlike the optional fields that follow.
         fields[Band] = info.Band;
-        if (info.Modulation.Length > 0) fields[Modulation] = info.Modulation;
+        if (info.Modulation?.Length > 0) fields[Modulation] = info.Modulation;
         if (info.BandwidthHz > 0) fields[BandwidthHz] = info.BandwidthHz.ToString(CultureInfo.InvariantCulture);
         // Stored one-based: receiver 0 is tagged "1", and Read subtracts the one again.
         fields[Receiver] = (info.Receiver + 1).ToString(CultureInfo.InvariantCulture);

@@ -38,6 +38,10 @@ public sealed class TransmissionRecorder : IDisposable
 	/// </summary>
 	private readonly HashSet<string> _reserved = new(StringComparer.OrdinalIgnoreCase);
 	private readonly Lock _gate = new();
+	/// <summary>
+	/// Guards <see cref="_reserved"/> alone, so naming a file never waits on a writer pass.
+	/// </summary>
+	private readonly Lock _reservedGate = new();
 	private readonly AutoResetEvent _wake = new(false);
 	private readonly Thread? _thread;
 	private volatile bool _stopping;
@@ -170,7 +174,7 @@ public sealed class TransmissionRecorder : IDisposable
 				? " " + Safe(protocol)
 				: string.Empty);
 
-		using (_gate.EnterScope())
+		using (_reservedGate.EnterScope())
 		{
 			var relative = Path.Combine(directory, file + extension);
 			// Checks the disc as well as this session's reservations: "x.opus", then "x (2).opus",
@@ -346,7 +350,8 @@ public sealed class TransmissionRecorder : IDisposable
 		_open.Remove(handle);
 		// A released name is reused only if no file of that name exists, which Reserve checks on
 		// disc.
-		_reserved.Remove(handle.RelativePath);
+		using (_reservedGate.EnterScope())
+			_reserved.Remove(handle.RelativePath);
 	}
 
 	/// <remarks>
@@ -391,7 +396,8 @@ public sealed class TransmissionRecorder : IDisposable
 		// Added in the same gated step that removes it from _open, so DroppedSamples counts it
 		// exactly once.
 		_droppedClosed += handle.DroppedSamples;
-		_reserved.Remove(handle.RelativePath);
+		using (_reservedGate.EnterScope())
+			_reserved.Remove(handle.RelativePath);
 		(handle.Kind == RecordingKind.ChannelIq ? _iqRings : _rings).Add(handle.Ring);
 
 		if (discard)

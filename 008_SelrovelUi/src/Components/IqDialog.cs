@@ -886,11 +886,11 @@ public class IqDialog : KeyboardComponent, IDisposable
     };
 
     /// <summary>
-    /// Shows the minutes and seconds components left. No value means the recording has no end time.
+    /// Shows the time left, with hours only from an hour on. No value means the recording has no end time.
     /// </summary>
     private string TimeLeft(ReceiverView receiver) =>
         receiver.IqSecondsLeft is { } seconds
-            ? TimeSpan.FromSeconds(seconds).ToString("mm\\:ss", CultureInfo.InvariantCulture)
+            ? TimeSpan.FromSeconds(seconds).ToString(seconds >= 3600 ? "h\\:mm\\:ss" : "mm\\:ss", CultureInfo.InvariantCulture)
             : Text["Iq_UntilStopped"];
 
     // Megabytes, or gigabytes from a thousand megabytes on.

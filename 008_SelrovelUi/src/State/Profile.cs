@@ -143,7 +143,7 @@ public static class Profiles
                 .Where(there.Contains)
                 .ToHashSet()
                 .SetEquals(now.BandsOn)
-            && profile.Tags.ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(now.Tags)
+            && profile.Tags.Where(tagsThere.Contains).ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(now.Tags)
             && (profile.UntaggedOn ?? true) == (now.UntaggedOn ?? true)
             && profile.UntaggedReceiver == now.UntaggedReceiver
             && profile.BandReceivers

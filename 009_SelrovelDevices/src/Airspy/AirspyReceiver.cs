@@ -567,11 +567,14 @@ public sealed class AirspyReceiver : IReceiver, IDisposable, IAirspySampleSink
         // Stop is called before Close so the driver's thread ends before the device handle is
         // freed.
         Stop();
-        // A device marked gone is not closed again here.
-        if (!_gone)
+        // A device marked gone is no longer counted as streaming, but its driver thread may still
+        // run, so it is stopped here before the handle is closed.
+        if (_gone)
         {
-            _native.Close(_device);
+            _native.StopRx(_device);
         }
+
+        _native.Close(_device);
 
         // Disposed only after the stream has stopped, so the callback cannot set a disposed event.
         _arrived.Dispose();
@@ -583,8 +586,7 @@ public sealed class AirspyReceiver : IReceiver, IDisposable, IAirspySampleSink
     /// </summary>
     private AirspyException Gone(string message)
     {
-        // Set before the exception is thrown, so Dispose skips Close and Read rejects further
-        // calls as not streaming.
+        // Set before the exception is thrown, so Read rejects further calls as not streaming.
         _gone = true;
         _streaming = false;
         return new AirspyException(AirspyProblem.Unplugged, message);

@@ -41,7 +41,6 @@ public sealed class AirspyHfReceiver : IReceiver, IAirspyHfSampleSink
     private long _waitedTicks;
     private long _skipped;
     private bool _streaming;
-    private bool _gone;
     private bool _disposed;
 
     /// <param name="serial">Which device to take, by serial number; <c>0</c> takes the first one found.</param>
@@ -260,9 +259,7 @@ public sealed class AirspyHfReceiver : IReceiver, IAirspyHfSampleSink
         if (_disposed)
             return;
         Stop();
-        // A device that went away is not closed again.
-        if (!_gone)
-            _native.Close(_device);
+        _native.Close(_device);
         _arrived.Dispose();
         _disposed = true;
     }
@@ -290,7 +287,6 @@ public sealed class AirspyHfReceiver : IReceiver, IAirspyHfSampleSink
 
     private ReceiverException Gone(string message)
     {
-        _gone = true;
         _streaming = false;
         _native.Stop(_device);
         return new ReceiverException(ReceiverProblem.Unplugged, message);

@@ -11,7 +11,7 @@
 #define SERIAL 0x3B52A91C00000F17ull
 
 typedef struct { uint32_t major, minor, revision; } lib_version_t;
-typedef struct { uint32_t part_id[2]; uint32_t serial_no[4]; } partid_serialno_t;
+typedef struct { uint32_t part_id; uint32_t serial_no[4]; } partid_serialno_t;
 typedef struct {
     void *device;
     void *ctx;

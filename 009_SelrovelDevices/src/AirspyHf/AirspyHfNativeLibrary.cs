@@ -192,7 +192,6 @@ public sealed partial class AirspyHfNativeLibrary : IAirspyHfNative
     private struct PartIdSerial
     {
         public uint PartId0;
-        public uint PartId1;
         public uint Serial0;
         public uint Serial1;
         public uint Serial2;

@@ -349,6 +349,10 @@ public sealed class AirspyReceiver : IReceiver, IDisposable, IAirspySampleSink
         Apply("biasTee");
         Apply(BitPackingId);
 
+        // Samples left from before the stop are counted as skipped rather than served.
+        long end = Volatile.Read(in _written);
+        Interlocked.Add(ref _skipped, end - _read);
+        _read = end;
         StartStreaming();
     }
 

@@ -155,6 +155,10 @@ public sealed class AirspyHfReceiver : IReceiver, IAirspyHfSampleSink
         Apply("gain");
         Apply(HfLnaId);
         Apply("ppm");
+        // Samples left from before the stop are counted as skipped rather than served.
+        long end = Volatile.Read(in _written);
+        Interlocked.Add(ref _skipped, end - _read);
+        _read = end;
         Check(_native.Start(_device, this), "start streaming");
         _streaming = true;
     }

@@ -190,6 +190,10 @@ public sealed class HackRfReceiver : IReceiver, IHackRfSampleSink
         Apply("gain");
         Apply(RfAmpId);
         Apply("biasTee");
+        // Samples left from before the stop are counted as skipped rather than served.
+        long filled = Volatile.Read(ref _written);
+        Interlocked.Add(ref _skipped, filled - _read);
+        _read = filled;
         Check(_native.StartRx(_device, this), "start streaming");
         _streaming = true;
     }

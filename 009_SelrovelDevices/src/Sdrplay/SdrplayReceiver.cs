@@ -254,6 +254,10 @@ public sealed class SdrplayReceiver : IReceiver, ISdrplaySink
         Retake();
         WriteParameters();
         WarmUp();
+        // Samples left from before the stop are counted as skipped rather than served.
+        var written = Volatile.Read(ref _written);
+        Interlocked.Add(ref _skipped, written - _read);
+        _read = written;
         var status = Initialise(out var began, out var asked);
         _options.Trace?.Invoke($"start at {asked}: {_native.ErrorString(status)} in {Stopwatch.GetElapsedTime(began).TotalMilliseconds:0} ms");
         if (status != 0) _options.Trace?.Invoke("the API's last error: " + (_native.LastError(ref _device) ?? "none"));

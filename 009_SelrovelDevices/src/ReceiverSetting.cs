@@ -224,10 +224,13 @@ public sealed record ReceiverSetting
         {
             // Clamping first means the rounding only ever sees offsets between Min and Max.
             double clamped = Math.Clamp(value, Min, Max);
-            // Math.Min stops a rounded-up step from passing Max. For 0 to 1 in 0.4 steps, a
-            // request of 1 rounds to step 3, which is 1.2, and lands on 1. With a step of 0.5,
+            // A rounded-up step that passes Max falls back to Max when Max is on the grid, else to
+            // the step below. For 0 to 1 in 0.4 steps, a request of 1 rounds to step 3, which is
+            // 1.2, and lands on 0.8. With a step of 0.5,
             // 1.25 rounds to step 3 and gives 1.5.
-            return Math.Min(Max, Min + Math.Round((clamped - Min) / Step, MidpointRounding.AwayFromZero) * Step);
+            double steps = Math.Round((clamped - Min) / Step, MidpointRounding.AwayFromZero);
+            double landed = Min + steps * Step;
+            return landed <= Max ? landed : IsValid(Max) ? Max : Min + (steps - 1) * Step;
         }
         // Values is never empty here, because every factory other than Range fills it. On a tie
         // MinBy keeps the earlier entry, so 5 between a listed 4 and 6 gives whichever comes

@@ -343,6 +343,7 @@ public sealed class SdrplayReceiver : IReceiver, ISdrplaySink
         // release is skipped where the RSP was not held or the API can no longer act.
         if (MayBeReleased) Release(_native, ref _device, _options.Trace);
         _device = Select(_native, _device.Serial, _options.Trace);
+        _starved = false;
         CheckApi(_native.GetDeviceParams(_device.Dev, out var parameters), "read its parameters");
         _params = parameters ?? throw new ReceiverException(ReceiverProblem.Other, "SDRplay's API gave no parameters for the device.");
         _options.Trace?.Invoke("taken anew for the start: released, selected again and its parameters read");

@@ -392,11 +392,12 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
       // aside, heard now, or let in.
       foreach (var channel in channels)
       {
-         // Channels already set aside, heard now or saved are left as they are; a channel joins
+         // Channels already set aside, heard now, saved or let in are left as they are; a channel joins
          // only if the comb lies within half its bandwidth.
          if (_setAside.ContainsKey(channel.FrequencyHz)
             || _lockedView.Contains(channel.FrequencyHz)
             || _savedFrequencies.Contains(channel.FrequencyHz)
+            || _letIn.Contains(channel.FrequencyHz)
             || !comb.Holds(channel.FrequencyHz, channel.BandwidthHz / 2.0))
          {
             continue;

@@ -322,6 +322,8 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                     _scanner.LetIn(frequencyHz);
                 // A change of plan keeps what is saved, like one of settings.
                 _scanner.Keep(_host._savedFrequencies);
+                // The auto-skip limit last asked for carries over to the new scanner.
+                _scanner.SetAutoSkip(_autoSkipGiven);
             }
             Report(force: false);
         }

@@ -220,6 +220,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             else store.RemoveMute(frequencyHz);
         });
         ToEveryLane(lane => lane.SetMuted(frequencyHz, muted));
+        PublishState();
     });
 
     /// <summary>Scan every locked channel again.</summary>

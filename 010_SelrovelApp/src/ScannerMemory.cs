@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
+using Microsoft.Data.Sqlite;
 using Selrovel.Data;
 using Selrovel.Engine;
 
@@ -193,7 +194,14 @@ internal sealed class ScannerMemory : IDisposable
                     // Cancelling the token ends the wait with OperationCanceledException, which
                     // the catch below treats as a normal stop.
                     await signal.WaitAsync(token).ConfigureAwait(false);
-                    Flush();
+                    // A write the database refuses is dropped, so the thread keeps writing what follows.
+                    try
+                    {
+                        Flush();
+                    }
+                    catch (SqliteException)
+                    {
+                    }
                 }
             }
             catch (OperationCanceledException)

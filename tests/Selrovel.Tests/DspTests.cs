@@ -3,6 +3,7 @@ using Selrovel.Dsp.Digital;
 using Selrovel.Dsp.Digital.Dmr;
 using Selrovel.Dsp.Digital.Dpmr;
 using Selrovel.Dsp.Digital.P25;
+using Selrovel.Dsp.Digital.Tetra;
 
 namespace Selrovel.Tests;
 
@@ -263,6 +264,20 @@ public class DspTests
 
         Assert.Equal((1, 1, 0), (p25.Headers, p25.LinkControls, p25.FailedUnits));
         Assert.Equal(new P25Call(0x293, true, 1201, 9876543, 128, 0, false, false), p25.Call!.Value with { Encrypted = null });
+    }
+
+    [Fact]
+    public void TetraSymbolsLearnTheLevelAfterASilentStart()
+    {
+        // 60 symbols of silence, then phase steps each spread evenly over its symbol's 4 samples.
+        var random = new Random(1);
+        var sent = Enumerable.Range(0, 300).Select(_ => (sbyte)(2 * random.Next(4) - 3)).ToArray();
+        var discriminator = new float[60 * 4].Concat(sent.SelectMany(s => Enumerable.Repeat((float)TetraWaveform.Transition(s) / 4, 4))).ToArray();
+        var symbols = new sbyte[TetraSymbols.MaxSymbols(discriminator.Length, 4 * TetraDecoder.SymbolRate)];
+
+        var written = new TetraSymbols(4 * TetraDecoder.SymbolRate).Process(discriminator, symbols);
+
+        Assert.Equal(sent[^100..], symbols[..written].TakeLast(100));
     }
 
     [Theory]

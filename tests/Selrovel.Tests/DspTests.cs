@@ -264,6 +264,15 @@ public class DspTests
 
         Assert.Equal((1, 1, 0), (p25.Headers, p25.LinkControls, p25.FailedUnits));
         Assert.Equal(new P25Call(0x293, true, 1201, 9876543, 128, 0, false, false), p25.Call!.Value with { Encrypted = null });
+
+        // A terminator ends the call; a call then picked up from LDU1 alone has not ended.
+        foreach (var symbol in P25Unit(0x293, 3, P25Decoder.TerminatorSymbols, [], [], 0).Concat(symbols.Skip(P25Decoder.HeaderSymbols)))
+        {
+            sync.Add(symbol);
+            p25.Add(symbol, sync);
+        }
+
+        Assert.Equal((1, false), (p25.Terminators, p25.Call!.Value.Ended));
     }
 
     [Fact]

@@ -137,6 +137,12 @@ public class EngineTests
                 Assert.InRange(Math.Abs(channel.OccupiedCenterHz - screen.CenterHz) + channel.BandwidthHz / 2.0, 0, 960_000);
                 Assert.False(channel.LowEdgeHz < screen.CenterHz && screen.CenterHz < channel.HighEdgeHz);
             });
+
+        // A wide channel reaching past a narrower one above it stays within reach as well.
+        var mixed = ScanPlanner.PlanChannels(
+            [new ScanChannel(100_000_000, 100_000, Modulation.Wfm, "wide"), new ScanChannel(100_010_000, 12_500, Modulation.Nfm, "narrow")], [], Rate);
+        Assert.All(mixed, screen => Assert.All(screen.Channels, channel =>
+            Assert.InRange(Math.Abs(channel.OccupiedCenterHz - screen.CenterHz) + channel.BandwidthHz / 2.0, 0, Rate * 0.8 / 2)));
     }
 
     [Fact]

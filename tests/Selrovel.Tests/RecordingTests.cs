@@ -137,4 +137,12 @@ public sealed class RecordingTests : IDisposable
             }
         }
     }
+
+    [Fact]
+    public void IqRecordingsStartedInOneSecondGetFilesOfTheirOwn()
+    {
+        using var iq = new IqRecorder(_folder, runThread: false);
+        var info = new IqRecordingInfo(Info(7).StartedAt, 145_500_000, 48_000);
+        Assert.NotEqual(iq.Start(info).RelativePath, iq.Start(info).RelativePath);
+    }
 }

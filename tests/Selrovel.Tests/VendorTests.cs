@@ -200,7 +200,7 @@ public sealed class VendorTests
 
     private static ulong Hex(string serial) => ulong.Parse(serial, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture);
 
-    /// <summary>Tuned 100 kHz below the carrier, then 100 kHz above it while streaming, the receiver hears it where each tuning puts it.</summary>
+    /// <summary>Tuned 100 kHz below the carrier, then 100 kHz above it while streaming, and below it again while stopped, the receiver hears it where each tuning puts it.</summary>
     private static void StreamsWhereTuned(IReceiver receiver)
     {
         int rate = receiver.SampleRateHz;
@@ -215,9 +215,16 @@ public sealed class VendorTests
         samples = DevicesTests.Settled(receiver);
         Assert.True(DevicesTests.Power(samples, -100_000, rate) > 100 * DevicesTests.Power(samples, 100_000, rate));
 
+        // Stopped with samples left unread, which the next start does not serve.
+        Thread.Sleep(100);
         receiver.Stop();
         Assert.False(receiver.IsStreaming);
         Assert.Throws<InvalidOperationException>(() => receiver.Read(samples));
+
+        receiver.Tune(Tuning);
+        receiver.Start();
+        samples = DevicesTests.Take(receiver, 0);
+        Assert.True(DevicesTests.Power(samples, 100_000, rate) > 100 * DevicesTests.Power(samples, -100_000, rate));
     }
 
     /// <summary>Starts with the stand-in told to unplug 50 ms in, and reads until the receiver gives up.</summary>

@@ -88,6 +88,22 @@ public sealed class ScannerHostTests : IDisposable
     }
 
     [Fact]
+    public void A_channel_let_in_stays_let_in_when_a_comb_of_carriers_falls_on_it()
+    {
+        long[] comb = [446_000_000, 446_100_000, 446_200_000, 446_300_000, 446_400_000];
+        var options = Options(comb[..4].Select(hz => (Emitter)new CarrierEmitter(hz, -30)).ToArray()) with
+            { Channels = [.. comb.Select(hz => new ScanChannel(hz, 12_500, Modulation.Nfm, "Comb"))] };
+        var (host, state) = Start(options);
+        using (host)
+        {
+            host.LetIn(comb[4]);
+            host.RunFor(TimeSpan.FromSeconds(20));
+            Assert.Contains(state.Current.SetAside, aside => aside.Reason == "comb");
+            Assert.DoesNotContain(state.Current.SetAside, aside => aside.FrequencyHz == comb[4]);
+        }
+    }
+
+    [Fact]
     public void A_named_channel_is_kept_in_the_store_and_read_back_after_a_restart()
     {
         var path = Path.Combine(_folder, "selrovel.db");

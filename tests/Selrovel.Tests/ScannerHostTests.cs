@@ -104,6 +104,18 @@ public sealed class ScannerHostTests : IDisposable
     }
 
     [Fact]
+    public void A_channel_muted_with_no_receiver_shows_as_muted()
+    {
+        var (host, state) = Start(Options() with { ReceiverCount = 0 });
+        using (host)
+        {
+            host.SetMuted(Pmr2, true);
+            host.RunFor(TimeSpan.FromSeconds(0.1));
+            Assert.Equal([Pmr2], state.Current.MutedFrequencies);
+        }
+    }
+
+    [Fact]
     public void A_named_channel_is_kept_in_the_store_and_read_back_after_a_restart()
     {
         var path = Path.Combine(_folder, "selrovel.db");

@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.Data.Sqlite;
 using Selrovel.App;
 using Selrovel.App.Diagnostics;
 using Selrovel.Data;
@@ -343,6 +344,18 @@ public sealed class ScannerHostTests : IDisposable
 
         (host, state) = Start(options);
         using (host) Assert.Null(state.Current.Report);
+    }
+
+    [Fact]
+    public async Task A_write_the_database_refuses_is_dropped_and_the_memory_goes_on_writing_what_follows()
+    {
+        using var store = ChannelStore.OpenInMemory();
+        using var memory = new ScannerMemory(store);
+        var after = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        memory.StartWorker();
+        memory.Do(_ => throw new SqliteException("disk I/O error", 10));
+        memory.Do(_ => after.SetResult());
+        await after.Task.WaitAsync(TimeSpan.FromSeconds(5));
     }
 
     [Fact]

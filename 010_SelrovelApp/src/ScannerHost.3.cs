@@ -233,7 +233,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // out-of-range store cannot push the squelch below 0 or above the maximum.
         _squelchDb = Math.Clamp(
             _memory.GetNumber(SquelchKey) ?? options.Settings.SquelchDb,
-            0,
+            MinSquelchDb,
             MaxSquelchDb);
         _volume = Math.Clamp(_memory.GetNumber(VolumeKey) ?? state.Volume, 0, 1);
         // Like the squelch, the remembered volume gets into the mixer before the
@@ -308,10 +308,10 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         _squelchHoldSeconds = Math.Clamp(
             _memory.GetNumber(SquelchHoldKey) ?? options.Settings.Hysteresis.TotalSeconds,
             MinSquelchHoldSeconds,
-            5);
+            MaxSquelchHoldSeconds);
         _squelchCloseBelowDb = Math.Clamp(
             _memory.GetNumber(SquelchCloseBelowKey) ?? options.Settings.CloseBelowDb,
-            0,
+            MinSquelchCloseBelowDb,
             MaxSquelchCloseBelowDb);
         _allHeldSkipOn = _memory.GetNumber(AllHeldSkipOnKey) is not 0;
         // A stored wait outside 1 to 600 seconds, or none at all, falls back to the default

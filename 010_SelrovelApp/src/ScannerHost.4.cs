@@ -136,7 +136,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         if (double.IsNaN(squelchDb)) return;
         // The clamp is done on the calling thread, and the queued work uses only the clamped
         // value.
-        var clamped = Math.Clamp(squelchDb, 0.0, MaxSquelchDb);
+        var clamped = Math.Clamp(squelchDb, MinSquelchDb, MaxSquelchDb);
         Conduct(() =>
         {
             _squelchDb = clamped;
@@ -375,9 +375,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     /// <summary>What SetSquelchHold does, after the call on the work of the listening.</summary>
     private void SetSquelchHoldNow(double seconds)
     {
-        // The upper bound of 5 seconds is set here in the code, while the lower bound comes from
-        // MinSquelchHoldSeconds.
-        var clamped = Math.Clamp(seconds, MinSquelchHoldSeconds, 5.0);
+        var clamped = Math.Clamp(seconds, MinSquelchHoldSeconds, MaxSquelchHoldSeconds);
         if (clamped == _squelchHoldSeconds) return;
         _squelchHoldSeconds = clamped;
         _memory.Remember(SquelchHoldKey, clamped);
@@ -408,7 +406,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     /// <summary>What SetSquelchCloseBelow does, after the call on the work of the listening.</summary>
     private void SetSquelchCloseBelowNow(double db)
     {
-        var clamped = Math.Clamp(db, 0.0, MaxSquelchCloseBelowDb);
+        var clamped = Math.Clamp(db, MinSquelchCloseBelowDb, MaxSquelchCloseBelowDb);
         if (clamped == _squelchCloseBelowDb) return;
         _squelchCloseBelowDb = clamped;
         _memory.Remember(SquelchCloseBelowKey, clamped);

@@ -136,7 +136,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     private int[] _receiverOfScreen = [];
 
     private bool _allHeldSkipOn = true;
-    private int _allHeldSkipSeconds = 120;
+    private int _allHeldSkipSeconds = AllHeldSkipDefaultSeconds;
     private readonly Queue<string> _replayQueue = new();
     private int _iqDuration = 300;
     private readonly Lock _foundGate = new();
@@ -317,7 +317,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // A stored wait outside 1 to 600 seconds, or none at all, falls back to the default
         // instead of being clamped.
         _allHeldSkipSeconds =
-            _memory.GetNumber(AllHeldSkipSecondsKey) is { } waitFor && waitFor is >= 1 and <= 600
+            _memory.GetNumber(AllHeldSkipSecondsKey) is { } waitFor && waitFor is >= AllHeldSkipMinSeconds and <= AllHeldSkipMaxSeconds
                 ? (int)waitFor
                 : AllHeldSkipDefaultSeconds;
         // A stored 0 turns Morse decoding off and a missing value leaves it to the settings, but

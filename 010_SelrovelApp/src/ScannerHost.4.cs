@@ -432,7 +432,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     {
         // Out-of-range seconds are ignored rather than clamped, so a bad value leaves the old
         // setting as it was.
-        if (seconds is < 1 or > 600) return;
+        if (seconds is < AllHeldSkipMinSeconds or > AllHeldSkipMaxSeconds) return;
         if (on == _allHeldSkipOn && seconds == _allHeldSkipSeconds) return;
         _allHeldSkipOn = on;
         _allHeldSkipSeconds = seconds;

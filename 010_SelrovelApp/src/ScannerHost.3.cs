@@ -138,7 +138,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     private bool _allHeldSkipOn = true;
     private int _allHeldSkipSeconds = AllHeldSkipDefaultSeconds;
     private readonly Queue<string> _replayQueue = new();
-    private int _iqDuration = 300;
+    private int _iqDuration = DefaultIqDurationSeconds;
     private readonly Lock _foundGate = new();
     private IReadOnlyList<FoundReceiver> _found = [];
     private IReadOnlyList<(string Kind, int? Present, bool Installed, int Plugged, LibraryProblem? Problem)> _surveyed = [];
@@ -359,7 +359,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         _rawReplay.Finished += () => Conduct(PublishState);
         RestoreAudioSharing();
         RestoreRawSharing();
-        _iqDuration = (int)(_memory.GetNumber(IqDurationKey) ?? 300);
+        _iqDuration = (int)(_memory.GetNumber(IqDurationKey) ?? DefaultIqDurationSeconds);
         // The replay's end is handed to the conductor, so the queue is read and the state
         // published on the same thread as every other mutation.
         _replay.Finished += () => Conduct(() =>

@@ -154,7 +154,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         /// Room for 600 one-second entries. `_secondsGate` guards them because they are written and
         /// read from different threads.
         /// </summary>
-        private readonly Second[] _seconds = new Second[600];
+        private readonly Second[] _seconds = new Second[HistorySeconds];
         private readonly Lock _secondsGate = new();
         private int _secondsWritten;
         private double _sweepSpanHz;

@@ -642,7 +642,7 @@ private sealed partial class Lane : IScannerSink, IDisposable
             for (var i = _secondsWritten - count; i < _secondsWritten; i++)
             {
                 var second = _seconds[i % _seconds.Length];
-                if (now - second.At > TimeSpan.FromSeconds(600)) continue;
+                if (now - second.At > TimeSpan.FromSeconds(HistorySeconds)) continue;
                 into.Add(new ReceiverSecondView(Index, second.At, second.DataRatePercent, second.BusyPercent,
                     second.LostByDevice, second.LostInBuffer, second.OpenChannels));
             }

@@ -498,9 +498,8 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // Only a stored 1 turns the filter on; a missing value or any other number leaves it off.
         _hissFilter = _memory.GetNumber(HissFilterKey) == 1;
         // The gain runs as a power curve over the dB range: at 0 dB the exponent is 0 and the
-        // factor is exactly 1, and at the maximum the exponent is 1 and the factor equals
-        // MaxSquelchCloseBelowDb.
-        Mixer.Gain = (float)Math.Pow(MaxSquelchCloseBelowDb, _audioGainDb / MaxAudioGainDb);
+        // factor is exactly 1, and at the maximum the exponent is 1 and the factor equals 10.
+        Mixer.Gain = (float)Math.Pow(10, _audioGainDb / MaxAudioGainDb);
         Mixer.HissFilter = _hissFilter;
         ListAudioDevices();
     }
@@ -628,7 +627,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 _audioGainDb = clamped;
                 // This uses the same curve as in RecallSound, so a gain restored at startup and
                 // one set from the page give the mixer the same factor.
-                Mixer.Gain = (float)Math.Pow(MaxSquelchCloseBelowDb, clamped / MaxAudioGainDb);
+                Mixer.Gain = (float)Math.Pow(10, clamped / MaxAudioGainDb);
                 _memory.Remember(AudioGainKey, clamped);
                 PublishState();
             }

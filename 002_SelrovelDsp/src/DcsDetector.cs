@@ -125,7 +125,7 @@ public sealed class DcsDetector
                 ? _candidateWords + 1 : 1;
             _candidate = code;
             _bitsSinceWord = 0;
-            if (_candidateWords >= 2)
+            if (_candidateWords >= WordsToAcquire)
                 DetectedCode = code;
         }
         else if (_bitsSinceWord >= WordsToLose * DcsCode.WordLength)

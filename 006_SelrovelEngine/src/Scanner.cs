@@ -1114,13 +1114,13 @@ public sealed class Scanner : IDisposable
         /// Whether this channel's signal belongs to another channel.
         /// </summary>
         public bool YieldsToAnother(int channel) =>
-            _claimedBy[channel] != channel && !(_claimedBy[channel] == -1);
+            _claimedBy[channel] != channel && !(_claimedBy[channel] == Beyond);
 
         /// <summary>
         /// Whether this channel sits at a valley or its signal belongs to no channel.
         /// </summary>
         public bool HoldsNothingOfItsOwn(int channel) =>
-            _valley[channel] || _claimedBy[channel] == -1;
+            _valley[channel] || _claimedBy[channel] == Beyond;
 
         /// <summary>The channels whose bins are measured together with this one's.</summary>
         public int[] Overlapping(int channel) => _overlapping[channel];
@@ -1334,7 +1334,7 @@ public sealed class Scanner : IDisposable
                 // channel takes belongs to none.
                 if (_claimedBy[claimant] == claimant && !underAnotherPeak
                     && distance > 0.75 * _nearestHz[claimant])
-                    _claimedBy[claimant] = -1;
+                    _claimedBy[claimant] = Beyond;
             }
         }
 

@@ -230,7 +230,7 @@ public sealed partial class ScannerHost : Ui.State.IScannerControl, Microsoft.Ex
                 RtlTcpDownloadProgress = double.Round(_rtlTcpDownloadProgress, 2),
                 RtlTcpDownloadProblem = _rtlTcpDownloadProblem,
                 // No more than eight receivers can be added. With eight views, adding is turned off.
-                CanAddReceiver = views.Length < 8,
+                CanAddReceiver = views.Length < MaxReceivers,
                 StorageUnavailable = StorageUnavailable,
             };
 

@@ -281,7 +281,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                     System.Globalization.NumberStyles.None,
                     System.Globalization.CultureInfo.InvariantCulture,
                     out int take) &&
-                take < 8)
+                take < MaxReceivers)
             {
                 _bandReceiver[band] = take;
             }
@@ -417,7 +417,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // 0 to 7 are kept; a bad line is skipped rather than failing startup.
             if (kept is [{ } index, { } name] &&
                 int.TryParse(index, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int take) &&
-                take < 8)
+                take < MaxReceivers)
             {
                 _tagReceiver[name] = take;
             }
@@ -425,7 +425,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
 
         // Only a whole stored value from 0 to 7 picks a receiver; anything else, or nothing
         // stored, leaves untagged channels unassigned.
-        _untaggedReceiver = _memory.GetNumber(UntaggedReceiverKey) is { } on1 && on1 is >= 0 and < 8
+        _untaggedReceiver = _memory.GetNumber(UntaggedReceiverKey) is { } on1 && on1 is >= 0 and < MaxReceivers
             ? (int)on1
             : null;
 

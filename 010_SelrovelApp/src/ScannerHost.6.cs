@@ -546,12 +546,12 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                 _tagReceiver.Clear();
                 // Only receiver indexes from 0 to 7 are kept, and a missing map counts as empty.
                 foreach ((string tag, int receiver) in (profile.TagReceivers ?? new Dictionary<string, int>())
-                    .Where(pin => pin.Value >= 0 && pin.Value < 8))
+                    .Where(pin => pin.Value >= 0 && pin.Value < MaxReceivers))
                 {
                     _tagReceiver[tag] = receiver;
                 }
 
-                _untaggedReceiver = profile.UntaggedReceiver is int untagged && untagged >= 0 && untagged < 8 ? untagged : null;
+                _untaggedReceiver = profile.UntaggedReceiver is int untagged && untagged >= 0 && untagged < MaxReceivers ? untagged : null;
                 RememberTagReceivers();
 
                 _bandReceiver.Clear();

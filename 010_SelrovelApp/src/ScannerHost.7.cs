@@ -245,7 +245,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
 
     /// <summary>True when this receiver can become a lane now — capacity, re-adding and device-family limits all pass.</summary>
     private bool CanAddNow(ReceiverSpec spec) =>
-        _lanes.Length < 8 && MayAdd(spec)
+        _lanes.Length < MaxReceivers && MayAdd(spec)
         && (spec.Kind is not ("rtltcp" or "airspy" or "hackrf" or "bladerf" or "sdrplay" or "fobos" or "airspyhf" or "hydrasdr")
             || _lanes.All(lane => lane.Spec != spec)) // the same device is not added twice
         && (spec.Kind != "rtlusb" || _lanes.All(lane =>

@@ -404,8 +404,8 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         }
         // Whatever the remembered list holds is the whole scanner.
         return _memory.GetText(ReceiversKey) is { } remembered
-            ? ReceiverSpec.ParseList(remembered).Take(8).ToList()
-            : Enumerable.Repeat(ReceiverSpec.Demo, Math.Clamp(_options.ReceiverCount, 0, 8)).ToList();
+            ? ReceiverSpec.ParseList(remembered).Take(MaxReceivers).ToList()
+            : Enumerable.Repeat(ReceiverSpec.Demo, Math.Clamp(_options.ReceiverCount, 0, MaxReceivers)).ToList();
     }
 
     /// <summary>

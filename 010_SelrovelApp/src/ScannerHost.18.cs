@@ -193,8 +193,8 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         if (end - start < minimum) return;
         // Sample positions come from times at 16 kHz and are kept inside the audio; a stretch from
         // 1.5 s to 2.0 s covers samples 24000 to 32000.
-        var from = Math.Clamp((int)(start.TotalSeconds * 16000), 0, audio.Length);
-        var to = Math.Clamp((int)(end.TotalSeconds * 16000), 0, audio.Length);
+        var from = Math.Clamp((int)(start.TotalSeconds * SpeechSampleRate), 0, audio.Length);
+        var to = Math.Clamp((int)(end.TotalSeconds * SpeechSampleRate), 0, audio.Length);
         // A stretch shorter than MinSpeechSamples is still listed with its times, only without
         // samples.
         var samples = to - from < MinSpeechSamples ? null : audio[from..to].ToArray();

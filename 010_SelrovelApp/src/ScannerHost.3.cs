@@ -27,7 +27,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     // The conversation is kept bounded and published as views, its listing memoized
     // on the version.
     private readonly List<ConversationEntry> _conversation = [];
-    private int _conversationLimit = 200;
+    private int _conversationLimit = ConversationLength;
     private (int Version, object Names, IReadOnlyList<ConversationView> View) _conversationView
         = (-1, new object(), []);
 
@@ -163,7 +163,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     private IReadOnlySet<string> _revoked = new HashSet<string>(StringComparer.Ordinal);
 
     // The audio buffer every stream runs to.
-    private int _audioBufferMs = 80;
+    private int _audioBufferMs = DefaultAudioBufferMs;
 
     // A finished spoken part is pinned to the channel its speaker was on, by the
     // instant the part began.

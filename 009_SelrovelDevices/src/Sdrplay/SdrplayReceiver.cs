@@ -122,7 +122,7 @@ public sealed class SdrplayReceiver : IReceiver, ISdrplaySink
         var settings = new List<ReceiverSetting>
         {
             // The IF gain steps of 1 dB. With the tuner's AGC on it cannot be set.
-            ReceiverSetting.Steps("gain", IfGainSteps, 27.0, "dB") with { DisabledBy = "tunerAgc" },
+            ReceiverSetting.Steps("gain", IfGainSteps, DefaultIfGainDb, "dB") with { DisabledBy = "tunerAgc" },
             ReceiverSetting.Switch("tunerAgc", false),
             ReceiverSetting.Steps(LnaStateId, Enumerable.Range(0, lnaStates).Select(state => (double)state).ToArray(), Math.Min(4, lnaStates - 1)) with { IsAdvanced = true },
             ReceiverSetting.Range("ppm", -200, 200, 0.1, 0, "ppm") with { IsAdvanced = true },

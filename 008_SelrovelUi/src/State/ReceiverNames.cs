@@ -4,17 +4,17 @@ using Selrovel.Ui.Resources;
 
 namespace Selrovel.Ui.State;
 
-/// What the user calls a receiver (P-34),
+/// What the user calls a receiver,
 /// kept in Ui beside <see cref="RangeRules" />: the name is the user's
-/// interface between them and the radio (P-1), and the words are a
-/// workspace concern (P-25).
+/// interface between them and the radio, and the words are a
+/// workspace concern.
 public static class ReceiverNames
 {
     public const int MaxLabelLength = 40;
 
     /// "Receiver 1" – the number is the receiver's place in the workspace,
     /// so re-numbering on removal is intended: "Receiver 3" always names
-    /// the third receiver as it stands (P-34).
+    /// the third receiver as it stands.
     public static string Of(IStringLocalizer<UiText> text, IReadOnlyList<ReceiverView> receivers, int index)
     {
         ArgumentNullException.ThrowIfNull(text);

@@ -1,6 +1,6 @@
 namespace Selrovel.Ui.State;
 
-/// Where recording puts its files, and how much room it may use (P-54) –
+/// Where recording puts its files, and how much room it may use –
 /// what the Settings dialog shows and edits.
 public sealed record RecordingSettingsView(string Folder, double LimitMb, bool DeleteOldest)
 {

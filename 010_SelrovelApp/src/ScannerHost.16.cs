@@ -262,7 +262,7 @@ public sealed partial class ScannerHost : IScannerControl
     private void RestoreRawSharing()
     {
         // 7356 is the default when no port is stored.
-        var port = (int)(_memory.GetNumber(RawSharePortKey) ?? 7356);
+        var port = (int)(_memory.GetNumber(RawSharePortKey) ?? AudioShareView.DefaultRawPort);
         _rawPerReceiver = _memory.GetNumber(RawPerReceiverKey) == 1 && Allows(Feature.AudioForOtherPrograms);
         if (_memory.GetNumber(RawShareKey) == 1 && Allows(Feature.AudioForOtherPrograms))
         {
@@ -274,7 +274,7 @@ public sealed partial class ScannerHost : IScannerControl
         }
 
         // 7360 is the default names port.
-        var namesPort = (int)(_memory.GetNumber(RawNamesPortKey) ?? 7360);
+        var namesPort = (int)(_memory.GetNumber(RawNamesPortKey) ?? AudioShareView.DefaultNamesPort);
         if (_memory.GetNumber(RawNamesKey) == 1 && Allows(Feature.AudioForOtherPrograms))
         {
             ShareNames(true, namesPort);

@@ -23,7 +23,7 @@ namespace Selrovel.App;
 /// Selrovel does and stops when it shuts down.</summary>
 public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisposable
 {
-    private AudioShareView _shareView = new(false, 7355, null);
+    private AudioShareView _shareView = new(false, AudioShareView.DefaultPort, null);
     // The conversation is kept bounded and published as views, its listing memoized
     // on the version.
     private readonly List<ConversationEntry> _conversation = [];
@@ -153,11 +153,11 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     private LicenceState _licence = LicenceState.None;
     private readonly List<ReceiverSpec> _leftOut = [];
     private volatile Selrovel.Audio.AudioShare[] _rawShares = [];
-    private AudioShareView _rawShareView = new(false, 7356, null);
+    private AudioShareView _rawShareView = new(false, AudioShareView.DefaultRawPort, null);
 
     private volatile RawStreamChoice[] _rawChoices = [];
 
-    private AudioShareView _rawNamesView = new(false, 7360, null);
+    private AudioShareView _rawNamesView = new(false, AudioShareView.DefaultNamesPort, null);
 
     private RawSoundView _rawSoundView = RawSoundView.Default;
     private IReadOnlySet<string> _revoked = new HashSet<string>(StringComparer.Ordinal);

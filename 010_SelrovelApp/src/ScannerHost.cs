@@ -290,7 +290,7 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     {
         // 7355 is used when no port has been remembered. The port is read even when sharing stays
         // off, so the settings still show it.
-        var shareOut = (int)(_memory.GetNumber(AudioSharePortKey) ?? 7355);
+        var shareOut = (int)(_memory.GetNumber(AudioSharePortKey) ?? AudioShareView.DefaultPort);
         // A remembered "on" is honoured only if the licence still allows sharing. Otherwise the
         // share starts off, but the remembered value is not overwritten here.
         if (_memory.GetNumber(AudioShareKey) == 1 && Allows(Feature.AudioForOtherPrograms))

@@ -30,21 +30,21 @@ public class AudioSharePanel : ComponentBase, IDisposable
     // The state last rendered, and the port box's text. The switch's checked is bound from the
     // state; the port box keeps what the user typed until the state changes, then it shows the
     // state's port again.
-    private AudioShareView _view = new(false, 7355, null);
+    private AudioShareView _view = new(false, AudioShareView.DefaultPort, null);
     private string _port = string.Empty;
 
     // A port the switch refused, shown until the next flip.
     private string? _error;
 
     // The raw share, beside it, with its own switch and port, and the sound device.
-    private AudioShareView _rawView = new(false, 7356, null);
+    private AudioShareView _rawView = new(false, AudioShareView.DefaultRawPort, null);
     private string _rawPort = string.Empty;
     private RawSoundView _rawSound = RawSoundView.Default;
     private string? _rawError;
 
     // One stream per receiver, and the names share with its own switch and port.
     private bool _rawPerReceiver;
-    private AudioShareView _rawNames = new(false, 7360, null);
+    private AudioShareView _rawNames = new(false, AudioShareView.DefaultNamesPort, null);
     private string _namesPort = string.Empty;
     private string? _namesError;
 

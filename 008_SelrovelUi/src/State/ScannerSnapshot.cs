@@ -334,10 +334,10 @@ public sealed record ScannerSnapshot
     public LicenceView Licence { get; init; } = LicenceView.Lite;
 
     /// <summary>Whether the audio the scanner plays may be heard by other software.</summary>
-    public AudioShareView AudioShare { get; init; } = new(false, 7355, null);
+    public AudioShareView AudioShare { get; init; } = new(false, AudioShareView.DefaultPort, null);
 
     /// <summary>Whether RxSDR, at the distance across the network it was shown at, would have the stretch of spectrum being scanned in view.</summary>
-    public AudioShareView RawShare { get; init; } = new(false, 7356, null);
+    public AudioShareView RawShare { get; init; } = new(false, AudioShareView.DefaultRawPort, null);
 
     /// <summary>The recording quality tiers as stereo 32-bit float at <see cref="RawSoundView.RateHz"/> — wider and faster, at four times the storage.</summary>
     public RawSoundView RawSound { get; init; } = RawSoundView.Default;
@@ -346,7 +346,7 @@ public sealed record ScannerSnapshot
     public bool RawPerReceiver { get; init; }
 
     /// <summary>Whether a lockout, hold, or allowance changes a channel's name in RxSDR's window title bar.</summary>
-    public AudioShareView RawNames { get; init; } = new(false, 7360, null);
+    public AudioShareView RawNames { get; init; } = new(false, AudioShareView.DefaultNamesPort, null);
 
     /// <summary>Whether the recording setup couldn't be read and is back on screen.</summary>
     public bool RecordingFailed { get; init; }

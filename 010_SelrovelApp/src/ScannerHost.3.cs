@@ -383,7 +383,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             _recordingSetUp = _memory.GetNumber(RecordingSetUpKey) is 1;
             _recordingSettings = new RecordingSettingsView(
                 _memory.GetText(RecordingFolderKey) is { Length: > 0 } here ? here : options.RecordingsFolder,
-                _memory.GetNumber(RecordingLimitKey) ?? 2000,
+                _memory.GetNumber(RecordingLimitKey) ?? RecordingRules.DefaultLimitMb,
                 _memory.GetNumber(RecordingDeleteOldestKey) is not (not null and 0))
             {
                 DigitalWav = _memory.GetNumber(RecordingDigitalWavKey) is not (not null and 0),

@@ -278,7 +278,7 @@ public class RecordingSettingsForm : KeyboardComponent, IDisposable
     {
         // From the current settings, or the defaults where nothing is set up yet.
         RecordingSettingsView settings = Scanner.Current.RecordingSettings
-            ?? new RecordingSettingsView(Scanner.Current.RecordingsFolder, 2000, DeleteOldest: true);
+            ?? new RecordingSettingsView(Scanner.Current.RecordingsFolder, RecordingRules.DefaultLimitMb, DeleteOldest: true);
 
         _folder = settings.Folder;
         _limit = settings.LimitMb.ToString(CultureInfo.CurrentCulture);

@@ -180,7 +180,7 @@ public sealed partial class ScannerHost {
             // A null label becomes empty.
             label = (label ?? string.Empty).Trim();
             // Example: a 52-character name is cut to its first 40 characters.
-            lane.SetLabel(label.Length > 40 ? label[..40] : label);
+            lane.SetLabel(label.Length > ReceiverNames.MaxLabelLength ? label[..ReceiverNames.MaxLabelLength] : label);
             PublishState();
         });
     }

@@ -269,7 +269,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         {
             // Up to 50000 log lines are asked for. A delegate that is not set, or returns null,
             // leaves the list empty.
-            logLines = _options.LogLines?.Invoke(50000) ?? [];
+            logLines = _options.LogLines?.Invoke(ProblemReport.LogLinesToRead) ?? [];
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -281,8 +281,8 @@ public sealed class SdrplayReceiver : IReceiver, ISdrplaySink
         // The tuner's filter for the rate.
         channel.TunerParams.BwType = BandwidthFor(SampleRateHz);
         // Zero IF.
-        channel.TunerParams.IfType = 0;
-        channel.TunerParams.LoMode = 1;
+        channel.TunerParams.IfType = SdrplayValues.IfZero;
+        channel.TunerParams.LoMode = SdrplayValues.LoAuto;
         channel.TunerParams.RfFreq.RfHz = CenterFrequencyHz;
         // No decimation.
         channel.CtrlParams.Decimation.Enable = 0;
@@ -626,7 +626,7 @@ public sealed class SdrplayReceiver : IReceiver, ISdrplaySink
     }
 
     /// <summary>The tuner filter bandwidth for a sample rate, in kHz.</summary>
-    private static int BandwidthFor(int sampleRateHz) => sampleRateHz switch { <= 2_000_000 => 1536, <= 5_000_000 => 5000, <= 6_000_000 => 6000, <= 8_000_000 => 7000, _ => 8000 };
+    private static int BandwidthFor(int sampleRateHz) => sampleRateHz switch { <= 2_000_000 => SdrplayValues.Bw1536, <= 5_000_000 => SdrplayValues.Bw5000, <= 6_000_000 => SdrplayValues.Bw6000, <= 8_000_000 => SdrplayValues.Bw7000, _ => SdrplayValues.Bw8000 };
 
     /// <summary>The library's session and held-device counts, for the trace.</summary>
     private static string Rooms(ISdrplayNative native)
@@ -787,12 +787,12 @@ public sealed class SdrplayReceiver : IReceiver, ISdrplaySink
     {
         // The IF gain is set as a gain reduction from 59: a gain of 27 dB becomes a GRdB of 32,
         // and 0 dB becomes 59.
-        channel.TunerParams.Gain.GRdB = 59 - (int)_settings["gain"];
+        channel.TunerParams.Gain.GRdB = SdrplayValues.MaxGr - (int)_settings["gain"];
         // The clamped state is remembered, so Tune and SetSetting can tell whether a change of
         // frequency or antenna moves the state.
         channel.TunerParams.Gain.LnaState = _writtenLna = ClampedLnaState();
         // The normal minimum gain reduction.
-        channel.TunerParams.Gain.MinGr = 20;
+        channel.TunerParams.Gain.MinGr = SdrplayValues.NormalMinGr;
     }
 
     /// <summary>The chosen state, clamped to the states this frequency and antenna have.</summary>
@@ -802,7 +802,7 @@ public sealed class SdrplayReceiver : IReceiver, ISdrplaySink
     {
         // The tuner AGC is either on with the value 2, or off with 0, and its set point is always
         // -30 dBFS.
-        channel.CtrlParams.Agc.Enable = _settings["tunerAgc"] != 0 ? 2 : 0;
+        channel.CtrlParams.Agc.Enable = _settings["tunerAgc"] != 0 ? SdrplayValues.Agc50Hz : SdrplayValues.AgcDisable;
         channel.CtrlParams.Agc.SetPointDbfs = -30;
     }
 

@@ -106,10 +106,10 @@ public static class SelrovelHost
         app.UseWebSockets();
         app.UseAntiforgery(); // only meaningful next to a form; here it just mints the cookie
         app.MapStaticAssets();
-        app.Map("/ws/scan", ScanSocket.HandleAsync);
+        app.Map(ScanSocket.Path, ScanSocket.HandleAsync);
         app.MapGet("/activity.csv", ActivityExport.HandleAsync);
-        app.MapGet("/channels.csv", ChannelListExport.HandleAsync);
-        app.MapGet("/channels-template.csv", ChannelListExport.HandleTemplateAsync);
+        app.MapGet(ChannelListExport.Path, ChannelListExport.HandleAsync);
+        app.MapGet(ChannelListExport.TemplatePath, ChannelListExport.HandleTemplateAsync);
         Control.Map(app);
         app.MapRazorComponents<AppRoot>().AddInteractiveServerRenderMode().AddAdditionalAssemblies(typeof(Selrovel.Ui.Pages.Home).Assembly);
         return app;

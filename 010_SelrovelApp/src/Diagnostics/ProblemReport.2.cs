@@ -136,7 +136,7 @@ public static class ProblemReport
             text.Append("(no error: the user's own report)\n");
         }
 
-        text.Append("\n## In the user's words\n").Append("(nothing written)").Append('\n');
+        text.Append("\n## In the user's words\n").Append(ReportText.NoWords).Append('\n');
 
         text.Append("\n## Receivers\n");
         if (input.Receivers.Count == 0)

@@ -640,7 +640,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
 
                 // The squelch is held to the range 0 to MaxSquelchDb before it is stored and
                 // applied to every lane.
-                _squelchDb = Math.Clamp(profile.SquelchDb, 0d, MaxSquelchDb);
+                _squelchDb = Math.Clamp(profile.SquelchDb, MinSquelchDb, MaxSquelchDb);
                 _memory.Remember(SquelchKey, _squelchDb);
                 ToEveryLane(lane => lane.SetSquelch(_squelchDb));
             }

@@ -320,7 +320,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
     private const int MinChartFrames = 10;
 
     /// <summary>The most frames a second the screen can be asked for.</summary>
-    private const int MaxChartFrames = MaxNameLength;
+    private const int MaxChartFrames = 60;
 
     /// <summary>Say how many frames a second the screen is asked for - one every so often for a slower machine, more for one that keeps up.</summary>
     public void SetChartFramesPerSecond(int framesPerSecond) => Conduct(() => SetChartFramesPerSecondNow(framesPerSecond));

@@ -49,7 +49,7 @@ public static class ChannelRules
             return "Channel_Error_Tunable";
 
         // Bandwidth may be 1 to 250 000 Hz, both ends included.
-        if (channel.BandwidthHz <= 0 || channel.BandwidthHz > 250_000)
+        if (channel.BandwidthHz <= 0 || channel.BandwidthHz > RangeRules.MaxBandwidthHz)
             return "Channel_Error_Bandwidth";
 
         if (!RangeRules.Modulations.Contains(channel.Modulation))

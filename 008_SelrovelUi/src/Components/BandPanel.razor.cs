@@ -372,7 +372,7 @@ public class BandPanel : KeyboardComponent, IDisposable
                         form.OpenElement(142, "input");
                         form.AddAttribute(143, "id", "range-name");
                         form.AddAttribute(144, "type", "text");
-                        form.AddAttribute(145, "maxlength", 40);
+                        form.AddAttribute(145, "maxlength", RangeRules.MaxNameLength);
                         form.AddAttribute(146, "autocomplete", "off");
                         // Enter in any text field of the form saves, the same as the save button.
                         form.AddAttribute(147, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, key => OnEnter(key, Save)));

@@ -160,7 +160,7 @@ public class ProfilePanel : KeyboardComponent, IDisposable
                     row.AddAttribute(62, "type", "text");
                     // The browser stops typing past 40 characters, the same limit the name error
                     // message reports.
-                    row.AddAttribute(63, "maxlength", (object)40);
+                    row.AddAttribute(63, "maxlength", Profiles.MaxNameLength);
                     row.AddAttribute(64, "autocomplete", "off");
                     row.AddAttribute(65, "aria-label", Text["Profile_Name"].Value);
                     row.AddAttribute(66, "placeholder", Text["Profile_Name"].Value);

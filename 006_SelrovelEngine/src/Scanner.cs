@@ -437,7 +437,7 @@ public sealed class Scanner : IDisposable
     public void Dispose()
     {
         if (_ownsReceiver)
-            ((IDisposable)_receiver).Dispose();
+            _receiver.Dispose();
     }
 
     private void SetMuted(long frequencyHz, bool muted)

@@ -194,7 +194,7 @@ private sealed partial class Lane : IScannerSink, IDisposable
     {
         if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
         _scanner?.Dispose();
-        ((IDisposable)_receiver).Dispose();
+        _receiver.Dispose();
         _wake.Dispose();
     }
 

@@ -198,7 +198,7 @@ public sealed partial class DmrDecoder
         // a dibit.
         _ring[_count % RingLength] = symbol switch
         {
-            (sbyte)+3 => 1, (sbyte)+1 => 0, (sbyte)-1 => 2, _ => 3,
+            +3 => 1, +1 => 0, -1 => 2, _ => 3,
         };
         _count++;
 

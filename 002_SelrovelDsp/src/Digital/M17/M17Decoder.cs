@@ -81,7 +81,7 @@ public sealed class M17Decoder
 
         // Maps each 4-level symbol to its dibit: +3 to 01, +1 to 00, -1 to 10 and anything else
         // (-3) to 11. Flipping the polarity then only toggles the high bit.
-        _ring[_count % RingLength] = (byte)(symbol switch { 3 => 0b01, 1 => 0b00, -1 => 0b10, _ => 0b11 });
+        _ring[_count % RingLength] = symbol switch { 3 => 0b01, 1 => 0b00, -1 => 0b10, _ => 0b11 };
         _count++;
 
         // The detector must report this very symbol as the end of a sync word, so a stale

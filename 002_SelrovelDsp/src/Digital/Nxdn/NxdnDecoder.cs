@@ -139,13 +139,13 @@ public sealed class NxdnDecoder
 
         // Dibits stored as 0 to 3; ring positions are _count modulo 1024, so a frame's 182 symbols
         // must be decoded before 1024 more arrive.
-        _ring[_count++ % RingLength] = (byte)(symbol switch
+        _ring[_count++ % RingLength] = symbol switch
         {
             +3 => 1,
             +1 => 0,
             -1 => 2,
             _ => 3,
-        });
+        };
 
         // A frame begins where the sync asks, after its ten symbols.
         if (sync.LastSyncAt == _count && sync.LastSync is { Protocol: DigitalProtocol.Nxdn } found && found.Name == _syncName)

@@ -154,9 +154,9 @@ public sealed class TetraSymbols
 	/// <summary>The level nearest a scaled deviation: -3, -1, 1 or 3.</summary>
 	internal static sbyte IdealLevel(float scaled) => scaled switch
 	{
-		> 2f => (sbyte)3,
-		> 0f => (sbyte)1,
-		> -2f => (sbyte)-1,
-		_ => (sbyte)-3,
+		> 2f => 3,
+		> 0f => 1,
+		> -2f => -1,
+		_ => -3,
 	};
 }

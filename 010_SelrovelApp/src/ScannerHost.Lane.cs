@@ -136,7 +136,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
               Tunings = _tunings, TuningNow = _scanning ? _scanner?.CurrentScreen ?? -1 : -1,
               IqTuning = _iqScreen,
               IqSecondsLeft = _iq is not null && _iqEndsAt is { } ends && _scanner is { } scan
-                            ? (int?)Math.Max(0, (int)Math.Ceiling((ends - scan.SignalTime).TotalSeconds))
+                            ? Math.Max(0, (int)Math.Ceiling((ends - scan.SignalTime).TotalSeconds))
                             : null,
               IqMegabytes = _iq?.SamplesWritten * 8.0 / 2 / 1e6 ?? 0,   // bytes of interleaved Int16 I/Q; SamplesWritten counts I/Q pairs
               SampleRatesHz = _receiver.Capabilities.SampleRatesHz, Settings = _settings, Bands = _bands,

@@ -23,7 +23,7 @@ public static class SelrovelHost
         ScannerHostOptions? scanner = null, string? databasePath = null, bool pseudoLocale = false,
         FileLog? fileLog = null, TimeProvider? time = null)
     {
-        var b = WebApplication.CreateBuilder(new WebApplicationOptions
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
             Args = args,
             ApplicationName = typeof(SelrovelHost).Assembly.GetName().Name,
@@ -31,47 +31,47 @@ public static class SelrovelHost
         });
         // Loopback only, so nothing off this computer reaches the port; port 0 lets the system
         // pick a free one, which LaunchUrl later reads back from the host's addresses.
-        b.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(System.Net.IPAddress.Loopback, port));
-        b.WebHost.UseStaticWebAssets();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(System.Net.IPAddress.Loopback, port));
+        builder.WebHost.UseStaticWebAssets();
         // The circuit's unhandled exceptions pass through the logger, so the provider is the
         // one place that sees them all.
         var watch = new PageErrorWatch();
         // Added before the file log so every page error is seen whether or not a log file was
         // given.
-        b.Logging.AddProvider(watch);
+        builder.Logging.AddProvider(watch);
         if (fileLog is not null)
         {
-            b.Logging.AddProvider(fileLog);
+            builder.Logging.AddProvider(fileLog);
             // Framework events, not blocks: per-circuit churn would bury what the trace is for.
-            b.Logging.AddFilter<FileLog>("Microsoft", LogLevel.Warning);
-            b.Logging.AddFilter<FileLog>("System", LogLevel.Warning);
+            builder.Logging.AddFilter<FileLog>("Microsoft", LogLevel.Warning);
+            builder.Logging.AddFilter<FileLog>("System", LogLevel.Warning);
             // Startup and shutdown marks, which nothing includes by accident.
-            b.Logging.AddFilter<FileLog>("Microsoft.Hosting.Lifetime", LogLevel.Information);
+            builder.Logging.AddFilter<FileLog>("Microsoft.Hosting.Lifetime", LogLevel.Information);
         }
-        b.Services.AddRazorComponents().AddInteractiveServerComponents();
-        b.Services.AddSelrovelUi();
+        builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+        builder.Services.AddSelrovelUi();
         if (pseudoLocale) // a development aid; PseudoStringLocalizer holds the policy
-            b.Services.AddSingleton<IStringLocalizer<UiText>>(services => new PseudoStringLocalizer(
+            builder.Services.AddSingleton<IStringLocalizer<UiText>>(services => new PseudoStringLocalizer(
                 new StringLocalizer<UiText>(services.GetRequiredService<IStringLocalizerFactory>())));
-        b.Services.AddSingleton(new LocalAccess(token));
+        builder.Services.AddSingleton(new LocalAccess(token));
         // A failed open does not stop startup: the host runs without a store and ScannerHost is
         // told storage is unavailable.
         ChannelStore? store = OpenStore(databasePath, out var storageUnavailable);
         if (store is not null)
-            b.Services.AddSingleton(_ => store);
+            builder.Services.AddSingleton(_ => store);
         // The host's clock; tests pass their own.
-        b.Services.AddSingleton(time ?? TimeProvider.System);
-        b.Services.AddSingleton<PageWatch>(services => new PageWatch(services.GetRequiredService<TimeProvider>()));
+        builder.Services.AddSingleton(time ?? TimeProvider.System);
+        builder.Services.AddSingleton<PageWatch>(services => new PageWatch(services.GetRequiredService<TimeProvider>()));
         // Shared between the host and the pages: when the host began to go down, so a page
         // can tell why its connection dropped.
-        b.Services.AddSingleton<AppStopClock>();
-        b.Services.AddScoped<Microsoft.AspNetCore.Components.Server.Circuits.CircuitHandler, PageCircuitHandler>();
+        builder.Services.AddSingleton<AppStopClock>();
+        builder.Services.AddScoped<Microsoft.AspNetCore.Components.Server.Circuits.CircuitHandler, PageCircuitHandler>();
         // Host.StopAsync runs under this timeout.
-        b.Services.Configure<Microsoft.Extensions.Hosting.HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(10));
-        b.Services.AddSingleton(scanner ?? new ScannerHostOptions());
+        builder.Services.Configure<Microsoft.Extensions.Hosting.HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(10));
+        builder.Services.AddSingleton(scanner ?? new ScannerHostOptions());
         // The options are copied with the app-bound delegates filled in, so a caller's options
         // never need a lifetime or window of their own.
-        b.Services.AddSingleton(services => new ScannerHost(
+        builder.Services.AddSingleton(services => new ScannerHost(
             services.GetRequiredService<ScannerHostOptions>() with
             {
                 SavedChannelsBandName = services.GetRequiredService<IStringLocalizer<UiText>>()["Bands_Saved"],
@@ -83,10 +83,10 @@ public static class SelrovelHost
             services.GetRequiredService<ILogger<ScannerHost>>()) { StorageUnavailable = storageUnavailable });
         // Both registrations resolve the same singleton, so the control interface and the hosted
         // service share one scanner.
-        b.Services.AddSingleton<IScannerControl>(services => services.GetRequiredService<ScannerHost>());
-        b.Services.AddHostedService(services => services.GetRequiredService<ScannerHost>());
+        builder.Services.AddSingleton<IScannerControl>(services => services.GetRequiredService<ScannerHost>());
+        builder.Services.AddHostedService(services => services.GetRequiredService<ScannerHost>());
 
-        WebApplication app = b.Build();
+        WebApplication app = builder.Build();
         var host = app.Services.GetRequiredService<ScannerHost>();
         // Wired after Build because the provider exists before the host it reports to.
         watch.Report = host.ReportPageError;

@@ -455,19 +455,19 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         LogSdrplayServiceRestart(done ? "done" : "not done", sdrplay.LastRestartLog ?? "(the script wrote nothing)");
         // When the restart fails, the lanes are not started again.
         if (!done) return;
-        var o = _options.SdrplayOptions;
+        var sdrplayOptions = _options.SdrplayOptions;
         var waiting = _lanes
             .Where(lane => lane.Spec.Kind == "sdrplay" && (lane.HasFailed || lane.HoldsAStandIn))
             .Select(lane => lane.Spec.Host).ToArray();
-        var deadline = o.Time.GetUtcNow() + o.ListingWait;
+        var deadline = sdrplayOptions.Time.GetUtcNow() + sdrplayOptions.ListingWait;
         // Listing is polled until every waiting serial shows up or the wait runs out; either way
         // the lanes start afterwards.
-        while (waiting.Length != 0 && o.Time.GetUtcNow() < deadline)
+        while (waiting.Length != 0 && sdrplayOptions.Time.GetUtcNow() < deadline)
         {
-            var listed = SdrplayReceiver.List(sdrplay, o);
+            var listed = SdrplayReceiver.List(sdrplay, sdrplayOptions);
             if (waiting.All(serial => listed.Any(device => string.Equals(device.Item1, serial, StringComparison.OrdinalIgnoreCase))))
                 break; // every waiting receiver is listed again
-            o.Wait(o.ListingPoll);
+            sdrplayOptions.Wait(sdrplayOptions.ListingPoll);
         }
         Start();
     }

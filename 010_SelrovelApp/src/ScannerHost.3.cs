@@ -251,10 +251,10 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
 
         // The rtl_tcp build last chosen is chosen again before the scan opens.
         if (_memory.GetText(RtlTcpChoiceKey) is { Length: > 0 } chosenBuild
-            && options.Programs is { } armouryBefore)
+            && options.Programs is { } programs)
         {
             _rtlTcpChosen = chosenBuild;
-            armouryBefore.Choose("rtl_tcp", chosenBuild);
+            programs.Choose("rtl_tcp", chosenBuild);
         }
 
         // The SDRplay library that was chosen is used from the start.

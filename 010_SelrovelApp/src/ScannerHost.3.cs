@@ -425,8 +425,8 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
 
         // Only a whole stored value from 0 to 7 picks a receiver; anything else, or nothing
         // stored, leaves untagged channels unassigned.
-        _untaggedReceiver = _memory.GetNumber(UntaggedReceiverKey) is { } on1 && on1 is >= 0 and < MaxReceivers
-            ? (int)on1
+        _untaggedReceiver = _memory.GetNumber(UntaggedReceiverKey) is { } storedIndex && storedIndex is >= 0 and < MaxReceivers
+            ? (int)storedIndex
             : null;
 
         _profiles.AddRange(Selrovel.Ui.State.Profiles.Parse(_memory.GetText(ProfilesKey)));

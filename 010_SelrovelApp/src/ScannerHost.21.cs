@@ -315,10 +315,10 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
                     _scanner.Lock(frequencyHz);
                 foreach (var frequencyHz in _host._muted)
                     _scanner.Mute(frequencyHz);
-                var (aside, retosses) = _host.ForANewScanner();
+                var (aside, letIn) = _host.ForANewScanner();
                 foreach (var (frequencyHz, reason, atDb) in aside)
                     _scanner.SetAsideToo(frequencyHz, reason, atDb);
-                foreach (var frequencyHz in retosses)
+                foreach (var frequencyHz in letIn)
                     _scanner.LetIn(frequencyHz);
                 // A change of plan keeps what is saved, like one of settings.
                 _scanner.Keep(_host._savedFrequencies);

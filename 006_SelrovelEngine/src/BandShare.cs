@@ -32,13 +32,13 @@ public sealed record BandShare(
                 // True only for this band's first channel on this screen; a band new to the totals
                 // is always such a channel, so it starts at one tuning.
                 bool merged = seen.Add(channel.RangeName);
-                totals[channel.RangeName] = totals.TryGetValue(channel.RangeName, out BandShare? so_far)
-                    ? so_far with
+                totals[channel.RangeName] = totals.TryGetValue(channel.RangeName, out BandShare? soFar)
+                    ? soFar with
                     {
-                        StartHz = Math.Min(so_far.StartHz, channel.FrequencyHz),
-                        EndHz = Math.Max(so_far.EndHz, channel.FrequencyHz),
-                        ChannelCount = so_far.ChannelCount + 1,
-                        TuningCount = so_far.TuningCount + (merged ? 1 : 0),
+                        StartHz = Math.Min(soFar.StartHz, channel.FrequencyHz),
+                        EndHz = Math.Max(soFar.EndHz, channel.FrequencyHz),
+                        ChannelCount = soFar.ChannelCount + 1,
+                        TuningCount = soFar.TuningCount + (merged ? 1 : 0),
                     }
                     : new BandShare(channel.RangeName, channel.FrequencyHz,
                         channel.FrequencyHz, ChannelCount: 1, TuningCount: 1);

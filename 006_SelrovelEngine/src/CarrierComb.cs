@@ -97,16 +97,16 @@ public sealed record CarrierComb(double SpacingHz, long BaseHz,
 
                     // Copied because the list is cleared for the next plan while the run keeps its
                     // own array.
-                    CarrierComb lined_up = Refit(hundredths[low], spacing, [.. members]);
+                    CarrierComb linedUp = Refit(hundredths[low], spacing, [.. members]);
                     // Fill uses the refitted spacing: four members spread over nine spacings give
                     // 4/10, just enough.
-                    if (lined_up.Fill < LeastFill) { continue; }
+                    if (linedUp.Fill < LeastFill) { continue; }
                     // With equal count and spacing, the run found first is kept.
-                    if (best is null || lined_up.Members.Count > best.Members.Count
-                        || lined_up.Members.Count == best.Members.Count
-                        && lined_up.SpacingHz > best.SpacingHz)
+                    if (best is null || linedUp.Members.Count > best.Members.Count
+                        || linedUp.Members.Count == best.Members.Count
+                        && linedUp.SpacingHz > best.SpacingHz)
                     {
-                        best = lined_up;
+                        best = linedUp;
                     }
                 }
             }

@@ -348,10 +348,10 @@ public sealed partial class DmrDecoder
         for (var i = 108; i < 116; i++) emb = (emb << 1) | _bits[i];
         for (var i = 148; i < 156; i++) emb = (emb << 1) | _bits[i];
 
-        var emi = DmrCodes.Qr16Decode(emb, 1);
+        var decoded = DmrCodes.Qr16Decode(emb, 1);
         // An EMB that cannot be decoded, or that carries another colour code than the slot's,
         // means the burst is not taken as voice. Nothing is counted and no speech is handed on.
-        if (emi is not { } emb2 || (slot.ColourCode >= 0 && emb2 >> 3 != slot.ColourCode))
+        if (decoded is not { } emb2 || (slot.ColourCode >= 0 && emb2 >> 3 != slot.ColourCode))
             return;
 
         slot = Confirm(slot, phase, tact);

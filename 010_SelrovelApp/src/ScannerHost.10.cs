@@ -189,12 +189,10 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // Configured channels win; otherwise a demo lane brings the demo channel set, with digital
         // channels added when any lane is "digitaldemo", and real hardware uses the region's
         // channels.
-        var channels = _options.Channels
+        return _options.Channels
             ?? (_lanes.Any(lane => lane.Spec.Kind is "demo" or "digitaldemo")
                 ? DemoScene.ChannelsFor(_region, _lanes.Any(lane => lane.Spec.Kind == "digitaldemo"))
                 : _region.Channels);
-
-        return channels;
     }
 
     private static Dictionary<long, string> BlockedNames(FrozenDictionary<long, string> names,

@@ -31,7 +31,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // Without the model list, transcription is not offered at all and the screen is given
         // nothing.
         if (_models is null) return null;
-        var available = _transcriptionOn;
+        var isOn = _transcriptionOn;
         var model = _modelId;
         var language = _language;
         var models = new List<TranscriptionModelView>(_options.TranscriptionModels.Select(model =>
@@ -44,7 +44,7 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // The count is written from other threads, so it is read with Volatile.
         var left = Volatile.Read(ref _transcriptionLeftOut);
 
-        return new TranscriptionView(available, model, language, models, downloading, progress, problem, left);
+        return new TranscriptionView(isOn, model, language, models, downloading, progress, problem, left);
     }
 
     private void CloseTranscription()

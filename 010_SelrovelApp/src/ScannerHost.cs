@@ -290,17 +290,17 @@ public sealed partial class ScannerHost : IHostedService, IScannerControl, IDisp
     {
         // 7355 is used when no port has been remembered. The port is read even when sharing stays
         // off, so the settings still show it.
-        var shareOut = (int)(_memory.GetNumber(AudioSharePortKey) ?? AudioShareView.DefaultPort);
+        var port = (int)(_memory.GetNumber(AudioSharePortKey) ?? AudioShareView.DefaultPort);
         // A remembered "on" is honoured only if the licence still allows sharing. Otherwise the
         // share starts off, but the remembered value is not overwritten here.
         if (_memory.GetNumber(AudioShareKey) == 1 && Allows(Feature.AudioForOtherPrograms))
         {
-            ShareAudio(true, shareOut);
+            ShareAudio(true, port);
             return;
         }
         // Sets the view directly without going through ShareAudio, because nothing is running yet
         // that would need closing.
-        _shareView = new AudioShareView(false, shareOut, null);
+        _shareView = new AudioShareView(false, port, null);
     }
 
     private void ShareAudio(bool on, int port)

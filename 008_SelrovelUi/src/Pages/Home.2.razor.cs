@@ -354,7 +354,7 @@ public partial class Home : ComponentBase, IDisposable
 			{
 				// A null receiver still sets this, so the receivers page falls back to its list on
 				// the next render.
-				_receiverToShow = (receiver, Add: true);
+				_receiverToShow = (receiver, Latch: true);
 			}
 
 			// The render comes first so the settings components exist by the time the panel opens.

@@ -596,7 +596,7 @@ public partial class Home : ComponentBase, IDisposable
 	private List<long> ProtocolChannels(string protocol) =>
 		_view.Digital.Where(heard =>
 			heard.Protocol is not null
-			&& (protocol == "*" || heard.Protocol == protocol)
+			&& (protocol == EveryProtocol || heard.Protocol == protocol)
 			&& !_view.LockedFrequencies.Contains(heard.FrequencyHz))
 		.Select(heard => heard.FrequencyHz).Distinct().ToList();
 

@@ -31,7 +31,7 @@ public partial class Home : ComponentBase, IDisposable
     /// <summary>
     /// Starts equal to EveryProtocol, the "*" value.
     /// </summary>
-    private string _lockingProtocol = "*";
+    private string _lockingProtocol = EveryProtocol;
     private bool _customRange;
     /// <summary>
     /// The range bounds start as empty strings rather than null, so they are never null before the

@@ -332,8 +332,8 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
         // frames a second.
         _chartFramesPerSecond = _memory.GetNumber(ChartFramesKey) switch
         {
-            10 => 10,
-            60 => 60,
+            MinChartFrames => MinChartFrames,
+            MaxChartFrames => MaxChartFrames,
             _ => 30,
         };
         _waterfallHeight = ScanChartWaterfall.ClampHeight((int)(_memory.GetNumber(WaterfallHeightKey) ?? 160));

@@ -49,8 +49,8 @@ public sealed partial class ScannerHost : IScannerControl, IHostedService, IDisp
             // null.
             _untaggedReceiver = _untaggedReceiver == receiverIndex ? null
                 : _untaggedReceiver is { } up && up > receiverIndex ? up - 1 : _untaggedReceiver;
-            // Both pin lists are written after the shifts are queued; the shifts run through Run,
-            // so what is written depends on when Run applies them.
+            // Both pin lists are written after the shifts, which Run applies at once, so what is
+            // written holds the shifted numbers.
             RememberBandReceivers();
             RememberTagReceivers();
 

@@ -102,7 +102,7 @@ public sealed class Scanner : IDisposable
             (uint)Math.Max(1024d, Math.Ceiling(_sampleRate / settings.BinHz)));
         BinWidthHz = (double)_sampleRate / blockSize;
 
-        // The hop is a quarter block, so successive blocks overlap by three quarters.
+        // The overlap is a quarter block, so each block moves on by three quarters.
         _channelizer = new Channelizer(blockSize, blockSize / 4);
         _hop = new ComplexF[_channelizer.HopSize];
         _dcBlocker = new DcBlocker(_sampleRate, 0.05);

@@ -198,13 +198,14 @@ public static class ScanPlanner
         bool inside,
         out long center)
     {
-        var low = channels[first..(last + 1)].Min(c => LowEdge(c));
-        var high = channels[first..(last + 1)].Max(c => HighEdge(c));
+        var group = channels[first..(last + 1)];
+        var low = group.Min(LowEdge);
+        var high = group.Max(HighEdge);
         var ideal = (low + high) / 2.0;
 
         // Candidates: the rounded midpoint, and the whole hertz just outside each channel's guarded edges,
         // tried nearest the midpoint first.
-        var candidates = channels[first..(last + 1)]
+        var candidates = group
             .SelectMany((_, i) =>
             {
                 var step = Step(channels, first + i, first, last);

@@ -886,12 +886,14 @@ public class IqDialog : KeyboardComponent, IDisposable
     };
 
     /// <summary>
-    /// Shows the time left, with hours only from an hour on. No value means the recording has no end time.
+    /// Shows the time left. No value means the recording has no end time.
     /// </summary>
     private string TimeLeft(ReceiverView receiver) =>
-        receiver.IqSecondsLeft is { } seconds
-            ? TimeSpan.FromSeconds(seconds).ToString(seconds >= 3600 ? "h\\:mm\\:ss" : "mm\\:ss", CultureInfo.InvariantCulture)
-            : Text["Iq_UntilStopped"];
+        receiver.IqSecondsLeft is { } seconds ? Clock(seconds) : Text["Iq_UntilStopped"];
+
+    /// <summary>Seconds left as minutes and seconds, with hours only from an hour on: 125 is "02:05", 3600 "1:00:00".</summary>
+    internal static string Clock(int seconds) =>
+        TimeSpan.FromSeconds(seconds).ToString(seconds >= 3_600 ? "h\\:mm\\:ss" : "mm\\:ss", CultureInfo.InvariantCulture);
 
     // Megabytes, or gigabytes from a thousand megabytes on.
     private string SizeText(double megabytes) =>

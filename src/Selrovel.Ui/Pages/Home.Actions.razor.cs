@@ -246,9 +246,9 @@ public partial class Home : ComponentBase, IDisposable
 		var span = tuning is null ? string.Empty
 			: Text["Iq_Button_Span", tuning.StartHz / 1e6, tuning.EndHz / 1e6];
 		// With no limit set, the text reads as running until stopped. A limit such as 125 seconds
-		// becomes "02:05", and an hour "1:00:00".
+		// becomes "02:05".
 		var left = one.IqSecondsLeft is int s
-			? TimeSpan.FromSeconds(s).ToString(s >= 3600 ? @"h\:mm\:ss" : @"mm\:ss", CultureInfo.InvariantCulture)
+			? IqDialog.Clock(s)
 			: Text["Iq_UntilStopped"].Value;
 
 		return Text["Iq_Button_One", span, left, total];
